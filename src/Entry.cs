@@ -1,0 +1,59 @@
+using System;
+
+/// <summary>
+/// Plain mutable record with no checks: string and object members stay null, decimals zero and
+/// flags false until set, so every reader must handle unset fields.
+/// </summary>
+public class Entry
+{
+  public string AdvanceOf { get; set; }
+  public string SettlementDocument { get; set; }
+  public string Group { get; set; }
+  public string Id { get; set; }
+  /// <summary>
+  /// Left unset, this holds DateTime.MinValue rather than a missing value.
+  /// </summary>
+  public DateTime Date { get; set; }
+  public string Type { get; set; }
+  public string Party { get; set; }
+  public string Item { get; set; }
+  public string Material { get; set; }
+  public decimal MaterialQty { get; set; }
+  public string From { get; set; }
+  public string To { get; set; }
+  public decimal Qty { get; set; }
+  public decimal Price { get; set; }
+  public decimal Discount { get; set; }
+  public decimal Amount { get; set; }
+  public string Note { get; set; }
+  public string Debit { get; set; }
+  public string Credit { get; set; }
+  public bool Cancelled { get; set; }
+  public string CashShift { get; set; }
+  public string FinanceAccount { get; set; }
+  public string CashAccount { get; set; }
+  public string BankAccount { get; set; }
+  public string DocumentNo { get; set; }
+  public decimal JournalDelta { get; set; }
+  public string OutsideOrder { get; set; }
+  public string OutsideKind { get; set; }
+  public string ProductionJob { get; set; }
+  public string ReturnOf { get; set; }
+  public SaleCostSnapshot SaleCost { get; set; }
+  public string ServiceId { get; set; }
+  public string ServiceQuoteId { get; set; }
+  /// <summary>
+  /// Nullable, so an entry with no count keeps null here, unlike a counted quantity of zero.
+  /// </summary>
+  public decimal? StockCountBefore { get; set; }
+  public decimal? StockCountAfter { get; set; }
+  public string StockCountActor { get; set; }
+  public TraceSelection Tracking { get; set; }
+  public TraceSelection MaterialTracking { get; set; }
+  public decimal VatRate { get; set; }
+  public bool TaxIncluded { get; set; }
+  public decimal NetAmount { get; set; }
+  public decimal VatAmount { get; set; }
+  public string OrderId { get; set; }
+  public string OrderLineId { get; set; }
+}
