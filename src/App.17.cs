@@ -252,7 +252,7 @@ internal partial class App : Form
             throw new UnauthorizedAccessException("Bu rapor yalnız yöneticiye açıktır.");
         }
         var page = Page("Satış maliyeti / brüt kâr"); page.Controls.Add(L("İndirim sonrası KDV hariç satış − satış anındaki KDV hariç alış maliyeti = brüt kâr. İşletme giderleri düşülmemiştir.", 11));
-        var row = new FlowLayoutPanel { Width = 1000, Height = 48 }; var start = new TurkishDateTimePicker { Value = DateTime.Today, Width = 200 }, end = new TurkishDateTimePicker { Value = DateTime.Today, Width = 200 }; row.Controls.Add(start); row.Controls.Add(end); page.Controls.Add(row);
+        var row = new FlowLayoutPanel { Width = 1000, Height = 48 }; TurkishDateTimePicker start = new TurkishDateTimePicker { Value = DateTime.Today, Width = 200 }, end = new TurkishDateTimePicker { Value = DateTime.Today, Width = 200 }; row.Controls.Add(start); row.Controls.Add(end); page.Controls.Add(row);
         var summary = L("", 13); page.Controls.Add(summary); var t = Table(new[] { "Tarih", "Ürün", "İşlem", "Miktar", "Net satış (₺)", "Alış maliyeti (₺)", "Brüt kâr (₺)" }, 340); page.Controls.Add(t);
         Action render = delegate {
             t.Rows.Clear();
@@ -303,7 +303,7 @@ internal partial class App : Form
     }
     void ProSale() {
         MinimumSize = new Size(900, 600);
-        var page = OpenTab("Barkodlu satış");
+        var page = (TabPage)OpenTab("Barkodlu satış");
         // Controls.Clear does not dispose children, so the old controls are disposed first when
         // the tab is rebuilt.
         foreach (Control existing in page.Controls.Cast<Control>().ToArray()) existing.Dispose();

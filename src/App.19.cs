@@ -101,7 +101,7 @@ partial class App : Form
             CheckBox inc = new CheckBox { Text = "İşçilik ücreti KDV dahil", AutoSize = true };
             f.Controls.Add(inc);
             f.Controls.Add(L("", 10));
-            f.Controls.Add(Btn("Yeni teklif sürümü kaydet", () => { try { data.AddServiceQuote(id, data.Lines(g), labor.Value, laborVat.Value, inc.Checked); if (Commit()) { d.Close(); ServiceDetails(id); } } catch (Exception e) { MessageBox.Show(e.Message); } }, true));
+            f.Controls.Add(Btn("Yeni teklif sürümü kaydet", () => { try { data.AddServiceQuote(id, ReadDocumentLines(g), labor.Value, laborVat.Value, inc.Checked); if (Commit()) { d.Close(); ServiceDetails(id); } } catch (Exception e) { MessageBox.Show(e.Message); } }, true));
             d.ShowDialog(this);
         }
     }

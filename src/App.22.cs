@@ -1,3 +1,4 @@
+using SysaNix;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -285,7 +286,7 @@ internal partial class App : Form {
             table.Rows.Add(change.Utc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"),change.Actor,change.Kind,change.Target,change.Before,change.After);
         }
         page.Controls.Add(table);
-        page.Controls.Add(Btn("CSV dışa aktar",()=>ExportCsv(table,"KDV değişiklik geçmişi"),false));
+        page.Controls.Add(Btn("CSV dışa aktar",()=>ExportGrid(table,"KDV değişiklik geçmişi"),false));
     }
 
     private void InstallVisualNavigation() {
@@ -302,7 +303,7 @@ internal partial class App : Form {
         Action<FlowLayoutPanel,TreeNode,string> addButton=(host,node,symbol)=>{
             string name=(string)node.Tag;
             VisualNavButton button=new VisualNavButton{Name="nav-"+name,Caption=name,Symbol=symbol,AccessibleName=name,Tag=name,Height=name.Length>23?48:38};
-            button.Click+=(s,e)=>OpenMenuPage(name);
+            button.Click+=(s,e)=>Navigate(name);
             host.Controls.Add(button);
             visualNavButtons.Add(button);
         };

@@ -1,3 +1,4 @@
+using SysaNix;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -155,7 +156,7 @@ partial class App : Form
         var print = Btn("Günlük raporu yazdır / PDF", delegate { PrintDailyOverview(date.Value.Date); }, false);
         var save = Btn("Günlük raporu kaydet", delegate { SaveDailyOverview(date.Value.Date); }, false);
         f.Controls.Add(print); f.Controls.Add(save);
-        f.Controls.Add(Btn("Günün satış / iadelerini incele", delegate { BusinessRecentPage("Perakende satış", date.Value.Date); }, false));
+        f.Controls.Add(Btn("Günün satış / iadelerini incele", delegate { DailyTradeDetails(date.Value.Date); }, false));
         // The report follows the system date until the user deliberately selects a
         // different date.
         Action render = delegate
@@ -316,7 +317,7 @@ partial class App : Form
         };
         f.Controls.Add(Btn("Excel / CSV dosyası seç", delegate { if (!CanImportData()) { DataWriteDenied(); return; } try { loaded = ImportTable.Open(); var names = new List<string>(); for (int i = 0; i < loaded.Columns; i++) names.Add("Dosya " + (i + 1) + " numaralı alan — " + (loaded.Header.Count > i ? loaded.Header[i] : "(üst satır yok)")); for (int c = 0; c < preview.Columns.Count; c++) preview.Columns[c].HeaderText = c == 0 ? "Satır" : names[Math.Min(loaded.Columns - 1, c - 1)]; build(); } catch (Exception ex) { ShowMessage(ex.Message); } }, true));
         f.Controls.Add(Btn("Seçili tür için boş CSV şablonu kaydet", delegate { if (!CanImportData()) { DataWriteDenied(); return; } string[] products = { "Ataç numarası", "Model", "Birim", "Satış fiyatı", "Etiket fiyatı", "KDV", "Alış / maliyet", "Mevcut maliyet", "Barkod", "Marka", "Ment / teşhir" }, cards = { "Hesap kodu", "Ünvan", "Telefon", "Adres", "İlçe", "İl" }, headers = kind.SelectedItem.ToString() == "Cari kartlar" ? cards : products; using (var d = new SaveFileDialog { Filter = "CSV (*.csv)|*.csv", FileName = kind.SelectedItem.ToString() == "Cari kartlar" ? "cari-aktarim" : "urun-aktarim" }) if (d.ShowDialog(this) == DialogResult.OK) { CsvTable.Write(d.FileName, ";", new[] { headers }); ShowMessage("Excel ile uyumlu CSV şablonu kaydedildi."); } }, false));
-        f.Controls.Add(preview); f.Controls.Add(mapping); kind.SelectedIndexChanged += delegate { preview.Rows.Clear(); selectors.Clear(); mapping.Controls.Clear(); loaded = null; }; f.Controls.Add(Btn("Doğrula ve kartları ekle", delegate { if (!CanImportData()) { DataWriteDenied(); return; } try { if (loaded == null) throw new Exception("Önce Excel / CSV dosyası seçin."); var max = loaded.Rows.Count == 0 ? 1 : loaded.Rows.Max(r => r.Count); if (loaded.Columns != max) throw new Exception("Başlıktan fazla veri alanı var. Başlık ve veri hizasını kontrol edin."); if (kind.SelectedItem.ToString() == "Cari kartlar" ? !SaveAccounts(DispatchTable.Normalize(loaded), false, delegate { ro(); Refresh(); }) : !SaveInventoryProducts(DispatchTable.Normalize(loaded), false, delegate { ro(); Refresh(); })) ShowMessage("Aktarım onaylanmadı ya da ilerlemedi."); } catch (Exception ex) { ShowMessage(ex.Message); } }, true));
+        f.Controls.Add(preview); f.Controls.Add(mapping); kind.SelectedIndexChanged += delegate { preview.Rows.Clear(); selectors.Clear(); mapping.Controls.Clear(); loaded = null; }; f.Controls.Add(Btn("Doğrula ve kartları ekle", delegate { if (!CanImportData()) { DataWriteDenied(); return; } try { if (loaded == null) throw new Exception("Önce Excel / CSV dosyası seçin."); var max = loaded.Rows.Count == 0 ? 1 : loaded.Rows.Max(r => r.Count); if (loaded.Columns != max) throw new Exception("Başlıktan fazla veri alanı var. Başlık ve veri hizasını kontrol edin."); if (kind.SelectedItem.ToString() == "Cari kartlar" ? !SaveAccounts(DispatchTable.Normalize(loaded), false, delegate { ImportPage(); }) : !SaveInventoryProducts(DispatchTable.Normalize(loaded), false, delegate { ImportPage(); })) ShowMessage("Aktarım onaylanmadı ya da ilerlemedi."); } catch (Exception ex) { ShowMessage(ex.Message); } }, true));
     }
 
     void LiveSetup() { DefinitionsPage(); }
@@ -382,6 +383,6 @@ partial class App : Form
         var f = Page("Depolara göre stok"); var depot = Select(f, "Depo", DepotOptions()); var g = Table(new[] { "Ürün kodu", "Ürün", "Birim", "Miktar" }, 340);
         Action fill = delegate { g.Rows.Clear(); var key = Key(depot); if (key == null) return; foreach (InventorySummaryRow row in data.InventorySummaryRows(key)) g.Rows.Add(row.Id, row.Name, row.Unit, row.Quantity.ToString("N3")); };
         depot.SelectedIndexChanged += delegate { fill(); }; fill(); f.Controls.Add(g);
-        f.Controls.Add(Btn("CSV dışa aktar", delegate { using (SaveFileDialog d = new SaveFileDialog { FileName = "depo-stok.csv", Filter = "CSV (*.csv)|*.csv" }) if (d.ShowDialog(this) == DialogResult.OK) { ExportGrid(d.FileName, g); ShowMessage("CSV kaydedildi."); } }, false));
+        f.Controls.Add(Btn("CSV dışa aktar", delegate { using (SaveFileDialog d = new SaveFileDialog { FileName = "depo-stok.csv", Filter = "CSV (*.csv)|*.csv" }) if (d.ShowDialog(this) == DialogResult.OK) { SafeCsv.Write(d.FileName, GridCsv(g)); ShowMessage("CSV kaydedildi."); } }, false));
     }
 }

@@ -18,7 +18,7 @@ internal partial class App : Form {
     /// <summary>
     /// Checkout settings dialog with links to the related editors.
     /// </summary>
-    private void RetailCheckoutSettings() {
+    private void LegacyRetailCheckoutSettings() {
         using (Form d = Editor("Kasa ayarları")) {
             FlowLayoutPanel f = Flow(d, true);
             CheckBox warn = new CheckBox() { Text = "Kaydedilmemiş sepetle kapatırken uyar", AutoSize = true, Checked = Preferences.Get<bool>("retail:warn-unsaved-close") };
@@ -30,14 +30,14 @@ internal partial class App : Form {
             f.Controls.Add(Btn("Fiş yazı ayarları", delegate { d.Close(); RetailReceiptEditor(); }));
             f.Controls.Add(Btn("Kaydet", delegate {
                 // The dialog closes only after both writes succeed.
-                try { SaveRetailCheckoutPreferences(warn.Checked, auto.Checked); d.Close(); }
+                try { LegacySaveRetailCheckoutPreferences(warn.Checked, auto.Checked); d.Close(); }
                 catch (Exception e) { MessageBox.Show(d, e.Message, "Kasa ayarları"); }
             }, true));
             d.ShowDialog(this);
         }
     }
 
-    private void SaveRetailCheckoutPreferences(bool warn, bool auto) {
+    private void LegacySaveRetailCheckoutPreferences(bool warn, bool auto) {
         // The settings are written one at a time. If the second write fails, the first stays
         // stored and the exception keeps the dialog open.
         if (!Preferences.SetLocal("retail:warn-unsaved-close", warn)) throw new InvalidOperationException(Preferences.LastError ?? "Kapatma ayarı kaydedilemedi.");
@@ -47,7 +47,7 @@ internal partial class App : Form {
     /// <summary>
     /// Receipt text editor. Saving affects later prints only.
     /// </summary>
-    private void RetailReceiptEditor() {
+    private void LegacyRetailReceiptEditor() {
         using (Form d = Editor("Fiş yazı ayarları")) {
             FlowLayoutPanel f = Flow(d, false);
             TextBox title = Txt(f, "Fiş üst satırı", data.Business), saleTitle = Txt(f, "Satış başlığı", "SATIŞ FİŞİ");
@@ -106,7 +106,7 @@ internal partial class App : Form {
         // "(Grupsuz)". Index 0 means all groups.
         filter.Items.Add("Tüm gruplar"); data.Items.Select(delegate(ItemCard x) { return string.IsNullOrWhiteSpace(x.Category) ? "(Grupsuz)" : x.Category.Trim(); }).Distinct(System.StringComparer.CurrentCultureIgnoreCase).OrderBy(delegate(string x) { return x; }, System.StringComparer.CurrentCultureIgnoreCase).ToList().ForEach(delegate(string x) { filter.Items.Add(x); }); filter.SelectedIndex = 0;
         FlowLayoutPanel catalog = Flow(p, false);
-        Bitmap scaleIcon = Icon("action-scale", 30);
+        Bitmap scaleIcon = CreateRetailScaleIcon();
         // The icon lives as long as the page.
         p.Disposed += delegate { scaleIcon.Dispose(); };
         Action serialLot = delegate {
@@ -187,7 +187,7 @@ internal partial class App : Form {
             } catch (Exception e) { result.Text = e.Message; } }, true)); d.ShowDialog(this); }
     }
 
-    private void ReturnList() {
+    private void LegacyReturnList() {
         DataGridView g = Grid(); g.Columns.Add("Id", "Satış no"); g.Columns.Add("When", "Tarih"); g.Columns.Add("Item", "Ürün"); g.Columns.Add("Qty", "Miktar"); g.Columns.Add("Party", "Cari"); g.Columns.Add("Amount", "Tutar");
         // Only entries of type "Satış" are listed. A missing item shows its raw id, or "—" when
         // none is set.
@@ -196,7 +196,7 @@ internal partial class App : Form {
         Page("Satış iadesi", "iade edilecek satışı seçin", g, Row(Btn("İade", delegate { if (g.CurrentRow == null) return; ReturnEditor((string)g.CurrentRow.Cells[0].Value); }, true)), null);
     }
 
-    private void ReturnEditor(string id) {
+    private void LegacyReturnEditor(string id) {
         Entry source = data.Entries.FirstOrDefault(delegate(Entry x) { return x.Id == id; });
         // An unknown id opens nothing.
         if (source == null) return;

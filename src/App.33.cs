@@ -174,7 +174,7 @@ partial class App
             filling=true;
             try
             {
-                List<ItemCard> matches=SaleProductSearch.Find(context.owner.data.Items,search.Text);
+                List<ItemCard> matches=SaleProductSearch.Find(context.owner.data.Items,search.Text).Select(m=>m.Resolved).ToList();
                 total=matches.Count;
                 results.Rows.Clear();
                 // Only the first 200 matches are listed. total keeps the full count for the info
@@ -215,7 +215,7 @@ partial class App
         public void OnSearchKeyDown(object s,KeyEventArgs e){if(e.KeyCode==Keys.Return){e.Handled=true;e.SuppressKeyPress=true;results.Focus();}}
         public void FocusResults(object s,EventArgs e){results.Focus();}
     }
-    private sealed class SalesProfitPage
+    private sealed class LegacySalesProfitPage
     {
         public TurkishDateTimePicker start;
         public TurkishDateTimePicker end;

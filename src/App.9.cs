@@ -51,7 +51,7 @@ internal partial class App : Form
                     if (type.Text != value) throw new InvalidOperationException("İşlem türü değiştirilemez. Vazgeçip yeni şablonla girin.");
                     var qtyVal = qty == null ? 0 : qty.Value; if (remote == null && (qty != null && (qtyVal <= 0 || qtyVal > 1000000))) throw new InvalidOperationException("Miktar 0,01 ile 1.000.000 arasında olmalıdır.");
                     var reference = remote == null ? BusinessData.Reference(value, new DateTime(dt.Value.Year, dt.Value.Month, dt.Value.Day, dt.Value.Hour, dt.Value.Minute, 0)) : "";
-                    Notice(remote == null ? data.Add(value, reference, type.Text, dt.Value.Date, Key(party), Key(item), Key(from), Key(to), Key(material), Key(debit), Key(credit), qtyVal, price == null ? 0 : price.Value, amount == null ? 0 : amount.Value, matqty == null ? 0 : matqty.Value, trace(), materialTrace(), note.Text, Key(money), Key(cashAccount), Key(bankAccount)) : NetMove(p.ParentForm, remote, type.Text, dt.Value.Date, qtyVal, Key(party), Key(item), Key(from), Key(to), amount == null ? 0 : amount.Value, note.Text, Key(money)));
+                    Notice(remote == null ? data.Add(value, reference, type.Text, dt.Value.Date, Key(party), Key(item), Key(from), Key(to), Key(material), Key(debit), Key(credit), qtyVal, price == null ? 0 : price.Value, amount == null ? 0 : amount.Value, matqty == null ? 0 : matqty.Value, trace(), materialTrace(), note.Text, Key(money), Key(cashAccount), Key(bankAccount)) : NetMove(p.FindForm(), remote, type.Text, dt.Value.Date, qtyVal, Key(party), Key(item), Key(from), Key(to), amount == null ? 0 : amount.Value, note.Text, Key(money)));
                     d.Close();
                 }
                 catch (Exception x) { Fail(x); }
@@ -153,8 +153,8 @@ internal partial class App : Form
             panel.Controls.Add(Btn("Satışı ve tahsilatı kaydet", delegate {
                 try {
                     if (basket.Count == 0) throw new ArgumentException("Sepet boş."); if (party.SelectedItem == null) throw new ArgumentException("Müşteri seçin."); if (paid.Value < 0 || paid.Value > 1000000000) throw new ArgumentException("Alınan tutar 0 ile 1 milyar TL arasında olmalı.");
-                    var active = new System.Collections.Generic.List<BasketRow>(basket); var customer = Key(party); DateTime operationDate = DateTime.Today; var lines = active.Select(x => new SaleLine { ItemId = x.Product, Warehouse = SelectedMachine == null ? DepotOptions()[0] : (string)SelectedMachine.Tag, Quantity = x.Qty, Price = x.Price, Trace = x.Trace }).ToArray(); var reference = BusinessData.RetryReference(BusinessData.Reference("Barkodlu satış", operationDate), lines.Select(x => x.Trace.Serial).Concat(lines.Select(x => x.Trace.Lot)));
-                    data.AddSaleFromMachine(reference, CurrentSaleCode, operationDate, customer, customer == "NAKIT" ? "Nakit kasa" : "Açık hesap", paid.Value, active.Sum(x => x.Qty), lines); basket = new System.Collections.Generic.List<BasketRow>(); RenderBasket(); Notice("Satış kaydedildi."); dialog.Close(); } catch (Exception y) { Fail(y);} 
+                    var active = new System.Collections.Generic.List<BasketRow>(basket); var customer = Key(party); DateTime operationDate = DateTime.Today; var lines = active.Select(x => new SaleLine { ItemId = x.Product.Id, Warehouse = SelectedMachine == null ? DepotOptions()[0] : (string)SelectedMachine.Tag, Quantity = x.Qty, Price = x.Price, Trace = x.Trace }).ToArray(); var reference = BusinessData.RetryReference(BusinessData.Reference("Barkodlu satış", operationDate), lines.Select(x => x.Trace.Serial).Concat(lines.Select(x => x.Trace.Lot)));
+                    data.AddSaleFromMachine(reference, CurrentSaleCode, operationDate, customer, customer == "NAKIT" ? "Nakit kasa" : "Açık hesap", paid.Value, active.Sum(x => x.Qty), lines); basket = new System.Collections.Generic.List<BasketRow>(); RefreshBasket(); Notice("Satış kaydedildi."); dialog.Close(); } catch (Exception y) { Fail(y);} 
             }, true)); dialog.ShowDialog(this);
         }
     }
@@ -242,8 +242,8 @@ internal partial class App : Form
             try {
                 plan = remote.BulkPricePreview((string)category.SelectedItem, (string)brand.SelectedItem, rate.Value);
                 g.Rows.Clear();
-                foreach (var row in plan.Rows) g.Rows.Add(row.ItemId, row.ItemName,
-                    row.OldPrice.ToString("N2") + " ₺", row.NewPrice.ToString("N2") + " ₺");
+                foreach (var row in plan.Rows) g.Rows.Add(row.Item, row.Name,
+                    row.Before.ToString("N2") + " ₺", row.After.ToString("N2") + " ₺");
                 status.Text = plan.Rows.Count == 0 ? "Seçime uyan ürün bulunamadı."
                     : plan.Rows.Count + " ürün — toplam " + plan.OldTotal.ToString("N2") + " ₺ → "
                         + plan.NewTotal.ToString("N2") + " ₺";

@@ -59,7 +59,7 @@ void RowTrace(DataGridViewRow row) {
  }
 }
 
-void TrackingPage() {
+void LegacyTrackingPage() {
  Clear();
  f.Controls.Add(Title("Seri / lot stok görünümü",21,19));
  DataGridView g=Table("ID|Ürün|Takip|Seri/Lot|Kalite|Miktar",980);
@@ -113,7 +113,7 @@ void TraceSearch() {
  }
 }
 
-void TraceHistory(string item,string key) {
+void LegacyTraceHistory(string item,string key) {
  Clear();
  f.Controls.Add(Title(data.Items.First(x=>x.Id==item).Name+" · "+key,21,19));
  DataGridView g=Table("Tarih|İşlem|Cari|Miktar|Seri/Lot",980);
@@ -134,7 +134,7 @@ void TraceHistory(string item,string key) {
  f.Controls.Add(Btn("Dışa aktar",delegate{ExportGrid(g,"kimlik-gecmisi");},false));
 }
 
-void TaxCalculator() {
+void LegacyTaxCalculator() {
  using(Form d=Editor("KDV hesaplama",420,380)){
   var lay=Flow(d);
   NumericUpDown amount=Money(),rate=D(0,100,20),discount=D(0,100,0);

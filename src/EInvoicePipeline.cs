@@ -1,3 +1,4 @@
+using SysaNix;
 using System;
 using System.Security.Cryptography.X509Certificates;
 
@@ -41,7 +42,7 @@ public sealed class EDocumentRecord
     public string SourceType = "Satış", BuyerGivenName = "", BuyerFamilyName = "";
     public string State = "Taslak", Note = "", ShipmentAddress = "", Vehicle = "", Driver = "";
     public string ZeroTaxCode = "", ZeroTaxReason = "";
-    public DateTime CreatedUtc, ShipmentUtc;
+    public DateTime CreatedUtc, ShipmentUtc, ReadyUtc;
     public UblDraftMetadata Ubl = new UblDraftMetadata();
 }
 public sealed class EDocumentEvent { public string Id, Document, Action, Actor; public DateTime Utc; }

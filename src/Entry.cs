@@ -56,4 +56,20 @@ public class Entry
   public decimal VatAmount { get; set; }
   public string OrderId { get; set; }
   public string OrderLineId { get; set; }
+  /// <summary>The other names that some pages read: Person is the party, Unit the unit price, Vat the VAT rate.</summary>
+  [Newtonsoft.Json.JsonIgnore, System.Web.Script.Serialization.ScriptIgnore] public string Person { get { return Party; } }
+  [Newtonsoft.Json.JsonIgnore, System.Web.Script.Serialization.ScriptIgnore] public decimal Unit { get { return Price; } }
+  [Newtonsoft.Json.JsonIgnore, System.Web.Script.Serialization.ScriptIgnore] public decimal Vat { get { return VatRate; } }
+  /// <summary>The other names that the advance, return, service and plan pages read: PartyId is the party, ItemId the item, ServiceCaseId the service, Plan the order.</summary>
+  [Newtonsoft.Json.JsonIgnore, System.Web.Script.Serialization.ScriptIgnore] public string PartyId { get { return Party; } }
+  [Newtonsoft.Json.JsonIgnore, System.Web.Script.Serialization.ScriptIgnore] public string ItemId { get { return Item; } }
+  [Newtonsoft.Json.JsonIgnore, System.Web.Script.Serialization.ScriptIgnore] public string ServiceCaseId { get { return ServiceId; } }
+  [Newtonsoft.Json.JsonIgnore, System.Web.Script.Serialization.ScriptIgnore] public string Plan { get { return OrderId; } }
+  /// <summary>Read by the daily trade list: Wave is the goods quantity of the line, Loc "Sales" for a sale or a sales return.</summary>
+  [Newtonsoft.Json.JsonIgnore, System.Web.Script.Serialization.ScriptIgnore] public decimal Wave { get { return string.IsNullOrEmpty(Item) ? 0m : Qty; } }
+  [Newtonsoft.Json.JsonIgnore, System.Web.Script.Serialization.ScriptIgnore] public string Loc { get { return Type == "Satış" || Type == "Satış iadesi" ? "Sales" : null; } }
+  /// <summary>How a use of an advance (AdvanceOf set) was made: "Money" when money moved, "Document" when it was set against a document.</summary>
+  [Newtonsoft.Json.JsonIgnore, System.Web.Script.Serialization.ScriptIgnore] public string AdvanceType { get { return string.IsNullOrEmpty(AdvanceOf) ? null : string.IsNullOrEmpty(SettlementDocument) ? "Money" : "Document"; } }
+  /// <summary>The payment state that a page shows for the entry; null (shown as registered) until set.</summary>
+  public string PaymentStatus { get; set; }
 }

@@ -33,4 +33,11 @@ public static class LabelChangeTracking
             latest[pair.Key] = new LabelPriceStamp { Item = pair.Key, Signature = Signature(pair.Value), ConfirmedUtc = DateTime.UtcNow };
         return latest.Values.ToList();
     }
+
+    /// <summary>Marks the labels of the given items as checked in the stamp list with the content now shown.</summary>
+    public static void ConfirmLabelsChecked(IEnumerable<string> ids, ProductLabelContent item, ProductLabelTemplate template, List<LabelPriceStamp> stamps)
+    {
+        var confirmed = Confirm(stamps, ids.Select(id => new KeyValuePair<string, ProductLabelContent>(id, item)));
+        stamps.Clear(); stamps.AddRange(confirmed);
+    }
 }

@@ -8,7 +8,7 @@ using System.Text;
 using System.Threading;
 
 /// <summary>Listens to a scale's continuous ASCII stream and keeps the latest stable reading.</summary>
-public sealed class LiveScaleConnection : IDisposable
+public sealed partial class LiveScaleConnection : IDisposable
 {
     /// <summary>
     /// Set by Dispose and read by the worker without the lock, so it is volatile. Once true, the
@@ -85,7 +85,7 @@ public sealed class LiveScaleConnection : IDisposable
             if (settings.Transport == "COM")
             {
                 // DTR and RTS stay off and nothing is ever written, so the link only receives.
-                SerialPort port = new SerialPort(settings.Port, settings.Baud, (Parity)Enum.Parse(typeof(Parity), settings.Parity), settings.DataBits, (StopBits)Enum.Parse(typeof(StopBits), settings.StopBits)) { ReadTimeout = 500, WriteTimeout = 500, DtrEnable = false, RtsEnable = false };
+                SerialPort port = new SerialPort(settings.ComPort, settings.Baud, (Parity)Enum.Parse(typeof(Parity), settings.Parity), settings.DataBits, (StopBits)Enum.Parse(typeof(StopBits), settings.StopBits)) { ReadTimeout = 500, WriteTimeout = 500, DtrEnable = false, RtsEnable = false };
                 Assign(port);
                 port.Open();
                 readByte = port.ReadByte;

@@ -33,6 +33,8 @@ public sealed class BulkPricePlan
 {
     public string SourceHash;
     public List<BulkPriceRow> Rows = new List<BulkPriceRow>();
+    public decimal OldTotal { get { return Rows.Sum(x => x.Before); } }
+    public decimal NewTotal { get { return Rows.Sum(x => x.After); } }
 
     /// <summary>
     /// The percent must be above -100 and at most 10000, with two decimals. Duplicate ids collapse
@@ -209,4 +211,10 @@ public static class MarketManagement
             if (price != item.Price && discount != 0m) throw new ArgumentException("Kampanyalı ürün ile sepet indirimi birlikte uygulanmaz. Sepet indirimini sıfırlayın.");
         }
     }
+
+    /// <summary>After a reviewed trade change: the campaigns and prices must still hold together.</summary>
+    public static void Apply(BusinessData d, string user, string note) { d.ValidateMarketManagement(); }
+
+    /// <summary>After a reviewed trade change. No supplier or customer score is kept in the data, so there is nothing to record.</summary>
+    public static void RecordScoreIfRelevant(BusinessData d, string user, string note) { }
 }

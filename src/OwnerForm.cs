@@ -92,6 +92,3 @@ rec.Click+=delegate{OwnerRecoveryUI.Open(this);};
  /// </summary>
  public static string KeyFolder()=>Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal),"SysaNix","Lisans-Sahibi");
 }
-public class LicenseGrant{public string Id,Tenant,IssuedTo;public DateTime StartsUtc;public DateTime? EndsUtc;public int MaxActiveUsers;public List<string> Modules=new List<string>();}
-public class SignedLicense{public string Payload,Signature;}
-public class LicenseInfo{public string IssuerFingerprint;public int IssuerKeyBits;public string Mode,Status,MaskedId,IssuedTo;public DateTime? EndsUtc;public int MaxActiveUsers;public List<string> Modules;public bool CanUse;}

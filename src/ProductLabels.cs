@@ -7,7 +7,7 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 
-public sealed class ProductLabelTemplate
+public sealed partial class ProductLabelTemplate
 {
     public string Name = "50 x 30 mm";
     public string Printer = "";
@@ -46,7 +46,7 @@ public sealed class ProductLabelTemplate
     }
 }
 
-public sealed class ProductLabelContent
+public sealed partial class ProductLabelContent
 {
     public string Business, Name, Barcode, Unit;
     public decimal Price;
@@ -226,7 +226,11 @@ public static class ProductLabelRenderer
             // counts.
             d.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0); d.PrinterSettings.Copies = 1;
             // ...sonra öğeleri gerçek yazıcı çözünürlüğüne göre doğrulayın.
-            using (var g = d.PrinterSettings.CreateMeasurementGraphics()) plan.ValidateRenderable(t, g.DpiX, g.DpiY);
+            // Mono has no CreateMeasurementGraphics; there the page settings' resolution is used.
+            float dpiX, dpiY;
+            try { using (var g = d.PrinterSettings.CreateMeasurementGraphics()) { dpiX = g.DpiX; dpiY = g.DpiY; } }
+            catch (NotImplementedException) { dpiX = d.DefaultPageSettings.PrinterResolution.X; dpiY = d.DefaultPageSettings.PrinterResolution.Y; }
+            plan.ValidateRenderable(t, dpiX, dpiY);
             var cursor = new ProductLabelBatchCursor(plan);
             // Every print run starts again from the first entry.
             d.BeginPrint += (s, e) => cursor.Reset();

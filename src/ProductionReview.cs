@@ -3,7 +3,7 @@ using System; using System.Collections.Generic; using System.Linq;
 /// Preview of completing or cancelling a production job, built on a cloned copy of the data.
 /// Candidate holds the result to apply, and the two hashes let Matches detect later changes.
 /// </summary>
-public sealed class ProductionReview {
+public sealed partial class ProductionReview {
  public string Job, Product, ProductUnit, Recipe, Kind, SourceHash, CandidateHash;
  public DateTime Date; public decimal Qty, Material, Labor, Overhead, UnitCost, Minutes; public bool Cancellation, PreviouslyCompleted;
  public List<ProductionReviewMovement> Movements = new List<ProductionReviewMovement>();

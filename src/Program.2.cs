@@ -1,3 +1,4 @@
+using SysaNix;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,3 +1,4 @@
+using SysaNix;
 using System;using System.Drawing;using System.Windows.Forms;using System.Collections.Generic;using System.Linq;
 partial class App:Form{
 void ProShell(){BeginWorkspaceVisualUpdate();try{

@@ -36,4 +36,6 @@ public sealed class RememberedLoginStore {
  /// </summary>
  static bool Same(ConnectionProfile a, ConnectionProfile b) { return b!=null&&string.Equals(a.Host,b.Host,StringComparison.OrdinalIgnoreCase)&&a.Port==b.Port&&a.Tenant==b.Tenant&&string.Equals(a.Fingerprint,b.Fingerprint,StringComparison.OrdinalIgnoreCase); }
  public void Clear() { if(File.Exists(path)) File.Delete(path); }
+ /// <summary>True when compromised-fingerprints.txt beside the stored login lists this server identity, one a line.</summary>
+ public bool IsFingerprintCompromised(string fingerprint) { string f=Path.Combine(Path.GetDirectoryName(path),"compromised-fingerprints.txt"); return fingerprint!=null&&File.Exists(f)&&Array.Exists(File.ReadAllLines(f),x=>string.Equals(x.Trim(),fingerprint,StringComparison.OrdinalIgnoreCase)); }
 }

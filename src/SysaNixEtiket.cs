@@ -106,7 +106,7 @@ private sealed class ItemScope{
  public bool Matches(ItemCard x){return x.Id==id;}
 }
 private sealed class DialogScope{
- public Form dialog;
+ public Form dialog;internal Form d;
 }
 private sealed class BarcodeEditorScope{
  public DialogScope dialogScope;public ItemScope itemScope;public ItemCard item;public DataGridView grid;public Action fill;public TextBox code,unit;public NumericUpDown factor;

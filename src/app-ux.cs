@@ -1,3 +1,4 @@
+using SysaNix;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -220,7 +221,7 @@ internal partial class App : Form
     actions.Controls.Add(Btn("Kaydet",delegate(){try{
       if(p==null)remote.AddParty(name.Text,type.Text,group.Text,contact.Text,phone.Text,email.Text,address.Text,office.Text,tax.Text,city.Text,district.Text,notes.Text,limit.Value);
       else remote.UpdateParty(id.Text,name.Text,type.Text,group.Text,contact.Text,phone.Text,email.Text,address.Text,office.Text,tax.Text,city.Text,district.Text,notes.Text,limit.Value);
-      RestoreRemoteSession();
+      LoadRemote();
       if(stay&&p==null){MessageBox.Show("Cari kartı kaydedildi.","Cari");d.Dispose();PartyEditor(null,true);}
       else d.DialogResult=DialogResult.OK;}catch(Exception ex){MessageBox.Show("Kaydedilmedi: "+ex.Message);}},true));ApplyProfessionalEditor(d);ShowWorkspaceEditor(d,caption);
   }

@@ -71,9 +71,9 @@ partial class App:Form{
             p.Controls.Add(slices);
             var fp=new FlowLayoutPanel{Width=1000,Height=110};p.Controls.Add(fp);
             fp.Controls.Add(Btn("Aynı tahminlerle yeniden hesapla",()=>ShowCapacityPlan(copy),true));
-            fp.Controls.Add(Btn("CSV emir planı",()=>Export(plan.ToCsv(),"uretim-kapasite-emirler.csv"),false));
-            fp.Controls.Add(Btn("CSV günlük kapasite",()=>Export(plan.DailyCsv(),"uretim-kapasite-gunluk.csv"),false));
-            fp.Controls.Add(Btn("CSV iş dağılımı",()=>Export(plan.SliceCsv(),"uretim-kapasite-dagilim.csv"),false));
+            fp.Controls.Add(Btn("CSV emir planı",()=>Export("uretim-kapasite-emirler.csv",plan.ToCsv()),false));
+            fp.Controls.Add(Btn("CSV günlük kapasite",()=>Export("uretim-kapasite-gunluk.csv",plan.DailyCsv()),false));
+            fp.Controls.Add(Btn("CSV iş dağılımı",()=>Export("uretim-kapasite-dagilim.csv",plan.SliceCsv()),false));
             fp.Controls.Add(Btn("Senaryoyu dosyaya kaydet",()=>SaveCapacityScenario(copy),false));
             fp.Controls.Add(Btn("Kayıtlı senaryoyu aç",OpenCapacityScenario,false));fp.Controls.Add(Btn("Yeni senaryo",CapacityPage,false));
             p.Controls.Add(L("Sunucu veri sürümü: "+plan.Revision+" · Hesaplama: "+plan.CalculatedUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss")+" · Özet: "+plan.Fingerprint,9));
@@ -95,7 +95,7 @@ partial class App:Form{
         jp.Controls.Add(Btn("Malzeme ihtiyacı / rezervasyon",()=>ProductionNeeds(Convert.ToString(jobs.CurrentRow.Cells[0].Value)),false));
         jp.Controls.Add(Btn("Çok seviyeli ihtiyaç / satın alma",()=>MultiProductionPlan(Convert.ToString(jobs.CurrentRow.Cells[0].Value)),false));jp.Controls.Add(Btn("Üretimi tamamla",()=>ProductionCompleteEditor(Convert.ToString(jobs.CurrentRow.Cells[0].Value)),false));
         jp.Controls.Add(Btn("İş emrini iptal et",()=>CancelProduction(Convert.ToString(jobs.CurrentRow.Cells[0].Value)),false));
-        jp.Controls.Add(Btn("CSV dışa aktar",()=>Export(data.ProductionCsv(),"uretim-dokumu.csv"),false));p.Controls.Add(L("",10));
+        jp.Controls.Add(Btn("CSV dışa aktar",()=>Export("uretim-dokumu.csv",data.ProductionCsv()),false));p.Controls.Add(L("",10));
     }
     
     
@@ -142,7 +142,7 @@ partial class App:Form{
         var p=Page("Malzeme ihtiyacı / "+id);
         var g=Table(new[]{"Hammadde","Normal sarf","Fire","Toplam ihtiyaç","Depo stoğu","Diğer emir rezervi","Kullanılabilir","Eksik miktar"},330);
         foreach(var m in data.MaterialPlan(id))g.Rows.Add(data.Items.First(x=>x.Id==m.Item).Name,m.Normal,m.Waste,m.Required,m.OnHand,m.OtherReserved,m.Available,m.Shortage);
-        p.Controls.Add(g);p.Controls.Add(L("",11));p.Controls.Add(Btn("CSV dışa aktar",()=>Export(data.ProductionCsv(),"production.csv"),false));p.Controls.Add(Btn("Çok seviyeli ihtiyaç / satın alma",()=>MultiProductionPlan(id),true));
+        p.Controls.Add(g);p.Controls.Add(L("",11));p.Controls.Add(Btn("CSV dışa aktar",()=>Export("production.csv",data.ProductionCsv()),false));p.Controls.Add(Btn("Çok seviyeli ihtiyaç / satın alma",()=>MultiProductionPlan(id),true));
     }
     void ProductionCompleteEditor(string id){
         using(var d=Editor("Üretimi tamamla")){var p=Flow(d,true);
@@ -151,8 +151,8 @@ partial class App:Form{
         var labor=Number(p,"Toplam işçilik maliyeti",0,0,1000000000);var overhead=Number(p,"Toplam genel gider payı",0,0,1000000000);var minutes=Number(p,"Gerçekleşen çalışma süresi (dakika)",0,0,1000000);
         p.Controls.Add(L("",10));p.Controls.Add(Btn("Üretimi ve maliyeti kaydet",()=>{try{decimal l=decimal.Parse(labor.Text.Replace(".",","),System.Globalization.CultureInfo.CurrentCulture),o=decimal.Parse(overhead.Text.Replace(".",","),System.Globalization.CultureInfo.CurrentCulture),m=decimal.Parse(minutes.Text.Replace(".",","),System.Globalization.CultureInfo.CurrentCulture);
             if(ID(id).StartsWith("JOB-")){
-                var selected=new Dictionary<string,string>();
-                foreach(var control in traceChoices){var key=Convert.ToString(control.Tag);var chosen=Convert.ToString(control.SelectedItem);if(string.IsNullOrWhiteSpace(key)||string.IsNullOrWhiteSpace(chosen))throw new InvalidOperationException("Tüketilen bütün serilerin kimliği girilmelidir.");selected[key]=chosen;}
+                var selected=new Dictionary<string,TraceSelection>();
+                foreach(var control in traceChoices){var key=control.Key;var chosen=control.Value();if(string.IsNullOrWhiteSpace(key)||chosen==null)throw new InvalidOperationException("Tüketilen bütün serilerin kimliği girilmelidir.");selected[key]=chosen;}
                 data.CompleteProductionWithTraceableComponents(id,selected,l,o,m);
             }else data.CompleteLegacyProduction(id,l,o,m);
             data.Admin("Üretim tamamlandı, malzeme ve maliyet kaydedildi",id);d.Close();ProductionPage();Note("Üretim mal hareketi ve üretim ile malzeme kullanım maliyeti yayımlandı.");}catch(Exception ex){Note(ex.Message);}},true));

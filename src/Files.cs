@@ -1,0 +1,7 @@
+using System;
+
+/// <summary>Who works on this computer, for the records that the client stamps.</summary>
+static class Files
+{
+    public static string CurrentUser() { return Environment.UserName; }
+}

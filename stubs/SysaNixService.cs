@@ -1,0 +1,29 @@
+// Stand-in for the Windows service manager: on Windows the set-up registers and starts the service
+// named SysaNix for the server root. Here there is no service manager, so this starts the server
+// program (SysaNixServer.exe --server-root ROOT) as a plain process on this machine instead.
+using System;
+using System.Diagnostics;
+using System.IO;
+
+public static class SysaNixService
+{
+    public const string Name = "SysaNix";
+
+    /// <summary>Starts the server for root; false when no server program was found beside this one (then start it by the README's command).</summary>
+    public static bool Start(string root)
+    {
+        string exe = Find();
+        if (exe == null) return false;
+        bool mono = Type.GetType("Mono.Runtime") != null;
+        var start = new ProcessStartInfo { FileName = mono ? "mono" : exe, Arguments = (mono ? "\"" + exe + "\" " : "") + "--server-root \"" + root + "\"", UseShellExecute = false, CreateNoWindow = true };
+        Process.Start(start);
+        return true;
+    }
+    static string Find()
+    {
+        string here = AppDomain.CurrentDomain.BaseDirectory;
+        foreach (var candidate in new[] { Path.Combine(here, "SysaNixServer.exe"), Path.Combine(here, "..", "..", "..", "server", "bin", "Debug", "SysaNixServer.exe"), Path.Combine(here, "..", "..", "..", "server", "bin", "Release", "SysaNixServer.exe") })
+            if (File.Exists(candidate)) return Path.GetFullPath(candidate);
+        return null;
+    }
+}

@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+public class RetailTests
+{
+    static CartLine Line(BusinessData d, string id, decimal qty)
+    {
+        var i = d.Items.Single(x => x.Id == id);
+        return new CartLine { Item = id, Qty = qty, Price = i.Price, VatRate = i.VatRate, TaxIncluded = i.TaxIncluded };
+    }
+
+    [Fact]
+    public void BarcodeSaleSavesLinesStockAndPayments()
+    {
+        var d = BusinessData.Seed();
+        decimal cable = d.CurrentStock("ST-001"), mouse = d.CurrentStock("ST-002");
+        d.RetailSale("B1", null, new List<CartLine> { Line(d, "ST-001", 2), Line(d, "ST-002", 1) }, 0, 400, 225, 500, false);
+        Assert.Equal(cable - 2, d.CurrentStock("ST-001"));
+        Assert.Equal(mouse - 1, d.CurrentStock("ST-002"));
+        Assert.Equal(625m, d.Entries.Where(e => e.Group == "B1" && e.Type == "Satış").Sum(e => e.Amount));
+        Assert.Equal(400m, d.Entries.Single(e => e.Group == "B1" && e.Type == "Tahsilat").Amount);
+        Assert.Equal(225m, d.Entries.Single(e => e.Group == "B1" && e.Type == "Kart tahsilatı").Amount);
+        Assert.Equal(100m, SaleMath.Change(400, 500));
+    }
+
+    [Fact]
+    public void SaleAboveStockOrEmptyIsRefusedAndLeavesNothing()
+    {
+        var d = BusinessData.Seed();
+        int before = d.Entries.Count;
+        Assert.Throws<InvalidOperationException>(() => d.RetailSale("B2", null, new List<CartLine> { Line(d, "ST-002", 19) }, 0, 6175, 0, 6175, false));
+        Assert.Throws<ArgumentException>(() => d.RetailSale("B3", null, new List<CartLine>(), 0, 0, 0, 0, false));
+        Assert.Equal(before, d.Entries.Count);
+    }
+
+    [Fact]
+    public void ShortPaymentNeedsAccountOnAChosenCustomer()
+    {
+        var d = BusinessData.Seed();
+        var lines = new List<CartLine> { Line(d, "ST-003", 1) };
+        Assert.Throws<ArgumentException>(() => d.RetailSale("B4", null, lines, 0, 100, 0, 100, false));
+        Assert.Throws<ArgumentException>(() => d.RetailSale("B4", null, lines, 0, 100, 0, 100, true));
+        d.RetailSale("B4", "CR-0001", lines, 0, 100, 0, 100, true);
+        Assert.Equal(110m, d.Balance("CR-0001"));
+    }
+
+    [Fact]
+    public void DiscountIsTakenBeforeVatSplitAndShownOnReceipt()
+    {
+        var d = BusinessData.Seed();
+        d.RetailSale("B5", null, new List<CartLine> { Line(d, "ST-001", 2), Line(d, "ST-003", 1) }, 10, 459, 0, 500, false);
+        string receipt = RetailCheckout.Receipt(d, "B5", 80, RetailReceiptOptions.Defaults());
+        Assert.Contains("USB-C şarj kablosu", receipt);
+        Assert.Contains("A4 fotokopi kağıdı", receipt);
+        Assert.Contains("GENEL TOPLAM", receipt);
+        Assert.Contains("459,00 TL", receipt);
+        Assert.Contains("TOPLAM İNDİRİM", receipt);
+    }
+
+    [Fact]
+    public void ReceiptOptionsRefuseAScaleOutsideOneToThree()
+    {
+        Assert.Throws<ArgumentException>(() => new RetailReceiptOptions { BusinessNameScale = 4 }.Checked());
+        Assert.Equal("SATIŞ FİŞİ", new RetailReceiptOptions { SaleTitle = "  SATIŞ FİŞİ " }.Checked().SaleTitle);
+    }
+
+    [Fact]
+    public void CustomerDisplayShowsTheDiscountedTotal()
+    {
+        var d = BusinessData.Seed();
+        var view = CustomerBasketView.Create(new[] { Line(d, "ST-001", 2) }, id => d.Items.Single(i => i.Id == id).Name, 10);
+        Assert.Equal(270m, view.Total);
+        Assert.StartsWith("USB-C", view.Lines.Single().Key);
+    }
+
+    [Fact]
+    public void ShiftExpectsFloatPlusCashAndClosesOnce()
+    {
+        var d = BusinessData.Seed();
+        var shift = d.OpenShift("Kasiyer", "KS-001", 200);
+        Assert.Throws<InvalidOperationException>(() => d.OpenShift("Kasiyer", "KS-001", 0));
+        d.RetailSale("B6", null, new List<CartLine> { Line(d, "ST-003", 1) }, 0, 210, 0, 210, false);
+        Assert.Equal(410m, d.ShiftExpected(shift.Id));
+        d.CloseShift(shift.Id, 400, "eksik");
+        Assert.Equal(410m, shift.Expected); Assert.Equal(400m, shift.Counted); Assert.True(shift.Closed);
+        Assert.Throws<InvalidOperationException>(() => d.CloseShift(shift.Id, 400));
+    }
+
+    [Fact]
+    public void CashReturnRefundsWhatWasPaidAndLimitsTheQuantity()
+    {
+        var d = BusinessData.Seed();
+        d.RetailSale("B7", null, new List<CartLine> { Line(d, "ST-001", 3) }, 0, 450, 0, 450, false);
+        string sale = d.Entries.Single(e => e.Group == "B7" && e.Type == "Satış").Id;
+        d.RegisterReturn(sale, 1, true, "", "ST-001", null);
+        Assert.Equal(2m, d.RemainingReturn(sale));
+        Assert.Equal(150m, d.Entries.Single(e => e.Type == "İade ödemesi").Amount);
+        Assert.ThrowsAny<ArgumentException>(() => d.RegisterReturn(sale, 3, false, "", "ST-001", null));
+    }
+
+    [Fact]
+    public void BulkPriceAndCampaignChangeThePriceList()
+    {
+        var d = BusinessData.Seed();
+        BulkPricePlan.Create(d, new[] { "ST-001", "ST-002" }, 10).Apply(d, "Yönetici");
+        Assert.Equal(165m, d.Items.Single(i => i.Id == "ST-001").Price);
+        BulkCampaignPlan.Create(d, new[] { "ST-003" }, DateTime.Today, DateTime.Today.AddDays(3), 20).Apply(d, "Yönetici");
+        Assert.Equal(168m, MarketManagement.EffectivePrice(d.Items.Single(i => i.Id == "ST-003"), DateTime.Today));
+        d.Items.Single(i => i.Id == "ST-003").Campaign.Price = 250;
+        Assert.Throws<ArgumentException>(() => d.ValidateMarketManagement());
+    }
+
+    [Fact]
+    public void Code128LabelEncodesStartDataChecksumAndStop()
+    {
+        string bits = ProductLabelBarcode.Encode("A1", "Code 128");
+        // Quiet zones of 10, four symbols of 11 modules and the stop of 13.
+        Assert.Equal(10 + 4 * 11 + 13 + 10, bits.Length);
+        Assert.StartsWith(new string('0', 10) + "11010010000", bits);
+        Assert.EndsWith("1100011101011" + new string('0', 10), bits);
+    }
+
+    [Fact]
+    public void BatchLabelsRunThroughEveryCopyInOrder()
+    {
+        var a = new ProductLabelContent { Name = "A", Barcode = "8690000000012", Price = 1 };
+        var b = new ProductLabelContent { Name = "B", Barcode = "8690000000029", Price = 2 };
+        var plan = new ProductLabelBatchPlan(new[] { new ProductLabelBatchEntry { Item = a, Copies = 2 }, new ProductLabelBatchEntry { Item = b, Copies = 1 } });
+        Assert.True(plan.Validate().Allowed);
+        var cursor = new ProductLabelBatchCursor(plan);
+        var printed = new List<string>();
+        for (cursor.Reset(); cursor.HasMore; cursor.Advance()) printed.Add(cursor.Current.Name);
+        Assert.Equal(new[] { "A", "A", "B" }, printed);
+        Assert.False(new ProductLabelBatchPlan(new[] { new ProductLabelBatchEntry { Item = a, Copies = 1001 } }).Validate().Allowed);
+    }
+
+    [Fact]
+    public void ChangedPriceMarksTheConfirmedLabel()
+    {
+        var item = new ProductLabelContent { Name = "A", Barcode = "8690000000012", Unit = "Adet", Price = 12.5m };
+        var stamps = LabelChangeTracking.Confirm(null, new[] { new KeyValuePair<string, ProductLabelContent>("ST-1", item) });
+        Assert.Equal("Güncel", LabelChangeTracking.Status("ST-1", item, stamps));
+        item.Price = 13m;
+        Assert.Equal("Etiket değişti", LabelChangeTracking.Status("ST-1", item, stamps));
+    }
+
+    [Fact]
+    public void WeighedBarcodeDecodesToTheMappedItemAndQuantity()
+    {
+        var d = BusinessData.Seed();
+        d.AddScaleRule("27", "Tartılı", 1000);
+        d.MapScaleProduct("27", "00123", "ST-003");
+        string code = "27" + "00123" + "01250";
+        code += ProductLabelBarcode.CheckDigit(code);
+        var scan = ScaleBarcodeScanner.Decode(code, d.ScaleEnabled, d.ScaleRules).Value;
+        Assert.Equal("ST-003", scan.Code); Assert.Equal(1.25m, scan.Value);
+        Assert.Equal("ST-003", d.ScaleMappings["2700123"]);
+        Assert.Null(ScaleBarcodeScanner.Decode("8690000000012", d.ScaleEnabled, d.ScaleRules));
+        Assert.Throws<ArgumentException>(() => ScaleBarcodeScanner.Decode(code.Substring(0, 12) + ((code[12] - '0' + 1) % 10), d.ScaleEnabled, d.ScaleRules));
+        Assert.Throws<InvalidOperationException>(() => d.AddScaleRule("27", "İkinci", 100));
+    }
+
+    [Fact]
+    public void ScaleLinesOfBothProfilesParse()
+    {
+        var st = LiveScaleParser.Parse("ST,GS,+  1.250kg", "AUTO");
+        Assert.True(st.Stable); Assert.Equal(1.25m, st.Value); Assert.Equal("kg", st.Unit);
+        var sics = LiveScaleParser.Parse("S D     850 g", "SICS");
+        Assert.False(sics.Stable); Assert.Equal(0.85m, sics.Value);
+        Assert.Throws<ArgumentException>(() => LiveScaleParser.Parse("S S 1.0 kg", "ST"));
+    }
+
+    [Fact]
+    public void LiveScaleReadsAStableWeightOverTcp()
+    {
+        using (var scale = new ScaleStreamStub(new[] { "ST,GS,+  2.345kg" }, 50))
+        using (var connection = new LiveScaleConnection())
+        {
+            connection.Start(new LiveScaleSettings { Transport = "TCP", Address = "127.0.0.1", TcpPort = scale.Port, Profile = "ST" });
+            LiveScaleReading reading = null;
+            for (int i = 0; i < 100 && reading == null; i++) { try { reading = connection.Current(); } catch (InvalidOperationException) { Thread.Sleep(50); } }
+            Assert.NotNull(reading);
+            Assert.Equal(2.345m, reading.Value);
+        }
+    }
+}

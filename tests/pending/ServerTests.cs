@@ -1,0 +1,273 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using Xunit;
+
+/// <summary>
+/// The server and its client over a real TLS connection on 127.0.0.1: each test makes its own server
+/// root in a temporary folder, starts the server on a free port and talks to it as the client does.
+/// Licences and recovery answers are signed with an issuer key that the test makes for itself.
+/// </summary>
+public class ServerTests
+{
+    sealed class Site : IDisposable
+    {
+        public string Root; public ConnectionProfile Profile; public BusinessServer Server; public RSA Issuer;
+        public Site(bool licensed = true, string tenant = "deneme")
+        {
+            Root = Path.Combine(Path.GetTempPath(), "sysanix-server-test-" + Guid.NewGuid().ToString("N"));
+            var admin = new ServerUser { Id = "admin1", Tenant = tenant, Name = "yonetici", Role = "Yönetici" }; admin.SetPassword("yonetici-parola");
+            var config = BusinessServer.CreateRoot(Root, tenant, new BusinessData { Business = "Deneme Ltd" }, admin, FreePort(), false);
+            Profile = new ConnectionProfile { Host = "127.0.0.1", Port = config.Port, Tenant = tenant, Fingerprint = config.Fingerprint };
+            Issuer = RSA.Create(); Issuer.KeySize = 2048;
+            File.WriteAllText(Path.Combine(Root, BusinessServer.IssuerFile), Issuer.ToXmlString(false));
+            if (licensed) File.WriteAllText(Path.Combine(Root, BusinessServer.LicenseFile), WireJson.Encode(License(tenant)));
+            Server = new BusinessServer(Root); Server.Start();
+        }
+        public SignedLicense License(string tenant) { return LicensePolicy.Sign(new LicenseGrant { Id = Guid.NewGuid().ToString("N"), Tenant = tenant, IssuedTo = "Deneme Ltd", StartsUtc = DateTime.UtcNow.AddDays(-1), EndsUtc = DateTime.UtcNow.AddDays(30), Modules = LicensePolicy.Modules.ToList() }, Issuer); }
+        public BusinessClient SignIn(string user, string password, string code = "") { var c = new BusinessClient(Profile); c.Login(user, password, code); return c; }
+        public void Dispose() { Server.Dispose(); Issuer.Dispose(); try { Directory.Delete(Root, true); } catch { } }
+    }
+    static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }
+    static byte[] Base32(string s)
+    {
+        const string a = "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567"; var o = new List<byte>(); int buffer = 0, bits = 0;
+        foreach (char ch in s) { buffer = (buffer << 5) | a.IndexOf(ch); bits += 5; if (bits >= 8) { bits -= 8; o.Add((byte)((buffer >> bits) & 255)); } }
+        return o.ToArray();
+    }
+
+    [Fact]
+    public void SignInWithTwoStepCodeOverTls()
+    {
+        using (var site = new Site())
+        {
+            var admin = site.SignIn("yonetici", "yonetici-parola");
+            Assert.Equal("Yönetici", admin.Role); Assert.True(admin.License.CanUse); Assert.Equal(site.Profile.Fingerprint, admin.Current.ProfileFingerprint);
+            var start = admin.Require(new ApiRequest { Op = "mfa-start", Password = "yonetici-parola" });
+            var secret = Base32(start.MfaSecret);
+            admin.Require(new ApiRequest { Op = "mfa-enable", Password = "yonetici-parola", Code = Totp.Code(secret, Totp.Counter(DateTime.UtcNow)), MfaSecret = start.MfaSecret });
+
+            var second = new BusinessClient(site.Profile);
+            Assert.Equal("MFA_REQUIRED", second.Call(new ApiRequest { Op = "login", Name = "yonetici", Pin = "yonetici-parola" }).Code);
+            Assert.Equal("MFA", second.Call(new ApiRequest { Op = "login", Name = "yonetici", Pin = "yonetici-parola", MfaCode = "000000" }).Code);
+            var recovery = second.Call(new ApiRequest { Op = "login", Name = "yonetici", Pin = "yonetici-parola", MfaCode = start.MfaRecoveryCodes[0] });
+            Assert.True(recovery.Ok);
+            Assert.Equal("MFA", second.Call(new ApiRequest { Op = "login", Name = "yonetici", Pin = "yonetici-parola", MfaCode = start.MfaRecoveryCodes[0] }).Code);
+            Assert.Contains(admin.Require(new ApiRequest { Op = "audit" }).Audit, a => a.Action == "login-failed" && a.Detail == "Hatalı doğrulama kodu");
+        }
+    }
+
+    [Fact]
+    public void ClientRefusesAServerWhoseCertificateIsNotPinned()
+    {
+        using (var site = new Site(false))
+        {
+            var other = new BusinessClient(new ConnectionProfile { Host = "127.0.0.1", Port = site.Profile.Port, Tenant = site.Profile.Tenant, Fingerprint = new string('0', 64) });
+            Assert.Throws<System.Security.Authentication.AuthenticationException>(() => other.Login("yonetici", "yonetici-parola", ""));
+            Assert.Throws<ArgumentException>(() => new BusinessClient(new ConnectionProfile { Host = "127.0.0.1", Port = 1, Tenant = "x", Fingerprint = "kısa" }));
+        }
+    }
+
+    [Fact]
+    public void WrongPasswordsLockTheAccountAfterFiveTries()
+    {
+        using (var site = new Site(false))
+        {
+            var c = new BusinessClient(site.Profile);
+            for (int i = 0; i < 5; i++) Assert.Equal("CREDENTIALS", c.Call(new ApiRequest { Op = "login", Name = "yonetici", Pin = "yanlis-parola" }).Code);
+            Assert.Equal("LOCKED", c.Call(new ApiRequest { Op = "login", Name = "yonetici", Pin = "yonetici-parola" }).Code);
+        }
+    }
+
+    [Fact]
+    public void RolesSeeAndAreRefusedWhatTheCodeSays()
+    {
+        using (var site = new Site())
+        {
+            var admin = site.SignIn("yonetici", "yonetici-parola");
+            admin.Require(new ApiRequest { Op = "user-create", Name = "okur", Kind = "Salt okunur", Pin = "okur-parola", Active = true });
+            admin.Require(new ApiRequest { Op = "user-create", Name = "kasiyer", Kind = "İşlem görevlisi", Pin = "kasiyer-parola", Active = true });
+            var reader = site.SignIn("okur", "okur-parola");
+            var clerk = site.SignIn("kasiyer", "kasiyer-parola");
+
+            var data = WireJson.Clone(clerk.Data); data.Parties.Add(new PartyCard { Id = "CR-T1", Name = "Yeni Cari", Type = "Müşteri" });
+            Assert.True(clerk.Save(data), clerk.Error);
+            Assert.Contains(reader.Read().Data.Parties, p => p.Id == "CR-T1");
+
+            var refused = WireJson.Clone(reader.Data); refused.Parties.Clear();
+            Assert.False(reader.Save(refused)); Assert.Contains("Salt okunur", reader.Error);
+            Assert.Equal("FORBIDDEN", clerk.Call(new ApiRequest { Op = "users" }).Code);
+            var renamed = WireJson.Clone(clerk.Read().Data); renamed.Business = "Başka Ad";
+            Assert.False(clerk.Save(renamed));
+            var stale = WireJson.Clone(admin.Data); Assert.False(admin.Save(stale)); Assert.Contains("başka bir terminalde", admin.Error);
+        }
+    }
+
+    [Fact]
+    public void TemporaryAccessEndsAndEndsTheSessions()
+    {
+        using (var site = new Site())
+        {
+            var admin = site.SignIn("yonetici", "yonetici-parola");
+            admin.Require(new ApiRequest { Op = "user-create", Name = "gecici", Kind = "İşlem görevlisi", Pin = "gecici-parola", Active = true, ExpiresUtc = DateTime.UtcNow.AddHours(1) });
+            var temp = site.SignIn("gecici", "gecici-parola");
+            var id = admin.Require(new ApiRequest { Op = "users" }).Users.Single(u => u.Name == "gecici").Id;
+            admin.Require(new ApiRequest { Op = "user-update", Id = id, Name = "gecici", Kind = "İşlem görevlisi", Active = true, ExpiresUtc = DateTime.UtcNow.AddMinutes(-1) });
+            Assert.Equal("ACCESS_EXPIRED", temp.Call(new ApiRequest { Op = "read" }).Code);
+            Assert.Equal("ACCESS_EXPIRED", new BusinessClient(site.Profile).Call(new ApiRequest { Op = "login", Name = "gecici", Pin = "gecici-parola" }).Code);
+            Assert.Equal("INVALID", admin.Call(new ApiRequest { Op = "user-update", Id = "admin1", Name = "yonetici", Kind = "Salt okunur", Active = true }).Code);
+        }
+    }
+
+    [Fact]
+    public void RememberedSignInResumesUntilThePasswordChanges()
+    {
+        using (var site = new Site())
+        {
+            var admin = site.SignIn("yonetici", "yonetici-parola");
+            var token = admin.Require(new ApiRequest { Op = "remember-create" }).Token;
+            var resumed = new BusinessClient(site.Profile).Call(new ApiRequest { Op = "remember-resume", Token = token });
+            Assert.True(resumed.Ok); Assert.Equal("yonetici", resumed.Name);
+            admin.Require(new ApiRequest { Op = "change-password", Pin = "yonetici-parola", Confirm = "yeni-parola-1", Pin2 = "yeni-parola-1" });
+            Assert.Equal("AUTH", new BusinessClient(site.Profile).Call(new ApiRequest { Op = "remember-resume", Token = token }).Code);
+            Assert.True(admin.Call(new ApiRequest { Op = "read" }).Ok);
+        }
+    }
+
+    [Fact]
+    public void CommitIsAppliedOnceAndOperationStatusTellsIt()
+    {
+        using (var site = new Site())
+        {
+            var admin = site.SignIn("yonetici", "yonetici-parola");
+            var data = WireJson.Clone(admin.Data); data.Parties.Add(new PartyCard { Id = "CR-T2", Name = "Tek", Type = "Müşteri" });
+            var q = new ApiRequest { Op = "commit", Data = data, RequestId = "istek-1", Revision = admin.Current.Revision };
+            Assert.True(admin.Call(q).Ok);
+            var again = admin.Call(q);
+            Assert.True(again.Ok); Assert.Equal("APPLIED", again.Code); Assert.Equal(1, again.Snapshot.Data.Parties.Count(p => p.Id == "CR-T2"));
+            Assert.Equal("APPLIED", admin.Require(new ApiRequest { Op = "operation-status", RequestId = "istek-1" }).Code);
+            Assert.Equal("NOT_APPLIED", admin.Require(new ApiRequest { Op = "operation-status", RequestId = "istek-2" }).Code);
+        }
+    }
+
+    [Fact]
+    public void LicenceInstallsOnlyFromThisInstallsIssuerAndForThisTenant()
+    {
+        using (var site = new Site(false))
+        {
+            var admin = site.SignIn("yonetici", "yonetici-parola");
+            Assert.False(admin.License.CanUse); Assert.Equal("FORBIDDEN", admin.Call(new ApiRequest { Op = "read" }).Code);
+            using (var stranger = RSA.Create())
+            {
+                stranger.KeySize = 2048;
+                var foreign = LicensePolicy.Sign(new LicenseGrant { Id = "yabanci-lisans-1", Tenant = "deneme", IssuedTo = "X", StartsUtc = DateTime.UtcNow.AddDays(-1), Modules = LicensePolicy.Modules.ToList() }, stranger);
+                Assert.False(admin.Call(new ApiRequest { Op = "license-install", License = foreign }).Ok);
+            }
+            Assert.False(admin.Call(new ApiRequest { Op = "license-install", License = site.License("baska-isletme") }).Ok);
+            var info = admin.Require(new ApiRequest { Op = "license-install", License = site.License("deneme") }).License;
+            Assert.True(info.CanUse); Assert.Equal(LicensePolicy.Fingerprint(site.Issuer.ToXmlString(false)), info.IssuerFingerprint);
+            Assert.True(admin.Call(new ApiRequest { Op = "read" }).Ok);
+        }
+    }
+
+    [Fact]
+    public void BackupRestoresTheDataAndRecoverUndoesIt()
+    {
+        using (var site = new Site())
+        {
+            var admin = site.SignIn("yonetici", "yonetici-parola");
+            var data = WireJson.Clone(admin.Data); data.Parties.Add(new PartyCard { Id = "CR-B1", Name = "Yedekte", Type = "Müşteri" }); Assert.True(admin.Save(data));
+            var file = admin.Require(new ApiRequest { Op = "backup", Pin = "uzun-yedek-parolasi" }).File;
+            data = WireJson.Clone(admin.Data); data.Parties.Clear(); Assert.True(admin.Save(data));
+            Assert.False(admin.Call(new ApiRequest { Op = "restore-preview", Pin = "yanlis-yedek-parolasi", File = file }).Ok);
+            var review = admin.Require(new ApiRequest { Op = "restore-preview", Pin = "uzun-yedek-parolasi", File = file });
+            Assert.Contains(review.Data.Parties, p => p.Id == "CR-B1");
+            var restored = admin.Require(new ApiRequest { Op = "restore", File = review.SealedBackup, Confirm = review.BackupKey, Revision = admin.Current.Revision, RequestId = "geri-1" });
+            Assert.Contains(restored.Snapshot.Data.Parties, p => p.Id == "CR-B1");
+            var undone = admin.Require(new ApiRequest { Op = "recover", Revision = restored.Snapshot.Revision });
+            Assert.Empty(undone.Snapshot.Data.Parties);
+        }
+    }
+
+    [Fact]
+    public void AutomaticBackupOpensWithItsRecoveryKey()
+    {
+        using (var site = new Site())
+        {
+            var admin = site.SignIn("yonetici", "yonetici-parola");
+            var key = admin.Require(new ApiRequest { Op = "auto-backup-enable", Password = "yonetici-parola" }).BackupRecoveryKey;
+            var info = admin.Require(new ApiRequest { Op = "auto-backup-now" }).BackupInfo;
+            Assert.True(info.Enabled); Assert.Null(info.LastError); Assert.Null(info.KeyCode);
+            var plain = BackupRecovery.Decrypt(Path.Combine(info.Folder, info.LastFile), BackupRecovery.KeyFromBackupBase64(key));
+            Assert.Equal("Deneme Ltd", WireJson.Decode<BusinessData>(Encoding.UTF8.GetString(plain)).Business);
+            Assert.Equal("FORBIDDEN", admin.Call(new ApiRequest { Op = "auto-backup-info", AdminPassword = "yanlis-parola" }).Code);
+        }
+    }
+
+    [Fact]
+    public void MigrationExportImportsIntoASecondServerRoot()
+    {
+        using (var first = new Site())
+        using (var second = new Site(true, "yeni"))
+        {
+            var admin = first.SignIn("yonetici", "yonetici-parola");
+            var data = WireJson.Clone(admin.Data); data.Parties.Add(new PartyCard { Id = "CR-M1", Name = "Taşınan", Type = "Müşteri" }); Assert.True(admin.Save(data));
+            admin.Require(new ApiRequest { Op = "user-create", Name = "kasiyer", Kind = "İşlem görevlisi", Pin = "kasiyer-parola", Active = true });
+            var export = admin.Require(new ApiRequest { Op = "migration-export", Password = "yonetici-parola", ArchivePassword = "cok-uzun-tasima-parolasi" });
+            var migration = MigrationCrypto.Read(Convert.FromBase64String(export.MigrationBlob), "cok-uzun-tasima-parolasi");
+            Assert.Equal(export.MigrationSummary.BusinessHash, migration.BusinessHash);
+
+            var setup = second.SignIn("yonetici", "yonetici-parola");
+            var imported = setup.Require(new ApiRequest { Op = "migration-import", Password = "yonetici-parola", ArchivePassword = "cok-uzun-tasima-parolasi", MigrationBlob = export.MigrationBlob });
+            Assert.Equal(2, imported.MigrationSummary.Users);
+            var clerk = second.SignIn("kasiyer", "kasiyer-parola");
+            Assert.Contains(clerk.Data.Parties, p => p.Id == "CR-M1");
+        }
+    }
+
+    [Fact]
+    public void SignedRecoveryAnswerRestoresTheAdministratorsAccess()
+    {
+        using (var site = new Site())
+        {
+            var anonymous = new BusinessClient(site.Profile);
+            var challenge = anonymous.Require(new ApiRequest { Op = "account-recovery-begin", Name = "yonetici", Password = "kurtarilan-yeni-parola" }).RecoveryChallenge;
+            using (var stranger = RSA.Create())
+            {
+                stranger.KeySize = 2048;
+                var forged = new RecoveryAuthorization { Payload = WireJson.Encode(challenge), Signature = Convert.ToBase64String(stranger.SignData(Encoding.UTF8.GetBytes("SysaNix.AccountRecovery.v1\n" + WireJson.Encode(challenge)), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) };
+                Assert.False(anonymous.Call(new ApiRequest { Op = "account-recovery-complete", Name = "yonetici", RecoveryAuthorization = forged }).Ok);
+            }
+            var permit = RecoverySignatures.Sign(challenge, site.Issuer);
+            anonymous.Require(new ApiRequest { Op = "account-recovery-complete", Name = "yonetici", RecoveryAuthorization = permit });
+            Assert.Equal("Yönetici", site.SignIn("yonetici", "kurtarilan-yeni-parola").Role);
+            Assert.False(anonymous.Call(new ApiRequest { Op = "account-recovery-complete", Name = "yonetici", RecoveryAuthorization = permit }).Ok);
+        }
+    }
+
+    [Fact]
+    public void TechnicianMayChangeOnlyServiceRecords()
+    {
+        var current = new BusinessData { Business = "Deneme Ltd" };
+        var service = WireJson.Clone(current); service.ServiceCases.Add(new ServiceCase { CardId = "S1" });
+        BusinessServer.ValidateChange(current, service, "Teknisyen");
+        var parties = WireJson.Clone(current); parties.Parties.Add(new PartyCard { Id = "CR-X", Name = "X" });
+        Assert.Throws<UnauthorizedAccessException>(() => BusinessServer.ValidateChange(current, parties, "Teknisyen"));
+        Assert.Throws<UnauthorizedAccessException>(() => BusinessServer.ValidateChange(current, service, "Salt okunur"));
+    }
+
+    [Fact]
+    public void ProvisionRefusesASecondSetupInTheSameFolder()
+    {
+        using (var site = new Site(false))
+        {
+            Assert.Throws<InvalidOperationException>(() => ServiceProvision.Create(site.Root, "deneme", "Deneme Ltd", "yonetici", "yonetici-parola", FreePort(), false));
+            Assert.Throws<ArgumentException>(() => ServiceProvision.Create(Path.Combine(site.Root, "yeni"), "a b", "Deneme Ltd", "yonetici", "yonetici-parola", FreePort(), false));
+        }
+    }
+}
