@@ -28,6 +28,8 @@ public class ApiResponse
     public RecoveryChallenge RecoveryChallenge;
     public PortalResult Portal;
     public AutomaticBackupInfo BackupInfo;
+    /// <summary>True when the verification used up a one-time recovery code.</summary>
+    public bool ProtectionCodeNew;
     public ServerSetupResult Setup;
     public MultiLevelMaterialPlan MaterialPlanning;
     public CapacityPlan Capacity;

@@ -94,7 +94,7 @@ internal partial class App : Form {
       Action fill=delegate{ g.Rows.Clear(); string q=search.Text.Trim(); foreach(var r in data.Audits.Where(a=>a.Op=="sales" && a.ItemId.Length>0).Where(a=>q.Length==0 || a.ItemName.IndexOf(q,StringComparison.OrdinalIgnoreCase)>=0 || a.User.IndexOf(q,StringComparison.OrdinalIgnoreCase)>=0)) g.Rows.Add(r.Date.ToString("dd.MM.yyyy HH:mm:ss"),r.ItemName,r.User,r.Old,r.New);}; search.TextChanged+=delegate{fill();}; fill(); p.Controls.Add(Btn("CSV dışa aktar", delegate{ export("fiyat-gecmisi-"+DateTime.Now.ToString("yyyyMMdd-HHmm")+".csv", data.Audits.Where(a=>a.Op=="sales" && a.ItemId.Length>0).OrderByDescending(a=>a.Date).Select(a=>new[]{a.Date.ToString("yyyy-MM-dd HH:mm:ss"),a.ItemName,a.User,a.Old,a.New}), "Zaman","Ürün","Kullanıcı","Önce","Sonra"); },false)); }
 
     void ReorderPage() { RequireMarketAdmin(); var p=Page("Kritik stok alış listesi"); p.Controls.Add(L("",11)); var warehouse=Select(p,"Depo",data.Warehouses.Select(x=>x.Id).ToArray()); var g=Table(new[]{"Kod","Ürün","Birim","Mevcut","Minimum","Önerilen alış"},390); g.Name="reorderSuggestions"; p.Controls.Add(g);
-      Action fill=delegate{ g.Rows.Clear(); foreach(var r in data.ReorderSuggestions(Text(warehouse))) g.Rows.Add(r.Item,r.Name,r.Unit,r.Stock.ToString("0.###"),r.Minimum.ToString("0.###"),r.Suggested.ToString("0.###")); }; warehouse.SelectedIndexChanged+=delegate{fill();}; fill(); p.Controls.Add(Btn("Alış listesini CSV kaydet", delegate{ export("alis-listesi-"+(data.Warehouses.Single(x=>x.Id==Text(warehouse)).Name)+"-"+DateTime.Now.ToString("yyyyMMdd-HHmm")+".csv", g.Rows.Cast<DataGridViewRow>().Select(r=>new[]{Text(r.Cells[0]),Text(r.Cells[1]),Text(r.Cells[2]),Text(r.Cells[3]),Text(r.Cells[4]),Text(r.Cells[5])}), "Kod","Ürün","Birim","Mevcut","Minimum","Önerilen alış"); })); p.Controls.Add(Btn("Seçili ürün kartı", delegate{ if(g.CurrentRow!=null){ foreach(var i in data.Items.Where(x=>x.Id==Text(g.CurrentRow.Cells[0]))) ItemDialog(i); fill(); } })); }
+      Action fill=delegate{ g.Rows.Clear(); foreach(var r in data.ReorderSuggestions(Duck.text(warehouse))) g.Rows.Add(r.Item,r.Name,r.Unit,r.Stock.ToString("0.###"),r.Minimum.ToString("0.###"),r.Suggested.ToString("0.###")); }; warehouse.SelectedIndexChanged+=delegate{fill();}; fill(); p.Controls.Add(Btn("Alış listesini CSV kaydet", delegate{ export("alis-listesi-"+(data.Warehouses.Single(x=>x.Id==Duck.text(warehouse)).Name)+"-"+DateTime.Now.ToString("yyyyMMdd-HHmm")+".csv", g.Rows.Cast<DataGridViewRow>().Select(r=>new[]{Duck.text(r.Cells[0]),Duck.text(r.Cells[1]),Duck.text(r.Cells[2]),Duck.text(r.Cells[3]),Duck.text(r.Cells[4]),Duck.text(r.Cells[5])}), "Kod","Ürün","Birim","Mevcut","Minimum","Önerilen alış"); })); p.Controls.Add(Btn("Seçili ürün kartı", delegate{ if(g.CurrentRow!=null){ foreach(var i in data.Items.Where(x=>x.Id==Duck.text(g.CurrentRow.Cells[0]))) ItemEditor(i,false); fill(); } })); }
 
     void CampaignEditor(string id) {
         RequireMarketAdmin(); var i=data.Items.Single(x=>x.Id==id);
@@ -104,7 +104,7 @@ internal partial class App : Form {
             var enabled=new CheckBox{Text="Kampanya etkin / planlı",Checked=i.Campaign!=null,AutoSize=true}; f.Controls.Add(enabled);
             var from=new TurkishDateTimePicker{Value=i.Campaign==null?DateTime.Today:BusinessData.BusinessDay(i.Campaign.From)};var to=new TurkishDateTimePicker{Value=i.Campaign==null?DateTime.Today.AddDays(7):BusinessData.BusinessDay(i.Campaign.Through)};f.Controls.Add(L("Başlangıç", 10));f.Controls.Add(from);f.Controls.Add(L("Bitiş", 10));f.Controls.Add(to);
             var price=Number(f,"Kampanyalı birim fiyatı",i.Campaign==null?i.Price:i.Campaign.Price,.01m,100000000m);
-            f.Controls.Add(Btn("Kampanyayı kaydet",delegate{try{data.SetItemCampaign(id,from.Value,to.Value,enabled.Checked?price.Value:(decimal?)null); d.Close();}catch(Exception ex){Message(ex.Message);}},true));
+            f.Controls.Add(Btn("Kampanyayı kaydet",delegate{try{if(Commit(()=>data.SetItemCampaign(id,from.Value,to.Value,enabled.Checked?price.Value:(decimal?)null))) d.Close();}catch(Exception ex){Message(ex.Message);}},true));
             foreach(var l in f.Controls.OfType<Label>()) l.MaximumSize=new Size(620,0);
             d.ShowDialog(this);
         }
@@ -122,12 +122,12 @@ internal partial class App : Form {
         }
         p.Controls.Add(L(day.ToString("dd.MM.yyyy") + " · Satırdan bağlı belge, ödeme ve iade geçmişine ulaşın. İade tutarları pozitif gösterilir; satışlarla doğrudan toplanmaz.", 11));
         p.Controls.Add(g);
-        Action open = delegate { if (g.CurrentRow != null && data.ExportDetail(Text(g.CurrentRow.Cells["Column1"]))) ExportHistoryDetailPage(); };
+        Action open = delegate { if (g.CurrentRow != null && data.ExportDetail(Duck.text(g.CurrentRow.Cells["Column1"]))) ExportHistoryDetailPage(); };
         g.CellDoubleClick += delegate(object dSender, DataGridViewCellEventArgs dEvent) { if (dEvent.RowIndex >= 0) open(); };
         p.Controls.Add(Btn("Seçili işlemin belge geçmişi", open, true));
         p.Controls.Add(Btn("CSV dışa aktar", delegate {
             export("gunun-satislari-" + day.ToString("yyyy-MM-dd") + ".csv",
-                g.Rows.Cast<DataGridViewRow>().Select(r => new[] { Text(r.Cells["Column1"]), Text(r.Cells["Column2"]), Text(r.Cells["Column3"]), Text(r.Cells["Column4"]), Text(r.Cells["Column5"]), Text(r.Cells["Column6"]), Text(r.Cells["Column7"]), Text(r.Cells["Column8"]), Text(r.Cells["Column9"]) }),
+                g.Rows.Cast<DataGridViewRow>().Select(r => new[] { Duck.text(r.Cells["Column1"]), Duck.text(r.Cells["Column2"]), Duck.text(r.Cells["Column3"]), Duck.text(r.Cells["Column4"]), Duck.text(r.Cells["Column5"]), Duck.text(r.Cells["Column6"]), Duck.text(r.Cells["Column7"]), Duck.text(r.Cells["Column8"]), Duck.text(r.Cells["Column9"]) }),
                 "Kayıt", "Zaman", "Tür", "Ürün", "Miktar", "Matrah", "KDV", "Tutar", "Durum");
         }, false));
     }
@@ -203,7 +203,7 @@ internal partial class App : Form {
         var g=Table(new[]{"Kod","Ürün","Birim","Miktar","Ortalama net maliyet","Stok maliyet değeri","Açıklama"},400); g.Name="movingAverageGrid"; p.Controls.Add(g);
         Action fill=delegate{ g.Rows.Clear(); decimal value=0; var analysis=data.AverageCostAnalysis(date.Value.Date,assume.Checked); foreach(var r in analysis.Rows){ g.Rows.Add(r.ItemId,r.ItemName,r.Unit,r.OnHand.ToString("0.###"),r.Cost.ToString("N4"),r.Value.ToString("N2"),r.Note); value+=r.Value; } if(analysis.IncompleteItems>0) g.Rows.Add("","Stoku olmayan / satışla negatife düşen ürünler vardır.","","","","",""); g.Rows.Add("","Toplam stok maliyet değeri","","","",value.ToString("N2")+" ₺",""); };
         date.ValueChanged+=delegate{fill();}; assume.CheckedChanged+=delegate{fill();}; fill(); p.Controls.Add(Btn("Analizi CSV aktar", delegate{
-            export("stok-maliyet-analizi-"+date.Value.ToString("yyyy-MM-dd")+".csv", g.Rows.Cast<DataGridViewRow>().Select(r=>new[]{Text(r.Cells[0]),Text(r.Cells[1]),Text(r.Cells[2]),Text(r.Cells[3]),Text(r.Cells[4]),Text(r.Cells[5]),Text(r.Cells[6])}), "Kod","Ürün","Birim","Miktar","Ortalama net maliyet","Stok maliyet değeri","Açıklama");
+            export("stok-maliyet-analizi-"+date.Value.ToString("yyyy-MM-dd")+".csv", g.Rows.Cast<DataGridViewRow>().Select(r=>new[]{Duck.text(r.Cells[0]),Duck.text(r.Cells[1]),Duck.text(r.Cells[2]),Duck.text(r.Cells[3]),Duck.text(r.Cells[4]),Duck.text(r.Cells[5]),Duck.text(r.Cells[6])}), "Kod","Ürün","Birim","Miktar","Ortalama net maliyet","Stok maliyet değeri","Açıklama");
         },false));
     }
 
@@ -267,8 +267,8 @@ internal partial class App : Form {
         p.Controls.Add(L("",10));
         var panel=new FlowLayoutPanel{Width=1000,Height=110};
         panel.Controls.Add(Btn("Güncel planı hesapla",delegate{ShowMultiLevelPlan(report.Job);},true));
-        panel.Controls.Add(Btn("CSV ihtiyaç önerileri",delegate{export("coklu-malzeme-plani-"+report.Job+".csv",g.Rows.Cast<DataGridViewRow>().Select(r=>r.Cells.Cast<DataGridViewCell>().Select(c=>Text(c)).ToArray()),g.Columns.Cast<DataGridViewColumn>().Select(c=>c.HeaderText).ToArray());},false));
-        panel.Controls.Add(Btn("CSV stok ve rezervler",delegate{export("coklu-malzeme-stoklari-"+report.Job+".csv",stock.Rows.Cast<DataGridViewRow>().Select(r=>r.Cells.Cast<DataGridViewCell>().Select(c=>Text(c)).ToArray()),stock.Columns.Cast<DataGridViewColumn>().Select(c=>c.HeaderText).ToArray());},false));
+        panel.Controls.Add(Btn("CSV ihtiyaç önerileri",delegate{export("coklu-malzeme-plani-"+report.Job+".csv",g.Rows.Cast<DataGridViewRow>().Select(r=>r.Cells.Cast<DataGridViewCell>().Select(c=>Duck.text(c)).ToArray()),g.Columns.Cast<DataGridViewColumn>().Select(c=>c.HeaderText).ToArray());},false));
+        panel.Controls.Add(Btn("CSV stok ve rezervler",delegate{export("coklu-malzeme-stoklari-"+report.Job+".csv",stock.Rows.Cast<DataGridViewRow>().Select(r=>r.Cells.Cast<DataGridViewCell>().Select(c=>Duck.text(c)).ToArray()),stock.Columns.Cast<DataGridViewColumn>().Select(c=>c.HeaderText).ToArray());},false));
         if((remote==null || remote.Role=="Yönetici") && report.Rows.Any(x=>x.Purchase>0)) panel.Controls.Add(Btn("Eksiklerden alış talebi hazırla",delegate{MaterialPurchaseEditor(report);},false));
         panel.Controls.Add(Btn("İş emirlerine dön",delegate{ProductionPage();},false));
         p.Controls.Add(panel);

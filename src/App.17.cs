@@ -342,7 +342,10 @@ internal partial class App : Form
         Action scan = delegate {
             var query = barcode.Text.Trim();
             if (query.Length == 0) return;
-            if (!TryFindSaleProduct(query, barcode)) Say("Ürün bulunamadı.");
+            if (TryFindSaleProduct(query, barcode)) return;
+            // Barcodes, package barcodes and weighed-item barcodes are decoded into an item and quantity.
+            try { ScannedItem decoded = data.DecodeBarcode(query); AddQuantity(products.First(x => x.Id == decoded.Item), decoded.Qty); barcode.Clear(); }
+            catch (Exception ex) { Say(ex.Message); }
         };
         barcode.ScanCompleted += delegate { scan(); };
         var search = Btn("Ara / ekle", scan, true); search.MinimumSize = Size.Empty; search.Dock = DockStyle.Fill;

@@ -56,7 +56,7 @@ partial class App : Form
         panel.Controls.Add(grid); panel.Controls.Add(Btn("Stok ve ürünlere dön", ProStock));
     }
 
-    Func<TraceSelection> RawTraceFields(FlowLayoutPanel f, string title, TraceSelection value)
+    Func<TraceSelection> RawTraceFields(FlowLayoutPanel f, string title, TraceSelection value = null)
     {
         f.Controls.Add(L(title, 12)); TextBox lot = Field(f, "Lot numarası (Seri yönteminde boş bırakın)", value == null ? "" : value.Lot ?? ""); lot.MaxLength = 100; f.Controls.Add(L("", 10));
         TextBox entries = new TextBox { Multiline = true, ScrollBars = ScrollBars.Vertical, Width = 560, Height = 100, MaxLength = 110_000, Text = value != null && value.Serials != null ? string.Join(Environment.NewLine, value.Serials) : "" }; f.Controls.Add(entries);

@@ -42,10 +42,10 @@ internal partial class App:Form{
         f.Controls.Add(g);
         f.Controls.Add(Btn("Kartın takip yöntemini seç",()=>{using(var d=Editor("Stok takip yöntemi")){
             var p=Flow(d,true);
-            var item=Select(p,"Açılışsız / hareketsiz kart",data.Items.Where(x=>!x.ServiceOnly&&x.Opening==0&&!data.Entries.Any(e=>e.Material==x.Id)).Select(x=>x.Id+" | "+x.Name).ToArray());
+            var item=Select(p,"Açılışsız / hareketsiz kart",data.Items.Where(x=>!x.ServiceOnly&&x.Opening==0&&!data.Entries.Any(e=>e.Item==x.Id||e.Material==x.Id)).Select(x=>x.Id+" | "+x.Name).ToArray());
             var mode=Select(p,"Takip yöntemi",BusinessData.TrackingModes);
             p.Controls.Add(Btn("Takibi kaydet",()=>{var id=ExtractId(item.SelectedItem);if(id==""||item.SelectedIndex<0||mode.SelectedIndex<0){ShowMessage("Takipsiz açılışsız stok kartı ve takip yöntemi seçin.");return;}
-                data.ItemTrackings[id]=BusinessData.TrackingModes[mode.SelectedIndex];remote.Save(data);if(remote.Error!=null)ShowMessage(remote.Error);else RefreshTrackingPage();},true));
+                if(Commit(()=>data.ItemTrackings[id]=BusinessData.TrackingModes[mode.SelectedIndex]))RefreshTrackingPage();},true));
             d.ShowDialog(this);}}, true));
         f.Controls.Add(Btn("Satılan / eski kimlik ara",()=>{using(var d=Editor("Seri veya lot geçmişi ara")){
             var p=Flow(d,true);
@@ -62,7 +62,7 @@ internal partial class App:Form{
                 "Kalite kontrol sonucu / karantina gerekçesi",
                 2000,this,data.StockQuarantine(item,key)?"Serbest bırakma gerekçesi":"Bloke gerekçesi");
             if(note==null)return;
-            if(!Commit(()=>data.SetStockQuality(item,key,remote.User.Name,note))){ShowMessage(remote.Error??"Kalite kararı kaydedilmedi.");return;}
+            if(!Commit(()=>data.SetStockQuality(item,key,CurrentOperator,note)))return;
             RefreshTrackingPage();ShowMessage("Kalite kararı kaydedildi.");
         }, false));
         f.Controls.Add(Btn("CSV dışa aktar",()=>{
@@ -77,7 +77,7 @@ internal partial class App:Form{
         var f=Page("Kimlik geçmişi / "+key);
         f.Controls.Add(L(data.Items.First(x=>x.Id==item).Name+" / "+key,17));
         var g=Table(new[]{"Tarih","Belge / kimlik","Tür","Kaynak depo","Hedef depo","Miktar","Servis","İş emri","Durum"},300);
-        foreach(var e in data.Entries.Where(x=>x.Material==item&&HasTrace(x.MaterialTracking,key)).OrderBy(x=>x.Date)){
+        foreach(var e in data.Entries.Where(x=>x.Item==item&&HasTrace(x.Tracking,key)||x.Material==item&&HasTrace(x.MaterialTracking,key)).OrderBy(x=>x.Date)){
             bool matched=e.Material==item&&HasTrace(e.MaterialTracking,key);
             g.Rows.Add(BusinessData.BusinessDay(e.Date).ToString("dd.MM.yyyy"),e.DocumentNo??e.Id,e.Type,e.From,e.To,data.TrackingMode(item)=="Seri"?1:matched?e.MaterialQty:e.Qty,e.ServiceId,e.ProductionJob,e.Cancelled?"İptal":"Kayıtlı");
         }
@@ -91,7 +91,7 @@ internal partial class App:Form{
             f.Controls.Add(jg);
         }
         var qg=Table(new[]{"Zaman","Durum","Gerekçe","Kullanıcı"},170);
-        foreach(var q in data.QualityEvents.Where(x=>x.Item==item&&x.Key==key))qg.Rows.Add(q.Utc.ToLocalTime().ToString("dd.MM.yyyy HH:mm"),q.Blocked?"Bloke":"Serbest",q.Reason,q.Actor);
+        foreach(var q in data.QualityEvents.Where(x=>x.Item==item&&x.Key==key))qg.Rows.Add(q.Date.ToLocalTime().ToString("dd.MM.yyyy HH:mm"),q.Blocked?"Bloke":"Serbest",q.Reason,q.Actor);
         f.Controls.Add(qg);
         if(data.TrackingMode(item)=="Seri"){
             var sg=Table(new[]{"Servis","Tarih","Cihaz","Arıza","Durum"},170);
@@ -117,7 +117,7 @@ internal partial class App:Form{
             StorePending(q);var r=remote.Call(q);if(!r.Ok){File.Delete(pendingFile);throw new InvalidOperationException(r.Error);}File.Delete(pendingFile);remote.Current=r.Snapshot;data=r.Snapshot.Data;return true;}
         catch(Exception x){MessageBox.Show(x.Message);return false;}}
     string PlanNumber(string prefix)=>prefix+"-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+"-"+Guid.NewGuid().ToString("N").Substring(0,4);
-    void PlanList(){var f=Page("Talep, teklif ve sipariş");f.Controls.Add(L("",15));f.Controls.Add(L("",10));
+    void LegacyPlanList(){var f=Page("Talep, teklif ve sipariş");f.Controls.Add(L("",15));f.Controls.Add(L("",10));
         var search=Input("");search.Width=600;f.Controls.Add(search);
         var g=Table(new[]{"Kimlik","No","Yön","Aşama","Tarih","Cari","Durum","Toplam (₺)"},310);g.Columns[0].Visible=false;
         Action fill=()=>{g.Rows.Clear();string q=search.Text;foreach(var p in data.Plans.Where(x=>x.Number.Contains(q)||x.Party.Contains(q)||data.Parties.First(i=>i.Id==x.Party).Name.Contains(q)||DateTime.TryParseExact(q,"dd.MM.yyyy",CultureInfo.CurrentCulture,DateTimeStyles.None,out _)&&BusinessData.BusinessDay(x.Date).ToString("dd.MM.yyyy")==q||decimal.TryParse(q,out _)&&data.Balance(x.Party)==decimal.Parse(q)||x.Lines.Any(l=>l.Qty.ToString()==q||l.Price.ToString()==q||l.Discount.ToString()==q)||string.Equals(data.PlanStatus(x),q,StringComparison.CurrentCultureIgnoreCase)).OrderBy(x=>x.Number))
@@ -149,7 +149,7 @@ internal partial class App:Form{
         buttons.Controls.Add(Btn("Planı iptal et",()=>{var p=selected();if(p!=null&&p.Status=="Onaylandı"&&!remote.Save(p.Id.ToString()))ShowMessage("Devam belgesi olan plan iptal edilemez.");else RefreshLan();},false));
         f.Controls.Add(buttons);f.Controls.Add(Btn("CSV aktar",()=>{if(g.Rows.Count==0)return;using(var d=new SaveFileDialog{InitialDirectory=ExportDir.FullName,FileName="Talep_Teklif_Siparis_"+Stamp()+".csv",Filter="CSV (*.csv)|*.csv",AddExtension=true})
             if(d.ShowDialog()==DialogResult.OK){var rows="Belge No;Yön;Aşama;Tarih;Cari;Durum;Toplam"+Environment.NewLine;foreach(DataGridViewRow r in g.Rows)rows+=Join(r)+Environment.NewLine;File.WriteAllText(d.FileName,rows,new System.Text.UTF8Encoding(true));Preview("Dışa aktarım",d.FileName);}},false));}
-    void PlanDetails(string id){var p=data.Plans.First(x=>x.Id==id);var f=Page("Plan / "+p.Number);f.Controls.Add(L(p.Kind+" / "+p.Stage+" / "+data.PlanStatus(p),17));
+    void LegacyPlanDetails(string id){var p=data.Plans.First(x=>x.Id==id);var f=Page("Plan / "+p.Number);f.Controls.Add(L(p.Kind+" / "+p.Stage+" / "+data.PlanStatus(p),17));
         f.Controls.Add(L("Cari: "+data.Parties.First(x=>x.Id==p.Party).Name+"\nKaynak: "+(p.Parent==null?"Doğrudan oluşturuldu":data.Plans.First(x=>x.Id==p.Parent).Number)+"\nNot: "+p.Note,11));
         var g=Table(new[]{"Ürün","Miktar","Fiyat","İndirim %","KDV %","Toplam","Kalan"},270);foreach(var l in p.Lines)g.Rows.Add(data.Items.First(x=>x.Id==l.Item).Name,l.Qty,l.Price,l.Discount,l.VatRate,l.Document(l.Qty).Total,p.Stage=="Sipariş"?data.RemainingOrder(p.Id,l.Id).ToString("N2"):"—");
         f.Controls.Add(g);f.Controls.Add(L("",15));

@@ -83,7 +83,7 @@ partial class App:Form {
                 MessageBox.Show(err,"Taslak kaydedilemedi",MessageBoxButtons.OK,MessageBoxIcon.Warning);
             }
             else {
-                d.DialogResult=DialogResult.OK;d.Close();
+                d.DialogResult=DialogResult.OK;d.Close();PlanList();
             }
         }catch(Exception ex){MessageBox.Show(ex.Message,"Taslak kontrol edildi",MessageBoxButtons.OK,MessageBoxIcon.Warning);}
         },true));EditorKeys(d);d.ShowDialog(this);
@@ -94,7 +94,7 @@ partial class App:Form {
         var d=Editor("Devam belgesi oluştur");try{var p=Flow(d,true);p.Controls.Add(L(source.Number+" → "+(source.Stage=="Talep"?"Teklif":"Sipariş"),19));var number=Field(p,"Yeni belge no",PlanNumber(source.Stage=="Talep"?"TEK":"SIP"));p.Controls.Add(Btn("Taslak oluştur",delegate{
                 var origin=data.Plans.First(x=>x.Id==id);
                 string err=Save(delegate{var copy=WireJson.Clone(origin);copy.Id=Guid.NewGuid().ToString("N");copy.Number=number.Text.Trim();copy.Date=DateTime.Today;copy.Parent=origin.Id;copy.Stage=origin.Stage=="Talep"?"Teklif":"Sipariş";copy.Approved=false;copy.Cancelled=false;data.Plans.Add(copy);},origin.Stage=="Talep"?"Talep, kabul edilen teklife dönüştürüldü.":"Teklif, siparişe dönüştürüldü.");
-                if(err!=null)MessageBox.Show(err,"Taslak düzeltin",MessageBoxButtons.OK,MessageBoxIcon.Warning);else{d.DialogResult=DialogResult.OK;d.Close();}
+                if(err!=null)MessageBox.Show(err,"Taslak düzeltin",MessageBoxButtons.OK,MessageBoxIcon.Warning);else{d.DialogResult=DialogResult.OK;d.Close();PlanList();}
             },true));d.ShowDialog(this);}finally {d.Dispose();}
     }
     void FulfillOrderEditor(string id) {
@@ -111,10 +111,10 @@ partial class App:Form {
             p.Controls.Add(Btn("Teslimatı ve belgeyi kaydet",delegate{
                 try {
                     var selections=new Dictionary<string,TraceSelection>();
-                    foreach(var entry in traces){var selection=entry.Value();if(selection==null)return;selections[entry.Key]=selection;}
+                    foreach(var entry in traces){var selection=entry.Value();if(selection==null)continue;selections[entry.Key]=selection;}
                     var order=data.Plans.First(x=>x.Id==id);
                     string err=Save(delegate{ApplyIfVerified(number.Text.Trim(),Convert.ToString(depot.SelectedItem),order,orderLine=>quantities.ContainsKey(orderLine.Id)?quantities[orderLine.Id].Value:0,orderLine=>selections.ContainsKey(orderLine.Id)?selections[orderLine.Id]:null);},"Sipariş denetlenerek teslim edildi.");
-                    if(err!=null)MessageBox.Show(err,"Teslimat düzeltin",MessageBoxButtons.OK,MessageBoxIcon.Warning);else{d.DialogResult=DialogResult.OK;d.Close();}
+                    if(err!=null)MessageBox.Show(err,"Teslimat düzeltin",MessageBoxButtons.OK,MessageBoxIcon.Warning);else{d.DialogResult=DialogResult.OK;d.Close();PlanList();}
                 } catch(Exception ex){MessageBox.Show(ex.Message,"Teslimat hazırlanamadı",MessageBoxButtons.OK,MessageBoxIcon.Warning);}
             },true));d.ShowDialog(this);}finally{d.Dispose();}
     }

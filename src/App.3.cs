@@ -251,7 +251,7 @@ partial class App : Form
             int usable = Math.Max(760, host.ClientSize.Width - host.Padding.Horizontal - 2);
             int columns = DailyOverview.Columns(usable, CompactCardBreakpoint);
             panel.Width = usable; eye.Width = DailyOverview.PrivacyButtonWidth;
-            header.Width = usable;
+            header.Width = usable; cards.Width = usable;
             footer.Width = usable;
             brief.Width = (int)Math.Max(0, footer.ClientSize.Width - footer.ColumnStyles[1].Width - footer.Padding.Horizontal);
             if (lastColumns != columns)
@@ -322,7 +322,7 @@ partial class App : Form
 
     void LiveSetup() { DefinitionsPage(); }
     string[] DepotOptions() { return data.Warehouses.Select(x => x.Id + " | " + x.Name).ToArray(); }
-    string[] FinanceOptions(string kind) { return data.FinanceCards.Where(x => kind == "Tahsilat" ? x.Kind == "Kasa" || x.Kind == "Banka" || x.Kind == "POS" || x.Kind == "Papara" : x.Kind == kind).Select(x => x.Id + " | " + x.Name).ToArray(); }
+    string[] FinanceOptions(string kind) { return data.FinanceCards.Where(x => kind == "Tahsilat" ? x.Kind == "Kasa" || x.Kind == "Banka" || x.Kind == "POS" || x.Kind == "Papara" : kind == "Nakit/banka" ? x.Kind == "Kasa" || x.Kind == "Banka" : x.Kind == kind).Select(x => x.Id + " | " + x.Name).ToArray(); }
     void ChooseKey(ComboBox box, string id) { foreach (string item in box.Items) if (item.StartsWith(id + " | ")) { box.SelectedItem = item; break; } }
     void DefinitionsPage()
     {

@@ -85,7 +85,7 @@ internal partial class App : Form
         var actions = new FlowLayoutPanel { Width = 1000, Height = 60 }; actions.Controls.Add(Btn("Cihaz kabul", delegate { ServiceEditor(null); }, true));
         actions.Controls.Add(Btn("Düzenle / durum", delegate
         {
-            var id = Text(g, 0); var card = data.Services.FirstOrDefault(x => x.Id == id);
+            var id = Duck.text(g, 0); var card = data.Services.FirstOrDefault(x => x.Id == id);
             if (card == null) MessageBox.Show("Önce servis kaydı seçin."); else ServiceEditor(card);
         }, false)); p.Controls.Add(actions); p.Controls.Add(L("", 10));
     }
@@ -107,7 +107,7 @@ internal partial class App : Form
             {
                 if (customer.SelectedItem == null || device.Text.Trim().Length == 0 || fault.Text.Trim().Length == 0) { MessageBox.Show("Müşteri, cihaz ve arıza zorunludur."); return; }
                 if (card == null) data.Services.Add(new ServiceCard { Id = "SRV-" + DateTime.Now.ToString("yyyyMMddHHmmssfff"), Date = DateTime.Now, Party = Key(customer), Device = device.Text.Trim(), Serial = serial.Text.Trim(), Fault = fault.Text.Trim(), Status = (string)status.SelectedItem, Note = note.Text.Trim() }); else { card.Party = Key(customer); card.Device = device.Text.Trim(); card.Serial = serial.Text.Trim(); card.Fault = fault.Text.Trim(); card.Status = (string)status.SelectedItem; card.Note = note.Text.Trim(); }
-                data.Save(dataFile); Load(); Notice("Servis takip kaydı kaydedildi."); d.Close();
+                data.Save(dataFile); SyncItems(); Notice("Servis takip kaydı kaydedildi."); d.Close();
             }, true)); d.ShowDialog(this);
         }
     }
@@ -153,7 +153,7 @@ internal partial class App : Form
             panel.Controls.Add(Btn("Satışı ve tahsilatı kaydet", delegate {
                 try {
                     if (basket.Count == 0) throw new ArgumentException("Sepet boş."); if (party.SelectedItem == null) throw new ArgumentException("Müşteri seçin."); if (paid.Value < 0 || paid.Value > 1000000000) throw new ArgumentException("Alınan tutar 0 ile 1 milyar TL arasında olmalı.");
-                    var active = new System.Collections.Generic.List<BasketRow>(basket); var customer = Key(party); DateTime operationDate = DateTime.Today; var lines = active.Select(x => new SaleLine { ItemId = x.Product.Id, Warehouse = SelectedMachine == null ? DepotOptions()[0] : (string)SelectedMachine.Tag, Quantity = x.Qty, Price = x.Price, Trace = x.Trace }).ToArray(); var reference = BusinessData.RetryReference(BusinessData.Reference("Barkodlu satış", operationDate), lines.Select(x => x.Trace.Serial).Concat(lines.Select(x => x.Trace.Lot)));
+                    var active = new System.Collections.Generic.List<BasketRow>(basket); var customer = Key(party); DateTime operationDate = DateTime.Today; var lines = active.Select(x => new SaleLine { ItemId = x.Product.Id, Warehouse = SelectedMachine == null ? DepotOptions()[0] : (string)SelectedMachine.Tag, Quantity = x.Qty, Price = x.Price, Trace = x.Trace }).ToArray(); var reference = BusinessData.RetryReference(BusinessData.Reference("Barkodlu satış", operationDate), lines.SelectMany(x => x.Trace == null ? new string[0] : x.Trace.Serials.ToArray()).Concat(lines.Select(x => x.Trace == null ? null : x.Trace.Lot)));
                     data.AddSaleFromMachine(reference, CurrentSaleCode, operationDate, customer, customer == "NAKIT" ? "Nakit kasa" : "Açık hesap", paid.Value, active.Sum(x => x.Qty), lines); basket = new System.Collections.Generic.List<BasketRow>(); RefreshBasket(); Notice("Satış kaydedildi."); dialog.Close(); } catch (Exception y) { Fail(y);} 
             }, true)); dialog.ShowDialog(this);
         }

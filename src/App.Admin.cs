@@ -200,7 +200,7 @@ internal partial class App
         filter.Controls.Add(Btn("Görünenleri seç", () => { foreach (DataGridViewRow row in grid.Rows.Cast<DataGridViewRow>().Where(x => x.Visible)) row.Cells["Selected"].Value = true; update(); }));
         filter.Controls.Add(Btn("Seçimleri kaldır", () => { foreach (DataGridViewRow row in grid.Rows) row.Cells["Selected"].Value = false; update(); }));
         var actions = new FlowLayoutPanel { Dock = DockStyle.Fill };
-        var check = Btn("Listeyi kontrol et", () => MessageBox.Show(template.Validate() + BatchLabelPlanFromGrid(grid).Validate().Message, "Toplu etiket"));
+        var check = Btn("Listeyi kontrol et", () => { template.Validate(); MessageBox.Show(BatchLabelPlanFromGrid(grid).Validate().Message, "Toplu etiket"); });
         check.Name = "batch-label-check"; actions.Controls.Add(check);
         var preview = Btn("Seçili etiketi önizle", () => { foreach (DataGridViewRow row in grid.Rows) if (Convert.ToBoolean(row.Cells["Selected"].Value)) { using (var p = row.Tag is RestaurantLabelContent restaurantContent ? RestaurantLabelCanvas.CreatePreview(template, restaurantContent) : ProductLabelCanvas.CreatePreview(template, (ProductLabelContent)row.Tag)) { p.Tag = false; p.ShowDialog(dialog); } return; } MessageBox.Show("Önizlemek için en az bir ürün seçin."); });
         preview.Name = "batch-label-preview"; actions.Controls.Add(preview);

@@ -37,7 +37,11 @@ internal partial class App : Form {
  static IEnumerable<Dictionary<string,object>> Query(ApiResponse r,string module,Book period,bool includeCancelled){var list=string.IsNullOrEmpty(r.Export)?new List<Dictionary<string,object>>():WireJson.Decode<List<Dictionary<string,object>>>(r.Export);return list.Where(x=>includeCancelled||!x.ContainsKey("Iptal")||!Convert.ToBoolean(x["Iptal"]));}
  void PrintTextReport(string text,string title){DocumentWindow(title+"\r\n\r\n"+text,null);}
  void SaveTextReport(string text,string title){using(var save=new SaveFileDialog{Filter="Metin belgesi|*.txt",FileName=string.Concat(title.Split(Path.GetInvalidFileNameChars()))+".txt"})if(save.ShowDialog(this)==DialogResult.OK)File.WriteAllText(save.FileName,text,new System.Text.UTF8Encoding(true));}
+ /// <summary>Tells how many labels went to the printer, and when.</summary>
+ void Stamp(int labels){MessageBox.Show(labels+" etiket yazıcıya gönderildi ("+Stamp()+"). Raf etiketlerini kontrol ettikten sonra onaylayın.","Toplu etiket");}
  void Start(Action work){var cursor=Cursor;Cursor=Cursors.WaitCursor;try{work();}catch(Exception ex){MessageBox.Show(ex.Message);}finally{Cursor=cursor;}}
+ /// <summary>The verification / recovery code typed in the box, without spaces; null when none.</summary>
+ static string TypedFactor(TextBox box){var code=new string((box.Text??"").Where(c=>!char.IsWhiteSpace(c)).ToArray());return code.Length==0?null:code;}
  BusinessClient VerificationRemote(){if(remote==null)throw new InvalidOperationException("Bu işlem için ana sunucuya giriş gerekli.");return remote;}
  /// <summary>The outcome of an operation that may need the verification / recovery code typed on the page.</summary>
  sealed class ProtectedOperation{public bool Completed;public ApiResponse Response;public string KeyCode,Message;}

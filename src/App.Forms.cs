@@ -161,7 +161,7 @@ void PlanList() {
  buttons.Controls.Add(Btn("Yeni belge",delegate{PlanEditor(null);},true));
  var search=T();search.Width=180;buttons.Controls.Add(search);
  f.Controls.Add(buttons);
- var g=Table("ID|No|Belge|Aşama|Tarih|Cari|Durum|Toplam",980,null,AnchorStyles.Top|AnchorStyles.Bottom|AnchorStyles.Left|AnchorStyles.Right);
+ var g=Table("ID|No|Belge|Aşama|Tarih|Cari|Durum|Toplam",980,null,AnchorStyles.Top|AnchorStyles.Bottom|AnchorStyles.Left|AnchorStyles.Right);f.Controls.Add(g);
  // An empty search matches every plan, since IndexOf of "" is 0. The search covers number, note
  // and party name; newest-created plans come first.
  Action fill=delegate{g.Rows.Clear();foreach(TradePlan p in data.Plans.Where(x=>(x.Number+" "+x.Note+" "+data.Parties.First(c=>c.Id==x.Party).Name).IndexOf(search.Text,StringComparison.CurrentCultureIgnoreCase)>=0).OrderByDescending(x=>x.CreatedUtc))g.Rows.Add(new object[]{p.Id,p.Number,p.Kind,p.Stage,BusinessData.BusinessDay(p.Date).ToString("dd.MM.yyyy"),data.Parties.First(x=>x.Id==p.Party).Name,data.PlanStatus(p),p.Lines.Sum(x=>x.Document(x.Qty).Total).ToString("N2")});};
@@ -193,13 +193,13 @@ void PlanDetails(string id) {
  if(source!=null){f.Controls.Add(L("Kaynak: "+source.Number+" · "+source.Kind+" · Aşama: "+source.Stage,10));f.Controls.Add(Btn("Kaynak belgeyi aç",delegate{PlanDetails(source.Id);},false));}
  // Entries posted against this order are added to the same grid after the plan lines, so the
  // export holds both.
- foreach(Entry e in data.Entries.Where(x=>x.OrderId==p.Id)) g.Rows.Add(new object[]{data.Items.First(x=>x.Id==e.Item).Name,e.Qty,e.Device,e.Unit.ToString("N2"),0,e.Vat,e.Amount.ToString("N2")});
+ foreach(Entry e in data.Entries.Where(x=>x.OrderId==p.Id)) g.Rows.Add(new object[]{data.Items.First(x=>x.Id==e.Item).Name,e.Qty,data.Items.First(x=>x.Id==e.Item).Unit??"Adet",e.Unit.ToString("N2"),0,e.Vat,e.Amount.ToString("N2")});
  f.Controls.Add(Btn("Dışa aktar",delegate{ExportGrid(g,"plan-"+p.Number);},false));
  // This relies on the export button being the last control added.
  Control export=f.Controls[f.Controls.Count-1]; export.Anchor=AnchorStyles.Top|AnchorStyles.Right;
 }
 
-void PlanEditor(TradePlan existing) {
+void LegacyPlanEditor(TradePlan existing) {
  using(Form d=Editor(existing==null?"Yeni talep/teklif/sipariş":"Belgeyi düzenle",860,610)){var lay=Flow(d);
  TextBox number=Field(lay,"Belge numarası",existing==null?data.NextDocumentNumber("SIP"):existing.Number);
  // A document made from a parent keeps its number and type, and cannot get new products.
@@ -238,7 +238,7 @@ void PlanEditor(TradePlan existing) {
  }
 }
 
-void ConvertPlanEditor(string id) {
+void LegacyConvertPlanEditor(string id) {
  TradePlan p=data.Plans.First(x=>x.Id==id);
  using(Form d=Editor("Satış belgesine dönüştür",440,300)){var lay=Flow(d);lay.Controls.Add(L("Satır bağları, stok rezervasyonu veya iade miktarı kontrol edilerek tek seferlik dönüştürülür.",9));
  lay.Controls.Add(L("Kaynak: "+p.Number+" · "+p.Kind,10));
@@ -249,7 +249,7 @@ void ConvertPlanEditor(string id) {
  }
 }
 
-void FulfillOrderEditor(string id) {
+void LegacyFulfillOrderEditor(string id) {
  TradePlan p=data.Plans.First(x=>x.Id==id);
  using(Form d=Editor("Sipariş gerçekleştir",700,500)){FlowLayoutPanel lay=Flow(d);
  TextBox number=Field(lay,"İrsaliye numarası",data.NextDocumentNumber("SAT"));ComboBox depot=Combo();foreach(var w in data.Warehouses)depot.Items.Add(w.Name);depot.SelectedIndex=0;lay.Controls.Add(L("Çıkış deposu",9));lay.Controls.Add(depot);

@@ -21,6 +21,11 @@ partial class App : Form
     DialogResult Yesno(string text) { return MessageBox.Show(this, text, Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2); }
     /// <summary>Runs an action; a refusal is shown and answers false.</summary>
     bool Try(Action action) { try { action(); return true; } catch (Exception x) { ShowOperationProblem(x.Message, "İşlem yapılmadı", false); return false; } }
+    /// <summary>
+    /// Commits a change already made on data (the service pages change it first); when the change is refused the saved
+    /// copy is read again, so the refused change does not stay on screen.
+    /// </summary>
+    bool Commit() { if (Commit(() => { })) return true; try { if (remote != null) LoadRemote(); else if (sandbox) data = BusinessData.Load(dataFile); SyncItems(); } catch (Exception x) { ShowMessage(x.Message); } return false; }
     /// <summary>Writes the trial area's data file after a change made outside Commit.</summary>
     void SaveData() { data.Validate(); data.Save(dataFile); SyncItems(); }
     /// <summary>Sends the whole data to the server after a change made outside Commit; a refusal reloads the server's copy.</summary>
@@ -77,6 +82,37 @@ partial class App : Form
         var t = TaxMath.Calculate(it.Price, 0, it.VatRate, it.TaxIncluded);
         g.Rows.Add(it.Id, it.Name, it.Unit ?? "Adet", 1m, it.Price, 0m, it.VatRate, it.TaxIncluded, t.Net, t.Vat, t.Gross);
     }
+
+    // ---- technical service ----
+    /// <summary>The service whose page is open: its tab is titled "Servis / id".</summary>
+    string CurrentServiceId() { var t = tabs == null || tabs.SelectedTab == null ? "" : tabs.SelectedTab.Text; const string head = "Servis / "; if (!t.StartsWith(head)) throw new InvalidOperationException("Önce bir servis kaydını açın."); return t.Substring(head.Length).Trim(); }
+    /// <summary>Builds the delivery document of the open service and hands it to print.</summary>
+    void Receipt(Action<string> print) { try { print(ServiceDeliveryDocument.Build(data, CurrentServiceId(), CurrentTradeRole, DateTime.UtcNow)); } catch (Exception x) { ShowOperationProblem(x.Message, "Servis teslim belgesi", false); } }
+    void Receipt(Action<string, ServicePrintRecord> save) { try { var id = CurrentServiceId(); save(ServiceDeliveryDocument.Build(data, id, CurrentTradeRole, DateTime.UtcNow), new ServicePrintRecord { PrintNo = "Servis-Teslim-" + id + "-" + Stamp(), Service = id, Utc = DateTime.UtcNow }); } catch (Exception x) { ShowOperationProblem(x.Message, "Servis teslim belgesi", false); } }
+    void PrintText(string document) { DocumentWindow(document, "A4 belge"); }
+    /// <summary>Saves a printed document as text under the name offered; the record's number is written at its end.</summary>
+    void SaveTextDocumentWithRecord(string name, string document, ServicePrintRecord record)
+    {
+        using (var d = new SaveFileDialog { InitialDirectory = ExportDir.FullName, FileName = name, Filter = "Metin (*.txt)|*.txt", AddExtension = true })
+            if (d.ShowDialog(this) == DialogResult.OK) { File.WriteAllText(d.FileName, document + Environment.NewLine + "Kayıt: " + record.PrintNo + " / " + record.Utc.ToLocalTime().ToString("dd.MM.yyyy HH:mm"), new System.Text.UTF8Encoding(true)); Preview("Teslim belgesi", d.FileName); }
+    }
+    /// <summary>Exports the open service's history as CSV.</summary>
+    void ServiceHistory()
+    {
+        string id; try { id = CurrentServiceId(); } catch (Exception x) { ShowMessage(x.Message); return; }
+        var c = data.ServiceCases.Where(x => x.Id == id || x.CardId == id).OrderByDescending(x => x.ReceivedUtc).FirstOrDefault(); if (c == null) { ShowMessage("Bu serviste geçmiş yok."); return; }
+        Func<string, string> q = v => { v = v ?? ""; return v.IndexOfAny(new[] { ';', '"', '\r', '\n' }) >= 0 ? "\"" + v.Replace("\"", "\"\"") + "\"" : v; };
+        CsvFile("Servis_Gecmisi_" + id + "_" + Stamp() + ".csv", "Tarih;İşlem;Durum;Not;Kullanıcı\r\n" + string.Concat(c.History.Select(h => h.Utc.ToLocalTime().ToString("dd.MM.yyyy HH:mm") + ";" + q(h.Kind) + ";" + q(h.State) + ";" + q(h.Note) + ";" + q(h.Actor) + "\r\n")), "Servis geçmişi");
+    }
+    /// <summary>Accepts a delivered device again as a new service record and opens it.</summary>
+    void ServiceReopen(string id)
+    {
+        var fault = Prompt("Tekrar kabul", "Cihaz yeniden kabul edilecek; önceki servis kaydı korunur. Yeni arızayı yazın.", "");
+        if (fault == null) return; ServiceCard card = null;
+        if (Commit(() => card = data.ReopenService(id, fault))) ServiceDetails(card.Id);
+    }
+    /// <summary>Opens the customer tracking link dialog of the open service.</summary>
+    void ServiceTrackingLink() { try { CustomerPortalDialog(CurrentServiceId()); } catch (Exception x) { ShowMessage(x.Message); } }
 
     // ---- scope classes of the label page and the advance refund ----
     private sealed class jg { public App ebv; public string id; }

@@ -95,7 +95,15 @@ internal partial class App
         {
             var client = new BusinessClient(input.Profile);
             var r = client.Call(request);
-            if (r.Ok) { client.Accept(r); r.Client = client; }
+            if (!r.Ok) return r;
+            client.Accept(r); r.Client = client;
+            // "Oturumumu açık tut": the server's remembered sign-in is kept for 30 days, encrypted for this Windows user.
+            if (request.RememberLogin && r.License != null && r.License.CanUse)
+            {
+                var remembered = client.Require(new ApiRequest { Op = "remember-create" });
+                owner.RememberStore.Save(new RememberedLoginFile { Profile = input.Profile, Name = client.Name, Token = remembered.Token, ExpiresUtc = DateTime.UtcNow.AddDays(30) });
+            }
+            else if (!request.RememberLogin) owner.RememberStore.Clear();
             return r;
         }
         public void Remember(ServerInput input)
@@ -128,6 +136,42 @@ internal partial class App
             catch (Exception ex) { return new ApiResponse { Ok = false, Code = "SETUP", Error = ex.Message }; }
         }
     }
+
+    /// <summary>The signed-in operator's name, as the service case records its technician.</summary>
+    string CurrentOperator { get { return CurrentUser; } }
+    /// <summary>Refreshes the current tab once the pending window messages are handled.</summary>
+    void RefreshCurrentTabWhenIdle()
+    {
+        EventHandler once = null;
+        once = delegate { Application.Idle -= once; if (!IsDisposed) RefreshCurrent(); };
+        Application.Idle += once;
+    }
+    /// <summary>Shows a short result of the quick sale under the basket's tax lines until the basket changes.</summary>
+    void SetQuickSaleStatus(string text)
+    {
+        if (saleTaxBreakdown == null || saleTaxBreakdown.IsDisposed) return;
+        RefreshSaleTaxBreakdown(); saleTaxBreakdown.Text += "\n" + text;
+    }
+    sealed class RetailSettingsState
+    {
+        public App Owner; public Form dialog;
+        // Each editor replaces this dialog, so unsaved ticks here are dropped.
+        public void EditQuickKeys() { dialog.Close(); Owner.QuickProductsEditor(); }
+        public void OpenCustomerDisplay() { dialog.Close(); Owner.OpenCustomerDisplay(); }
+        public void EditReceiptTexts() { dialog.Close(); Owner.RetailReceiptEditor(); }
+    }
+    sealed class RetailSettingsSaveState
+    {
+        public RetailSettingsState Settings; public CheckBox warn, auto;
+        /// <summary>The dialog closes only after the preferences are stored; a missing receipt printer keeps it open with the message.</summary>
+        public void Save()
+        {
+            try { Settings.Owner.SaveRetailCheckoutPreferences(warn.Checked, auto.Checked); Settings.dialog.Close(); }
+            catch (Exception ex) { MessageBox.Show(Settings.dialog, ex.Message, "Kasa ayarları"); }
+        }
+    }
+    /// <summary>Finds the driver paper that a "Sürücü: NAME" print profile names.</summary>
+    sealed class DriverPaperState { public string paper; public bool Matches(System.Drawing.Printing.PaperSize size) { return size.PaperName == paper; } }
 
     private sealed partial class SaleNavigationWatch { public App esg; public TabControl ownerTabs; public EventHandler listener; public Action adjust; }
 

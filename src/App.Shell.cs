@@ -21,6 +21,7 @@ partial class App : Form {
     void Say(string text) { MessageBox.Show(this, text); }
     void Notice(string text) { MessageBox.Show(this, text, "Bilgi", MessageBoxButtons.OK, MessageBoxIcon.Information); }
     void Warn(string text) { MessageBox.Show(this, text, "Uyarı", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
+    void Message(string text) { MessageBox.Show(this, text); }
     void Toast(string text, bool ok) { MessageBox.Show(this, text, Text, MessageBoxButtons.OK, ok ? MessageBoxIcon.Information : MessageBoxIcon.Warning); }
     void Fail(Exception e) { ShowOperationProblem(e.Message, "İşlem tamamlanmadı", false); }
     void SetBusinessError(string title, string text) { ShowOperationProblem(text, title, false); }
@@ -51,6 +52,10 @@ partial class App : Form {
     }
     static Color Accent(Brush brush) { var s = brush as SolidBrush; return s == null ? Color.FromArgb(64, 92, 172) : s.Color; }
     static ComboBox Combo() { return new ComboBox { Width = 300, DropDownStyle = ComboBoxStyle.DropDownList }; }
+    /// <summary>A labelled choice box on the form (options may come later).</summary>
+    ComboBox Combo(FlowLayoutPanel form, string label, string[] options = null) { return Select(form, label, options ?? new string[0]); }
+    /// <summary>A list grid without a page brush (the retail pages add their own columns).</summary>
+    DataGridView Grid() { return Grid(Brush(), false); }
     void FillParty(ComboBox box) { box.Items.Clear(); foreach (var x in data.Parties) box.Items.Add(x.Id + " | " + x.Name); if (box.Items.Count > 0) box.SelectedIndex = 0; }
     void FillWarehouse(ComboBox box) { box.Items.Clear(); foreach (var x in data.Warehouses) box.Items.Add(x.Id + " | " + x.Name); if (box.Items.Count > 0) box.SelectedIndex = 0; }
 
@@ -69,6 +74,8 @@ partial class App : Form {
     }
 
     // Navigation
+    /// <summary>The detailed user guide: the guide file of the installation, else the screen's short help.</summary>
+    void Help() { OpenCustomerGuide(tabs == null || tabs.SelectedTab == null ? "Başlangıç" : tabs.SelectedTab.Text); }
     void RefreshCurrent() {
         if (tabs == null || tabs.SelectedTab == null) { Home(); return; }
         string route = tabs.SelectedTab.Text;
@@ -180,7 +187,7 @@ partial class App {
 
     /// <summary>Batch label dialog (CreateBatchLabelsDialog).</summary>
     sealed partial class ag {
-        public App cvh; public Form dialog; public ProductLabelTemplate t; public ComboBox printer; public TextBox search; public CheckBox changedOnly;
+        public DataGridView grid; public App cvh; public Form dialog; public ProductLabelTemplate t; public ComboBox printer; public TextBox search; public CheckBox changedOnly;
         public List<LabelPriceStamp> stamps; public Dictionary<DataGridViewRow, string> labelIds; public Label summary; public Action update, applyLabelFilter;
     }
     /// <summary>Quick party card: the fields, its dialog and where it was opened from.</summary>
@@ -327,15 +334,6 @@ partial class App {
     }
     void TransactionHistory(Entry x) { ShowDocumentHistory(data.DocumentKey(x)); }
     void CancelEntry(Entry x) { if (!Commit(delegate { data.Cancel(x.Id); })) throw new InvalidOperationException(x.Id + " iptal edilmedi."); Navigate(tabs.SelectedTab.Text); }
-    void CountHistory(ItemCard item) {
-        var p = Page("Sayım geçmişi · " + item.Name);
-        var g = Table(new[] { "Kayıt", "Tarih", "Tür", "Önce", "Sonra", "Fark", "Sayan", "Açıklama" }, 420);
-        foreach (var e in data.Entries.Where(e => e.Item == item.Id && (e.StockCountAfter.HasValue || e.Type == "Stok sayım girişi" || e.Type == "Stok sayım çıkışı")).OrderByDescending(e => e.Date))
-            g.Rows.Add(e.Id, e.Date.ToString("dd.MM.yyyy HH:mm"), e.Type, e.StockCountBefore.HasValue ? e.StockCountBefore.Value.ToString("0.###") : "", e.StockCountAfter.HasValue ? e.StockCountAfter.Value.ToString("0.###") : "",
-                e.StockCountBefore.HasValue && e.StockCountAfter.HasValue ? (e.StockCountAfter.Value - e.StockCountBefore.Value).ToString("0.###") : (e.Type == "Stok sayım çıkışı" ? "-" : "+") + e.Qty.ToString("0.###"), e.StockCountActor, e.Note + (e.Cancelled ? " (iptal)" : ""));
-        p.Controls.Add(g);
-        p.Controls.Add(Btn("CSV dışa aktar", () => ExportGrid(g, "sayim-gecmisi-" + item.Id), false));
-    }
     string ProductQuantityUnit(Product p) { return p == null ? "" : (p.Unit ?? ""); }
     /// <summary>The register that records a sale: this computer.</summary>
     string CurrentSaleCode { get { return Environment.MachineName; } }
@@ -543,4 +541,68 @@ partial class App {
         scheduledPortalMessage = message;
         if (IsHandleCreated) BeginInvoke(new Action(NotifyDailySummaryChanged));
     }
+}
+
+/// <summary>The manager's stock decision of the product list (Stok miktarını güncelle).</summary>
+partial class App {
+    /// <summary>Asks the manager to type the password again; empty when the dialog is left.</summary>
+    string AdminRootPassword {
+        get {
+            using (var d = Editor("Yönetici onayı")) {
+                var f = Flow(d, true);
+                var box = Field(f, "Stok kararı için yönetici parolanız", ""); box.UseSystemPasswordChar = true;
+                string value = "";
+                f.Controls.Add(Btn("Onayla", () => { value = box.Text; d.Close(); }, true));
+                d.ShowDialog(this);
+                return value;
+            }
+        }
+    }
+    string StockDecisionDevice { get { return remote == null ? "yerel-stok-karari" : remote.DeviceId; } }
+    /// <summary>Applies the decision (pw, stockItem, stockCounted, stockReason) as a stock count with an audit record.</summary>
+    void BranchInventoryDecision(string action) {
+        var q = action.Split('&').Select(x => x.Split(new[] { '=' }, 2)).Where(x => x.Length == 2).ToDictionary(x => x[0], x => Uri.UnescapeDataString(x[1]));
+        string pw, id, countedText, reason;
+        if (!q.TryGetValue("pw", out pw) || pw == RemoteSession.HashPassword("", StockDecisionDevice)) throw new UnauthorizedAccessException("Yönetici parolası girilmeden stok değiştirilmez.");
+        if (!q.TryGetValue("stockItem", out id) || !q.TryGetValue("stockCounted", out countedText) || !q.TryGetValue("stockReason", out reason)) throw new ArgumentException("Stok kararı eksik.");
+        var item = data.Items.FirstOrDefault(x => x.Id == id);
+        if (item == null) throw new ArgumentException("Ürün kartı bulunamadı: " + id);
+        decimal counted = decimal.Parse(countedText, NumberStyles.Number, CultureInfo.InvariantCulture);
+        string depot = BusinessData.MainDepot;
+        if (remote != null) { var w = remote.Warehouses().FirstOrDefault(y => y.Branch == remote.BranchId); if (w != null) depot = w.Id; }
+        decimal before = data.Stock(id, depot);
+        if (before == counted) throw new InvalidOperationException("Sayılan miktar sistem miktarıyla aynı; kayıt oluşturulmadı.");
+        data.CountStock(id, depot, counted, reason, null);
+        data.RecordChange("Stok kararı", item.Name, before.ToString(CultureInfo.InvariantCulture), counted.ToString(CultureInfo.InvariantCulture), DateTime.Now, remote == null ? "Yönetici" : remote.Name, reason, "Yönetici parolasıyla onaylandı", depot);
+    }
+}
+
+/// <summary>The unsigned UBL preparation of a ready e-document draft (İmzasız UBL hazırlığı).</summary>
+partial class App {
+    /// <summary>Signed in: the server reserves the next number of the series for the year (answered in Code).</summary>
+    void ReserveUblNumber(EDocumentRecord doc, TextBox series, DateTimePicker date, TextBox number) {
+        try {
+            string s = series.Text.Trim().ToUpperInvariant();
+            if (!System.Text.RegularExpressions.Regex.IsMatch(s, "^[A-Z0-9]{3}$")) throw new ArgumentException("Seri 3 harf veya rakam olmalı.");
+            var r = remote.Require(new ApiRequest { Op = "ubl-reserve-number", DraftId = doc.Id, Series = s, Year = date.Value.Year });
+            number.Text = r.Code; series.Text = s;
+        } catch (Exception ex) { ShowOperationProblem(ex.Message, "Seri / sıra ayrılmadı", false); }
+    }
+    /// <summary>Checks the series and number (series + year + nine digits), builds and reads back the unsigned XML, then saves it.</summary>
+    void SaveUnsignedUbl(EDocumentRecord doc, TextBox series, DateTimePicker date, TextBox number, ComboBox type, ComboBox profile, TextBox reference, TextBox referenceDate, TextBox driverFirst, TextBox driverLast, TextBox driverId) {
+        try {
+            string s = series.Text.Trim().ToUpperInvariant(), n = number.Text.Trim().ToUpperInvariant();
+            if (!System.Text.RegularExpressions.Regex.IsMatch(s, "^[A-Z0-9]{3}$")) throw new ArgumentException("Seri 3 harf veya rakam olmalı.");
+            if (!System.Text.RegularExpressions.Regex.IsMatch(n, "^[A-Z0-9]{3}[0-9]{13}$") || !n.StartsWith(s + date.Value.Year.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal))
+                throw new ArgumentException("Belge numarası seri + yıl + 9 haneli sıra olmalı (örnek: " + s + date.Value.Year + "000000001).");
+            string report = data.EDocumentBuildReport(doc.Id);
+            string path = data.ExportEDocumentXml(doc.Id);
+            MessageBox.Show(this, report + "\n\nBelge no: " + n + " · " + Convert.ToString(type.SelectedItem) + " / " + Convert.ToString(profile.SelectedItem) + "\nKaydedildi: " + path, "İmzasız UBL");
+        } catch (Exception ex) { ShowOperationProblem(ex.Message, "İmzasız UBL kaydedilmedi", false); }
+    }
+}
+
+/// <summary>Builder helpers on boxes: Multi makes a text box a multi-line note field.</summary>
+static class TextBoxBuilder {
+    public static TextBox Multi(this TextBox box) { box.Multiline = true; box.Height = 72; box.ScrollBars = ScrollBars.Vertical; return box; }
 }

@@ -13,7 +13,10 @@ using System.Threading.Tasks;
 public class BusinessClient
 {
     public ConnectionProfile Profile;
-    public string Token, Name, Role, UserId, BranchId, Error;
+    public string Name, Role, UserId, BranchId, Error;
+    string token;
+    /// <summary>The session token; setting one makes this the signed-in session of its server and tenant.</summary>
+    public string Token { get { return token; } set { token = value; if (value != null) lock (signedIn) signedIn[Key(Profile)] = this; } }
     public string DeviceId = Environment.MachineName;
     public ServerSnapshot Current;
     public LicenseInfo License;
@@ -71,6 +74,10 @@ public class BusinessClient
     }
     /// <summary>Takes the session that a login or a remembered resume answered with.</summary>
     public void Accept(ApiResponse r) { Token = r.Token; Name = r.Name; Role = r.Role; UserId = r.UserId; BranchId = r.BranchId; Current = r.Snapshot; License = r.License; }
+    static readonly Dictionary<string, BusinessClient> signedIn = new Dictionary<string, BusinessClient>();
+    static string Key(ConnectionProfile p) { return (p.Host ?? "").ToLowerInvariant() + "|" + p.Port + "|" + p.Tenant + "|" + (p.Fingerprint ?? "").ToUpperInvariant(); }
+    /// <summary>The session that signed in last to this server and tenant in this program, or null.</summary>
+    public static BusinessClient SignedIn(ConnectionProfile p) { BusinessClient c; lock (signedIn) return p != null && signedIn.TryGetValue(Key(p), out c) && c.Token != null ? c : null; }
     public ServerSnapshot Read() { Current = Require(new ApiRequest { Op = "read" }).Snapshot; return Current; }
     public void Logout() { try { Call(new ApiRequest { Op = "logout" }); } finally { Token = null; } }
 

@@ -72,7 +72,7 @@ public partial class BusinessData
     {
         name = FinanceKey(name);
         if (name.Length == 0 || name.Length > 60) throw new ArgumentException("Masraf merkezi adı boş olamaz (en çok 60 karakter).");
-        if (CostCenters.Any(x => string.Compare(x, name, FinanceCulture, CompareOptions.IgnoreCase) == 0)) throw new ArgumentException("Bu masraf merkezi zaten var.");
+        if (CostCenters.Any(x => x.ToUpper(FinanceCulture) == name.ToUpper(FinanceCulture))) throw new ArgumentException("Bu masraf merkezi zaten var.");
         CostCenters.Add(name);
     }
 

@@ -75,26 +75,35 @@ public partial class BusinessData
             }
         }
     }
-    /// <summary>Delivers or receives an approved order's lines (each with its chosen serial/lot) as sale or purchase entries of one document.</summary>
-    public void FromPlan(string planId, List<Line> lines, Dictionary<string, TraceSelection> selections)
+    /// <summary>
+    /// Delivers or receives an approved order's lines (each with its chosen serial/lot) as one document from/into the main depot;
+    /// a quarantined serial/lot is not delivered.
+    /// </summary>
+    public DocumentRecord FromPlan(string planId, List<Line> lines, Dictionary<string, TraceSelection> selections)
     {
         var plan = Plans.FirstOrDefault(x => x.Id == planId); if (plan == null) throw new ArgumentException("Plan bulunamadı.");
-        if (!plan.Approved || plan.Cancelled || plan.Stage != "Sipariş") throw new InvalidOperationException("Yalnız onaylı ve etkin sipariş teslim edilebilir.");
         if (lines == null || lines.Count == 0) throw new ArgumentException("Teslim edilecek satır yok.");
-        bool sale = plan.Kind == "Satış"; string group = Guid.NewGuid().ToString("N"); var posted = new List<Entry>();
-        try
+        var q = new Dictionary<string, decimal>();
+        foreach (var l in lines)
         {
-            foreach (var l in lines)
-            {
-                var pl = plan.Lines.FirstOrDefault(x => x.Id == l.Id); if (pl == null) throw new ArgumentException("Sipariş satırı bulunamadı.");
-                decimal done = Entries.Where(x => !x.Cancelled && x.OrderId == plan.Id && x.OrderLineId == pl.Id).Sum(x => x.Qty);
-                if (l.Qty > pl.Qty - done) throw new InvalidOperationException("Sipariş kalanı aşılıyor: " + Name(Items, pl.Item));
-                TraceSelection t = null; if (selections != null) selections.TryGetValue(l.Id, out t);
-                RequireTrace(pl.Item, t, !sale);
-                posted.Add(Post(new Entry { Id = Guid.NewGuid().ToString("N"), Group = group, Type = sale ? "Satış" : "Alış", Date = DateTime.Now, Party = plan.Party, Item = pl.Item, Qty = l.Qty, Price = l.Price, Discount = l.Discount, VatRate = l.VatRate, TaxIncluded = l.Included, Tracking = t, OrderId = plan.Id, OrderLineId = pl.Id, Note = plan.Number }));
-            }
+            decimal had; q.TryGetValue(l.Id, out had); q[l.Id] = had + l.Qty;
+            TraceSelection t = null; if (selections != null) selections.TryGetValue(l.Id, out t);
+            RequireTrace(l.Item, t, plan.Kind != "Satış");
         }
-        catch { foreach (var e in posted) Entries.Remove(e); throw; }
+        string depot = Warehouses.Count == 0 || Warehouses.Any(w => w.Id == MainDepot) ? MainDepot : Warehouses[0].Id;
+        return FulfillOrder(planId, plan.Number + "-" + (Entries.Where(x => x.OrderId == planId).Select(x => x.Group).Distinct().Count() + 1), DateTime.Now, depot, q, selections);
+    }
+    /// <summary>A draft purchase request (Alış / Talep) to the supplier of the quantities asked for, priced at the cards' purchase terms.</summary>
+    public TradePlan CreatePurchaseRequest(string number, DateTime date, string supplier, string note, IEnumerable<LinkedPurchaseRequest> requests)
+    {
+        var lines = (requests ?? new List<LinkedPurchaseRequest>()).Where(x => x.Qty > 0).GroupBy(x => x.Item).Select(g =>
+        {
+            var item = Item(g.Key);
+            return new TradePlanLine { Id = Guid.NewGuid().ToString("N"), Item = g.Key, Unit = item.Unit ?? "Adet", Qty = g.Sum(x => x.Qty), Price = item.PurchasePrice, VatRate = item.PurchaseVatRate, TaxIncluded = item.PurchaseTaxIncluded };
+        }).ToList();
+        if (lines.Count == 0) throw new InvalidOperationException("Satın alınacak eksik malzeme yok.");
+        if (Plans.Any(p => p.Number == Clean(number))) throw new ArgumentException("Bu talep numarası zaten kullanılıyor: " + Clean(number));
+        return CreatePlan(number, "Alış", "Talep", supplier, date.Date, note, lines);
     }
 
     // ---- serial / lot tracking and quality ----
@@ -486,4 +495,122 @@ public partial class BusinessData
     public ProductionJob ReceiveOutside(string id, decimal qty, DateTime date, decimal fee, string reference, Dictionary<string, TraceSelection> traces) { return ProduceForOutside(date, id, qty, traces, reference, fee); }
     public void CancelOutsideReceipt(string job) { var j = Job(job); if (string.IsNullOrEmpty(j.OutsideOrder)) throw new ArgumentException("Bu kayıt bir fason dönüşü değil."); CancelProduction(job); }
     public void CancelOutsideOrder(string id) { CancelOutsideOrderChain(id, null, DateTime.UtcNow); }
+
+    // ---- technical service ----
+    ServiceCard ServiceCardOf(string id) { var c = Services.FirstOrDefault(x => x.Id == id); if (c == null) throw new ArgumentException("Servis kaydı bulunamadı: " + id); return c; }
+    /// <summary>The service case of a card (its newest one); a card without one gets its case under the card's id.</summary>
+    ServiceCase CaseOf(string id)
+    {
+        var card = ServiceCardOf(id);
+        var c = ServiceCases.Where(x => x.Id == id || x.CardId == id).OrderByDescending(x => x.ReceivedUtc).FirstOrDefault();
+        if (c == null) { c = new ServiceCase { Id = id, CardId = id, Technician = card.Technician, Status = string.IsNullOrEmpty(card.Status) ? "Kabul edildi" : card.Status }; ServiceCases.Add(c); }
+        return c;
+    }
+    static string Text(string s, int max, string what) { s = Clean(s); if (s.Length > max) throw new ArgumentException(what + " en çok " + max + " karakter olabilir."); return s; }
+    void ServiceEventOf(ServiceCase c, string kind, string state, string note, string actor) { c.History.Add(new ServiceEvent { Utc = UtcNow(), Kind = kind, State = state, Note = Clean(note), Actor = string.IsNullOrWhiteSpace(actor) ? Environment.UserName : actor.Trim() }); }
+    static void Open(ServiceCard card) { if (card.Status == "Teslim edildi") throw new InvalidOperationException("Teslim edilmiş servis değiştirilemez; gerekiyorsa tekrar kabul açın."); }
+    public void SetService(string id, string brand, string model, string accessories, string body, string technician)
+    {
+        var card = ServiceCardOf(id); Open(card); var c = CaseOf(id);
+        card.Brand = Text(brand, 80, "Marka"); card.Model = Text(model, 80, "Model"); card.Accessories = Text(accessories, 300, "Aksesuar"); card.BodyCondition = Text(body, 300, "Fiziksel durum"); card.Technician = Text(technician, 120, "Teknisyen");
+        c.Technician = card.Technician; ServiceEventOf(c, "Bilgi", card.Status, "Cihaz / teknisyen bilgisi güncellendi", null);
+    }
+    /// <summary>Changes the state of an open service (delivery has its own step) and keeps the note in its history; the same state only adds the note.</summary>
+    public void SetServiceStatus(string id, string state, string note) { UpdateService(id, state, note, null, null); }
+    public void UpdateService(string id, string state, string statusNote, string plainNote, string actor)
+    {
+        var card = ServiceCardOf(id); Open(card); var c = CaseOf(id);
+        if (plainNote != null)
+        {
+            if (Clean(plainNote).Length == 0) throw new ArgumentException("Not boş olamaz.");
+            ServiceEventOf(c, "Not", card.Status, Text(plainNote, 1000, "Not"), actor); return;
+        }
+        if (!ServiceStates.Contains(state) || state == "Teslim edildi") throw new ArgumentException("Geçerli bir servis durumu seçin; teslim ayrı kaydedilir.");
+        var note = Text(statusNote, 1000, "Açıklama");
+        if (state == card.Status && note.Length == 0) throw new ArgumentException("Durum aynı; eklemek için not yazın.");
+        ServiceEventOf(c, state == card.Status ? "Not" : "Durum", state, note, actor);
+        card.Status = state; c.Status = state;
+    }
+    /// <summary>Records a new quote version: the part/service lines and, when given, a separate labour line.</summary>
+    public ServiceQuote AddServiceQuote(string id, List<DocumentLine> lines, decimal labor, decimal laborVat, bool laborIncluded)
+    {
+        var card = ServiceCardOf(id); Open(card); var c = CaseOf(id);
+        lines = (lines ?? new List<DocumentLine>()).ToList();
+        foreach (var l in lines) { Quantity(Item(l.Item), l.Qty); if (l.Price < 0 || l.Discount < 0 || l.Discount > 100 || l.VatRate < 0 || l.VatRate > 100) throw new ArgumentException("Fiyat, indirim ve KDV oranı geçerli olmalıdır."); RequireTrace(l.Item, Items.First(x => x.Id == l.Item).ServiceOnly ? null : l.Tracking, false); }
+        if (labor < 0 || laborVat < 0 || laborVat > 100) throw new ArgumentException("İşçilik ücreti ve KDV oranı geçerli olmalıdır.");
+        if (labor > 0) lines.Add(new DocumentLine { Item = null, Qty = 1, Price = labor, VatRate = laborVat, TaxIncluded = laborIncluded });
+        if (lines.Count == 0) throw new ArgumentException("Teklife en az bir satır veya işçilik ekleyin.");
+        var q = new ServiceQuote { Id = "TKL-" + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpperInvariant(), Version = c.Quotes.Count + 1, Lines = lines, CreatedUtc = UtcNow() };
+        c.Quotes.Add(q); ServiceEventOf(c, "Teklif", "Onay bekliyor", "Teklif sürüm " + q.Version + ": " + lines.Sum(x => x.Total).ToString("N2") + " TL", null);
+        card.Status = c.Status = "Onay bekliyor"; return q;
+    }
+    /// <summary>Records the customer's approval of the latest quote, with who approved it and through which channel.</summary>
+    public void RecordServiceQuoteApproval(string id, string channel, string customer, string note)
+    {
+        var card = ServiceCardOf(id); Open(card); var c = CaseOf(id); var q = c.Quotes.LastOrDefault();
+        if (q == null) throw new InvalidOperationException("Önce teklif oluşturun.");
+        if (q.Approved) throw new InvalidOperationException("Son teklif zaten onaylanmış.");
+        if (string.IsNullOrWhiteSpace(channel)) throw new ArgumentException("Onay kanalını seçin.");
+        customer = Text(customer, 120, "Müşteri adı"); if (customer.Length == 0) throw new ArgumentException("Onay veren müşteri adını yazın.");
+        q.Approved = true; q.ApprovedUtc = UtcNow(); q.CustomerName = customer; q.Channel = channel; q.Note = Text(note, 500, "Açıklama");
+        ServiceEventOf(c, "Onay", "Onarımda", "Teklif sürüm " + q.Version + " onaylandı: " + customer + " / " + channel, null);
+        card.Status = c.Status = "Onarımda";
+    }
+    /// <summary>
+    /// Turns the approved quote into a sales document: parts leave the depot (with their serial/lot), the labour line is booked as
+    /// service income; all against the customer. One document per approved quote.
+    /// </summary>
+    public void CreateServiceBill(string id, string number, string depot)
+    {
+        var card = ServiceCardOf(id); var c = CaseOf(id); var q = c.Quotes.LastOrDefault(x => x.Approved);
+        if (q == null) throw new InvalidOperationException("Belge için müşterinin onayladığı teklif gerekli.");
+        if (Entries.Any(x => !x.Cancelled && x.ServiceQuoteId == q.Id)) throw new InvalidOperationException("Bu teklifin belgesi zaten oluşturulmuş.");
+        if (string.IsNullOrEmpty(card.Party)) throw new InvalidOperationException("Servis kaydında müşteri yok.");
+        number = Clean(number); if (number.Length == 0) throw new ArgumentException("Belge numarası gerekli.");
+        if (q.Lines.Any(l => l.Item != null && !Item(l.Item).ServiceOnly) && !IsDepot(depot)) throw new ArgumentException("Parça çıkış deposunu seçin.");
+        RequireOpenPeriod(DateTime.Now);
+        string group = Guid.NewGuid().ToString("N"); var posted = new List<Entry>();
+        try
+        {
+            foreach (var l in q.Lines)
+            {
+                if (l.Item != null) posted.Add(Post(new Entry { Id = Guid.NewGuid().ToString("N"), Group = group, Type = "Satış", Date = DateTime.Now, Party = card.Party, Item = l.Item, Qty = l.Qty, Price = l.Price, Discount = l.Discount, VatRate = l.VatRate, TaxIncluded = l.TaxIncluded, From = depot, Tracking = l.Tracking, DocumentNo = number, ServiceId = id, ServiceQuoteId = q.Id, Note = "Servis " + id }));
+                else { var t = l.Tax; posted.Add(Post(new Entry { Id = Guid.NewGuid().ToString("N"), Group = group, Type = "Gelir", Date = DateTime.Now, Party = card.Party, Amount = t.Net + t.Vat, NetAmount = t.Net, VatAmount = t.Vat, VatRate = l.VatRate, TaxIncluded = l.TaxIncluded, Debit = Receivables, Credit = SalesAccount, DocumentNo = number, ServiceId = id, ServiceQuoteId = q.Id, Note = "Servis işçiliği " + id })); }
+            }
+        }
+        catch { foreach (var e in posted) Entries.Remove(e); throw; }
+        ServiceEventOf(c, "Belge", card.Status, "Satış belgesi " + number, null);
+    }
+    /// <summary>Delivers the device: who took it and the warranty recorded. With a balance still open on its documents it needs the user's consent.</summary>
+    public void DeliverService(string id, string recipient, int warrantyMonths, bool acceptOpenBalance)
+    {
+        var card = ServiceCardOf(id); Open(card); var c = CaseOf(id);
+        recipient = Text(recipient, 120, "Teslim alan"); if (recipient.Length == 0) throw new ArgumentException("Teslim alan kişinin adını yazın.");
+        if (warrantyMonths < 0 || warrantyMonths > 36) throw new ArgumentException("Garanti 0–36 ay olabilir.");
+        decimal open = Entries.Where(x => x.ServiceId == id && !x.Cancelled && x.Type == "Satış").Select(DocumentKey).Distinct().Sum(k => DocumentBalance(k));
+        if (open > 0 && !acceptOpenBalance) throw new InvalidOperationException("Serviste " + open.ToString("N2") + " TL açık borç var. Tahsil edin veya açık borçla teslimi onaylayın.");
+        c.DeliveredTo = recipient; c.DeliveredUtc = UtcNow(); c.WarrantyMonths = warrantyMonths;
+        ServiceEventOf(c, "Teslim", "Teslim edildi", "Teslim alan: " + recipient + (warrantyMonths > 0 ? " / " + warrantyMonths + " ay garanti" : "") + (open > 0 ? " / açık borç " + open.ToString("N2") + " TL" : ""), null);
+        card.Status = c.Status = "Teslim edildi";
+    }
+    /// <summary>Adds a device photo (JPEG as Base64); at most 20 photos of up to 2 MB each.</summary>
+    public void AddServicePhoto(string id, string base64)
+    {
+        ServiceCardOf(id); var c = CaseOf(id);
+        if (string.IsNullOrEmpty(base64)) throw new ArgumentException("Fotoğraf boş.");
+        byte[] bytes; try { bytes = Convert.FromBase64String(base64); } catch (FormatException) { throw new ArgumentException("Fotoğraf verisi okunamadı."); }
+        if (bytes.Length > 2000000) throw new ArgumentException("Fotoğraf en fazla 2 MB olmalı.");
+        if (c.Photos.Count >= 20) throw new InvalidOperationException("Bir servise en çok 20 fotoğraf eklenebilir.");
+        c.Photos.Add(new ServicePhoto { Utc = UtcNow(), Base64 = base64 }); ServiceEventOf(c, "Fotoğraf", c.Status, "Fotoğraf eklendi", null);
+    }
+    /// <summary>Accepts a delivered device again as a new service card that points back to the earlier one.</summary>
+    public ServiceCard ReopenService(string id, string fault)
+    {
+        var old = ServiceCardOf(id); if (old.Status != "Teslim edildi") throw new InvalidOperationException("Yalnız teslim edilmiş servis tekrar kabul edilir.");
+        fault = Text(fault, 1000, "Arıza"); if (fault.Length == 0) throw new ArgumentException("Tekrar kabul için arızayı yazın.");
+        var card = new ServiceCard { Id = "SRV-" + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpperInvariant(), Party = old.Party, Device = old.Device, Serial = old.Serial, Brand = old.Brand, Model = old.Model, Accessories = old.Accessories, BodyCondition = old.BodyCondition, Technician = old.Technician, Fault = fault, Status = "Kabul edildi", ParentService = old.Id, Date = DateTime.Now };
+        Services.Add(card); var c = new ServiceCase { Id = card.Id, CardId = card.Id, Technician = card.Technician };
+        ServiceCases.Add(c); ServiceEventOf(c, "Tekrar kabul", "Kabul edildi", "Önceki servis: " + old.Id + " / " + fault, null);
+        return card;
+    }
 }

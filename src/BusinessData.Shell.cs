@@ -9,7 +9,7 @@ using SysaNix;
 /// <summary>A branch of the business; each depot belongs to one.</summary>
 public class BranchCard { public string Id, Name; public override string ToString() { return Id + " | " + Name; } }
 /// <summary>One recorded change of a card value: Op "sales" is a sale price change of an item.</summary>
-public class ChangeAudit { public string Op, ItemId = "", ItemName = "", User = "", Old, New, Note; public DateTime Date; }
+public class ChangeAudit { public string Op, ItemId = "", ItemName = "", User = "", Old, New, Note, Evidence, Branch; public DateTime Date; }
 /// <summary>One line of the commercial history report.</summary>
 public class HistoryRow { public DateTime Date; public string Type, Note; public decimal Quantity, Amount; }
 /// <summary>The moving average cost of each item on a day; IncompleteItems counts items whose stock ran out of known cost.</summary>
@@ -40,6 +40,34 @@ public partial class BusinessData
     [JsonIgnore, ScriptIgnore] public string[] FinanceKinds { get { return new[] { "Kasa", "Banka", "POS" }; } }
     /// <summary>The period locks still standing: a closed month takes no new plan.</summary>
     [JsonIgnore, ScriptIgnore] public List<PeriodLockEvent> Exports { get { var through = LockedThrough(); return PeriodLocks.Where(x => x.Action == "Kilitlendi" && through.HasValue && x.Through.Date <= through.Value).ToList(); } }
+
+    // ---- definitions: branches, depots and finance cards ----
+    static string DefinitionText(string value, string what, int max)
+    {
+        value = (value ?? "").Trim();
+        if (value.Length == 0 || value.Length > max || value.Contains("|")) throw new ArgumentException(what + " boş olamaz, en çok " + max + " karakter olur ve | içeremez.");
+        return value;
+    }
+    public void AddBranch(string id, string name)
+    {
+        id = DefinitionText(id, "Şube kodu", 40); name = DefinitionText(name, "Şube adı", 120);
+        if (Branches.Any(x => string.Equals(x.Id, id, StringComparison.OrdinalIgnoreCase))) throw new ArgumentException("Bu şube kodu zaten var: " + id);
+        Branches.Add(new BranchCard { Id = id, Name = name });
+    }
+    public void AddWarehouse(string id, string name, string branch)
+    {
+        id = DefinitionText(id, "Depo kodu", 40); name = DefinitionText(name, "Depo adı", 120);
+        if (Warehouses.Any(x => string.Equals(x.Id, id, StringComparison.OrdinalIgnoreCase))) throw new ArgumentException("Bu depo kodu zaten var: " + id);
+        if (!Branches.Any(x => x.Id == branch)) throw new ArgumentException("Depo için şube seçin.");
+        Warehouses.Add(new WarehouseCard { Id = id, Name = name, Branch = branch });
+    }
+    public void AddFinance(string id, string name, string kind, string detail)
+    {
+        id = DefinitionText(id, "Hesap kodu", 40); name = DefinitionText(name, "Hesap adı", 120);
+        if (!FinanceKinds.Contains(kind)) throw new ArgumentException("Hesap türü Kasa, Banka veya POS olmalı.");
+        if (FinanceCards.Any(x => string.Equals(x.Id, id, StringComparison.OrdinalIgnoreCase)) || Chart.Any(x => string.Equals(x.Id, id, StringComparison.OrdinalIgnoreCase))) throw new ArgumentException("Bu hesap kodu zaten var: " + id);
+        FinanceCards.Add(new FinanceCard { Id = id, Name = name, Kind = kind, Detail = (detail ?? "").Trim() });
+    }
 
     // ---- names and codes ----
     public string ItemName(string id) { var x = Items.FirstOrDefault(i => i.Id == id); return x == null ? (id ?? "") : x.Name; }
@@ -164,9 +192,10 @@ public partial class BusinessData
     }
 
     // ---- change histories ----
-    public void RecordChange(string op, string name, string old, string now, DateTime when, string user, string note)
+    /// <summary>Records a card change with why it was made, what proves it and the branch it concerns.</summary>
+    public void RecordChange(string op, string name, string old, string now, DateTime when, string user, string note, string evidence, string branch)
     {
-        Audits.Add(new ChangeAudit { Op = op, ItemName = name ?? "", Old = old, New = now, Date = when, User = user ?? "", Note = note });
+        Audits.Add(new ChangeAudit { Op = op, ItemName = name ?? "", Old = old, New = now, Date = when, User = user ?? "", Note = note, Evidence = evidence, Branch = branch });
     }
     /// <summary>The price and audit histories only grow: a commit may add to them, never change or drop what was there.</summary>
     public static void ValidatePriceHistory(BusinessData before, BusinessData after)
@@ -218,5 +247,153 @@ public partial class BusinessData
         }
         foreach (var old in before.VatCategoryDefaults.Where(o => !after.VatCategoryDefaults.Any(x => x.Category == o.Category)))
             add("Kategori KDV", old.Category, old.Rate.ToString("0.##", c), "");
+    }
+
+    // ---- barcodes, campaigns, register sales, material requests ----
+    /// <summary>The item and quantity of a scanned code (an unknown code throws).</summary>
+    public void FindItemByBarcode(string code, out ScannedItem decoded) { decoded = DecodeBarcode(code); }
+
+    /// <summary>Sets or (price null) removes the dated campaign of one item; the campaign rules of the market pages apply.</summary>
+    public void SetItemCampaign(string id, DateTime from, DateTime through, decimal? price)
+    {
+        var item = Items.FirstOrDefault(x => x.Id == id);
+        if (item == null) throw new ArgumentException("Ürün kartı bulunamadı: " + id);
+        var old = item.Campaign;
+        item.Campaign = price.HasValue ? new ProductCampaign { From = BusinessDay(from), Through = BusinessDay(through), Price = price.Value } : null;
+        try { ValidateMarketManagement(); } catch { item.Campaign = old; throw; }
+    }
+
+    [JsonIgnore, ScriptIgnore] MultiCampaignDraft pendingCampaigns;
+    [JsonIgnore, ScriptIgnore] decimal pendingCampaignRatio;
+    [JsonIgnore, ScriptIgnore] DateTime pendingCampaignFrom, pendingCampaignThrough;
+    /// <summary>
+    /// Previews one campaign for each chosen item: its price times the ratio, in kuruş. An item whose
+    /// campaign price would not be below its normal price is left out (Capped); Praised counts prices
+    /// that rounding raised; CombinedCancellations the items whose current campaign it replaces.
+    /// </summary>
+    public MultiCampaignDraft BulkCampaignDraft(IEnumerable<string> ids, decimal ratio, DateTime from, DateTime through)
+    {
+        if (ratio <= 0 || ratio >= 1) throw new ArgumentException("İndirim yüzdesi 0 ile 100 arasında olmalı.");
+        if (BusinessDay(from) > BusinessDay(through)) throw new ArgumentException("Kampanya bitişi başlangıçtan önce olamaz.");
+        var campaigns = new List<ItemCampaign>(); int capped = 0, replaced = 0, raised = 0;
+        foreach (var id in ids.Distinct())
+        {
+            var item = Items.FirstOrDefault(x => x.Id == id);
+            if (item == null) throw new ArgumentException("Ürün kartı bulunamadı: " + id);
+            decimal exact = item.Price * ratio, price = Math.Round(exact, 2, MidpointRounding.AwayFromZero);
+            if (price <= 0 || price >= item.Price) { capped++; continue; }
+            if (price > exact) raised++;
+            if (item.Campaign != null) replaced++;
+            campaigns.Add(new ItemCampaign { Item = item.Id, From = BusinessDay(from), Through = BusinessDay(through), Price = price });
+        }
+        var draft = new MultiCampaignDraft(campaigns, capped, replaced, ItemFingerprint()) { Praised = raised };
+        pendingCampaigns = draft; pendingCampaignRatio = ratio; pendingCampaignFrom = BusinessDay(from); pendingCampaignThrough = BusinessDay(through);
+        return draft;
+    }
+    /// <summary>What a bulk campaign changed: each item's price in force before (its old campaign price, else its price) and its new campaign price.</summary>
+    public sealed class BulkCampaignResult { public Dictionary<string, CampaignChange> ItemChanges = new Dictionary<string, CampaignChange>(); public int Praised, Capped, CombinedCancellations; }
+    public sealed class CampaignChange { public decimal OldPrice, NewPrice; }
+    /// <summary>Saves the previewed campaigns, only for the same discount and days and while the items are as previewed.</summary>
+    public BulkCampaignResult BulkItemCampaigns(decimal discountPercent, DateTime from, DateTime through)
+    {
+        var draft = pendingCampaigns;
+        decimal ratio = decimal.Round(Math.Max(0, 100 - discountPercent) / 100m, 4, MidpointRounding.AwayFromZero);
+        if (draft == null || ratio != pendingCampaignRatio || BusinessDay(from) != pendingCampaignFrom || BusinessDay(through) != pendingCampaignThrough)
+            throw new InvalidOperationException("Önizleme ile kaydedilecek kampanya aynı değil. Kampanyaları yeniden önizleyin.");
+        if (draft.Fingerprint != ItemFingerprint()) throw new InvalidOperationException("Önizlemeden sonra ürünler değişti. Kampanyaları yeniden önizleyin.");
+        var before = Items.ToDictionary(x => x.Id, x => x.Campaign);
+        try
+        {
+            foreach (var c in draft.Campaigns) Items.Single(x => x.Id == c.Item).Campaign = new ProductCampaign { From = c.From, Through = c.Through, Price = c.Price };
+            ValidateMarketManagement();
+        }
+        catch { foreach (var i in Items) if (before.ContainsKey(i.Id)) i.Campaign = before[i.Id]; throw; }
+        pendingCampaigns = null;
+        var result = new BulkCampaignResult { Praised = draft.Praised, Capped = draft.Capped, CombinedCancellations = draft.CombinedCancellations };
+        foreach (var c in draft.Campaigns) result.ItemChanges[c.Item] = new CampaignChange { OldPrice = before[c.Item] != null ? before[c.Item].Price : Items.Single(x => x.Id == c.Item).Price, NewPrice = c.Price };
+        return result;
+    }
+
+    /// <summary>
+    /// A sale of a register (machine) with its reference: one sale entry a line, then the cash taken
+    /// into the default cash box. The same reference is never recorded twice.
+    /// </summary>
+    public void AddSaleFromMachine(string reference, string machine, DateTime date, string customer, string payment, decimal paid, decimal qty, SaleLine[] lines)
+    {
+        if (string.IsNullOrWhiteSpace(reference)) throw new ArgumentException("Satış referansı gerekli.");
+        if (Entries.Any(e => e.Group == reference)) throw new InvalidOperationException("Bu satış zaten kaydedildi.");
+        if (lines == null || lines.Length == 0) throw new ArgumentException("Sepet boş.");
+        if (lines.Sum(l => l.Quantity) != qty) throw new ArgumentException("Satır miktarları satış toplamıyla uyuşmuyor.");
+        string party = customer == "NAKIT" || string.IsNullOrWhiteSpace(customer) ? RetailParty : customer;
+        string snapshot = WireJson.Encode(Entries);
+        try
+        {
+            foreach (var l in lines)
+            {
+                var item = Items.FirstOrDefault(i => i.Id == l.ItemId);
+                if (item == null) throw new ArgumentException("Ürün kartı bulunamadı: " + l.ItemId);
+                Post(new Entry { Group = reference, DocumentNo = reference, Date = date, Type = "Satış", Party = party, Item = item.Id, Qty = l.Quantity, Price = l.Price, VatRate = item.VatRate, TaxIncluded = item.TaxIncluded, From = l.Warehouse, Tracking = l.Trace, Note = "Kasa: " + machine + " · " + payment });
+            }
+            if (paid > 0)
+            {
+                var box = FinanceCards.FirstOrDefault(f => f.Id == DefaultCash && f.Kind == "Kasa") ?? FinanceCards.FirstOrDefault(f => f.Kind == "Kasa");
+                if (box == null) throw new InvalidOperationException("Nakit için kasa hesabı tanımlayın.");
+                Post(new Entry { Group = reference, Date = date, Type = "Tahsilat", Party = party, Amount = paid, FinanceAccount = box.Id, Note = "Kasa: " + machine + " · " + payment });
+            }
+        }
+        catch { Entries = WireJson.Decode<List<Entry>>(snapshot); throw; }
+    }
+
+    /// <summary>A draft purchase request (Alış / Talep) of what the job's multi-level plan says to buy; the plan must be the one shown.</summary>
+    public TradePlan CreateMaterialPurchaseRequest(string job, string supplier, string number, string fingerprint)
+    {
+        var plan = MultiLevelPlan(job);
+        if (plan.Fingerprint != fingerprint) throw new InvalidOperationException("İhtiyaç planı değişmiş. Planı yeniden açıp kontrol edin.");
+        if (string.IsNullOrWhiteSpace(supplier) || !Parties.Any(p => p.Id == supplier)) throw new ArgumentException("Tedarikçi seçin.");
+        number = (number ?? "").Trim();
+        if (number.Length == 0) throw new ArgumentException("Talep numarası gerekli.");
+        if (Plans.Any(p => p.Number == number)) throw new ArgumentException("Bu talep numarası zaten kullanılıyor: " + number);
+        var lines = plan.Rows.Where(r => r.Purchase > 0).GroupBy(r => r.Item).Select(g =>
+        {
+            var item = Items.FirstOrDefault(i => i.Id == g.Key);
+            return new TradePlanLine { Id = Guid.NewGuid().ToString("N"), Item = g.Key, Unit = g.First().Unit ?? (item == null ? "Adet" : item.Unit), Qty = g.Sum(x => x.Purchase), Price = item == null ? 0 : item.PurchasePrice, VatRate = item == null ? 0 : item.PurchaseVatRate, TaxIncluded = item != null && item.PurchaseTaxIncluded };
+        }).ToList();
+        if (lines.Count == 0) throw new InvalidOperationException("Satın alınacak eksik malzeme yok.");
+        var now = UtcNow();
+        var request = new TradePlan { Id = Guid.NewGuid().ToString("N"), Number = number, Kind = "Alış", Stage = "Talep", Party = supplier, Date = DateTime.Today, CreatedUtc = now, LastUtc = now, Note = "Üretim " + job + " ihtiyaç planı", Lines = lines };
+        Plans.Add(request);
+        return request;
+    }
+
+    // ---- e-documents: who may change them, and what a commit stamps ----
+    /// <summary>
+    /// E-documents are the manager's and accounting's: their history only grows, no document goes
+    /// away, a withdrawn one stays as it is and a ready one keeps its content.
+    /// </summary>
+    public static void ValidateEDocumentChange(BusinessData before, BusinessData after, string role)
+    {
+        bool changed = WireJson.Encode(before.EDocuments) != WireJson.Encode(after.EDocuments) || WireJson.Encode(before.EDocumentHistory) != WireJson.Encode(after.EDocumentHistory) || WireJson.Encode(before.EDocumentSettings) != WireJson.Encode(after.EDocumentSettings);
+        if (!changed) return;
+        if (role != "Yönetici" && role != "Muhasebe") throw new UnauthorizedAccessException("E-belge kayıtlarını yalnız yönetici veya muhasebe değiştirebilir.");
+        if (after.EDocumentHistory.Count < before.EDocumentHistory.Count || WireJson.Encode(before.EDocumentHistory) != WireJson.Encode(after.EDocumentHistory.Take(before.EDocumentHistory.Count).ToList()))
+            throw new InvalidOperationException("E-belge geçmişi değiştirilemez veya silinemez.");
+        foreach (var old in before.EDocuments)
+        {
+            var now = after.EDocuments.FirstOrDefault(x => x.Id == old.Id);
+            if (now == null) throw new InvalidOperationException("E-belge kaydı silinemez: " + old.Id);
+            if (old.State == "Vazgeçildi" && WireJson.Encode(old) != WireJson.Encode(now)) throw new InvalidOperationException("Vazgeçilen e-belge değiştirilemez: " + old.Id);
+            if (old.State == "Hazır" && now.State == "Hazır" && (old.Snapshot != now.Snapshot || old.Kind != now.Kind || old.Source != now.Source)) throw new InvalidOperationException("Hazır e-belgenin içeriği değiştirilemez: " + old.Id);
+        }
+    }
+    /// <summary>Stamps the time a document became ready and records each state change with who made it.</summary>
+    public static void StampEDocuments(BusinessData before, BusinessData after, string actor)
+    {
+        foreach (var doc in after.EDocuments)
+        {
+            var old = before.EDocuments.FirstOrDefault(x => x.Id == doc.Id);
+            if (old == null || old.State == doc.State) continue;
+            if (doc.State == "Hazır") doc.ReadyUtc = UtcNow();
+            after.EDocumentHistory.Add(new EDocumentEvent { Id = Guid.NewGuid().ToString("N"), Document = doc.Id, Action = "Durum: " + old.State + " → " + doc.State, Actor = actor, Utc = UtcNow() });
+        }
     }
 }

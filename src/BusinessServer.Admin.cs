@@ -61,7 +61,7 @@ public partial class BusinessServer
         switch (q.Op)
         {
             // Ops that compute on the server's data, refused where the client's pages refuse them.
-            case "list": RequireLicense(c); RequireRole(c, Readers); answer = Ok(r => r.Snapshot = Snapshot(c.Tenant)); return true;
+            case "list": RequireLicense(c); RequireRole(c, "Yönetici", "Muhasebe"); answer = Ok(r => r.Export = WireJson.Encode(List(data, q))); return true;
             case "document-list": RequireLicense(c); RequireRole(c, Readers); answer = Ok(r => r.Documents = data.FindDocumentHistory(q.Term ?? "", q.FromDate ?? DateTime.MinValue, q.ToDate ?? DateTime.MaxValue, q.IncludeCancelled).Take(750).ToList()); return true;
             case "document-history": RequireLicense(c); RequireRole(c, Readers); answer = Ok(r => r.History = data.GetDocumentHistory(q.HistoryKey)); return true;
             case "production-plan": RequireLicense(c); RequireRole(c, Readers); answer = Ok(r => r.MaterialPlanning = data.MultiLevelPlan(q.ProductionJobKey)); return true;
@@ -108,8 +108,26 @@ public partial class BusinessServer
             case "portal-create":
             case "portal-update":
             case "portal-revoke": c.RequireAdmin(); RequireLicense(c); answer = PortalLink(c); return true;
+            case "ubl-reserve-number": c.RequireAdmin(); RequireLicense(c); answer = ReserveUblNumber(c); return true;
+            // E-documents: this server has no adapter of an official provider, so nothing is sent.
+            case "edoc-info": c.RequireAdmin(); answer = Ok(r => r.DeliveryInfo = new EDeliveryServiceInfo { Note = "\n\nBu sunucuda resmî e-belge sağlayıcı adaptörü yok; gerçek gönderim kapalı." }); return true;
         }
+        if (q.Op.StartsWith("edoc-", StringComparison.Ordinal)) { c.RequireAdmin(); answer = Fail("EDOC_PROVIDER", "Bu sunucuda yapılandırılmış e-belge sağlayıcısı yok; resmî gönderim yapılmaz."); return true; }
         return false;
+    }
+    /// <summary>
+    /// The rows of a listing as the annual review reads them (JSON in Export): "varlik" the fixed
+    /// assets acquired by the period's end, "alacak" what each party owes the business.
+    /// </summary>
+    static List<Dictionary<string, object>> List(BusinessData data, ApiRequest q)
+    {
+        DateTime until;
+        if (q.Items == null || !DateTime.TryParseExact(q.Items.To, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out until)) until = DateTime.MaxValue.Date;
+        if (q.Module == "varlik")
+            return data.Assets.Where(a => BusinessData.BusinessDay(a.Acquired) <= until).Select(a => new Dictionary<string, object> { { "Id", a.Id }, { "Kod", a.Id }, { "Amac", a.Name }, { "BirimSinif", "Adet" }, { "Miktar", 1m }, { "FaydalıOmur", (decimal)a.Months }, { "Maliyet", a.Cost }, { "Iptal", a.Cancelled } }).ToList();
+        if (q.Module == "alacak")
+            return data.Parties.Select(p => new { p, owed = data.Balance(p.Id) }).Where(x => x.owed > 0).Select(x => new Dictionary<string, object> { { "Id", x.p.Id }, { "Cari", x.p.Name }, { "Sinif", q.ReceivableClass ?? ReceivableClass.Commercial.ToString() }, { "Tutar", x.owed }, { "Iptal", false } }).ToList();
+        throw new ArgumentException("Tanınmayan liste: " + q.Module);
     }
     static void RequireRole(ServerCall c, params string[] roles)
     {
@@ -120,6 +138,28 @@ public partial class BusinessServer
     {
         if (!c.User.Verify(password)) { CountFailure(c.Tenant, c.User, c.Request.Op + ": hatalı parola"); throw new UnauthorizedAccessException("Yönetici parolası hatalı."); }
         if (c.User.MfaSecret != null && !CheckSecondFactor(c.User, code)) { CountFailure(c.Tenant, c.User, c.Request.Op + ": hatalı doğrulama kodu"); throw new UnauthorizedAccessException("İki aşamalı doğrulama kodu hatalı veya kullanılmış."); }
+    }
+
+    /// <summary>
+    /// The next e-document number of a series in a year (series + year + nine digits), kept on the
+    /// server so two terminals never give the same number; a draft asking again keeps its number.
+    /// </summary>
+    ApiResponse ReserveUblNumber(ServerCall c)
+    {
+        var q = c.Request; string series = (q.Series ?? "").Trim().ToUpperInvariant();
+        if (!System.Text.RegularExpressions.Regex.IsMatch(series, "^[A-Z0-9]{3}$")) throw new ArgumentException("Seri 3 harf veya rakam olmalı.");
+        if (q.Year < 2010 || q.Year > 2100) throw new ArgumentException("Yıl geçersiz.");
+        if (string.IsNullOrEmpty(q.DraftId) || !c.Tenant.Data.EDocuments.Any(d => d.Id == q.DraftId)) throw new ArgumentException("E-belge taslağı bulunamadı.");
+        string draftKey = c.Tenant.Id + "|" + q.DraftId, counterKey = c.Tenant.Id + "|" + series + "|" + q.Year, number;
+        if (!state.UblReserved.TryGetValue(draftKey, out number) || !number.StartsWith(series + q.Year, StringComparison.Ordinal))
+        {
+            long next; state.UblCounters.TryGetValue(counterKey, out next); next++;
+            if (next > 999999999) throw new InvalidOperationException("Bu seride yıl için numara kalmadı.");
+            state.UblCounters[counterKey] = next; number = series + q.Year + next.ToString("D9");
+            state.UblReserved[draftKey] = number;
+            AddAudit(c, "ubl-reserve-number", q.DraftId + " / " + number); Save();
+        }
+        return Ok(r => r.Code = number);
     }
 
     // ----- offline sales: applied once by their own id -----
@@ -208,15 +248,16 @@ public partial class BusinessServer
     /// <summary>The key is shown only to an administrator who proves the password (and code), or a current two-step code.</summary>
     ApiResponse AutoBackupInfo(ServerCall c)
     {
-        var q = c.Request; bool proven = false;
+        var q = c.Request; bool proven = false, usedRecovery = false;
         if (q.AdminPassword != null) { RequireProof(c, q.AdminPassword, q.VerificationCode ?? q.MfaCode); proven = true; }
         else if (q.VerificationCode != null)
         {
             if (c.User.MfaSecret == null) throw new UnauthorizedAccessException("Yönetici parolası gerekli: bu hesapta iki aşamalı doğrulama kapalı.");
-            if (!CheckSecondFactor(c.User, q.VerificationCode)) { CountFailure(c.Tenant, c.User, "auto-backup-info: hatalı kod"); throw new UnauthorizedAccessException("Doğrulama kodu hatalı veya kullanılmış."); }
+            if (!CheckSecondFactor(c.User, q.VerificationCode, out usedRecovery)) { CountFailure(c.Tenant, c.User, "auto-backup-info: hatalı kod"); throw new UnauthorizedAccessException("Doğrulama kodu hatalı veya kullanılmış."); }
             proven = true; Save();
         }
-        return Ok(r => r.BackupInfo = AutoInfo(proven));
+        // A used recovery code is gone: the client tells the user to set up new codes.
+        return Ok(r => { r.BackupInfo = AutoInfo(proven); r.ProtectionCodeNew = usedRecovery; });
     }
     ApiResponse AutoBackupKey(ServerCall c)
     {

@@ -51,6 +51,8 @@ public partial class BusinessServer : IDisposable
     public void Start()
     {
         listener = new TcpListener(config.Network ? IPAddress.Any : IPAddress.Loopback, config.Port);
+        // On Unix a restart must not wait for the closed connections of the last run to time out.
+        if (Environment.OSVersion.Platform == PlatformID.Unix) listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         listener.Start();
         acceptor = new Thread(AcceptLoop) { IsBackground = true, Name = "SysaNix sunucu" };
         acceptor.Start();
@@ -271,7 +273,8 @@ public partial class BusinessServer : IDisposable
         var q = c.Request; string name = (q.Name ?? "").Trim();
         if (name.Length == 0 || name.Length > 60) throw new ArgumentException("Kullanıcı adı 1–60 karakter olmalı.");
         if (TenantUsers(c.Tenant).Any(u => string.Equals(u.Name, name, StringComparison.OrdinalIgnoreCase))) throw new ArgumentException("Bu kullanıcı adı zaten var.");
-        var user = new ServerUser { Id = Guid.NewGuid().ToString("N").Substring(0, 12), Tenant = c.Tenant.Id, Name = name, Role = CheckRole(q.Kind), Active = q.Active, AccessUntilUtc = q.ExpiresUtc };
+        if (q.Active) RequireUserRight(c.Tenant);
+        var user = new ServerUser { Id = Guid.NewGuid().ToString("N").Substring(0, 12), Tenant = c.Tenant.Id, Name = name, Role = CheckRole(q.Kind), Active = q.Active, AccessUntilUtc = Utc(q.ExpiresUtc) };
         user.SetPassword(q.Pin ?? q.Password);
         state.Users.Add(user);
         AddAudit(c, "user-create", user.Name + " / " + user.Role); Save();
@@ -285,15 +288,22 @@ public partial class BusinessServer : IDisposable
         string name = (q.Name ?? "").Trim(), role = CheckRole(q.Kind);
         if (name.Length == 0 || name.Length > 60) throw new ArgumentException("Kullanıcı adı 1–60 karakter olmalı.");
         if (TenantUsers(c.Tenant).Any(u => u != user && string.Equals(u.Name, name, StringComparison.OrdinalIgnoreCase))) throw new ArgumentException("Bu kullanıcı adı zaten var.");
-        bool staysAdmin = role == "Yönetici" && q.Active && (!q.ExpiresUtc.HasValue || q.ExpiresUtc > DateTime.UtcNow);
+        bool staysAdmin = role == "Yönetici" && q.Active && (!q.ExpiresUtc.HasValue || Utc(q.ExpiresUtc) > DateTime.UtcNow);
         if (!staysAdmin && !TenantUsers(c.Tenant).Any(u => u != user && u.Role == "Yönetici" && u.Active && AccessProblem(c.Tenant, u) == null))
             throw new InvalidOperationException("İşletmede en az bir etkin yönetici kalmalı.");
+        if (q.Active && !user.Active) RequireUserRight(c.Tenant);
         bool revoke = !q.Active || role != user.Role || !string.IsNullOrEmpty(q.Pin);
-        user.Name = name; user.Role = role; user.Active = q.Active; user.AccessUntilUtc = q.ExpiresUtc;
+        user.Name = name; user.Role = role; user.Active = q.Active; user.AccessUntilUtc = Utc(q.ExpiresUtc);
         if (!string.IsNullOrEmpty(q.Pin)) user.SetPassword(q.Pin);
         if (revoke) { user.Version++; EndSessions(user, null); }
         AddAudit(c, "user-update", user.Name + " / " + user.Role + (user.Active ? "" : " / kapalı")); Save();
         return Ok(r => r.Notify = "Kullanıcı güncellendi: " + user.Name);
+    }
+    /// <summary>Refuses one more active user where the licence allows no more.</summary>
+    void RequireUserRight(TenantRecord tenant)
+    {
+        var license = License(tenant);
+        if (license.MaxActiveUsers > 0 && TenantUsers(tenant).Count(u => u.Active) >= license.MaxActiveUsers) throw new InvalidOperationException("Lisanstaki etkin kullanıcı hakkı dolu (" + license.MaxActiveUsers + ").");
     }
     ApiResponse ChangePassword(ServerCall c)
     {
@@ -308,8 +318,11 @@ public partial class BusinessServer : IDisposable
 
     // ----- two-step verification -----
 
-    bool CheckSecondFactor(ServerUser user, string code)
+    bool CheckSecondFactor(ServerUser user, string code) { bool recovery; return CheckSecondFactor(user, code, out recovery); }
+    /// <summary>A current code of the authenticator, or one of the one-time recovery codes (then used up: recovery is true).</summary>
+    bool CheckSecondFactor(ServerUser user, string code, out bool usedRecovery)
     {
+        usedRecovery = false;
         code = (code ?? "").Trim().Replace(" ", "");
         string recovery = code.Replace("-", "").ToUpperInvariant();
         if (user.MfaSecret != null)
@@ -317,7 +330,7 @@ public partial class BusinessServer : IDisposable
             var step = Totp.Verify(Convert.FromBase64String(user.MfaSecret), code, DateTime.UtcNow, user.MfaLastCounter);
             if (step.HasValue) { user.MfaLastCounter = step.Value; return true; }
         }
-        if (user.RecoveryHashes.Remove(WireJson.Hash(recovery))) return true;
+        if (user.RecoveryHashes.Remove(WireJson.Hash(recovery))) { usedRecovery = true; return true; }
         return false;
     }
     ApiResponse MfaStart(ServerCall c)
@@ -372,7 +385,7 @@ public partial class BusinessServer : IDisposable
 
     ServerSnapshot Snapshot(TenantRecord tenant)
     {
-        return new ServerSnapshot { Revision = tenant.Revision, Data = WireJson.Clone(tenant.Data), ProfileFingerprint = Fingerprint, PreparationSchema = 1, EDocuments = tenant.Data.EDocuments };
+        return new ServerSnapshot { Revision = tenant.Revision, Data = WireJson.Clone(tenant.Data), ProfileFingerprint = Fingerprint, PreparationSchema = 1, EDocuments = tenant.Data.EDocuments, EDeliveries = new EDeliveryRecord[0] };
     }
     /// <summary>
     /// Keeps a whole new data for the tenant: checked with ValidateChange for the caller's role,
@@ -434,6 +447,7 @@ public partial class BusinessServer : IDisposable
         if (state.Audit.Count > AuditKept) state.Audit.RemoveRange(0, state.Audit.Count - AuditKept);
     }
     void Save() { ArchiveCrypto.AtomicWrite(Path.Combine(Root, StateFile), Encoding.UTF8.GetBytes(WireJson.Encode(state))); }
+    static DateTime? Utc(DateTime? value) { return value.HasValue ? value.Value.ToUniversalTime() : (DateTime?)null; }
     static string Token() { return WireJson.Random().Replace('+', '-').Replace('/', '_').TrimEnd('='); }
     static ApiResponse Ok(Action<ApiResponse> fill = null) { var r = new ApiResponse { Ok = true }; if (fill != null) fill(r); return r; }
     static ApiResponse Fail(string code, string error) { return new ApiResponse { Ok = false, Code = code, Error = error }; }

@@ -6,7 +6,7 @@ using SysaNix;
 /// Runs the delivery of ready drafts through one provider: queue (one idempotency key per
 /// document), send, query an open or uncertain result, archive the accepted original. Every step is
 /// written to the store before and after the provider is called, so an interrupted send is queried,
-/// never sent twice.
+/// never sent twice. Each step answers a copy of the record as that step left it.
 /// </summary>
 public sealed class EDeliveryCoordinator
 {
@@ -29,11 +29,11 @@ public sealed class EDeliveryCoordinator
         if (draft == null || draft.State != "Hazır") throw EDeliveryServiceException.Of("Önce hazırlık merkezinden bir belgeyi Hazır olarak işaretleyin.");
         provider.ValidatePayload(draft.Kind, xml);
         var existing = store.Records.FirstOrDefault(x => x.DraftId == draft.Id && x.State != "Withdrawn" && x.State != "Rejected");
-        if (existing != null) return existing;
+        if (existing != null) return WireJson.Clone(existing);
         var r = new EDeliveryRecord { Id = Guid.NewGuid().ToString("N"), DraftId = draft.Id, Kind = draft.Kind, Provider = provider.Id, IdempotencyKey = Guid.NewGuid().ToString("N"), UnsignedHash = WireJson.Hash(xml), CreatedUtc = DateTime.UtcNow };
         store.SavePayload(r.Id, xml);
         store.Save(r);
-        return r;
+        return WireJson.Clone(r);
     }
 
     public EDeliveryRecord Send(string id)
@@ -51,7 +51,7 @@ public sealed class EDeliveryCoordinator
     public EDeliveryRecord Query(string id)
     {
         var r = store.Find(id);
-        if (!Open.Contains(r.State)) return r;
+        if (!Open.Contains(r.State)) return WireJson.Clone(r);
         return Apply(r, provider.Query(r.IdempotencyKey, r.RemoteId, store.Credential()));
     }
 
@@ -61,7 +61,7 @@ public sealed class EDeliveryCoordinator
         if (r.State != "Accepted") throw EDeliveryServiceException.Of("Yalnız kabul edilmiş belgenin özgün dosyası arşive alınır.");
         r.ArchiveHash = store.SaveArchive(r.Id, provider.DownloadOriginal(r.RemoteId, store.Credential()));
         store.Save(r);
-        return r;
+        return WireJson.Clone(r);
     }
 
     EDeliveryRecord Apply(EDeliveryRecord r, EDeliveryResult result)
@@ -69,6 +69,6 @@ public sealed class EDeliveryCoordinator
         r.State = result != null && Known.Contains(result.State) ? result.State : "Unknown";
         if (result != null) { if (!string.IsNullOrEmpty(result.RemoteId)) r.RemoteId = result.RemoteId; r.Message = result.Message; }
         store.Save(r);
-        return r;
+        return WireJson.Clone(r);
     }
 }

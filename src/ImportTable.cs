@@ -35,10 +35,11 @@ public class ImportTable
         using (var d = new OpenFileDialog { Filter = "CSV / metin|*.csv;*.txt" })
             return d.ShowDialog() == DialogResult.OK ? Read(d.FileName) : null;
     }
-    public static ImportTable Read(string path)
+    /// <summary>Reads the file; with a separator given, that one is used instead of the header's.</summary>
+    public static ImportTable Read(string path, char? separator = null)
     {
         if (new FileInfo(path).Length > 20L * 1024 * 1024) throw new InvalidDataException("Dosya 20 MB sınırını aşıyor.");
-        return Parse(Decode(File.ReadAllBytes(path)));
+        return Parse(Decode(File.ReadAllBytes(path)), separator);
     }
     /// <summary>UTF-8 (with or without BOM); a file that is not valid UTF-8 is read as Turkish Windows text.</summary>
     static string Decode(byte[] bytes)
@@ -46,11 +47,12 @@ public class ImportTable
         try { return new UTF8Encoding(false, true).GetString(bytes).TrimStart('\uFEFF'); }
         catch (DecoderFallbackException) { return Encoding.GetEncoding(1254).GetString(bytes); }
     }
-    public static ImportTable Parse(string text)
+    public static ImportTable Parse(string text, char? separator = null)
     {
         var table = new ImportTable();
-        string first = (text ?? "").Split('\n')[0];
-        char sep = new[] { ';', ',', '\t' }.OrderByDescending(c => first.Count(x => x == c)).First();
+        text = text ?? "";
+        string first = text.Split('\n')[0];
+        char sep = separator ?? new[] { ';', ',', '\t' }.OrderByDescending(c => first.Count(x => x == c)).First();
         var row = new ImportRow(); var cell = new StringBuilder(); bool quoted = false;
         for (int i = 0; i < text.Length; i++)
         {

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 
 /// <summary>One sale kept while the server could not be reached: Bekliyor, Eşitlendi, İncelenecek or Vazgeçildi.</summary>
 public class OfflineQueueRecord { public OfflineSale Sale; public string State = "Bekliyor", Error; public DateTime? SentUtc; }
@@ -57,6 +58,31 @@ public sealed class OfflineQueueStore
         catch (Exception ex) { r.State = "Bekliyor"; r.Error = "Sunucuya ulaşılamadı: " + ex.Message; }
         Write(rows);
         return r;
+    }
+
+    /// <summary>
+    /// Sends the given sales in order through the session signed in to profile, stopping at a
+    /// transport fault: applied now, found already applied, left unknown, and what stays open.
+    /// </summary>
+    public Task<OfflineSyncSummary> SyncAsync(ConnectionProfile profile, IEnumerable<string> ids, string digest)
+    {
+        var client = BusinessClient.SignedIn(profile);
+        if (client == null) throw new InvalidOperationException("Kuyruğu eşitlemek için bu sunucuda oturum açın.");
+        var list = ids.ToList();
+        return Task.Run(() =>
+        {
+            var summary = new OfflineSyncSummary();
+            foreach (var id in list)
+            {
+                string code = null;
+                var r = Send(id, q => { var a = client.Call(q); code = a.Code; return a; });
+                if (r.State == "Eşitlendi") { if (code == "APPLIED") summary.VerifiedApplied++; else summary.Applied++; }
+                else if (code == null && r.State == "Bekliyor") { summary.Indeterminate++; break; }
+            }
+            summary.Remaining = List().Count(x => x.State == "Bekliyor" || x.State == "İncelenecek");
+            summary.Changed = summary.Applied > 0 || client.Current != null && client.Current.Data != null && WireJson.Hash(WireJson.Encode(client.Current.Data)) != digest;
+            return summary;
+        });
     }
 
     static OfflineQueueRecord Find(List<OfflineQueueRecord> rows, string id)

@@ -14,13 +14,20 @@ public sealed class PreferenceStore {
  static readonly byte[] entropy = Encoding.UTF8.GetBytes("SysaNix.Preferences.v1");
  readonly string path;
  public string LastError { get; private set; }
+ /// <summary>The last read set, kept while the file's time and length stay the same (decrypting on every read is slow).</summary>
+ Dictionary<string, string> cache; DateTime cacheTime; long cacheLength = -1;
  public PreferenceStore(string file) { path = file; }
  /// <summary>All keys and their JSON; an unreadable file reads as empty.</summary>
  public Dictionary<string, string> Snapshot() {
   try {
-   if (!File.Exists(path)) return new Dictionary<string, string>();
-   return WireJson.Decode<Dictionary<string, string>>(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(path), entropy, DataProtectionScope.CurrentUser))) ?? new Dictionary<string, string>();
-  } catch (Exception ex) { LastError = ex.Message; return new Dictionary<string, string>(); }
+   var info = new FileInfo(path);
+   if (!info.Exists) return new Dictionary<string, string>();
+   if (cache == null || info.LastWriteTimeUtc != cacheTime || info.Length != cacheLength) {
+    cache = WireJson.Decode<Dictionary<string, string>>(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(path), entropy, DataProtectionScope.CurrentUser))) ?? new Dictionary<string, string>();
+    cacheTime = info.LastWriteTimeUtc; cacheLength = info.Length;
+   }
+   return new Dictionary<string, string>(cache);
+  } catch (Exception ex) { LastError = ex.Message; cache = null; return new Dictionary<string, string>(); }
  }
  public T Get<T>(string key) {
   string json;
@@ -40,7 +47,7 @@ public sealed class PreferenceStore {
   byte[] data = ProtectedData.Protect(Encoding.UTF8.GetBytes(WireJson.Encode(values ?? new Dictionary<string, string>())), entropy, DataProtectionScope.CurrentUser);
   Directory.CreateDirectory(Path.GetDirectoryName(path));
   string tmp = path + ".tmp";
-  try { File.WriteAllBytes(tmp, data); if (File.Exists(path)) File.Replace(tmp, path, null); else File.Move(tmp, path); LastError = null; }
+  try { File.WriteAllBytes(tmp, data); if (File.Exists(path)) File.Replace(tmp, path, null); else File.Move(tmp, path); LastError = null; cache = null; }
   finally { if (File.Exists(tmp)) File.Delete(tmp); }
  }
 }

@@ -6,12 +6,13 @@ using System.Linq;
 /// Turkish way (İ/i, I/ı). An empty search matches everything.
 /// </summary>
 public static class PrefixSearch {
-    static readonly CompareInfo Turkish = CultureInfo.GetCultureInfo("tr-TR").CompareInfo;
+    static readonly CultureInfo Turkish = CultureInfo.GetCultureInfo("tr-TR");
     static readonly char[] Separators = { ' ', '\t', '\r', '\n', '-', '/', '.', ',', ';', ':', '|', '(', ')', '·' };
     public static bool Matches(string text, string query) {
-        string[] wanted = (query ?? "").Split(Separators, StringSplitOptions.RemoveEmptyEntries);
+        // Both sides are lowered the Turkish way first, then compared exactly.
+        string[] wanted = (query ?? "").ToLower(Turkish).Split(Separators, StringSplitOptions.RemoveEmptyEntries);
         if (wanted.Length == 0) return true;
-        string[] words = (text ?? "").Split(Separators, StringSplitOptions.RemoveEmptyEntries);
-        return wanted.All(q => words.Any(w => Turkish.IsPrefix(w, q, CompareOptions.IgnoreCase)));
+        string[] words = (text ?? "").ToLower(Turkish).Split(Separators, StringSplitOptions.RemoveEmptyEntries);
+        return wanted.All(q => words.Any(w => w.StartsWith(q, StringComparison.Ordinal)));
     }
 }

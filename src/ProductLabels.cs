@@ -14,6 +14,9 @@ public sealed partial class ProductLabelTemplate
     public string BarcodeType = "Otomatik";
     public decimal Width = 50, Height = 30, Margin = 2, FontSize = 9;
     public bool ShowBusiness, ShowName = true, ShowPrice = true, ShowBarcode = true, ShowCode = true;
+    /// <summary>The kind of label (empty for a product label, or ProductLabelBatchPlan.DisplayLabelType / RestaurantLabelContent.LabelType) and its rows.</summary>
+    public string LabelType = "";
+    public List<ProductLabelRow> Rows = new List<ProductLabelRow>();
 
     public void Validate()
     {

@@ -31,7 +31,7 @@ if(tabs.SelectedTab!=null)navigationViews["Başlangıç"]=new NavigationView{Pag
 }finally{EndWorkspaceVisualUpdate();}}
 void Tool(string text,Action action){ToolStripButton b=new ToolStripButton(text);b.DisplayStyle=ToolStripItemDisplayStyle.Text;b.Padding=new Padding(7);b.ForeColor=ink;b.Click+=delegate{action();};tools.Items.Add(b);}
 void Node(string title,string[] children){TreeNode p=tree.Nodes.Add(title);p.NodeFont=new Font("Segoe UI Semibold",10);foreach(string c in children){TreeNode n=p.Nodes.Add(c);n.Tag=c;}}
-void LegacyProHome(){TabPage p=OpenTab("Çalışma masası");p.Controls.Clear();
+void LegacyProHome(){Control p=OpenTab("Çalışma masası");p.Controls.Clear();
 BufferedWorkspaceFrame launch=new BufferedWorkspaceFrame{Dock=DockStyle.Fill,ColumnCount=2,RowCount=4,Padding=new Padding(24),BackColor=bg};
 launch.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,70));launch.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,30));
 launch.RowStyles.Add(new RowStyle(SizeType.Absolute,85));launch.RowStyles.Add(new RowStyle(SizeType.Absolute,105));

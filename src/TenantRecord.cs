@@ -32,6 +32,8 @@ public class ServerState
     public AutomaticBackupState AutomaticBackup;
     public PortalState Portal;
     public List<PortalLinkState> PortalLinks = new List<PortalLinkState>();
+    public Dictionary<string, long> UblCounters = new Dictionary<string, long>();
+    public Dictionary<string, string> UblReserved = new Dictionary<string, string>();
     public int NextSession = 1;
 }
 

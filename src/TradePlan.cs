@@ -11,7 +11,7 @@ using System.Web.Script.Serialization;
 public class TradePlan
 {
     public string Id, Number, Kind, Stage, Party, Parent, Note;
-    public DateTime Date, CreatedUtc, LastUtc;
+    public DateTime Date, CreatedUtc = BusinessData.UtcNow(), LastUtc = BusinessData.UtcNow();
     public bool Approved, Cancelled;
     public List<TradePlanLine> Lines = new List<TradePlanLine>();
     [JsonIgnore, ScriptIgnore] public string Status { get { return Cancelled ? "İptal" : Approved ? "Onaylandı" : "Taslak"; } set { Cancelled = value == "İptal"; Approved = value == "Onaylandı"; } }

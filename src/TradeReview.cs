@@ -11,7 +11,7 @@ using Newtonsoft.Json;
 /// </summary>
 public sealed class TradeReview
 {
-    static readonly string[] Types = { "Satış", "Alış", "Satış iadesi", "Alış iadesi", "Tahsilat", "Kart tahsilatı", "Ödeme", "Tediye", "Müşteri avansı", "Tedarikçi avansı", "Avans mahsubu", "Avans iadesi", "Avans iadesi alındı", "Avans iadesi ödendi", "İade ödemesi", "Tedarikçi iade tahsilatı" };
+    static readonly string[] Types = { "Satış", "Alış", "Satış iadesi", "Alış iadesi", "Tahsilat", "Kart tahsilatı", "Ödeme", "Tediye", "Müşteri avansı", "Tedarikçi avansı", "Müşteri avans iadesi", "Tedarikçi avans iadesi", "İade ödemesi", "Tedarikçi iade tahsilatı" };
     public string Title, Role, SourceHash, CandidateHash;
     public decimal Sales, Returns, CashShare, Tender, Change;
     public bool Retail;

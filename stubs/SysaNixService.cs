@@ -2,7 +2,6 @@
 // named SysaNix for the server root. Here there is no service manager, so this starts the server
 // program (SysaNixServer.exe --server-root ROOT) as a plain process on this machine instead.
 using System;
-using System.Diagnostics;
 using System.IO;
 
 public static class SysaNixService
@@ -14,9 +13,7 @@ public static class SysaNixService
     {
         string exe = Find();
         if (exe == null) return false;
-        bool mono = Type.GetType("Mono.Runtime") != null;
-        var start = new ProcessStartInfo { FileName = mono ? "mono" : exe, Arguments = (mono ? "\"" + exe + "\" " : "") + "--server-root \"" + root + "\"", UseShellExecute = false, CreateNoWindow = true };
-        Process.Start(start);
+        ServiceControlStandIn.Start(Name, new[] { exe, "--server-root", root });
         return true;
     }
     static string Find()

@@ -279,7 +279,7 @@ namespace SysaNix
     /// Tab page that records each editable control's value when it is first entered and reports
     /// draft changes against it.
     /// </summary>
-    public class WorkspacePage : TabPage
+    public partial class WorkspacePage : TabPage
     {
         /// <summary>
         /// Excludes a control from change tracking in every page. The check avoids the exception

@@ -177,13 +177,14 @@ public class RetailTests
     public void LiveScaleReadsAStableWeightOverTcp()
     {
         using (var scale = new ScaleStreamStub(new[] { "ST,GS,+  2.345kg" }, 50))
-        using (var connection = new LiveScaleConnection())
+        using (var connection = new LiveScaleConnection(new LiveScaleSettings { Transport = "TCP", Address = "127.0.0.1", TcpPort = scale.Port, Profile = "ST" }))
         {
-            connection.Start(new LiveScaleSettings { Transport = "TCP", Address = "127.0.0.1", TcpPort = scale.Port, Profile = "ST" });
-            LiveScaleReading reading = null;
-            for (int i = 0; i < 100 && reading == null; i++) { try { reading = connection.Current(); } catch (InvalidOperationException) { Thread.Sleep(50); } }
-            Assert.NotNull(reading);
+            connection.Open();
+            LiveScaleReading reading = connection.Poll();
+            for (int i = 0; i < 100 && !reading.Stable; i++) { Thread.Sleep(50); reading = connection.Poll(); }
+            Assert.True(reading.Stable);
             Assert.Equal(2.345m, reading.Value);
+            Assert.Equal("ST,GS,+  2.345kg", reading.Raw);
         }
     }
 }

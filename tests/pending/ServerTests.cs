@@ -18,17 +18,18 @@ public class ServerTests
     sealed class Site : IDisposable
     {
         public string Root; public ConnectionProfile Profile; public BusinessServer Server; public RSA Issuer;
-        public Site(bool licensed = true, string tenant = "deneme")
+        public Site(bool licensed = true, string tenant = "deneme", BusinessData data = null)
         {
             Root = Path.Combine(Path.GetTempPath(), "sysanix-server-test-" + Guid.NewGuid().ToString("N"));
             var admin = new ServerUser { Id = "admin1", Tenant = tenant, Name = "yonetici", Role = "Yönetici" }; admin.SetPassword("yonetici-parola");
-            var config = BusinessServer.CreateRoot(Root, tenant, new BusinessData { Business = "Deneme Ltd" }, admin, FreePort(), false);
+            var config = BusinessServer.CreateRoot(Root, tenant, data ?? new BusinessData { Business = "Deneme Ltd" }, admin, FreePort(), false);
             Profile = new ConnectionProfile { Host = "127.0.0.1", Port = config.Port, Tenant = tenant, Fingerprint = config.Fingerprint };
-            Issuer = RSA.Create(); Issuer.KeySize = 2048;
+            Issuer = new RSACryptoServiceProvider(2048);
             File.WriteAllText(Path.Combine(Root, BusinessServer.IssuerFile), Issuer.ToXmlString(false));
             if (licensed) File.WriteAllText(Path.Combine(Root, BusinessServer.LicenseFile), WireJson.Encode(License(tenant)));
-            Server = new BusinessServer(Root); Server.Start();
+            Start();
         }
+        public void Start() { Server = new BusinessServer(Root); Server.Start(); }
         public SignedLicense License(string tenant) { return LicensePolicy.Sign(new LicenseGrant { Id = Guid.NewGuid().ToString("N"), Tenant = tenant, IssuedTo = "Deneme Ltd", StartsUtc = DateTime.UtcNow.AddDays(-1), EndsUtc = DateTime.UtcNow.AddDays(30), Modules = LicensePolicy.Modules.ToList() }, Issuer); }
         public BusinessClient SignIn(string user, string password, string code = "") { var c = new BusinessClient(Profile); c.Login(user, password, code); return c; }
         public void Dispose() { Server.Dispose(); Issuer.Dispose(); try { Directory.Delete(Root, true); } catch { } }
@@ -162,9 +163,8 @@ public class ServerTests
         {
             var admin = site.SignIn("yonetici", "yonetici-parola");
             Assert.False(admin.License.CanUse); Assert.Equal("FORBIDDEN", admin.Call(new ApiRequest { Op = "read" }).Code);
-            using (var stranger = RSA.Create())
+            using (var stranger = new RSACryptoServiceProvider(2048))
             {
-                stranger.KeySize = 2048;
                 var foreign = LicensePolicy.Sign(new LicenseGrant { Id = "yabanci-lisans-1", Tenant = "deneme", IssuedTo = "X", StartsUtc = DateTime.UtcNow.AddDays(-1), Modules = LicensePolicy.Modules.ToList() }, stranger);
                 Assert.False(admin.Call(new ApiRequest { Op = "license-install", License = foreign }).Ok);
             }
@@ -237,9 +237,8 @@ public class ServerTests
         {
             var anonymous = new BusinessClient(site.Profile);
             var challenge = anonymous.Require(new ApiRequest { Op = "account-recovery-begin", Name = "yonetici", Password = "kurtarilan-yeni-parola" }).RecoveryChallenge;
-            using (var stranger = RSA.Create())
+            using (var stranger = new RSACryptoServiceProvider(2048))
             {
-                stranger.KeySize = 2048;
                 var forged = new RecoveryAuthorization { Payload = WireJson.Encode(challenge), Signature = Convert.ToBase64String(stranger.SignData(Encoding.UTF8.GetBytes("SysaNix.AccountRecovery.v1\n" + WireJson.Encode(challenge)), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) };
                 Assert.False(anonymous.Call(new ApiRequest { Op = "account-recovery-complete", Name = "yonetici", RecoveryAuthorization = forged }).Ok);
             }
@@ -247,6 +246,26 @@ public class ServerTests
             anonymous.Require(new ApiRequest { Op = "account-recovery-complete", Name = "yonetici", RecoveryAuthorization = permit });
             Assert.Equal("Yönetici", site.SignIn("yonetici", "kurtarilan-yeni-parola").Role);
             Assert.False(anonymous.Call(new ApiRequest { Op = "account-recovery-complete", Name = "yonetici", RecoveryAuthorization = permit }).Ok);
+        }
+    }
+
+    [Fact]
+    public void QueuedSaleIsSentOnceWhenTheServerIsBack()
+    {
+        using (var site = new Site(true, "deneme", BusinessData.Seed()))
+        {
+            var admin = site.SignIn("yonetici", "yonetici-parola");
+            var item = admin.Data.Items.First(i => !i.ServiceOnly && i.Price > 0 && admin.Data.CurrentStock(i.Id) >= 1);
+            var line = new CartLine { Item = item.Id, Qty = 1, Price = item.Price, VatRate = item.VatRate, TaxIncluded = item.TaxIncluded };
+            var sale = new OfflineSale { Id = "OFF-T1", CapturedUtc = DateTime.UtcNow, Cash = TaxMath.Calculate(item.Price, 0, item.VatRate, item.TaxIncluded).Gross, Lines = new List<CartLine> { line } };
+            var queue = new OfflineQueueStore(Path.Combine(site.Root, "kuyruk.bin"), OfflineQueueStore.Identity(site.Profile.Fingerprint, site.Profile.Tenant, admin.Name));
+            queue.Enqueue(sale);
+            site.Server.Dispose();
+            Assert.Equal("Bekliyor", queue.Send("OFF-T1", q => admin.Call(q)).State);
+            site.Start();
+            Assert.Equal("Eşitlendi", queue.Send("OFF-T1", q => admin.Call(q)).State);
+            Assert.Equal("APPLIED", admin.Require(new ApiRequest { Op = "offline-sale", Sale = sale, RequestId = sale.Id }).Code);
+            Assert.Single(admin.Read().Data.Entries.Where(e => e.Group == "OFF-T1" && e.Type == "Satış"));
         }
     }
 

@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+
+public class TradeTests
+{
+    static BusinessData Data()
+    {
+        var d = BusinessData.Seed();
+        d.Parties.Add(new PartyCard { Id = "TD-0001", Name = "Örnek Tedarikçi", Type = "Tedarikçi" });
+        return d;
+    }
+    static List<DocumentLine> Lines(params DocumentLine[] lines) { return lines.ToList(); }
+    static DocumentRecord Sale(BusinessData d, string number, params DocumentLine[] lines) { return d.SaveDocument(new DocumentRecord { Type = "Satış", Number = number, Date = DateTime.Today, Party = "CR-0001", Lines = Lines(lines) }); }
+    static DocumentLine Line(string item, decimal qty, decimal price, decimal discount = 0, bool included = false) { return new DocumentLine { Item = item, Qty = qty, Price = price, Discount = discount, VatRate = 20, TaxIncluded = included }; }
+    static TradePlan Quote(BusinessData d)
+    {
+        var p = d.CreatePlan("TEK-1", "Satış", "Teklif", "CR-0001", DateTime.Today, "", new List<TradePlanLine> { new TradePlanLine { Item = "ST-001", Qty = 5, Price = 100, VatRate = 20 }, new TradePlanLine { Item = "ST-002", Qty = 2, Price = 300, VatRate = 20 } });
+        d.ApprovePlan(p.Id);
+        return p;
+    }
+
+    [Fact]
+    public void QuoteBecomesOrderAndIsFulfilledInParts()
+    {
+        var d = Data(); var quote = Quote(d);
+        var order = d.ConvertPlan(quote.Id, "SIP-1");
+        Assert.Equal("Sipariş", order.Stage); Assert.Equal("Taslak", d.PlanStatus(order)); Assert.Equal("Dönüştürüldü", d.PlanStatus(quote));
+        d.ApprovePlan(order.Id);
+        d.FulfillOrder(order.Id, "SAT-1", DateTime.Today, "Merkez", new Dictionary<string, decimal> { { order.Lines[0].Id, 3 } }, null);
+        Assert.Equal("Kısmi teslim", d.PlanStatus(order));
+        Assert.Equal(2, d.RemainingOrder(order.Id, order.Lines[0].Id));
+        Assert.Equal(39, d.Stock("ST-001", "Merkez"));
+    }
+
+    [Fact]
+    public void OrderCannotDeliverMoreThanRemains()
+    {
+        var d = Data(); var order = d.ConvertPlan(Quote(d).Id, "SIP-1"); d.ApprovePlan(order.Id);
+        var line = order.Lines[1].Id;
+        d.FulfillOrder(order.Id, "SAT-1", DateTime.Today, "Merkez", new Dictionary<string, decimal> { { line, 2 } }, null);
+        Assert.Throws<InvalidOperationException>(() => d.FulfillOrder(order.Id, "SAT-2", DateTime.Today, "Merkez", new Dictionary<string, decimal> { { line, 1 } }, null));
+        Assert.Equal(0m, d.RemainingOrder(order.Id, line));
+    }
+
+    [Fact]
+    public void DraftCannotBeConvertedAndDeliveredPlanCannotBeCancelled()
+    {
+        var d = Data(); var quote = d.CreatePlan("TEK-1", "Satış", "Teklif", "CR-0001", DateTime.Today, "", new List<TradePlanLine> { new TradePlanLine { Item = "ST-001", Qty = 1, Price = 100 } });
+        Assert.Throws<InvalidOperationException>(() => d.ConvertPlan(quote.Id, "SIP-1"));
+        d.ApprovePlan(quote.Id); var order = d.ConvertPlan(quote.Id, "SIP-1");
+        Assert.Throws<InvalidOperationException>(() => d.CancelPlan(quote.Id));
+        d.CancelPlan(order.Id); d.CancelPlan(quote.Id);
+        Assert.Equal("İptal", d.PlanStatus(quote));
+    }
+
+    [Fact]
+    public void SaleDocumentWithSeveralLinesTotalsVatAndDiscount()
+    {
+        var d = Data();
+        var doc = Sale(d, "SAT-1", Line("ST-001", 3, 100, 10), Line("ST-002", 1, 120, 0, true));
+        Assert.Equal(270m + 100m, doc.Total); Assert.Equal(324m + 120m, doc.GrossTotal);
+        Assert.Equal(2, d.DocumentEntries(doc.Id).Count);
+        Assert.Equal(39, d.Stock("ST-001", "Merkez"));
+        Assert.Equal(444m, d.DocumentBalance(doc.Id));
+        var t = d.DocumentTotal(Lines(Line("ST-001", 3, 100, 10), Line("ST-002", 1, 120, 0, true)));
+        Assert.Equal(370m, t.Net); Assert.Equal(74m, t.Vat);
+    }
+
+    [Fact]
+    public void DocumentIsSavedWholeOrNotAtAll()
+    {
+        var d = Data(); int before = d.Entries.Count;
+        Assert.ThrowsAny<Exception>(() => Sale(d, "SAT-1", Line("ST-001", 1, 100), Line("ST-002", 1000, 100)));
+        Assert.Equal(before, d.Entries.Count);
+        Assert.Throws<ArgumentException>(() => Sale(d, "SAT-2"));
+    }
+
+    [Fact]
+    public void PurchaseDocumentAddsStockAndCancelTakesItBack()
+    {
+        var d = Data();
+        var doc = d.PostDocument("Alış", "ALI-1", "TD-0001", DateTime.Today, "Merkez", "", Lines(Line("ST-003", 5, 150), Line("ST-001", 2, 90)));
+        Assert.Equal(35, d.Stock("ST-003", "Merkez"));
+        d.CancelRecord(d.DocumentEntries(doc.Id)[0].Id, "Hatalı kayıt", "yanlış tedarikçi");
+        Assert.Equal(30, d.Stock("ST-003", "Merkez"));
+        Assert.True(d.GetDocumentHistory(doc.Id).Cancelled);
+    }
+
+    [Fact]
+    public void HistoryFindsDocumentsAndLeavesCancelledOutUnlessAsked()
+    {
+        var d = Data(); var a = Sale(d, "SAT-A", Line("ST-001", 1, 100)); var b = Sale(d, "SAT-B", Line("ST-002", 1, 100));
+        d.Cancel(d.DocumentEntries(b.Id)[0].Id);
+        Assert.Equal(new[] { a.Id }, d.FindDocumentHistory("SAT-", DateTime.Today, DateTime.Today, false).Select(x => x.Key));
+        Assert.Equal(2, d.FindDocumentHistory("Örnek Market", DateTime.Today, DateTime.Today, true).Count);
+        Assert.Empty(d.FindDocumentHistory("", DateTime.Today.AddDays(1), DateTime.Today.AddDays(2), true));
+    }
+
+    [Fact]
+    public void ReturnIsShownInHistoryAndNeverExceedsWhatRemains()
+    {
+        var d = Data(); var doc = Sale(d, "SAT-1", Line("ST-001", 2, 100));
+        var sale = d.DocumentEntries(doc.Id)[0];
+        var ret = d.RegisterReturn(sale.Id, 1, false, "", null, null);
+        Assert.Equal(new List<string> { doc.Id }, d.HistoryDocumentKeys(ret.Id));
+        var h = d.GetDocumentHistory(doc.Id);
+        Assert.Equal(120m, h.Returned); Assert.Equal(120m, h.ActiveGross);
+        Assert.ThrowsAny<Exception>(() => d.RegisterReturn(sale.Id, 2, false, "", null, null));
+    }
+
+    [Fact]
+    public void AdvanceIsRecordedAppliedAndRefunded()
+    {
+        var d = Data(); var doc = Sale(d, "SAT-1", Line("ST-001", 1, 100));
+        var adv = d.RecordAdvance(true, "CR-0001", "KS-001", 500, "");
+        d.AllocateAdvance(adv.Id, doc.Id, 120);
+        Assert.Equal(380m, d.Unallocated(adv.Id)); Assert.Equal(0m, d.DocumentBalance(doc.Id));
+        Assert.ThrowsAny<Exception>(() => d.RefundAdvance(adv.Id, "KS-001", 400));
+        d.RefundAdvance(adv.Id, "KS-001", 380);
+        Assert.Equal(0m, d.Unallocated(adv.Id));
+        Assert.Single(d.ReversalHistory());
+    }
+
+    [Fact]
+    public void PaymentIsAllocatedInPartsUpToWhatIsOpen()
+    {
+        var d = Data(); var doc = Sale(d, "SAT-1", Line("ST-001", 2, 100));
+        var pay = d.Post(new Entry { Type = "Tahsilat", Party = "CR-0001", Amount = 300, FinanceAccount = "KS-001" });
+        d.AllocateSettlement(pay.Id, doc.Id, 100);
+        Assert.Equal(140m, d.DocumentBalance(doc.Id)); Assert.Equal(200m, d.Unallocated(pay.Id));
+        Assert.Throws<ArgumentException>(() => d.AllocateSettlement(pay.Id, doc.Id, 150));
+        var s = d.AllocateSettlement(pay.Id, doc.Id, 140);
+        Assert.Equal(0m, d.DocumentBalance(doc.Id));
+        d.CancelSettlement(s.Id, "Hatalı kayıt", "yanlış belge");
+        Assert.Equal(140m, d.DocumentBalance(doc.Id));
+        Assert.Single(d.PartialPayments());
+    }
+
+    [Fact]
+    public void PaymentOfAnotherPartyOrDirectionIsNotMatched()
+    {
+        var d = Data(); var doc = Sale(d, "SAT-1", Line("ST-001", 1, 100));
+        var other = d.Post(new Entry { Type = "Tahsilat", Party = BusinessData.RetailParty, Amount = 50, FinanceAccount = "KS-001" });
+        var paid = d.Post(new Entry { Type = "Ödeme", Party = "CR-0001", Amount = 50, FinanceAccount = "KS-001" });
+        Assert.Equal("Ödeme ve belge farklı carilere ait.", d.PartyMismatchReason(other.Id, doc.Id));
+        Assert.NotNull(d.PartyMismatchReason(paid.Id, doc.Id));
+        Assert.Throws<ArgumentException>(() => d.AllocateSettlement(other.Id, doc.Id, 50));
+    }
+
+    [Fact]
+    public void TradeReviewShowsTheChangeAndAppliesItOnlyUnchanged()
+    {
+        var d = Data(); int before = d.Entries.Count;
+        var review = TradeReview.Prepare(d, "Yönetici", "Satış", next => next.SaveDocument(new DocumentRecord { Type = "Satış", Number = "SAT-1", Date = DateTime.Today, Party = "CR-0001", Lines = Lines(Line("ST-001", 2, 100)) }));
+        Assert.Equal(before, d.Entries.Count);
+        Assert.Equal(240m, review.Sales);
+        Assert.Equal(-2m, review.Stocks.Single().Delta);
+        Assert.Equal(240m, review.Parties.Single(x => x.Id == "CR-0001").Delta);
+        review.Apply(d);
+        Assert.Equal(before + 1, d.Entries.Count);
+        Assert.False(review.Matches(d));
+        Assert.Throws<InvalidOperationException>(() => review.Apply(d));
+    }
+
+    [Fact]
+    public void StockCountRefusesAStaleCount()
+    {
+        var d = Data();
+        d.SetStockCount("ST-001", "Merkez", 42, 40, "Fiziki sayım", "Yönetici", null);
+        Assert.Equal(40, d.Stock("ST-001", "Merkez"));
+        Assert.Throws<InvalidOperationException>(() => d.SetStockCount("ST-001", "Merkez", 42, 41, "Fiziki sayım", "Yönetici", null));
+    }
+
+    [Fact]
+    public void QualityBlockNeedsAReasonAndBlocksTheLot()
+    {
+        var d = Data(); d.Items.Add(new ItemCard { Id = "LT-1", Name = "Lotlu ürün", Unit = "Adet", Price = 10, VatRate = 20 });
+        d.SetTracking("LT-1", "Lot");
+        d.PostDocument("Alış", "ALI-1", "TD-0001", DateTime.Today, "Merkez", "", Lines(new DocumentLine { Item = "LT-1", Qty = 4, Price = 5, Tracking = new TraceSelection { Lot = "L1" } }));
+        Assert.Equal(4m, d.TraceStock().Single().Qty);
+        Assert.Throws<ArgumentException>(() => d.SetQuality("LT-1", "L1", true, "kötü"));
+        d.SetQuality("LT-1", "L1", true, "Nem hasarı");
+        Assert.True(d.QualityBlocked("LT-1", "L1"));
+        Assert.Throws<InvalidOperationException>(() => d.SelectTracking("LT-1", "Satış"));
+        Assert.Throws<InvalidOperationException>(() => d.SetTracking("LT-1", "Seri"));
+    }
+}
