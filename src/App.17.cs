@@ -80,7 +80,7 @@ internal partial class App : Form
             // The row count is the ceiling of buttons over columns plus one extra row. For
             // example, 9 buttons in 4 columns gives (9+3)/4 + 1 = 4 rows.
             int rows = (buttons.Count + columns - 1) / columns + 1;
-            int result = 3, column = 0;
+            int result = 40, column = 0;
             for (int index = 0; index < rows; index++) table.RowStyles.Add(new RowStyle(SizeType.Absolute, result));
             for (int col = 0; col < columns; col++) table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f / columns));
             for (int index = 0; index < buttons.Count; index++) {

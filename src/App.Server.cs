@@ -9,12 +9,15 @@ using System.Windows.Forms;
 /// <summary>The client's side of the server: sign-in helpers, first set-up, recovery and migration pages' state.</summary>
 internal partial class App
 {
-    /// <summary>Runs a user action; a failure is shown to the user instead of closing the program.</summary>
+    /// <summary>
+    /// Runs a user action; a failure is shown to the user instead of closing the program. A bare
+    /// InvalidOperationException only stops the action: the code that threw it has told the user.
+    /// </summary>
     void SafeAction(Action action, bool wait = false)
     {
         Cursor old = Cursor.Current; if (wait) Cursor.Current = Cursors.WaitCursor;
         try { action(); }
-        catch (Exception ex) { MessageBox.Show(this, ex.Message, "İşlem tamamlanmadı"); }
+        catch (Exception ex) { if (!(ex.GetType() == typeof(InvalidOperationException) && ex.Message == new InvalidOperationException().Message)) MessageBox.Show(this, ex.Message, "İşlem tamamlanmadı"); }
         finally { if (wait) Cursor.Current = old; }
     }
     T ShowBusy<T>(string text, Func<T> job)
@@ -205,16 +208,3 @@ internal partial class App
         public void OnShown(object s, EventArgs e) { back.Focus(); }
     }
 }
-
-/// <summary>Password proof for a device: PBKDF2-SHA256 of the password with the device id as salt, in Base64.</summary>
-public static class RemoteSession
-{
-    public static string HashPassword(string password, string device)
-    {
-        var salt = Encoding.UTF8.GetBytes("SysaNix.Device|" + (device ?? ""));
-        using (var kdf = new System.Security.Cryptography.Rfc2898DeriveBytes(password ?? "", salt, 100000, System.Security.Cryptography.HashAlgorithmName.SHA256)) return Convert.ToBase64String(kdf.GetBytes(32));
-    }
-}
-
-/// <summary>The pending write of İşlemi doğrula: whose it is and the request that may have been applied.</summary>
-public class PendingWrite { public string User, Tenant, Fingerprint; public ApiRequest Request; }

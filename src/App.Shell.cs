@@ -131,7 +131,7 @@ partial class App : Form {
     void SuggestCategoryVat(TextBox category, NumericUpDown rate, Label status, Button apply, bool existing, bool manual, bool force) {
         var culture = CultureInfo.GetCultureInfo("tr-TR");
         string name = (category.Text ?? "").Trim();
-        var found = name.Length == 0 ? null : data.VatCategoryDefaults.FirstOrDefault(x => string.Compare((x.Category ?? "").Trim(), name, culture, CompareOptions.IgnoreCase) == 0);
+        var found = name.Length == 0 ? null : data.VatCategoryDefaults.FirstOrDefault(x => (x.Category ?? "").Trim().ToLower(culture) == name.ToLower(culture));
         if (found == null) { status.Text = name.Length == 0 ? "" : "Bu kategori için KDV önerisi yok."; apply.Enabled = false; return; }
         // A product that already exists, or a rate chosen by hand, keeps its rate until the suggestion is applied on purpose.
         if (force || (!existing && !manual)) {
@@ -157,7 +157,7 @@ partial class App : Form {
             f.Controls.Add(Btn("Kaydet", delegate {
                 string name = category.Text.Trim();
                 if (name.Length == 0) { ShowMessage("Kategori adı zorunludur."); return; }
-                if (adding && data.VatCategoryDefaults.Any(x => string.Equals(x.Category, name, StringComparison.CurrentCultureIgnoreCase))) { ShowMessage("Bu kategori için öneri zaten var; listeden düzenleyin."); return; }
+                if (adding && data.VatCategoryDefaults.Any(x => (x.Category ?? "").ToLower(CultureInfo.GetCultureInfo("tr-TR")) == name.ToLower(CultureInfo.GetCultureInfo("tr-TR")))) { ShowMessage("Bu kategori için öneri zaten var; listeden düzenleyin."); return; }
                 if (Commit(delegate {
                     var row = data.VatCategoryDefaults.FirstOrDefault(x => x.Category == name);
                     if (row == null) data.VatCategoryDefaults.Add(new VatCategoryDefault { Category = name, Rate = rate.Value }); else row.Rate = rate.Value;
@@ -236,8 +236,11 @@ partial class App {
         string file = AskCsvFile(name); if (file == null) return;
         try { SafeCsv.Write(file, content); MessageBox.Show(this, (title ?? "CSV") + " kaydedildi: " + file); } catch (Exception ex) { MessageBox.Show(this, "CSV yazılamadı: " + ex.Message); }
     }
-    /// <summary>A cell ready for a ';' separated line.</summary>
-    static string Clean(object value) { return CSV.Cell(value); }
+    /// <summary>One line of text that is safe in a ';' separated line and in a status label: line breaks and tabs become spaces, ';' a comma, '"' an apostrophe.</summary>
+    static string Clean(object value) {
+        var text = Convert.ToString(value, CultureInfo.GetCultureInfo("tr-TR")) ?? "";
+        return string.Join(" ", text.Split(new[] { '\r', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries)).Replace(';', ',').Replace('"', '\'').Trim();
+    }
 }
 
 /// <summary>List and record helpers that pages call.</summary>

@@ -19,7 +19,8 @@ partial class App : Form
     /// <summary>Empties the tab of the calling page (a plan page in "Talep, teklif ve sipariş", a serial/lot page in "Seri / lot ve kalite") and makes f its new body.</summary>
     void Clear([CallerMemberName] string caller = "")
     {
-        string route = caller == "PlanList" || caller == "PlanDetails" ? "Talep, teklif ve sipariş" : caller == "TrackingPage" || caller == "TraceHistory" ? "Seri / lot ve kalite" : caller;
+        string page = caller.StartsWith("Legacy") ? caller.Substring(6) : caller;
+        string route = page == "PlanList" || page == "PlanDetails" ? "Talep, teklif ve sipariş" : page == "TrackingPage" || page == "TraceHistory" ? "Seri / lot ve kalite" : caller;
         var tab = OpenTab(route);
         foreach (var old in tab.Controls.Cast<Control>().ToArray()) old.Dispose();
         tab.Controls.Clear();

@@ -30,3 +30,9 @@ public static class BackupStorage
         return string.Equals(Path.GetPathRoot(Path.GetFullPath(a)), Path.GetPathRoot(Path.GetFullPath(b)), StringComparison.OrdinalIgnoreCase);
     }
 }
+
+/// <summary>The plain content of a password backup.</summary>
+public class BackupContent { public string Tenant; public DateTime CreatedUtc; public long Revision; public BusinessData Data; }
+
+/// <summary>The automatic backup as the server keeps it; Key is the recovery key protected for this machine.</summary>
+public class AutomaticBackupState { public bool Enabled; public string Key, LastFile, LastError, ExternalRoot, LastMirrorError; public DateTime LastUtc, LastMirrorUtc; public int KeepCount; }

@@ -20,7 +20,8 @@ public partial class BusinessData
     public static BusinessData Seed()
     {
         var d = new BusinessData { Business = "Örnek İşletme" };
-        d.Warehouses.Add(new WarehouseCard { Id = "Merkez", Name = "Merkez depo" });
+        d.Branches.Add(new BranchCard { Id = "Merkez", Name = "Merkez şube" });
+        d.Warehouses.Add(new WarehouseCard { Id = "Merkez", Name = "Merkez depo", Branch = "Merkez" });
         d.FinanceCards.Add(new FinanceCard { Id = "KS-001", Name = "Merkez kasa", Kind = "Kasa" });
         d.FinanceCards.Add(new FinanceCard { Id = "PS-001", Name = "POS hesabı", Kind = "POS" });
         d.Parties.Add(new PartyCard { Id = RetailParty, Name = "Perakende müşteri", Type = "Müşteri" });

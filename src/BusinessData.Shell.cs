@@ -103,6 +103,7 @@ public partial class BusinessData
     }
 
     // ---- lists and reports ----
+    /// <summary>The price list: the price in force today (a running campaign's), the VAT and each condition's price.</summary>
     public IEnumerable<StockCard> ItemCards(string search, string state)
     {
         search = (search ?? "").Trim().ToLowerInvariant();
@@ -111,7 +112,7 @@ public partial class BusinessData
             string condition = string.IsNullOrWhiteSpace(i.Condition) ? "Sıfır" : i.Condition;
             if (state != "Tüm" && condition != state) continue;
             if (search.Length > 0 && !((i.Id ?? "") + " " + (i.Name ?? "") + " " + (i.Barcode ?? "")).ToLowerInvariant().Contains(search)) continue;
-            yield return new StockCard { ItemCode = i.Id, ItemName = i.Name, State = condition, Sale = i.Price, TaxRate = i.VatRate, TaxIncluded = i.TaxIncluded, New = i.NewPrice, UsedA = i.UsedPrice, Refurb = i.RenewedPrice, Defective = i.FaultyPrice };
+            yield return new StockCard { ItemCode = i.Id, ItemName = i.Name, State = condition, Sale = MarketManagement.EffectivePrice(i, DateTime.Today), TaxRate = i.VatRate, TaxIncluded = i.TaxIncluded, New = i.NewPrice, UsedA = i.UsedPrice, Refurb = i.RenewedPrice, Defective = i.FaultyPrice };
         }
     }
     public List<InventorySummaryRow> InventorySummaryRows(string depot)
@@ -192,6 +193,11 @@ public partial class BusinessData
     }
 
     // ---- change histories ----
+    /// <summary>
+    /// The form in which two copies of a history are compared: times in UTC to the second, so a copy
+    /// that went through another serializer (local times, milliseconds) still reads the same.
+    /// </summary>
+    static string Canon(object value) { return JsonConvert.SerializeObject(value, new JsonSerializerSettings { DateTimeZoneHandling = DateTimeZoneHandling.Utc, DateFormatString = "yyyy-MM-dd'T'HH:mm:ss'Z'" }); }
     /// <summary>Records a card change with why it was made, what proves it and the branch it concerns.</summary>
     public void RecordChange(string op, string name, string old, string now, DateTime when, string user, string note, string evidence, string branch)
     {
@@ -201,8 +207,8 @@ public partial class BusinessData
     public static void ValidatePriceHistory(BusinessData before, BusinessData after)
     {
         if (after.PriceChanges.Count < before.PriceChanges.Count || after.Audits.Count < before.Audits.Count
-            || WireJson.Encode(before.PriceChanges) != WireJson.Encode(after.PriceChanges.Take(before.PriceChanges.Count).ToList())
-            || WireJson.Encode(before.Audits) != WireJson.Encode(after.Audits.Take(before.Audits.Count).ToList()))
+            || Canon(before.PriceChanges) != Canon(after.PriceChanges.Take(before.PriceChanges.Count).ToList())
+            || Canon(before.Audits) != Canon(after.Audits.Take(before.Audits.Count).ToList()))
             throw new InvalidOperationException("Fiyat değişiklik geçmişi değiştirilemez veya silinemez.");
     }
     /// <summary>Adds one price event and one "sales" audit for each item whose sale price changed.</summary>
@@ -221,10 +227,10 @@ public partial class BusinessData
     /// <summary>VAT rates of items and category defaults change only by a manager; the VAT history only grows.</summary>
     public static void ValidateVatChanges(BusinessData before, BusinessData after, string role)
     {
-        if (after.VatChanges.Count < before.VatChanges.Count || WireJson.Encode(before.VatChanges) != WireJson.Encode(after.VatChanges.Take(before.VatChanges.Count).ToList()))
+        if (after.VatChanges.Count < before.VatChanges.Count || Canon(before.VatChanges) != Canon(after.VatChanges.Take(before.VatChanges.Count).ToList()))
             throw new InvalidOperationException("KDV değişiklik geçmişi değiştirilemez veya silinemez.");
         bool changed = after.Items.Any(i => before.Items.Any(o => o.Id == i.Id && o.VatRate != i.VatRate))
-            || WireJson.Encode(before.VatCategoryDefaults.OrderBy(x => x.Category).ToList()) != WireJson.Encode(after.VatCategoryDefaults.OrderBy(x => x.Category).ToList());
+            || Canon(before.VatCategoryDefaults.OrderBy(x => x.Category).ToList()) != Canon(after.VatCategoryDefaults.OrderBy(x => x.Category).ToList());
         if (changed && role != "Yönetici") throw new InvalidOperationException("KDV oranlarını yalnız yönetici değiştirebilir.");
         foreach (var d in after.VatCategoryDefaults)
             if (string.IsNullOrWhiteSpace(d.Category) || d.Rate < 0 || d.Rate > 100) throw new ArgumentException("Kategori adı boş olamaz; KDV oranı 0 ile 100 arasında olmalı.");
@@ -372,16 +378,16 @@ public partial class BusinessData
     /// </summary>
     public static void ValidateEDocumentChange(BusinessData before, BusinessData after, string role)
     {
-        bool changed = WireJson.Encode(before.EDocuments) != WireJson.Encode(after.EDocuments) || WireJson.Encode(before.EDocumentHistory) != WireJson.Encode(after.EDocumentHistory) || WireJson.Encode(before.EDocumentSettings) != WireJson.Encode(after.EDocumentSettings);
+        bool changed = Canon(before.EDocuments) != Canon(after.EDocuments) || Canon(before.EDocumentHistory) != Canon(after.EDocumentHistory) || Canon(before.EDocumentSettings) != Canon(after.EDocumentSettings);
         if (!changed) return;
         if (role != "Yönetici" && role != "Muhasebe") throw new UnauthorizedAccessException("E-belge kayıtlarını yalnız yönetici veya muhasebe değiştirebilir.");
-        if (after.EDocumentHistory.Count < before.EDocumentHistory.Count || WireJson.Encode(before.EDocumentHistory) != WireJson.Encode(after.EDocumentHistory.Take(before.EDocumentHistory.Count).ToList()))
+        if (after.EDocumentHistory.Count < before.EDocumentHistory.Count || Canon(before.EDocumentHistory) != Canon(after.EDocumentHistory.Take(before.EDocumentHistory.Count).ToList()))
             throw new InvalidOperationException("E-belge geçmişi değiştirilemez veya silinemez.");
         foreach (var old in before.EDocuments)
         {
             var now = after.EDocuments.FirstOrDefault(x => x.Id == old.Id);
             if (now == null) throw new InvalidOperationException("E-belge kaydı silinemez: " + old.Id);
-            if (old.State == "Vazgeçildi" && WireJson.Encode(old) != WireJson.Encode(now)) throw new InvalidOperationException("Vazgeçilen e-belge değiştirilemez: " + old.Id);
+            if (old.State == "Vazgeçildi" && Canon(old) != Canon(now)) throw new InvalidOperationException("Vazgeçilen e-belge değiştirilemez: " + old.Id);
             if (old.State == "Hazır" && now.State == "Hazır" && (old.Snapshot != now.Snapshot || old.Kind != now.Kind || old.Source != now.Source)) throw new InvalidOperationException("Hazır e-belgenin içeriği değiştirilemez: " + old.Id);
         }
     }

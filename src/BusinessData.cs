@@ -109,6 +109,7 @@ public partial class BusinessData
         if (Entries.Any(x => x.Id == e.Id)) throw new ArgumentException("Bu kayıt kimliği zaten var: " + e.Id);
         if (string.IsNullOrWhiteSpace(e.Type)) throw new ArgumentException("İşlem türü boş olamaz.");
         if (e.Date == DateTime.MinValue) e.Date = DateTime.Now;
+        RequireOpenPeriod(e.Date);
         if (e.Qty < 0 || e.Amount < 0 || e.Price < 0 || e.MaterialQty < 0) throw new ArgumentException("Miktar ve tutar eksi olamaz.");
         if (e.Discount < 0 || e.Discount > 100) throw new ArgumentException("İndirim oranı 0–100 arasında olmalı.");
         if (!string.IsNullOrEmpty(e.Party)) Party(e.Party);
@@ -275,6 +276,7 @@ public partial class BusinessData
     {
         var e = Find(id);
         if (e.Cancelled) throw new InvalidOperationException("Bu kayıt zaten iptal edilmiş.");
+        RequireOpenPeriod(e.Date);
         var group = string.IsNullOrEmpty(e.Group) ? new List<Entry> { e } : Entries.Where(x => x.Group == e.Group && !x.Cancelled).ToList();
         var ids = new HashSet<string>(group.Select(x => x.Id)); var key = DocumentKey(e);
         if (Entries.Any(x => !x.Cancelled && !ids.Contains(x.Id) && ((x.ReturnOf != null && ids.Contains(x.ReturnOf)) || (x.AdvanceOf != null && ids.Contains(x.AdvanceOf)))))

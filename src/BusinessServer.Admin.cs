@@ -78,7 +78,7 @@ public partial class BusinessServer
             case "service-update":
                 {
                     RequireLicense(c);
-                    if (c.User.Role == "Teknisyen" && !data.ServiceCases.Any(x => (x.Id == q.ServiceId || x.CardId == q.ServiceId) && x.TechnicianUserId == c.User.Id) && !data.Services.Any(x => x.Id == q.ServiceId && x.Technician == c.User.Name))
+                    if (c.User.Role == "Teknisyen" && !data.ServiceCases.Any(x => (x.Id == q.ServiceId || x.CardId == q.ServiceId) && (x.TechnicianUserId == c.User.Id || x.Technician == c.User.Name)) && !data.Services.Any(x => x.Id == q.ServiceId && x.Technician == c.User.Name))
                         throw new UnauthorizedAccessException("Teknisyen yalnız kendisine atanan servisi güncelleyebilir.");
                     if (!string.IsNullOrEmpty(q.RequestId) && state.Applied.Any(a => a.Tenant == c.Tenant.Id && a.RequestId == q.RequestId)) { answer = Ok(r => { r.Code = "APPLIED"; r.Snapshot = Snapshot(c.Tenant); }); return true; }
                     var next = WireJson.Clone(data); bool noteOnly = q.ServiceAction == "Not";
@@ -475,88 +475,5 @@ public partial class BusinessServer
         AddAudit(c, q.Op, card.Id); Save();
         result.Link = state.Portal.Url.TrimEnd('/') + "/s/" + link.Token; result.Pin = pin; result.ExpiresUtc = link.ExpiresUtc;
         return Ok(r => r.Portal = result);
-    }
-}
-
-/// <summary>The plain content of a password backup.</summary>
-public class BackupContent { public string Tenant; public DateTime CreatedUtc; public long Revision; public BusinessData Data; }
-
-/// <summary>The automatic backup as the server keeps it; Key is the recovery key protected for this machine.</summary>
-public class AutomaticBackupState { public bool Enabled; public string Key, LastFile, LastError, ExternalRoot, LastMirrorError; public DateTime LastUtc, LastMirrorUtc; public int KeepCount; }
-
-/// <summary>The customer portal the server publishes to; the API key is protected for this machine.</summary>
-public class PortalState { public string Url, ApiKey; }
-public class PortalLinkState { public string Tenant, Service, Token; public DateTime ExpiresUtc; }
-
-/// <summary>Sends one portal message as JSON with the portal's API key.</summary>
-public static class PortalPublisher
-{
-    public static void Publish(string url, string apiKey, string json)
-    {
-        using (var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(20) })
-        {
-            var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, url) { Content = new System.Net.Http.StringContent(json, Encoding.UTF8, "application/json") };
-            request.Headers.Add("X-Api-Key", apiKey);
-            var response = http.SendAsync(request).Result;
-            if (!response.IsSuccessStatusCode) throw new InvalidOperationException("Müşteri portalı isteği reddetti: " + (int)response.StatusCode);
-        }
-    }
-}
-
-/// <summary>
-/// Sealing with a password: PBKDF2-SHA256 (210000 rounds) gives an AES-256 key and an HMAC key; the
-/// text form is JSON of the format name, salt and IV | AES-256-CBC | HMAC-SHA256. A wrong password
-/// or a changed file fails the HMAC check before any decryption.
-/// </summary>
-public static class PasswordSeal
-{
-    const int Rounds = 210000;
-    sealed class Envelope { public string Format, Salt, Sealed; public int Rounds; }
-    public static string Seal(byte[] plain, string password, string format)
-    {
-        var salt = new byte[16]; using (var random = RandomNumberGenerator.Create()) random.GetBytes(salt);
-        byte[] enc, mac; Keys(password, salt, Rounds, out enc, out mac);
-        using (var aes = Aes.Create())
-        {
-            aes.Key = enc; aes.GenerateIV(); aes.Mode = CipherMode.CBC; aes.Padding = PaddingMode.PKCS7;
-            byte[] cipher; using (var e = aes.CreateEncryptor()) cipher = e.TransformFinalBlock(plain, 0, plain.Length);
-            var body = aes.IV.Concat(cipher).ToArray(); byte[] tag; using (var h = new HMACSHA256(mac)) tag = h.ComputeHash(Encoding.UTF8.GetBytes(format).Concat(body).ToArray());
-            return WireJson.Encode(new Envelope { Format = format, Rounds = Rounds, Salt = Convert.ToBase64String(salt), Sealed = Convert.ToBase64String(body.Concat(tag).ToArray()) });
-        }
-    }
-    public static byte[] Open(string text, string password, string format)
-    {
-        if (text == null || text.Length > ServerWire.MaxFrame) throw new InvalidDataException("Dosya okunamadı.");
-        var env = BackupCompatibility.Decode<Envelope>(text);
-        if (env.Format != format || env.Rounds < 100000 || env.Rounds > 5000000 || env.Salt == null || env.Sealed == null) throw new InvalidDataException("Dosya bu türde değil veya bozuk.");
-        byte[] data = Convert.FromBase64String(env.Sealed), enc, mac;
-        if (data.Length < 16 + 16 + 32) throw new InvalidDataException("Dosya bozuk.");
-        Keys(password ?? "", Convert.FromBase64String(env.Salt), env.Rounds, out enc, out mac);
-        int body = data.Length - 32; byte[] expected; using (var h = new HMACSHA256(mac)) expected = h.ComputeHash(Encoding.UTF8.GetBytes(format).Concat(data.Take(body)).ToArray());
-        int diff = 0; for (int i = 0; i < 32; i++) diff |= expected[i] ^ data[body + i];
-        if (diff != 0) throw new CryptographicException("Parola hatalı veya dosya değiştirilmiş.");
-        using (var aes = Aes.Create())
-        {
-            aes.Key = enc; aes.IV = data.Take(16).ToArray(); aes.Mode = CipherMode.CBC; aes.Padding = PaddingMode.PKCS7;
-            using (var d = aes.CreateDecryptor()) return d.TransformFinalBlock(data, 16, body - 16);
-        }
-    }
-    static void Keys(string password, byte[] salt, int rounds, out byte[] enc, out byte[] mac)
-    {
-        using (var kdf = new Rfc2898DeriveBytes(password ?? "", salt, rounds, HashAlgorithmName.SHA256)) { var k = kdf.GetBytes(64); enc = k.Take(32).ToArray(); mac = k.Skip(32).ToArray(); }
-    }
-}
-
-/// <summary>The full migration file (.ytmove): a BusinessMigration sealed with the migration password.</summary>
-public static class MigrationCrypto
-{
-    const string Format = "SysaNix.Migration.v1";
-    public static byte[] Write(BusinessMigration migration, string password) { return Encoding.UTF8.GetBytes(PasswordSeal.Seal(Encoding.UTF8.GetBytes(WireJson.Encode(migration)), password, Format)); }
-    public static BusinessMigration Read(byte[] blob, string password)
-    {
-        if (blob == null || blob.Length == 0) throw new InvalidDataException("Taşıma dosyası boş.");
-        var m = BackupCompatibility.Decode<BusinessMigration>(Encoding.UTF8.GetString(PasswordSeal.Open(Encoding.UTF8.GetString(blob), password, Format)));
-        if (m.FormatVersion != 1) throw new InvalidDataException("Taşıma dosyasının sürümü desteklenmiyor.");
-        return m;
     }
 }

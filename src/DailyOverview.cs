@@ -17,7 +17,7 @@ public sealed class DailyOverview
     public DailyOverviewReport Report;
     public List<DailyOverviewCash> Cash = new List<DailyOverviewCash>();
     /// <summary>Width of the privacy (show / hide amounts) button of the home summary.</summary>
-    public const int PrivacyButtonWidth = 180;
+    public const int PrivacyButtonWidth = 174;
     const int CardRowHeight = 82;
     static readonly CultureInfo Tr = CultureInfo.GetCultureInfo("tr-TR");
 

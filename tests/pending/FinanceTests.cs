@@ -86,6 +86,7 @@ public class FinanceTests
         d.AddPeriodLock(Past, "Ay kapandı");
         Assert.Equal(Past.Date, d.LockedThrough());
         Assert.Throws<InvalidOperationException>(() => d.CreateJournal("MF-1", Past, "", Lines("770 Gider", 100, 0, "K1", 0, 100), "x"));
+        Assert.Throws<InvalidOperationException>(() => d.Post(new Entry { Type = "Gelir", Date = Past, Amount = 5 }));
         Assert.Throws<ArgumentException>(() => d.AddPeriodLock(Past, " ", true));
         d.AddPeriodLock(Past, "Düzeltme", true);
         Assert.Null(d.LockedThrough());

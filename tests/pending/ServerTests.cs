@@ -265,7 +265,7 @@ public class ServerTests
             site.Start();
             Assert.Equal("Eşitlendi", queue.Send("OFF-T1", q => admin.Call(q)).State);
             Assert.Equal("APPLIED", admin.Require(new ApiRequest { Op = "offline-sale", Sale = sale, RequestId = sale.Id }).Code);
-            Assert.Single(admin.Read().Data.Entries.Where(e => e.Group == "OFF-T1" && e.Type == "Satış"));
+            Assert.Single(admin.Read().Data.Entries, e => e.Group == "OFF-T1" && e.Type == "Satış");
         }
     }
 

@@ -145,6 +145,9 @@ public class ShellTests
         BusinessData.StampPriceChanges(before, after, "Yerel deneme");
         Assert.Equal(item.Id, after.PriceChanges.Last().Item);
         Assert.Equal("sales", after.Audits.Last().Op);
+        // The trial area's commit copies the data with JavaScriptSerializer first: local times and milliseconds change form, the history does not.
+        after.RecordChange("Ürün", item.Name, "0", "1", DateTime.Now, "Yönetici", "Açılış", "", "Merkez");
+        BusinessData.ValidatePriceHistory(WireJson.Decode<BusinessData>(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(after)), after);
         var tampered = WireJson.Clone(after); tampered.PriceChanges.RemoveAt(tampered.PriceChanges.Count - 1);
         Assert.Throws<InvalidOperationException>(() => BusinessData.ValidatePriceHistory(after, tampered));
     }
