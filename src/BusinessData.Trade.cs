@@ -1,8 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.Linq;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using Newtonsoft.Json;
 
 /// <summary>
 /// Trade: requests, quotes and orders, sale and purchase documents, their history, payments and
@@ -139,7 +140,7 @@ public partial class BusinessData
     }
 
     // ---- advances ----
-    public List<Entry> AdvanceEntries { get { return Entries.Where(x => AdvanceTypes.Contains(x.Type)).ToList(); } }
+    [JsonIgnore, ScriptIgnore] public List<Entry> AdvanceEntries { get { return Entries.Where(x => AdvanceTypes.Contains(x.Type)).ToList(); } }
     public static List<Entry> OrderDate(IEnumerable<Entry> entries) { return entries.OrderBy(x => x.Date).ThenBy(x => x.Id, StringComparer.Ordinal).ToList(); }
     /// <summary>An advance taken from a customer or given to a supplier, into or out of a cash box or bank.</summary>
     public Entry RecordAdvance(bool customer, string party, string finance, decimal amount, string note)
@@ -235,9 +236,9 @@ public partial class BusinessData
         return doc;
     }
     /// <summary>Approved, active orders as "id|number / party" choices.</summary>
-    public List<string> Orders { get { return Plans.Where(x => x.Stage == "Sipariş" && x.Approved && !x.Cancelled).Select(x => x.Id + "|" + x.Number + " / " + Name(Parties, x.Party)).ToList(); } }
-    public List<string> ActiveDepots { get { return Warehouses.Select(x => x.Id + "|" + x.Name).ToList(); } }
-    public List<string> ActiveCostCenters { get { return CostCenters.Where(x => !string.IsNullOrWhiteSpace(x)).ToList(); } }
+    [JsonIgnore, ScriptIgnore] public List<string> Orders { get { return Plans.Where(x => x.Stage == "Sipariş" && x.Approved && !x.Cancelled).Select(x => x.Id + "|" + x.Number + " / " + Name(Parties, x.Party)).ToList(); } }
+    [JsonIgnore, ScriptIgnore] public List<string> ActiveDepots { get { return Warehouses.Select(x => x.Id + "|" + x.Name).ToList(); } }
+    [JsonIgnore, ScriptIgnore] public List<string> ActiveCostCenters { get { return CostCenters.Where(x => !string.IsNullOrWhiteSpace(x)).ToList(); } }
     /// <summary>A party as the party lists show it: "id | name".</summary>
     public string PartyRow(string id) { var p = Party(id); return p.Id + " | " + p.Name; }
 
@@ -266,7 +267,7 @@ public partial class BusinessData
     }
     public PartyLedgerResult PartyStatement(string party, DateTime from, DateTime to) { return PartyLedger(party, from, to); }
     /// <summary>The money movements of the cash boxes, banks and POS accounts, cancelled ones marked.</summary>
-    public List<FinanceMovement> FinanceMovements
+    [JsonIgnore, ScriptIgnore] public List<FinanceMovement> FinanceMovements
     {
         get
         {

@@ -3,7 +3,7 @@ using System.IO;
 using System.Threading;
 
 /// <summary>
-/// The server's start: SysaNixServer.exe --server-root DIR serves the server root DIR (made by the
+/// The server's start: SysaNix-Sunucu.exe --server-root DIR serves the server root DIR (made by the
 /// first set-up) until it is stopped. On Windows the service SysaNix runs the same.
 /// </summary>
 public static class ServerProgram
@@ -11,7 +11,7 @@ public static class ServerProgram
     public static int Main(string[] args)
     {
         int at = Array.IndexOf(args, "--server-root");
-        if (at < 0 || at + 1 >= args.Length) { Console.Error.WriteLine("Kullanım: SysaNixServer.exe --server-root KLASÖR"); return 2; }
+        if (at < 0 || at + 1 >= args.Length) { Console.Error.WriteLine("Kullanım: SysaNix-Sunucu.exe --server-root KLASÖR"); return 2; }
         try
         {
             using (var server = new BusinessServer(args[at + 1]))

@@ -1,6 +1,6 @@
 // Stand-in for System.ServiceProcess.ServiceController.GetServices, which Mono does not implement
 // (it throws NotImplementedException): there is no Windows service manager here, so the service
-// SysaNix is listed while a server program (SysaNixServer.exe, started by SysaNixService) runs on
+// SysaNix is listed while a server program (SysaNix-Sunucu.exe, started by SysaNixService) runs on
 // this machine. Only the members that the code reads are given.
 using System.IO;
 using System.Linq;
@@ -18,9 +18,9 @@ namespace System.ServiceProcess
             foreach (var dir in Directory.Exists("/proc") ? Directory.GetDirectories("/proc") : new string[0])
             {
                 string command; try { command = File.ReadAllText(Path.Combine(dir, "cmdline")); } catch (Exception) { continue; }
-                if (command.Split('\0').Any(w => w.EndsWith("SysaNixServer.exe", StringComparison.OrdinalIgnoreCase))) { running = true; break; }
+                if (command.Split('\0').Any(w => w.EndsWith("SysaNix-Sunucu.exe", StringComparison.OrdinalIgnoreCase))) { running = true; break; }
             }
-            return running ? new[] { new ServiceController(SysaNixService.Name) } : new ServiceController[0];
+            return running ? new[] { new ServiceController("SysaNix") } : new ServiceController[0];
         }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the Windows service manager: on Windows the set-up registers and starts the service
 // named SysaNix for the server root. Here there is no service manager, so this starts the server
-// program (SysaNixServer.exe --server-root ROOT) as a plain process on this machine instead.
+// program (SysaNix-Sunucu.exe --server-root ROOT) as a plain process on this machine instead.
 using System;
 using System.IO;
 
@@ -19,7 +19,7 @@ public static class SysaNixService
     static string Find()
     {
         string here = AppDomain.CurrentDomain.BaseDirectory;
-        foreach (var candidate in new[] { Path.Combine(here, "SysaNixServer.exe"), Path.Combine(here, "..", "..", "..", "server", "bin", "Debug", "SysaNixServer.exe"), Path.Combine(here, "..", "..", "..", "server", "bin", "Release", "SysaNixServer.exe") })
+        foreach (var candidate in new[] { Path.Combine(here, "SysaNix-Sunucu.exe"), Path.Combine(here, "..", "..", "..", "server", "bin", "Debug", "SysaNix-Sunucu.exe"), Path.Combine(here, "..", "..", "..", "server", "bin", "Release", "SysaNix-Sunucu.exe") })
             if (File.Exists(candidate)) return Path.GetFullPath(candidate);
         return null;
     }
