@@ -46,12 +46,15 @@ public sealed class OperationAdvice
         var a = new OperationAdvice { Error = error, Uncertain = uncertain };
         a.Heading = uncertain ? "İşlemin sonucu belirsiz" : "İşlem tamamlanmadı";
         a.Summary = uncertain ? "Kayıt sunucuya ulaşmış olabilir. Aynı işlemi tekrar girmeden önce 'İşlemi doğrula' ile sonucu alın." : "Kayıtlar değiştirilmedi. Aşağıdaki hatayı düzeltip işlemi yeniden deneyin.";
-        // The whole message first, then its longer words one by one, until a topic matches.
-        foreach (var q in new[] { error }.Concat(error.Split(new[] { ' ', '.', ',', ':', ';', '\r', '\n', '/', '(', ')' }, StringSplitOptions.RemoveEmptyEntries).Where(x => x.Length >= 5).OrderByDescending(x => x.Length)))
+        // The topic that the most words of the message lead to; on a tie the one listed first in the guide.
+        try
         {
-            try { a.Topic = HelpGuide.Filter(q).FirstOrDefault(); } catch { a.Topic = null; }
-            if (a.Topic != null) break;
+            var all = HelpGuide.Filter(""); var score = new Dictionary<string, int>();
+            foreach (var w in error.Split(new[] { ' ', '.', ',', ':', ';', '\r', '\n', '/', '(', ')', '"', '\'' }, StringSplitOptions.RemoveEmptyEntries).Where(x => x.Length >= 3).Distinct())
+                foreach (var t in HelpGuide.Filter(w)) { int n; score.TryGetValue(t.Id, out n); score[t.Id] = n + 1; }
+            a.Topic = all.Where(t => score.ContainsKey(t.Id)).OrderByDescending(t => score[t.Id]).FirstOrDefault();
         }
+        catch { a.Topic = null; }
         a.HelpSearch = a.Topic != null ? a.Topic.Id : "";
         return a;
     }
