@@ -11,8 +11,8 @@ partial class App : Form
 {
     void ServiceDetails(string id)
     {
+        var current = data.ServiceCases.Where(c => c.Id == id || c.CardId == id).OrderByDescending(c => c.ReceivedUtc).First(); if (!data.Services.Any(c => c.Id == id) && current.CardId != null) id = current.CardId;
         var card = data.Services.First(c => c.Id == id);
-        var current = data.ServiceCases.First(c => c.Id == id);
         var p = Page("Servis / " + id);
         p.Controls.Add(L(card.Device + " / " + card.Status, 18));
         p.Controls.Add(L("Müşteri: " + data.Parties.First(x => x.Id == card.PartyId).Name + "\nSeri: " + card.Serial + " / " + card.Brand + " " + card.Model + "\nAksesuar: " + card.Accessories + " / Fiziksel durum: " + card.BodyCondition + "\nTeknisyen: " + card.Technician + "\nArıza: " + card.Fault, 11));

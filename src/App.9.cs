@@ -229,7 +229,9 @@ internal partial class App : Form
         g.Name = "bulkPricePreview"; p.Controls.Add(g);
         BulkPricePlan plan = null;
         var status = L("", 11); p.Controls.Add(status);
+        var local = remote == null ? new BulkPriceForm { category = category, brand = brand, rate = rate, grid = g, status = status, owner = this } : null;
         var apply = Btn("Onayla ve fiyatları güncelle", delegate {
+            if (local != null) { local.Apply(); return; }
             try {
                 if (plan == null || plan.Rows.Count == 0) throw new InvalidOperationException("Önce önizleyin.");
                 remote.BulkPrice(new BulkPriceApplyRequest {
@@ -239,6 +241,7 @@ internal partial class App : Form
             } catch (Exception ex) { Fail(ex); }
         }, true); apply.Name = "bulkPriceApply";
         Action showPreview = delegate {
+            if (local != null) { local.Preview(); return; }
             try {
                 plan = remote.BulkPricePreview((string)category.SelectedItem, (string)brand.SelectedItem, rate.Value);
                 g.Rows.Clear();
@@ -250,7 +253,7 @@ internal partial class App : Form
             } catch (Exception ex) { plan = null; status.Text = ""; Fail(ex); }
         };
         var preview = Btn("Eski / yeni fiyatları önizle", showPreview, false);
-        EventHandler reset = delegate { plan = null; g.Rows.Clear(); status.Text = ""; };
+        EventHandler reset = local != null ? (EventHandler)local.OnSelectionChanged : delegate { plan = null; g.Rows.Clear(); status.Text = ""; };
         category.SelectedIndexChanged += reset; brand.SelectedIndexChanged += reset; rate.ValueChanged += reset;
         p.Controls.Add(preview); p.Controls.Add(apply);
         p.Controls.Add(Btn("Fiyat değişiklik geçmişi", delegate { PriceHistoryPage(); }, false));

@@ -59,7 +59,8 @@ partial class App : Form
     static IEnumerable<Control> Descendants(Control c) { foreach (Control x in c.Controls) { yield return x; foreach (var y in Descendants(x)) yield return y; } }
     void NewRecipeVersion() { var r = SelectedRecipe(); if (r != null) RecipeEditor(r); }
     void PublishRecipe() { var r = SelectedRecipe(); if (r != null && Commit(() => data.PublishRecipe(r.Id))) { ProductionPage(); Note(r.Name + " / v" + r.Version + " yayınlandı; yeni iş emirleri bu sürümü kullanır."); } }
-    void CancelProduction(string id) { if (string.IsNullOrEmpty(id)) { ShowMessage("Önce bir iş emri seçin."); return; } if (Yesno(id + " iptal edilsin mi? Tamamlanmış üretimin stok hareketleri geri alınır.") == DialogResult.Yes) CancelProductionReviewed(id); }
+    /// <summary>Cancels a job after its review (what moves back, what it cost) is confirmed.</summary>
+    void CancelProduction(string id) { if (string.IsNullOrEmpty(id)) { ShowMessage("Önce bir iş emri seçin."); return; } CancelProductionReviewed(id); }
     void MultiProductionPlan(string id) { if (string.IsNullOrEmpty(id)) { ShowMessage("Önce bir iş emri seçin."); return; } ShowMultiLevelPlan(id); }
 
     // ---- serial / lot on document lines ----

@@ -497,12 +497,18 @@ public partial class BusinessData
     public void CancelOutsideOrder(string id) { CancelOutsideOrderChain(id, null, DateTime.UtcNow); }
 
     // ---- technical service ----
-    ServiceCard ServiceCardOf(string id) { var c = Services.FirstOrDefault(x => x.Id == id); if (c == null) throw new ArgumentException("Servis kaydı bulunamadı: " + id); return c; }
+    /// <summary>The service card of a card id, or of a service case id (the case's card).</summary>
+    ServiceCard ServiceCardOf(string id)
+    {
+        var c = Services.FirstOrDefault(x => x.Id == id);
+        if (c == null) { var sc = ServiceCases.FirstOrDefault(x => x.Id == id); if (sc != null && sc.CardId != null) c = Services.FirstOrDefault(x => x.Id == sc.CardId); }
+        if (c == null) throw new ArgumentException("Servis kaydı bulunamadı: " + id); return c;
+    }
     /// <summary>The service case of a card (its newest one); a card without one gets its case under the card's id.</summary>
     ServiceCase CaseOf(string id)
     {
         var card = ServiceCardOf(id);
-        var c = ServiceCases.Where(x => x.Id == id || x.CardId == id).OrderByDescending(x => x.ReceivedUtc).FirstOrDefault();
+        var c = ServiceCases.Where(x => x.Id == id || x.CardId == id || x.CardId == card.Id).OrderByDescending(x => x.ReceivedUtc).FirstOrDefault();
         if (c == null) { c = new ServiceCase { Id = id, CardId = id, Technician = card.Technician, Status = string.IsNullOrEmpty(card.Status) ? "Kabul edildi" : card.Status }; ServiceCases.Add(c); }
         return c;
     }
@@ -574,8 +580,8 @@ public partial class BusinessData
         {
             foreach (var l in q.Lines)
             {
-                if (l.Item != null) posted.Add(Post(new Entry { Id = Guid.NewGuid().ToString("N"), Group = group, Type = "Satış", Date = DateTime.Now, Party = card.Party, Item = l.Item, Qty = l.Qty, Price = l.Price, Discount = l.Discount, VatRate = l.VatRate, TaxIncluded = l.TaxIncluded, From = depot, Tracking = l.Tracking, DocumentNo = number, ServiceId = id, ServiceQuoteId = q.Id, Note = "Servis " + id }));
-                else { var t = l.Tax; posted.Add(Post(new Entry { Id = Guid.NewGuid().ToString("N"), Group = group, Type = "Gelir", Date = DateTime.Now, Party = card.Party, Amount = t.Net + t.Vat, NetAmount = t.Net, VatAmount = t.Vat, VatRate = l.VatRate, TaxIncluded = l.TaxIncluded, Debit = Receivables, Credit = SalesAccount, DocumentNo = number, ServiceId = id, ServiceQuoteId = q.Id, Note = "Servis işçiliği " + id })); }
+                if (l.Item != null) posted.Add(Post(new Entry { Id = Guid.NewGuid().ToString("N"), Group = group, Type = "Satış", Date = DateTime.Now, Party = card.Party, Item = l.Item, Qty = l.Qty, Price = l.Price, Discount = l.Discount, VatRate = l.VatRate, TaxIncluded = l.TaxIncluded, From = depot, Tracking = l.Tracking, DocumentNo = number, ServiceId = card.Id, ServiceQuoteId = q.Id, Note = "Servis " + id }));
+                else { var t = l.Tax; posted.Add(Post(new Entry { Id = Guid.NewGuid().ToString("N"), Group = group, Type = "Gelir", Date = DateTime.Now, Party = card.Party, Amount = t.Net + t.Vat, NetAmount = t.Net, VatAmount = t.Vat, VatRate = l.VatRate, TaxIncluded = l.TaxIncluded, Debit = Receivables, Credit = SalesAccount, DocumentNo = number, ServiceId = card.Id, ServiceQuoteId = q.Id, Note = "Servis işçiliği " + id })); }
             }
         }
         catch { foreach (var e in posted) Entries.Remove(e); throw; }
@@ -587,7 +593,7 @@ public partial class BusinessData
         var card = ServiceCardOf(id); Open(card); var c = CaseOf(id);
         recipient = Text(recipient, 120, "Teslim alan"); if (recipient.Length == 0) throw new ArgumentException("Teslim alan kişinin adını yazın.");
         if (warrantyMonths < 0 || warrantyMonths > 36) throw new ArgumentException("Garanti 0–36 ay olabilir.");
-        decimal open = Entries.Where(x => x.ServiceId == id && !x.Cancelled && x.Type == "Satış").Select(DocumentKey).Distinct().Sum(k => DocumentBalance(k));
+        decimal open = Entries.Where(x => x.ServiceId == card.Id && !x.Cancelled && x.Type == "Satış").Select(DocumentKey).Distinct().Sum(k => DocumentBalance(k));
         if (open > 0 && !acceptOpenBalance) throw new InvalidOperationException("Serviste " + open.ToString("N2") + " TL açık borç var. Tahsil edin veya açık borçla teslimi onaylayın.");
         c.DeliveredTo = recipient; c.DeliveredUtc = UtcNow(); c.WarrantyMonths = warrantyMonths;
         ServiceEventOf(c, "Teslim", "Teslim edildi", "Teslim alan: " + recipient + (warrantyMonths > 0 ? " / " + warrantyMonths + " ay garanti" : "") + (open > 0 ? " / açık borç " + open.ToString("N2") + " TL" : ""), null);

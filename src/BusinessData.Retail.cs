@@ -16,16 +16,21 @@ public partial class BusinessData
     /// <summary>Barcode start (prefix + five-digit scale code) → stock card id, over all formats.</summary>
     [JsonIgnore, ScriptIgnore] public Dictionary<string, string> ScaleMappings { get { return ScaleRules.SelectMany(r => r.Products.Select(p => new KeyValuePair<string, string>(r.Prefix + p.Key, p.Value))).ToDictionary(p => p.Key, p => p.Value); } }
 
-    /// <summary>A small business to try the program with: a warehouse, a cash box, a POS account, the walk-in customer and stocked items.</summary>
+    /// <summary>A small business to try the program with: two warehouses, a cash box, a POS and a bank account, a chart of accounts, the walk-in customer, a customer, a supplier and stocked items.</summary>
     public static BusinessData Seed()
     {
         var d = new BusinessData { Business = "Örnek İşletme" };
         d.Branches.Add(new BranchCard { Id = "Merkez", Name = "Merkez şube" });
         d.Warehouses.Add(new WarehouseCard { Id = "Merkez", Name = "Merkez depo", Branch = "Merkez" });
+        d.Warehouses.Add(new WarehouseCard { Id = "Şube", Name = "Şube depo", Branch = "Merkez" });
         d.FinanceCards.Add(new FinanceCard { Id = "KS-001", Name = "Merkez kasa", Kind = "Kasa" });
         d.FinanceCards.Add(new FinanceCard { Id = "PS-001", Name = "POS hesabı", Kind = "POS" });
+        d.FinanceCards.Add(new FinanceCard { Id = "BN-001", Name = "Örnek banka hesabı", Kind = "Banka" });
+        foreach (var a in new[] { CashAccount + "|Varlık", BankAccount + "|Varlık", Receivables + "|Varlık", Goods + "|Varlık", SupplierAdvances + "|Varlık", "253 Tesis makine|Varlık", "257 Birikmiş amortisman|Varlık", Payables + "|Kaynak", CustomerAdvances + "|Kaynak", SalesAccount + "|Gelir", SalesReturns + "|Gelir", "679 Diğer Gelir|Gelir", "770 Gider|Gider" })
+            d.AddLedgerAccount(a.Substring(0, 3), a.Substring(4, a.IndexOf('|') - 4), a.Substring(a.IndexOf('|') + 1));
         d.Parties.Add(new PartyCard { Id = RetailParty, Name = "Perakende müşteri", Type = "Müşteri" });
         d.Parties.Add(new PartyCard { Id = "CR-0001", Name = "Örnek Market", Type = "Müşteri" });
+        d.Parties.Add(new PartyCard { Id = "CR-0002", Name = "Örnek Teknoloji", Type = "Tedarikçi" });
         var items = new[] {
             new ItemCard { Id = "ST-001", Name = "USB-C şarj kablosu", Barcode = "8690000000012", Unit = "Adet", Category = "Aksesuar", Price = 150, PurchasePrice = 90, PurchaseCostEntered = true, VatRate = 20, TaxIncluded = true, Opening = 42, Condition = "Sıfır", NewPrice = 150 },
             new ItemCard { Id = "ST-002", Name = "Kablosuz mouse", Barcode = "8690000000029", Unit = "Adet", Category = "Aksesuar", Price = 325, PurchasePrice = 210, PurchaseCostEntered = true, VatRate = 20, TaxIncluded = true, Opening = 18, Condition = "Sıfır", NewPrice = 325 },
