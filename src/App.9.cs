@@ -52,6 +52,7 @@ internal partial class App : Form
                     var qtyVal = qty == null ? 0 : qty.Value; if (remote == null && (qty != null && (qtyVal <= 0 || qtyVal > 1000000))) throw new InvalidOperationException("Miktar 0,01 ile 1.000.000 arasında olmalıdır.");
                     var reference = remote == null ? BusinessData.Reference(value, new DateTime(dt.Value.Year, dt.Value.Month, dt.Value.Day, dt.Value.Hour, dt.Value.Minute, 0)) : "";
                     Notice(remote == null ? data.Add(value, reference, type.Text, dt.Value.Date, Key(party), Key(item), Key(from), Key(to), Key(material), Key(debit), Key(credit), qtyVal, price == null ? 0 : price.Value, amount == null ? 0 : amount.Value, matqty == null ? 0 : matqty.Value, trace(), materialTrace(), note.Text, Key(money), Key(cashAccount), Key(bankAccount)) : NetMove(p.FindForm(), remote, type.Text, dt.Value.Date, qtyVal, Key(party), Key(item), Key(from), Key(to), amount == null ? 0 : amount.Value, note.Text, Key(money)));
+                    if (remote == null) { data.Save(dataFile); SyncItems(); }
                     d.Close();
                 }
                 catch (Exception x) { Fail(x); }

@@ -168,4 +168,16 @@ public class ModelTests
         Assert.Equal(6.6m, cable.Required); Assert.Equal(2m, inner.Required); Assert.Equal(8.6m, cable.UseStock + inner.UseStock); Assert.Equal(0m, cable.Purchase + inner.Purchase);
         d.Post(Sale("E1", 3)); Assert.NotEqual(plan.Fingerprint, d.MultiLevelPlan("J1").Fingerprint);
     }
+
+    // Örnek işletme: the demo pages record a depot transfer and a fixed asset bought from a supplier on the seeded cards and chart.
+    [Fact]
+    public void DemoBusinessCarriesTheDepotsChartAndSupplierItsPagesUse()
+    {
+        var d = BusinessData.Seed();
+        d.Add("Depo transferi", "", "Depo transferi", DateTime.Today, "", "ST-001", "Merkez", "Şube", "", "", "", 2, 0, 0, 0, null, null, "", "", "", "");
+        var asset = d.AcquireAsset("Yazarkasa", 1200, DateTime.Today, DateTime.Today, 12, "253 Tesis makine", "257 Birikmiş amortisman", "770 Gider", BusinessData.Payables, "CR-0002", "");
+        d.Validate();
+        Assert.Equal(2m, d.Stock("ST-001", "Şube")); Assert.Equal("CR-0002", asset.Party);
+        Assert.Throws<ArgumentException>(() => d.AddLedgerAccount("100", "İkinci kasa", "Varlık"));
+    }
 }
