@@ -117,15 +117,18 @@ public class BusinessClient
     /// <summary>The price change of every item of the category and brand (null: all), previewed on the server's current data.</summary>
     public BulkPricePlan BulkPricePreview(string category, string brand, decimal rate)
     {
-        var d = Read().Data;
-        return BulkPricePlan.Create(d, d.Items.Where(x => (category == null || x.Category == category) && (brand == null || x.Brand == brand)).Select(x => x.Id), rate);
+        var d = Read().Data; category = All(category); brand = All(brand);
+        return BulkPricePlan.Create(d, d.Items.Where(x => (category == null || (x.Category ?? "") == category) && (brand == null || (x.Brand ?? "") == brand)).Select(x => x.Id), rate);
     }
+    /// <summary>The filter lists' first choice "Tümü" (or none) takes every item.</summary>
+    static string All(string filter) { return filter == null || filter == "Tümü" ? null : filter; }
     /// <summary>Applies the previewed change only when it still gives the count and totals that were shown.</summary>
     public void BulkPrice(BulkPriceApplyRequest request)
     {
         Change(d =>
         {
-            var plan = BulkPricePlan.Create(d, d.Items.Where(x => (request.Category == null || x.Category == request.Category) && (request.Brand == null || x.Brand == request.Brand)).Select(x => x.Id), request.Rate);
+            string category = All(request.Category), brand = All(request.Brand);
+            var plan = BulkPricePlan.Create(d, d.Items.Where(x => (category == null || (x.Category ?? "") == category) && (brand == null || (x.Brand ?? "") == brand)).Select(x => x.Id), request.Rate);
             if (plan.Rows.Count != request.ExpectedCount || plan.OldTotal != request.ExpectedOldTotal || plan.NewTotal != request.ExpectedNewTotal) throw new InvalidOperationException("Önizlemeden sonra fiyatlar değişti. Yeniden önizleyin.");
             plan.Apply(d, Role);
         });
