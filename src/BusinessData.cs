@@ -353,7 +353,8 @@ public partial class BusinessData
         if (e.Type != "Müşteri avansı" && e.Type != "Tedarikçi avansı") throw new ArgumentException("Seçilen kayıt bir avans değil: " + id);
         return e.Cancelled ? 0m : Open(e);
     }
-    decimal Open(Entry e) { return e.Amount - Settlements.Where(s => !s.Cancelled && s.Payment == e.Id).Sum(s => s.Amount) - Entries.Where(x => !x.Cancelled && x.AdvanceOf == e.Id).Sum(x => x.Amount); }
+    /// <summary>What is free of a payment or advance; a payment posted in its document's group is that document's and has nothing free.</summary>
+    decimal Open(Entry e) { if (PaymentTypes.Contains(e.Type) && !string.IsNullOrEmpty(e.Group) && Entries.Any(x => x.Group == e.Group && (x.Type == "Satış" || x.Type == "Alış"))) return 0m; return e.Amount - Settlements.Where(s => !s.Cancelled && s.Payment == e.Id).Sum(s => s.Amount) - Entries.Where(x => !x.Cancelled && x.AdvanceOf == e.Id).Sum(x => x.Amount); }
     /// <summary>
     /// The open amount of a record: for a sale or purchase what is unpaid of its document, for an advance what is left
     /// of it, for a payment what is not yet set against a document; a cancelled record has none. An unknown id throws,

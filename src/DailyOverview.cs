@@ -59,7 +59,8 @@ public sealed class DailyOverview
             var paid = live.Where(e => !string.IsNullOrEmpty(e.Group) && e.Group == sale.Key).ToList();
             decimal cash = paid.Where(e => e.Type == "Tahsilat").Sum(e => e.Amount), card = paid.Where(e => e.Type == "Kart tahsilatı").Sum(e => e.Amount);
             r.CashSales += cash; r.CardSales += card;
-            r.Credit += Math.Max(0m, sale.Sum(e => e.Amount) - cash - card);
+            decimal returned = live.Where(e => e.Type == "Satış iadesi" && sale.Any(x => x.Id == e.ReturnOf)).Sum(e => e.Amount);
+            r.Credit += Math.Max(0m, sale.Sum(e => e.Amount) - cash - card - returned);
         }
         foreach (var box in data.FinanceCards.Where(c => c.Kind == "Kasa"))
         {

@@ -231,6 +231,8 @@ public class FinanceTests
         d.Post(new Entry { Type = "Tahsilat", Group = "G1", Party = "C1", Amount = 100, FinanceAccount = "K1", Date = DateTime.Now });
         var r = DailyOverview.Build(d, DateTime.Today, "Muhasebe", DateTime.Today);
         Assert.Equal(300m, r.Sales); Assert.Equal(100m, r.CashSales); Assert.Equal(200m, r.Credit);
+        d.Post(new Entry { Type = "Satış iadesi", ReturnOf = d.Entries.Single(e => e.Type == "Satış").Id, Qty = 1, Date = DateTime.Now });
+        Assert.Equal(50m, DailyOverview.Build(d, DateTime.Today, "Muhasebe", DateTime.Today).Credit);
         Assert.Throws<UnauthorizedAccessException>(() => DailyOverview.Build(d, DateTime.Today, "Kasiyer", DateTime.Today));
     }
 

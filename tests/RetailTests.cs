@@ -23,6 +23,7 @@ public class RetailTests
         Assert.Equal(625m, d.Entries.Where(e => e.Group == "B1" && e.Type == "Satış").Sum(e => e.Amount));
         Assert.Equal(400m, d.Entries.Single(e => e.Group == "B1" && e.Type == "Tahsilat").Amount);
         Assert.Equal(225m, d.Entries.Single(e => e.Group == "B1" && e.Type == "Kart tahsilatı").Amount);
+        Assert.Equal(0m, d.Unallocated(d.Entries.Single(e => e.Group == "B1" && e.Type == "Tahsilat").Id));
         Assert.Equal(100m, SaleMath.Change(400, 500));
     }
 
