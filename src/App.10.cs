@@ -217,6 +217,7 @@ internal partial class App : Form {
                     var dlg=new Form{Text="Doğrulama kurulumu",ClientSize=new Size(600,330),StartPosition=FormStartPosition.CenterParent,FormBorderStyle=FormBorderStyle.FixedDialog,MinimizeBox=false,MaximizeBox=false};
                     var f=Flow(dlg,true); f.Controls.Add(L("Uygulamadaki tüm hesaplarınızı kapsayan farklı bir anahtar oluşturun ve şu bilgiyi ekleyin.",12));
                     var setup=new TextBox{Text=start.MfaSecret,ReadOnly=true,Multiline=true,Height=54,Font=new Font("Consolas",14)}; f.Controls.Add(setup);
+                    setup.Width=540; // all 32 characters of the key on one line
                     var copyButton=new Button{Text="Anahtarı panoya kopyala",AutoSize=true,Padding=new Padding(10,6,10,6)}; copyButton.Click+=delegate{Clipboard.SetText(start.MfaSecret);Message("Anahtar panoya kopyalandı.");}; f.Controls.Add(copyButton);
                     var codes=new TextBox{Text=string.Join(Environment.NewLine,start.MfaRecoveryCodes),ReadOnly=true,Multiline=true,Height=88,Font=new Font("Consolas",10)}; f.Controls.Add(codes);
                     var code=Field(f,"Uygulamanın ürettiği 6 haneli kod","");

@@ -42,6 +42,7 @@ partial class App : Form {
   if(menu!=null)tools.Items.Remove(menu); else { menu=new ToolStripDropDownButton(); menu.DropDownItems.Add(new ToolStripMenuItem("Ayrı deneme görünümü"){Enabled=false}); }
   var who=CurrentTradeRole+" hesabı"; var scope=data.Warehouses.Count>0?data.Warehouses[0].Name:"Çalışma alanı"; if(scope=="Merkez")scope="Merkez depo";
   menu.Text=who;menu.AccessibleName="Hesap menüsü · "+SessionCaption();menu.ToolTipText=SessionCaption();menu.ForeColor=Color.White;menu.AutoSize=false;menu.Size=new Size(268,48);menu.Margin=Padding.Empty;menu.Padding=Padding.Empty;menu.DropDown.BackColor=SystemColors.Window;menu.DropDown.ForeColor=SystemColors.ControlText;menu.DropDown.Renderer=new ToolStripProfessionalRenderer();
+  menu.ShowDropDownArrow=false; // HeaderChromeRenderer draws the chevron; Mono widens an arrowed button by 9 px, which would push it out of the strip
   var session=new ToolStrip(){Name="headerSessionStrip",Dock=DockStyle.Fill,AutoSize=false,GripStyle=ToolStripGripStyle.Hidden,BackColor=ink,Padding=Padding.Empty,Margin=Padding.Empty,CanOverflow=false,Cursor=Cursors.Hand,Renderer=new HeaderChromeRenderer(who,scope)};session.Items.Add(menu);actions.Controls.Add(session);
   bool placing=false;EventHandler place=(sender,ev)=>{if(placing)return;placing=true;try{int l=session.Right-session.Height;int c=Math.Max(0,l-10);session.SetBounds(Math.Max(0,c/2-2),0,session.Height+4,session.Height);}finally{placing=false;}};session.SizeChanged+=place;place(session,EventArgs.Empty);
  }

@@ -222,7 +222,7 @@ partial class App : Form
                 bool better;
                 try { better = (await client.RequestAsync(new ApiRequest { Op = "license-info" })).License.CanUse; }
                 catch { return; }
-                if (!better || !ReferenceEquals(client, remote)) return;
+                if (!better || client.License?.CanUse != false || !ReferenceEquals(client, remote)) return;
                 client.License = (await client.RequestAsync(new ApiRequest { Op = "license-info" })).License;
                 client.Read();
                 data = client.Current.Data;

@@ -19,16 +19,8 @@ public partial class BusinessData
     /// <summary>A small business to try the program with: two warehouses, a cash box, a POS and a bank account, a chart of accounts, the walk-in customer, a customer, a supplier and stocked items.</summary>
     public static BusinessData Seed()
     {
-        var d = new BusinessData { Business = "Örnek İşletme" };
-        d.Branches.Add(new BranchCard { Id = "Merkez", Name = "Merkez şube" });
-        d.Warehouses.Add(new WarehouseCard { Id = "Merkez", Name = "Merkez depo", Branch = "Merkez" });
+        var d = Base("Örnek İşletme");
         d.Warehouses.Add(new WarehouseCard { Id = "Şube", Name = "Şube depo", Branch = "Merkez" });
-        d.FinanceCards.Add(new FinanceCard { Id = "KS-001", Name = "Merkez kasa", Kind = "Kasa" });
-        d.FinanceCards.Add(new FinanceCard { Id = "PS-001", Name = "POS hesabı", Kind = "POS" });
-        d.FinanceCards.Add(new FinanceCard { Id = "BN-001", Name = "Örnek banka hesabı", Kind = "Banka" });
-        foreach (var a in new[] { CashAccount + "|Varlık", BankAccount + "|Varlık", Receivables + "|Varlık", Goods + "|Varlık", SupplierAdvances + "|Varlık", "253 Tesis makine|Varlık", "257 Birikmiş amortisman|Varlık", Payables + "|Kaynak", CustomerAdvances + "|Kaynak", SalesAccount + "|Gelir", SalesReturns + "|Gelir", "679 Diğer Gelir|Gelir", "770 Gider|Gider" })
-            d.AddLedgerAccount(a.Substring(0, 3), a.Substring(4, a.IndexOf('|') - 4), a.Substring(a.IndexOf('|') + 1));
-        d.Parties.Add(new PartyCard { Id = RetailParty, Name = "Perakende müşteri", Type = "Müşteri" });
         d.Parties.Add(new PartyCard { Id = "CR-0001", Name = "Örnek Market", Type = "Müşteri" });
         d.Parties.Add(new PartyCard { Id = "CR-0002", Name = "Örnek Teknoloji", Type = "Tedarikçi" });
         var items = new[] {
@@ -36,6 +28,21 @@ public partial class BusinessData
             new ItemCard { Id = "ST-002", Name = "Kablosuz mouse", Barcode = "8690000000029", Unit = "Adet", Category = "Aksesuar", Price = 325, PurchasePrice = 210, PurchaseCostEntered = true, VatRate = 20, TaxIncluded = true, Opening = 18, Condition = "Sıfır", NewPrice = 325 },
             new ItemCard { Id = "ST-003", Name = "A4 fotokopi kağıdı", Barcode = "8690000000036", Unit = "Paket", Category = "Kırtasiye", Price = 210, PurchasePrice = 150, PurchaseCostEntered = true, VatRate = 20, TaxIncluded = true, Opening = 30, Condition = "Sıfır", NewPrice = 210 } };
         d.Items.AddRange(items);
+        return d;
+    }
+
+    /// <summary>What a new business starts with, before any item or party of its own: the main branch and depot, a cash box, a POS and a bank account, the chart of accounts and the walk-in customer.</summary>
+    public static BusinessData Base(string business)
+    {
+        var d = new BusinessData { Business = business };
+        d.Branches.Add(new BranchCard { Id = MainDepot, Name = "Merkez şube" });
+        d.Warehouses.Add(new WarehouseCard { Id = MainDepot, Name = "Merkez depo", Branch = MainDepot });
+        d.FinanceCards.Add(new FinanceCard { Id = "KS-001", Name = "Merkez kasa", Kind = "Kasa" });
+        d.FinanceCards.Add(new FinanceCard { Id = "PS-001", Name = "POS hesabı", Kind = "POS" });
+        d.FinanceCards.Add(new FinanceCard { Id = "BN-001", Name = "Banka hesabı", Kind = "Banka" });
+        foreach (var a in new[] { CashAccount + "|Varlık", BankAccount + "|Varlık", Receivables + "|Varlık", Goods + "|Varlık", SupplierAdvances + "|Varlık", "253 Tesis makine|Varlık", "257 Birikmiş amortisman|Varlık", Payables + "|Kaynak", CustomerAdvances + "|Kaynak", SalesAccount + "|Gelir", SalesReturns + "|Gelir", "679 Diğer Gelir|Gelir", "770 Gider|Gider" })
+            d.AddLedgerAccount(a.Substring(0, 3), a.Substring(4, a.IndexOf('|') - 4), a.Substring(a.IndexOf('|') + 1));
+        d.Parties.Add(new PartyCard { Id = RetailParty, Name = "Perakende müşteri", Type = "Müşteri" });
         return d;
     }
 

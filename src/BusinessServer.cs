@@ -219,7 +219,7 @@ public partial class BusinessServer : IDisposable
         state.Audit.Add(new AuditRecord { Utc = now, Tenant = tenant.Id, User = user.Id, Action = action, Detail = detail, Revision = tenant.Revision });
         Save();
         var license = License(tenant);
-        return Ok(r => { r.Token = token; r.Name = user.Name; r.Role = user.Role; r.UserId = user.Id; r.License = license; r.Snapshot = license.CanUse ? Snapshot(tenant) : new ServerSnapshot { Revision = tenant.Revision, ProfileFingerprint = Fingerprint }; });
+        return Ok(r => { r.Token = token; r.Name = user.Name; r.Role = user.Role; r.UserId = user.Id; r.BranchId = tenant.Data.Branches.Select(b => b.Id).FirstOrDefault(); r.License = license; r.Snapshot = license.CanUse ? Snapshot(tenant) : new ServerSnapshot { Revision = tenant.Revision, ProfileFingerprint = Fingerprint }; });
     }
     SessionRecord FindSession(TenantRecord tenant, string token)
     {

@@ -22,7 +22,7 @@ public static class ServiceProvision
         if (File.Exists(Path.Combine(folder, BusinessServer.ConfigFile))) throw new InvalidOperationException("Bu klasörde zaten bir sunucu kurulumu var: " + folder);
         var admin = new ServerUser { Id = Guid.NewGuid().ToString("N").Substring(0, 12), Tenant = tenant, Name = user, Role = "Yönetici" };
         admin.SetPassword(password);
-        var config = BusinessServer.CreateRoot(folder, tenant, new BusinessData { Business = business }, admin, port, network);
+        var config = BusinessServer.CreateRoot(folder, tenant, BusinessData.Base(business), admin, port, network);
         string install = AppDomain.CurrentDomain.BaseDirectory;
         CopyIfPresent(Path.Combine(install, BusinessServer.IssuerFile), Path.Combine(folder, BusinessServer.IssuerFile));
         CopyIfPresent(Path.Combine(install, "trial-license.ytlicense"), Path.Combine(folder, BusinessServer.LicenseFile));

@@ -224,6 +224,6 @@ internal partial class App : Form
       else remote.UpdateParty(id.Text,name.Text,type.Text,group.Text,contact.Text,phone.Text,email.Text,address.Text,office.Text,tax.Text,city.Text,district.Text,notes.Text,limit.Value);
       LoadRemote();
       if(stay&&p==null){MessageBox.Show("Cari kartı kaydedildi.","Cari");d.Dispose();PartyEditor(null,true);}
-      else d.DialogResult=DialogResult.OK;}catch(Exception ex){MessageBox.Show("Kaydedilmedi: "+ex.Message);}},true));ApplyProfessionalEditor(d);ShowWorkspaceEditor(d,caption);
+      else{d.DialogResult=DialogResult.OK;d.Close();}}catch(Exception ex){MessageBox.Show("Kaydedilmedi: "+ex.Message);}},true));ApplyProfessionalEditor(d);ShowWorkspaceEditor(d,caption);
   }
 }

@@ -22,7 +22,7 @@ public class ServerTests
         {
             Root = Path.Combine(Path.GetTempPath(), "sysanix-server-test-" + Guid.NewGuid().ToString("N"));
             var admin = new ServerUser { Id = "admin1", Tenant = tenant, Name = "yonetici", Role = "Yönetici" }; admin.SetPassword("yonetici-parola");
-            var config = BusinessServer.CreateRoot(Root, tenant, data ?? new BusinessData { Business = "Deneme Ltd" }, admin, FreePort(), false);
+            var config = BusinessServer.CreateRoot(Root, tenant, data ?? BusinessData.Base("Deneme Ltd"), admin, FreePort(), false);
             Profile = new ConnectionProfile { Host = "127.0.0.1", Port = config.Port, Tenant = tenant, Fingerprint = config.Fingerprint };
             Issuer = new RSACryptoServiceProvider(2048);
             File.WriteAllText(Path.Combine(Root, BusinessServer.IssuerFile), Issuer.ToXmlString(false));
@@ -49,6 +49,7 @@ public class ServerTests
         {
             var admin = site.SignIn("yonetici", "yonetici-parola");
             Assert.Equal("Yönetici", admin.Role); Assert.True(admin.License.CanUse); Assert.Equal(site.Profile.Fingerprint, admin.Current.ProfileFingerprint);
+            Assert.Equal(BusinessData.MainDepot, admin.BranchId); Assert.Contains(admin.Warehouses(), w => w.Branch == admin.BranchId); Assert.Contains(admin.Data.FinanceCards, f => f.Kind == "Kasa"); Assert.Empty(admin.Data.Items);
             var start = admin.Require(new ApiRequest { Op = "mfa-start", Password = "yonetici-parola" });
             var secret = Base32(start.MfaSecret);
             admin.Require(new ApiRequest { Op = "mfa-enable", Password = "yonetici-parola", Code = Totp.Code(secret, Totp.Counter(DateTime.UtcNow)), MfaSecret = start.MfaSecret });
