@@ -364,7 +364,7 @@ public partial class BusinessServer
         var q = c.Request;
         RequireProof(c, q.Password ?? q.AdminPassword, q.MfaCode ?? q.Code);
         var d = c.Tenant.Data;
-        if (d.Items.Count > 0 || d.Parties.Count > 0 || d.Entries.Count > 0 || TenantUsers(c.Tenant).Count() > 1)
+        if (d.Items.Count > 0 || d.Parties.Any(p => p.Id != BusinessData.RetailParty) || d.Entries.Count > 0 || TenantUsers(c.Tenant).Count() > 1)
             throw new InvalidOperationException("Tam taşıma yedeği yalnız yeni ve boş bir kuruluma yüklenir.");
         var m = MigrationCrypto.Read(Convert.FromBase64String(q.MigrationBlob ?? ""), q.ArchivePassword ?? q.Export);
         if (m.Tenant == null || m.Tenant.Data == null || m.Users.Count == 0) throw new InvalidDataException("Taşıma yedeğinde işletme veya kullanıcı yok.");
