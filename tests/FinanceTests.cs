@@ -245,7 +245,7 @@ public class FinanceTests
         BusinessData.ValidateVatChanges(before, after, "Yönetici");
         BusinessData.StampVatChanges(before, after, "Yerel deneme");
         var e = after.VatChanges.Single();
-        Assert.Equal("Gıda", e.Target); Assert.Equal("", e.Before); Assert.Equal("1", e.After);
+        Assert.Equal("Kategori KDV", e.Kind); Assert.Equal("Gıda", e.Target); Assert.Equal("", e.Before); Assert.Equal("1", e.After);
     }
 
     [Fact]

@@ -153,19 +153,6 @@ public class ShellTests
     }
 
     [Fact]
-    public void VatRatesChangeOnlyByTheManagerAndAreRecorded()
-    {
-        var before = BusinessData.Seed();
-        var after = WireJson.Clone(before);
-        after.VatCategoryDefaults.Add(new SysaNix.VatCategoryDefault { Category = "Gıda", Rate = 1 });
-        Assert.Throws<InvalidOperationException>(() => BusinessData.ValidateVatChanges(before, after, "İşlem görevlisi"));
-        BusinessData.ValidateVatChanges(before, after, "Yönetici");
-        BusinessData.StampVatChanges(before, after, "Yerel deneme");
-        var e = after.VatChanges.Last();
-        Assert.Equal("Kategori KDV", e.Kind); Assert.Equal("Gıda", e.Target); Assert.Equal("1", e.After);
-    }
-
-    [Fact]
     public void RetryOfOneSaleKeepsItsReference()
     {
         string r = BusinessData.Reference("Barkodlu satış", new DateTime(2026, 5, 1, 10, 30, 0));
