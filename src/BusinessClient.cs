@@ -117,18 +117,21 @@ public class BusinessClient
     /// <summary>The price change of every item of the category and brand (null: all), previewed on the server's current data.</summary>
     public BulkPricePlan BulkPricePreview(string category, string brand, decimal rate)
     {
-        var d = Read().Data; category = All(category); brand = All(brand);
-        return BulkPricePlan.Create(d, d.Items.Where(x => (category == null || (x.Category ?? "") == category) && (brand == null || (x.Brand ?? "") == brand)).Select(x => x.Id), rate);
+        var d = Read().Data;
+        return BulkPricePlan.Create(d, Chosen(d, category, brand), rate);
     }
-    /// <summary>The filter lists' first choice "Tümü" (or none) takes every item.</summary>
-    static string All(string filter) { return filter == null || filter == "Tümü" ? null : filter; }
+    /// <summary>The items of the category and brand; the filter lists' first choice "Tümü" (or none) takes every item.</summary>
+    static IEnumerable<string> Chosen(BusinessData d, string category, string brand)
+    {
+        Func<string, string, bool> fits = (value, filter) => filter == null || filter == "Tümü" || (value ?? "") == filter;
+        return d.Items.Where(x => fits(x.Category, category) && fits(x.Brand, brand)).Select(x => x.Id);
+    }
     /// <summary>Applies the previewed change only when it still gives the count and totals that were shown.</summary>
     public void BulkPrice(BulkPriceApplyRequest request)
     {
         Change(d =>
         {
-            string category = All(request.Category), brand = All(request.Brand);
-            var plan = BulkPricePlan.Create(d, d.Items.Where(x => (category == null || (x.Category ?? "") == category) && (brand == null || (x.Brand ?? "") == brand)).Select(x => x.Id), request.Rate);
+            var plan = BulkPricePlan.Create(d, Chosen(d, request.Category, request.Brand), request.Rate);
             if (plan.Rows.Count != request.ExpectedCount || plan.OldTotal != request.ExpectedOldTotal || plan.NewTotal != request.ExpectedNewTotal) throw new InvalidOperationException("Önizlemeden sonra fiyatlar değişti. Yeniden önizleyin.");
             plan.Apply(d, Role);
         });
