@@ -131,27 +131,33 @@ public static class ProductLabelBarcode
 
 public static class ProductLabelRenderer
 {
-    public static void Draw(Graphics g, ProductLabelTemplate t, ProductLabelContent item)
+    /// <param name="surface">The unit of the surface: pixels for a bitmap, points for a printed page.</param>
+    public static void Draw(Graphics g, ProductLabelTemplate t, ProductLabelContent item, GraphicsUnit surface = GraphicsUnit.Pixel)
     {
         t.Validate();
         if (item == null || string.IsNullOrWhiteSpace(item.Name)) throw new ArgumentException("Ürün seçin.");
         var dpi = g.DpiX;
-        // The page unit is millimetres, so template sizes are drawn as they are.
-        g.PageUnit = GraphicsUnit.Millimeter; g.Clear(Color.White);
+        // A world scale to millimetres, so template sizes are drawn as they are. Text goes through
+        // the surface's own unit and world-unit fonts, since Mono draws text in that unit only, and
+        // is laid out in tenths of a millimetre, where Mono's glyph rounding stays invisible.
+        g.PageUnit = surface; g.Clear(Color.White);
+        if (surface == GraphicsUnit.Point) g.ScaleTransform(72f / 25.4f, 72f / 25.4f, System.Drawing.Drawing2D.MatrixOrder.Append);
+        else g.ScaleTransform(dpi / 25.4f, g.DpiY / 25.4f, System.Drawing.Drawing2D.MatrixOrder.Append);
         // Smoothing is off so bar edges are not blended into grey.
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.None;
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
         var margin = (float)t.Margin; var w = (float)(t.Width - 2 * t.Margin);
         var y = margin; var bottom = (float)(t.Height - t.Margin);
-        using (var font = new Font("Arial", (float)t.FontSize, FontStyle.Regular))
-        using (var bold = new Font("Arial", (float)t.FontSize, FontStyle.Bold))
+        using (var font = new Font("Arial", (float)t.FontSize * 254f / 72f, FontStyle.Regular, GraphicsUnit.World))
+        using (var bold = new Font("Arial", (float)t.FontSize * 254f / 72f, FontStyle.Bold, GraphicsUnit.World))
         using (var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter })
         {
             Action<string, Font, float> text = (s, f, h) =>
             {
                 // The 0.01 mm slack absorbs float rounding when fields exactly fill the label.
                 if (y + h > bottom + 0.01f) throw new ArgumentException("Seçilen alanlar etiket boyuna sığmıyor. Boyu artırın, yazıyı küçültün veya alanları kapatın.");
-                g.DrawString(s ?? "", f, Brushes.Black, new RectangleF(margin, y, w, h), sf); y += h;
+                var state = g.Save(); g.ScaleTransform(0.1f, 0.1f);
+                g.DrawString(s ?? "", f, Brushes.Black, new RectangleF(margin * 10, y * 10, w * 10, h * 10), sf); g.Restore(state); y += h;
             };
             // Converts points to millimetres with 1.25 line spacing. For example, 9 pt gives 3.175
             // mm, and 3.175 * 1.25 = 3.97 mm per line.
@@ -248,10 +254,10 @@ public static class ProductLabelRenderer
                 try
                 {
                     g2.PageUnit = GraphicsUnit.Millimeter;
-                    // HardMargin is in hundredths of an inch. It becomes millimetres here because
-                    // PageUnit was set to millimetres just above.
+                    // HardMargin is in hundredths of an inch. It becomes millimetres here, which
+                    // Draw's world scale turns into the page's points.
                     g2.TranslateTransform(-e.PageSettings.HardMarginX * 25.4f / 100f, -e.PageSettings.HardMarginY * 25.4f / 100f);
-                    Draw(g2, t, cursor.Current);
+                    Draw(g2, t, cursor.Current, GraphicsUnit.Point);
                     // The cursor advances only after a page is drawn without error.
                     cursor.Advance();
                     e.HasMorePages = cursor.HasMore;

@@ -30,19 +30,19 @@ internal static class ThermalReceiptPrinting
         document.PrintPage += delegate (object s, PrintPageEventArgs e)
         {
             int widthMm = (int)Math.Round(e.PageBounds.Width * 25.4m / 100m);
-            float em = (float)(EmMm(widthMm) / PointMm), y = e.MarginBounds.Top, left = e.MarginBounds.Left;
+            // Drawn in tenths of a millimetre through a world scale over the page's points, with fonts
+            // in world units: Mono draws text in the surface's own unit only, and rounds glyphs
+            // visibly in coarser units.
+            var g = e.Graphics; g.PageUnit = GraphicsUnit.Point; g.ScaleTransform(7.2f / 25.4f, 7.2f / 25.4f);
+            float em = (float)EmMm(widthMm) * 10, height = em * (float)LineSpacing, y = (float)MarginMm * 10, left = (float)MarginMm * 10;
             var lines = Lines(text);
-            using (var body = new Font(FontFamily.GenericMonospace, em, GraphicsUnit.Point))
-            using (var title = new Font(FontFamily.GenericMonospace, em * scale, FontStyle.Bold, GraphicsUnit.Point))
+            using (var body = new Font(FontFamily.GenericMonospace, em, GraphicsUnit.World))
+            using (var title = new Font(FontFamily.GenericMonospace, em * scale, FontStyle.Bold, GraphicsUnit.World))
+            using (var centre = new StringFormat { Alignment = StringAlignment.Center, FormatFlags = StringFormatFlags.NoWrap })
             {
-                for (int i = 0; i < lines.Length; i++)
-                {
-                    var font = i == 0 ? title : body; string line = i == 0 ? lines[i].Trim() : lines[i];
-                    float x = left;
-                    if (i == 0) x = Math.Max(left, left + (e.MarginBounds.Width - e.Graphics.MeasureString(line, font).Width) / 2);
-                    e.Graphics.DrawString(line, font, Brushes.Black, x, y);
-                    y += font.GetHeight(e.Graphics);
-                }
+                g.DrawString(lines[0].Trim(), title, Brushes.Black, new RectangleF(left, y, widthMm * 10 - 2 * left, height * scale), centre);
+                y += height * scale;
+                for (int i = 1; i < lines.Length; i++) { g.DrawString(lines[i], body, Brushes.Black, left, y); y += height; }
             }
             e.HasMorePages = false;
         };

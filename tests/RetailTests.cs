@@ -125,6 +125,19 @@ public class RetailTests
     }
 
     [Fact]
+    public void LabelPreviewDrawsTheTextInItsRow()
+    {
+        var t = new ProductLabelTemplate { ShowPrice = false, ShowBarcode = false, ShowCode = false };
+        using (var image = ProductLabelRenderer.Preview(t, new ProductLabelContent { Name = "Gofret", Barcode = "1" }))
+        {
+            // The name's row lies 2 mm to 2 + 3.97 * 1.4 mm from the top, at 300 dpi.
+            int dark = 0;
+            for (int y = 24; y < 89; y++) for (int x = 0; x < image.Width; x++) if (image.GetPixel(x, y).GetBrightness() < 0.5f) dark++;
+            Assert.True(dark > 200, "dark pixels: " + dark);
+        }
+    }
+
+    [Fact]
     public void BatchLabelsRunThroughEveryCopyInOrder()
     {
         var a = new ProductLabelContent { Name = "A", Barcode = "8690000000012", Price = 1 };
