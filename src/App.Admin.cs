@@ -78,6 +78,7 @@ internal partial class App
             page.Controls.Add(L("", 11));
             var pw = Field(page, "Yönetici parolanız (açma / anahtarı görme için)", ""); pw.UseSystemPasswordChar = true;
             var factor = Field(page, "Doğrulama / kurtarma kodu (etkinse)", ""); factor.UseSystemPasswordChar = true;
+            var keys = new BackupKeyState { info = info, password = pw, code = factor, owner = this }; keys.recover = keys.ShowRecoveryKey;
             Action<string> prepare = original => {
                 try {
                     var verification = RetryWithProtectionCode(page, VerificationRemote(), () => remote.Require(new ApiRequest { Op = "auto-backup-info", VerificationCode = TypedFactor(factor) }).ProtectionCodeNew ? ProtectionCodeReset.RestartMessage : "İşlem kurtarma / temporary kodla başarıyla tamamlandı.");
@@ -97,7 +98,7 @@ internal partial class App
                     MessageBox.Show(ex.Message);
                 }
             };
-            page.Controls.Add(Btn("Otomatik yedeği aç / anahtarı al", () => prepare(null), true));
+            page.Controls.Add(Btn("Otomatik yedeği aç / anahtarı al", () => { if (info.Enabled) prepare(null); else keys.EnableBackup(); }, true));
             page.Controls.Add(Btn("Kurtarma anahtarını görüntüle", () => {
                 try {
                     MessageBox.Show(RetryWithProtectionCode(page, VerificationRemote(), () => remote.Require(new ApiRequest { Op = "auto-backup-info", VerificationCode = TypedFactor(factor) }).ProtectionCodeNew ? ProtectionCodeReset.RestartMessage : "İşlem kurtarma / temporary kodla başarıyla tamamlandı.").KeyCode);

@@ -20,6 +20,8 @@ public class BusinessClient
     public string DeviceId = Environment.MachineName;
     public ServerSnapshot Current;
     public LicenseInfo License;
+    /// <summary>The last answer that Require accepted.</summary>
+    public ApiResponse Last;
 
     /// <summary>Refuses a profile that cannot be used, so callers can test a profile by constructing a client.</summary>
     public BusinessClient(ConnectionProfile profile)
@@ -55,7 +57,7 @@ public class BusinessClient
     /// <summary>Like Call, but a refusal throws with the server's message.</summary>
     public ApiResponse Require(ApiRequest q)
     {
-        var r = Call(q); r.Validate(); return r;
+        var r = Call(q); r.Validate(); Last = r; return r;
     }
     public Task<ApiResponse> RequestAsync(ApiRequest q) { return Task.Run(() => Require(q)); }
     public byte[] Bytes(ApiRequest q, int limit)
