@@ -196,7 +196,8 @@ partial class App:Form
                 pass.Clear();mfa.Clear();if(op!="tracking-unlink"){working=false;buttons.Enabled=hours.Enabled=pass.Enabled=mfa.Enabled=note.Enabled=true;status.Text="";
                     if(op=="portal-revoke")PublishCustomerPortal(outUrl.Text.Trim(),"");}
             };
-            Action createAction=()=>run("portal-create"),statusAction=()=>run("portal-refresh"),revokeAction=()=>run("portal-revoke");
+            var session=new PortalShareSession{owner=this,service=service,dialog=d,note=note,hours=hours,password=pass,mfa=mfa,status=status,link=outUrl,pin=outPin};session.run=session.Run;
+            Action createAction=session.Create,statusAction=session.Update,revokeAction=session.Revoke;
             buttons.Controls.Add(Btn("Yeni bağlantı oluştur",createAction,true));
             buttons.Controls.Add(Btn("Güncel durumu paylaş",statusAction,false));
             buttons.Controls.Add(Btn("Takip bağlantısını iptal et",revokeAction,false));

@@ -79,6 +79,8 @@ partial class App : Form {
     void RefreshCurrent() {
         if (tabs == null || tabs.SelectedTab == null) { Home(); return; }
         string route = tabs.SelectedTab.Text;
+        // A service case's page is no menu route; it is drawn again from its id.
+        if (route.StartsWith("Servis / ", StringComparison.Ordinal)) { ServiceDetails(route.Substring(9)); return; }
         navigationViews.Remove(route);
         Navigate(route);
     }
