@@ -109,10 +109,9 @@ public partial class BusinessServer
             case "portal-update":
             case "portal-revoke": c.RequireAdmin(); RequireLicense(c); answer = PortalLink(c); return true;
             case "ubl-reserve-number": c.RequireAdmin(); RequireLicense(c); answer = ReserveUblNumber(c); return true;
-            // E-documents: this server has no adapter of an official provider, so nothing is sent.
-            case "edoc-info": c.RequireAdmin(); answer = Ok(r => r.DeliveryInfo = new EDeliveryServiceInfo { Note = "\n\nBu sunucuda resmî e-belge sağlayıcı adaptörü yok; gerçek gönderim kapalı." }); return true;
         }
-        if (q.Op.StartsWith("edoc-", StringComparison.Ordinal)) { c.RequireAdmin(); answer = Fail("EDOC_PROVIDER", "Bu sunucuda yapılandırılmış e-belge sağlayıcısı yok; resmî gönderim yapılmaz."); return true; }
+        // E-documents: the delivery queue through the providers this server has (BusinessServer.EDocuments.cs).
+        if (q.Op.StartsWith("edoc-", StringComparison.Ordinal)) { answer = EDocumentOp(c); return true; }
         return false;
     }
     /// <summary>

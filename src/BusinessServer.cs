@@ -385,7 +385,7 @@ public partial class BusinessServer : IDisposable
 
     ServerSnapshot Snapshot(TenantRecord tenant)
     {
-        return new ServerSnapshot { Revision = tenant.Revision, Data = WireJson.Clone(tenant.Data), ProfileFingerprint = Fingerprint, PreparationSchema = 1, EDocuments = tenant.Data.EDocuments, EDeliveries = new EDeliveryRecord[0] };
+        return new ServerSnapshot { Revision = tenant.Revision, Data = WireJson.Clone(tenant.Data), ProfileFingerprint = Fingerprint, PreparationSchema = 1, EDocuments = tenant.Data.EDocuments, EDeliveries = Deliveries(tenant) };
     }
     /// <summary>
     /// Keeps a whole new data for the tenant: checked with ValidateChange for the caller's role,

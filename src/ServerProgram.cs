@@ -16,6 +16,7 @@ public static class ServerProgram
         {
             using (var server = new BusinessServer(args[at + 1]))
             {
+                server.DeliveryProviders.Add(new EDeliveryIntegratorStandIn(Path.Combine(server.Root, "test-entegrator")));
                 server.Start();
                 Console.WriteLine("SysaNix sunucusu hazır: " + server.Root + " · bağlantı noktası " + server.Port + " · sunucu kimliği " + server.Fingerprint);
                 var stop = new ManualResetEvent(false);

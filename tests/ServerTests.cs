@@ -290,4 +290,33 @@ public class ServerTests
             Assert.Throws<ArgumentException>(() => ServiceProvision.Create(Path.Combine(site.Root, "yeni"), "a b", "Deneme Ltd", "yonetici", "yonetici-parola", FreePort(), false));
         }
     }
+
+    [Fact]
+    public void ReadyEDocumentIsSentAcceptedArchivedAndExportedThroughTheTestProvider()
+    {
+        var d = BusinessData.Base("Deneme Ltd");
+        d.Parties.Add(new PartyCard { Id = "C1", Name = "Ayşe Market", Type = "Müşteri", TaxNumber = "1234567890", TaxOffice = "Kadıköy", Address = "Moda Cd. 1", City = "İstanbul", District = "Kadıköy" });
+        d.Items.Add(new ItemCard { Id = "I1", Name = "Kablo", Unit = "Adet", Price = 100, Opening = 50, VatRate = 20 });
+        d.Post(new Entry { Group = "S1", Type = "Satış", Party = "C1", Item = "I1", Qty = 2, Price = 100, VatRate = 20 });
+        d.SaveEDocumentSettings("Deneme Ltd", "9876543210", "Beşiktaş", "Barbaros Blv. 2", "İstanbul", "Beşiktaş", "", "", "");
+        d.CreateEDocumentDraft("Satış / S1", "e-Fatura"); var draft = d.EDocuments.Single();
+        string path = d.ExportEDocumentXml(draft.Id), xml = File.ReadAllText(path); File.Delete(path);
+        using (var site = new Site(data: d))
+        {
+            site.Server.DeliveryProviders.Add(new EDeliveryIntegratorStandIn(Path.Combine(site.Root, "test-entegrator")));
+            var admin = site.SignIn("yonetici", "yonetici-parola");
+            Assert.Equal(new[] { "TEST-ENTEGRATOR" }, admin.Require(new ApiRequest { Op = "edoc-info" }).DeliveryInfo.Providers);
+            var prepare = new ApiRequest { Op = "edoc-prepare", Payload = WireJson.Encode(new Payload { DeliveryDraftId = draft.Id, DeliveryProvider = "TEST-ENTEGRATOR", DeliveryXml = xml }) };
+            Assert.Equal("EDOC", admin.Call(prepare).Code);
+            var ready = WireJson.Clone(admin.Data); ready.SetEDocumentState(draft.Id, "Hazır"); Assert.True(admin.Save(ready), admin.Error);
+            Assert.Equal("Queued", admin.Require(prepare).DeliveryRecord.State);
+            Func<string, EDeliveryRecord> run = op => admin.Require(new ApiRequest { Op = op, DraftId = "TEST-ENTEGRATOR" }).DeliveryRecord;
+            Assert.Equal("Pending", run("edoc-send").State);
+            Assert.Equal("Accepted", run("edoc-query").State);
+            Assert.Equal(64, run("edoc-archive").ArchiveHash.Length);
+            var record = admin.Read().EDeliveries.Single();
+            Assert.Equal(xml, Encoding.UTF8.GetString(admin.Bytes(new ApiRequest { Op = "edoc-local-export", TaxNumber = record.Id }, 1024 * 1024)));
+            Assert.Contains(admin.Require(new ApiRequest { Op = "audit" }).Audit, a => a.Action == "edoc-send");
+        }
+    }
 }
