@@ -319,4 +319,25 @@ public class ServerTests
             Assert.Contains(admin.Require(new ApiRequest { Op = "audit" }).Audit, a => a.Action == "edoc-send");
         }
     }
+
+    [Fact]
+    public void ServiceCaseLinkIsPublishedToTheConfiguredPortal()
+    {
+        var data = BusinessData.Base("Deneme Ltd");
+        data.Services.Add(new ServiceCard { Id = "SRV-1", Party = BusinessData.RetailParty, Device = "Telefon", Status = "Kabul edildi" });
+        using (var site = new Site(data: data))
+        using (var portal = new HttpListener())
+        {
+            string url = "http://127.0.0.1:" + FreePort() + "/"; portal.Prefixes.Add(url); portal.Start();
+            var admin = site.SignIn("yonetici", "yonetici-parola");
+            Assert.Throws<InvalidOperationException>(() => admin.Require(new ApiRequest { Op = "portal-create", ServiceId = "SRV-1", Password = "yonetici-parola", Portal = new PortalCommand { Hours = 24 } }));
+            admin.Require(new ApiRequest { Op = "portal-configure", Password = "yonetici-parola", Portal = new PortalCommand { Url = url, ApiKey = "portal-anahtar-1" } });
+            var posted = System.Threading.Tasks.Task.Run(() => { var x = portal.GetContext(); string body = new StreamReader(x.Request.InputStream).ReadToEnd(), key = x.Request.Headers["X-Api-Key"]; x.Response.Close(); return key + "|" + body; });
+            var link = admin.Require(new ApiRequest { Op = "portal-create", ServiceId = "SRV-1", Password = "yonetici-parola", Portal = new PortalCommand { Hours = 24, Note = "Parça bekleniyor" } }).Portal;
+            string token = link.Link.Substring((url + "s/").Length);
+            Assert.StartsWith("portal-anahtar-1|", posted.Result);
+            Assert.Contains("\"token\":\"" + token + "\"", posted.Result); Assert.Contains("Parça bekleniyor", posted.Result);
+            Assert.Contains(WireJson.Hash(token + "|" + link.Pin), posted.Result);
+        }
+    }
 }
