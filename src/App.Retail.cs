@@ -161,19 +161,23 @@ internal partial class App : Form
         string partyId = party == null ? BusinessData.RetailParty : party.Id;
         decimal tender = tendered ? cash + change : cash;
         bool saved;
-        if (chain != null && chain.StartsWith("LOCAL-", StringComparison.Ordinal)) saved = QueueRetailBasket(batch, partyId, cash, card, tender, credit);
+        receiptQueued = chain != null && chain.StartsWith("LOCAL-", StringComparison.Ordinal);
+        if (receiptQueued) saved = QueueRetailBasket(batch, partyId, cash, card, tender, credit);
         else saved = CommitTradeSale(batch, partyId, BasketLines(), retainedDiscount, cash, card, tender, credit);
         if (!saved) return null;
         if (clear) { basket.Clear(); retainedDiscount = 0; discount.Value = 0; RefreshBasket(); }
         return change;
     }
 
+    /// <summary>True when the last basket of the payment dialog went to the offline queue, not to the server.</summary>
+    bool receiptQueued;
     void FinishReceiptSale(decimal? change, Form dialog)
     {
         if (!change.HasValue) return;
         dialog.Close();
-        SetQuickSaleStatus("Satış kaydedildi · para üstü " + Lira(change.Value));
-        MessageBox.Show(this, "Satış kaydedildi. Para üstü: " + Lira(change.Value), "Satış");
+        string done = receiptQueued ? "Sepet bu bilgisayarın çevrimdışı kuyruğuna alındı; sunucuya henüz kaydedilmedi" : "Satış kaydedildi";
+        SetQuickSaleStatus(done + " · para üstü " + Lira(change.Value));
+        MessageBox.Show(this, done + ". Para üstü: " + Lira(change.Value), "Satış");
     }
 
     // ── Receipt texts ──

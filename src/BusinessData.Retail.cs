@@ -144,8 +144,6 @@ public partial class BusinessData
         catch { Entries.RemoveRange(before, Entries.Count - before); throw; }
     }
 
-    public CashShift OpenShift(string card, decimal opening) { return OpenShift("Yerel kullanıcı", card, opening); }
-
     /// <summary>Opens a shift on a cash box with its counted float. One open shift a cash box.</summary>
     public CashShift OpenShift(string user, string card, decimal opening)
     {

@@ -74,9 +74,10 @@ public sealed class OfflineQueueStore
             var summary = new OfflineSyncSummary();
             foreach (var id in list)
             {
-                string code = null;
-                var r = Send(id, q => { var a = client.Call(q); code = a.Code; return a; });
-                if (r.State == "Eşitlendi") { if (code == "APPLIED") summary.VerifiedApplied++; else summary.Applied++; }
+                string code = null; bool called = false;
+                var r = Send(id, q => { called = true; var a = client.Call(q); code = a.Code; return a; });
+                // A sale that was already synchronised isn't sent again, so it counts as nothing.
+                if (r.State == "Eşitlendi") { if (code == "APPLIED") summary.VerifiedApplied++; else if (called) summary.Applied++; }
                 else if (code == null && r.State == "Bekliyor") { summary.Indeterminate++; break; }
             }
             summary.Remaining = List().Count(x => x.State == "Bekliyor" || x.State == "İncelenecek");

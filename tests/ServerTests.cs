@@ -264,7 +264,9 @@ public class ServerTests
             site.Server.Dispose();
             Assert.Equal("Bekliyor", queue.Send("OFF-T1", q => admin.Call(q)).State);
             site.Start();
-            Assert.Equal("Eşitlendi", queue.Send("OFF-T1", q => admin.Call(q)).State);
+            Assert.Equal(1, queue.SyncAsync(site.Profile, new[] { "OFF-T1" }, null).Result.Applied);
+            var again = queue.SyncAsync(site.Profile, new[] { "OFF-T1" }, null).Result;
+            Assert.Equal(0, again.Applied + again.VerifiedApplied);
             Assert.Equal("APPLIED", admin.Require(new ApiRequest { Op = "offline-sale", Sale = sale, RequestId = sale.Id }).Code);
             Assert.Single(admin.Read().Data.Entries, e => e.Group == "OFF-T1" && e.Type == "Satış");
         }
