@@ -80,7 +80,7 @@ partial class App : Form {
         if (tabs == null || tabs.SelectedTab == null) { Home(); return; }
         string route = tabs.SelectedTab.Text;
         // A service case's page is no menu route; it is drawn again from its id.
-        if (route.StartsWith("Servis / ", StringComparison.Ordinal)) { ServiceDetails(route.Substring(9)); return; }
+        if (route.StartsWith("Servis / ", StringComparison.Ordinal)) { ServiceDetails(CurrentServiceId()); return; }
         navigationViews.Remove(route);
         Navigate(route);
     }

@@ -11,7 +11,7 @@ using System.Linq;
 /// </summary>
 internal static class ThermalReceiptPrinting
 {
-    const decimal MarginMm = 2m, FeedMm = 8m, PointMm = 0.3528m, Advance = 0.6m, LineSpacing = 1.2m;
+    const decimal MarginMm = 2m, FeedMm = 8m, Advance = 0.6m, LineSpacing = 1.2m;
 
     static int Columns(int widthMm) { return Math.Max(24, widthMm * 6 / 10); }
     /// <summary>The font em in mm for which one line of the receipt fills the printable width.</summary>
