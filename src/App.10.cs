@@ -47,10 +47,10 @@ internal partial class App : Form {
         MultiCampaignDraft plan = null;
         Button apply = null; bool changing = false;
         Action invalidate = delegate { if (apply != null) apply.Enabled = false; };
-        Action filter = delegate { string q = Duck.text(search.Text).Trim().ToLowerInvariant(); foreach (DataGridViewRow row in grid.Rows) { string text = (Duck.text(row.Cells["Column2"].Value) + " " + Duck.text(row.Cells["Column3"].Value)).ToLowerInvariant(); row.Visible = q.Length == 0 || text.Contains(q); } };
+        Action filter = delegate { string q = Duck.text(search.Text).Trim().ToLowerInvariant(); foreach (DataGridViewRow row in grid.Rows) { string text = (Duck.text(row.Cells["Ürün"].Value) + " " + Duck.text(row.Cells["Barkod"].Value)).ToLowerInvariant(); row.Visible = q.Length == 0 || text.Contains(q); } };
         search.TextChanged += delegate { filter(); };
         grid.CurrentCellDirtyStateChanged += delegate { if (grid.IsCurrentCellDirty) grid.CommitEdit(DataGridViewDataErrorContexts.Commit); };
-        grid.CellValueChanged += delegate(object sender, DataGridViewCellEventArgs e) { if (!changing && e.ColumnIndex == 0) invalidate(); var row = grid.Rows[e.RowIndex]; if (!changing && e.ColumnIndex == grid.Columns["Column1"].Index && (bool)(Duck.text(row.Cells["Selected"].Value) == "True")) { changing = true; try { foreach (DataGridViewRow r in grid.Rows) if (r != row) r.Cells["Selected"].Value = false; } finally { changing = false; } } };
+        grid.CellValueChanged += delegate(object sender, DataGridViewCellEventArgs e) { if (!changing && e.ColumnIndex == 0) invalidate(); var row = grid.Rows[e.RowIndex]; if (!changing && e.ColumnIndex == grid.Columns["Ürün"].Index && (bool)(Duck.text(row.Cells["Selected"].Value) == "True")) { changing = true; try { foreach (DataGridViewRow r in grid.Rows) if (r != row) r.Cells["Selected"].Value = false; } finally { changing = false; } } };
         from.ValueChanged += delegate { invalidate(); }; through.ValueChanged += delegate { invalidate(); }; discount.ValueChanged += delegate { invalidate(); };
         var actions = new FlowLayoutPanel { Name = "bulkCampaignActions", Width = 1120, Height = 48, WrapContents = true };
         actions.Controls.Add(Btn("Görünenleri seç", delegate { changing = true; try { foreach (DataGridViewRow row in grid.Rows) row.Cells["Selected"].Value = row.Visible; } finally { changing = false; } invalidate(); }));
@@ -72,7 +72,7 @@ internal partial class App : Form {
                 foreach (DataGridViewRow row in grid.Rows) {
                     string id = Duck.text(row.Tag); var existing = data.Items.First(i => i.Id == id); decimal target;
                     var c = draft.Campaign(id); target = c == null ? 0 : c.Price;
-                    row.Cells["Column7"].Value = target == 0 ? "" : target.ToString("N2");
+                    row.Cells["Yeni kampanya fiyatı"].Value = target == 0 ? "" : target.ToString("N2");
                     row.DefaultCellStyle.ForeColor = target == 0 ? Color.Black : (target > existing.Price ? Color.Firebrick : Color.Black);
                 }
                 if (draft.Campaigns.Count > 0) {
@@ -122,12 +122,12 @@ internal partial class App : Form {
         }
         p.Controls.Add(L(day.ToString("dd.MM.yyyy") + " · Satırdan bağlı belge, ödeme ve iade geçmişine ulaşın. İade tutarları pozitif gösterilir; satışlarla doğrudan toplanmaz.", 11));
         p.Controls.Add(g);
-        Action open = delegate { if (g.CurrentRow != null && data.ExportDetail(Duck.text(g.CurrentRow.Cells["Column1"]))) ExportHistoryDetailPage(); };
+        Action open = delegate { if (g.CurrentRow != null && data.ExportDetail(Duck.text(g.CurrentRow.Cells["Kayıt"]))) ExportHistoryDetailPage(); };
         g.CellDoubleClick += delegate(object dSender, DataGridViewCellEventArgs dEvent) { if (dEvent.RowIndex >= 0) open(); };
         p.Controls.Add(Btn("Seçili işlemin belge geçmişi", open, true));
         p.Controls.Add(Btn("CSV dışa aktar", delegate {
             export("gunun-satislari-" + day.ToString("yyyy-MM-dd") + ".csv",
-                g.Rows.Cast<DataGridViewRow>().Select(r => new[] { Duck.text(r.Cells["Column1"]), Duck.text(r.Cells["Column2"]), Duck.text(r.Cells["Column3"]), Duck.text(r.Cells["Column4"]), Duck.text(r.Cells["Column5"]), Duck.text(r.Cells["Column6"]), Duck.text(r.Cells["Column7"]), Duck.text(r.Cells["Column8"]), Duck.text(r.Cells["Column9"]) }),
+                g.Rows.Cast<DataGridViewRow>().Select(r => new[] { Duck.text(r.Cells["Kayıt"]), Duck.text(r.Cells["Zaman"]), Duck.text(r.Cells["Tür"]), Duck.text(r.Cells["Ürün"]), Duck.text(r.Cells["Miktar"]), Duck.text(r.Cells["Matrah"]), Duck.text(r.Cells["KDV"]), Duck.text(r.Cells["Tutar"]), Duck.text(r.Cells["Durum"]) }),
                 "Kayıt", "Zaman", "Tür", "Ürün", "Miktar", "Matrah", "KDV", "Tutar", "Durum");
         }, false));
     }

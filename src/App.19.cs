@@ -108,7 +108,7 @@ partial class App : Form
 
     void ServiceConsentEditor(string id)
     {
-        var serviceCase = data.ServiceCases.First(c => c.Id == id);
+        var serviceCase = data.ServiceCases.Where(c => c.Id == id || c.CardId == id).OrderByDescending(c => c.ReceivedUtc).First();
         var q = serviceCase.Quotes.LastOrDefault();
         if (q == null) { MessageBox.Show("Önce teklif oluşturun."); return; }
         using (var d = Editor("Müşteri teklif onayı"))

@@ -5,17 +5,19 @@ using System.IO.Compression;
 
 internal partial class App : Form
 {
-    void EntryEditor(string menu)
+    void EntryEditor(string menu, string template = null)
     {
         if (menu == "Satış belgeleri" || menu == "Satın alma belgeleri")
         {
             DocumentEditor(menu);
             return;
         }
+        string again = null;
         using (var d = Editor("Yeni işlem / " + menu))
         {
             var p = Flow(d, true);
-            var type = Select(p, "İşlem türü", Types(menu).Where(x => x != "İade ödemesi" && x != "Tedarikçi iade tahsilatı").ToArray()); var value = type.Text;
+            var type = Select(p, "İşlem türü", Types(menu).Where(x => x != "İade ödemesi" && x != "Tedarikçi iade tahsilatı").ToArray()); if (template != null) type.SelectedItem = template; var value = type.Text;
+            type.SelectedIndexChanged += delegate { if (type.Text != value) { again = type.Text; d.Close(); } };
             var dt = new TurkishDateTimePicker { Width = 300, Format = DateTimePickerFormat.Short, Value = DateTime.Today, MaxDate = DateTime.Today };
             p.Controls.Add(L("", 10)); p.Controls.Add(dt);
             ComboBox party=null,item=null,from=null,to=null,material=null,debit=null,credit=null; NumericUpDown qty=null,price=null,amount=null,matqty=null;
@@ -58,6 +60,7 @@ internal partial class App : Form
                 catch (Exception x) { Fail(x); }
             }, true)); d.ShowDialog(this);
         }
+        if (again != null) EntryEditor(menu, again);
     }
 
     string Key(ComboBox c) { return c == null || c.SelectedItem == null ? "" : c.Text.Split('|')[0].Trim(); }
@@ -107,8 +110,9 @@ internal partial class App : Form
             p.Controls.Add(Btn("Kaydet", delegate
             {
                 if (customer.SelectedItem == null || device.Text.Trim().Length == 0 || fault.Text.Trim().Length == 0) { MessageBox.Show("Müşteri, cihaz ve arıza zorunludur."); return; }
-                if (card == null) data.Services.Add(new ServiceCard { Id = "SRV-" + DateTime.Now.ToString("yyyyMMddHHmmssfff"), Date = DateTime.Now, Party = Key(customer), Device = device.Text.Trim(), Serial = serial.Text.Trim(), Fault = fault.Text.Trim(), Status = (string)status.SelectedItem, Note = note.Text.Trim() }); else { card.Party = Key(customer); card.Device = device.Text.Trim(); card.Serial = serial.Text.Trim(); card.Fault = fault.Text.Trim(); card.Status = (string)status.SelectedItem; card.Note = note.Text.Trim(); }
-                data.Save(dataFile); SyncItems(); Notice("Servis takip kaydı kaydedildi."); d.Close();
+                Action keep = delegate { if (card == null) data.Services.Add(new ServiceCard { Id = "SRV-" + DateTime.Now.ToString("yyyyMMddHHmmssfff"), Date = DateTime.Now, Party = Key(customer), Device = device.Text.Trim(), Serial = serial.Text.Trim(), Fault = fault.Text.Trim(), Status = (string)status.SelectedItem, Note = note.Text.Trim() }); else { card.Party = Key(customer); card.Device = device.Text.Trim(); card.Serial = serial.Text.Trim(); card.Fault = fault.Text.Trim(); card.Status = (string)status.SelectedItem; card.Note = note.Text.Trim(); } };
+                if (remote != null) { if (!Commit(keep)) return; } else { keep(); data.Save(dataFile); SyncItems(); }
+                Notice("Servis takip kaydı kaydedildi."); d.Close();
             }, true)); d.ShowDialog(this);
         }
     }

@@ -339,7 +339,7 @@ public partial class BusinessData
         Action<string, TraceSelection, decimal, string, int> add = (item, t, qty, depot, sign) => { if (string.IsNullOrEmpty(item) || string.IsNullOrEmpty(depot)) return; foreach (var p in TraceParts(t, qty)) { var k = Tuple.Create(item, p.Key, depot); decimal v; sums.TryGetValue(k, out v); sums[k] = v + sign * p.Value; } };
         foreach (var e in Entries.Where(x => !x.Cancelled))
         {
-            add(e.Item, e.Tracking, e.Qty, e.To, 1); add(e.Item, e.Tracking, e.Qty, e.From, -1);
+            add(e.Item, e.Tracking, e.Qty, e.To, 1); if (e.Type != "Üretim") add(e.Item, e.Tracking, e.Qty, e.From, -1);
             add(e.Material, e.MaterialTracking, e.MaterialQty, e.From, -1);
         }
         return sums.Where(x => x.Value != 0).Select(x => new TraceStockRow { Item = x.Key.Item1, Key = x.Key.Item2, Depot = x.Key.Item3, Qty = x.Value, Mode = TrackingMode(x.Key.Item1), Blocked = QualityBlocked(x.Key.Item1, x.Key.Item2) }).OrderBy(x => x.Item, StringComparer.Ordinal).ThenBy(x => x.Key, StringComparer.Ordinal).ToList();

@@ -72,7 +72,7 @@ public partial class BusinessData
     public decimal Balance(string party) { return Entries.Where(e => !e.Cancelled && e.Party == party && !string.IsNullOrEmpty(party)).Sum(e => (PartyAccounts.Contains(e.Debit) ? e.Amount : 0m) - (PartyAccounts.Contains(e.Credit) ? e.Amount : 0m)); }
     /// <summary>
     /// The quantity of an item in a depot: the card's opening stock in the main depot, plus what the entries move in (To)
-    /// less what they move out (From), less the material that production takes from the depot, and the stock moves recorded
+    /// less what they move out (From; a production entry's From is its material's depot), less the material that production takes from the depot, and the stock moves recorded
     /// on their own (not read from an entry, such as an opening stock decision).
     /// </summary>
     public decimal Stock(string item, string depot)
@@ -81,7 +81,7 @@ public partial class BusinessData
         decimal q = card != null && depot == MainDepot ? card.Opening : 0m;
         foreach (var e in Entries) if (!e.Cancelled)
         {
-            if (e.Item == item) { if (e.To == depot) q += e.Qty; if (e.From == depot) q -= e.Qty; }
+            if (e.Item == item) { if (e.To == depot) q += e.Qty; if (e.From == depot && e.Type != "Üretim") q -= e.Qty; }
             if (e.Material == item && e.From == depot) q -= e.MaterialQty;
         }
         foreach (var m in StockMoves) if (m.Item == item && string.IsNullOrEmpty(m.Entry)) { if (m.To == depot) q += m.Qty; if (m.From == depot) q -= m.Qty; }
@@ -222,6 +222,7 @@ public partial class BusinessData
                     var item = Item(e.Item); Quantity(item, e.Qty);
                     if (string.IsNullOrEmpty(e.From) || string.IsNullOrEmpty(e.To)) throw new ArgumentException("Kaynak ve hedef depo seçin.");
                     if (e.From == e.To) throw new ArgumentException("Kaynak ve hedef depo aynı olamaz.");
+                    if (string.IsNullOrEmpty(e.OutsideOrder)) RequireTrace(e.Item, e.Tracking, false);
                     break;
                 }
             case "Stok sayım girişi":

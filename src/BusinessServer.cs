@@ -139,6 +139,7 @@ public partial class BusinessServer : IDisposable
             case "commit": RequireLicense(c); return Commit(c, q.Data, "commit", "Kayıt");
             case "operation-status":
                 {
+                    RequireLicense(c);
                     var applied = state.Applied.FirstOrDefault(a => a.Tenant == c.Tenant.Id && a.RequestId == q.RequestId);
                     return Ok(r => { r.Code = applied == null ? "NOT_APPLIED" : "APPLIED"; r.Snapshot = Snapshot(c.Tenant); });
                 }
@@ -359,6 +360,8 @@ public partial class BusinessServer : IDisposable
         c.User.MfaSecret = Convert.ToBase64String(pending.Secret); c.User.MfaLastCounter = step.Value;
         c.User.RecoveryHashes = codes.Select(x => WireJson.Hash(x.Replace("-", "").ToUpperInvariant())).ToList();
         pendingMfa.Remove(c.User.Id); pendingRecoveryCodes.Remove(c.User.Id);
+        // A sign-in remembered before the second step was switched on would pass it by.
+        state.Remembered.RemoveAll(r => r.User == c.User.Id);
         AddAudit(c, "mfa-enable", "İki aşamalı doğrulama açıldı"); Save();
         return Ok(r => r.RecoveryCodes = codes);
     }

@@ -65,7 +65,9 @@ f.Controls.Add(new Label{Text="Önizleme kaydı değiştirmez. Kaydet düğmesin
             Thread.CurrentThread.CurrentUICulture=new CultureInfo("tr-TR");
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new App());
+            var app=new App();
+            Application.ThreadException+=(s,e)=>app.Fail(e.Exception);
+            Application.Run(app);
         }
     }
 

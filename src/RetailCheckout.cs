@@ -67,7 +67,7 @@ public static class RetailCheckout
         pair(options.TaxBaseLabel, money(net));
         pair(options.VatLabel, money(vat));
         pair(options.GrandTotalLabel, money(grand));
-        decimal paid = data.Entries.Where(e => e.Group == batch && e.Type == "Tahsilat" && !e.Cancelled).Sum(e => e.Amount);
+        decimal paid = data.Entries.Where(e => e.Group == batch && (e.Type == "Tahsilat" || e.Type == "Kart tahsilatı") && !e.Cancelled).Sum(e => e.Amount);
         pair(options.PaymentLabel, money(paid));
         if (grand - paid > 0) pair(options.CreditLabel, money(grand - paid));
         b.AppendLine(new string('-', width));

@@ -16,6 +16,13 @@ public static class ServerCertificate
 
     public static X509Certificate2 Create(string subject)
     {
+        // Under Mono about one new key in seventy loses its private half on the way into PKCS#12; such a key is made again.
+        X509Certificate2 made;
+        do made = WithNewKey(subject); while (!made.HasPrivateKey);
+        return made;
+    }
+    static X509Certificate2 WithNewKey(string subject)
+    {
         using (var rsa = new RSACryptoServiceProvider(2048))
         {
             var p = rsa.ExportParameters(false);

@@ -164,7 +164,7 @@ internal partial class App : Form {
    else { rate.Value=previous!=0?previous:1M; zero.Checked=rate.Value==0; }
    syncing=false;
   };
-  rate.ValueChanged+=(s,e)=>{ if(!syncing) zero.Checked=rate.Value==0; };
+  rate.ValueChanged+=(s,e)=>{ if(syncing) return; if(rate.Value!=0) previous=rate.Value; zero.Checked=rate.Value==0; };
   Cell(host,"Sıfır oran seçimi",zero,false);
   var note=new Label{AutoSize=true,MaximumSize=new Size(420,0),Text="%0 seçilirse KDV tutarı sıfır hesaplanır. Fiyatın dahil / hariç seçimi korunur. %0 seçmek tek başına resmî istisna belgesi oluşturmaz; ürününüze uygun oranı kullanın."};
   Cell(host,"KDV açıklaması",note,false);

@@ -169,12 +169,16 @@ public class ModelTests
         d.Post(Sale("E1", 3)); Assert.NotEqual(plan.Fingerprint, d.MultiLevelPlan("J1").Fingerprint);
     }
 
-    // Örnek işletme: the demo pages record a depot transfer and a fixed asset bought from a supplier on the seeded cards and chart.
+    // Örnek işletme: the demo pages record a depot transfer, a production entry (the product into its depot, the material out of
+    // its own) and a fixed asset bought from a supplier on the seeded cards and chart.
     [Fact]
     public void DemoBusinessCarriesTheDepotsChartAndSupplierItsPagesUse()
     {
         var d = BusinessData.Seed();
         d.Add("Depo transferi", "", "Depo transferi", DateTime.Today, "", "ST-001", "Merkez", "Şube", "", "", "", 2, 0, 0, 0, null, null, "", "", "", "");
+        decimal mouse = d.Stock("ST-002", "Merkez"), paper = d.Stock("ST-003", "Merkez");
+        d.Add("Üretim", "", "Üretim", DateTime.Today, "", "ST-002", "Merkez", "Merkez", "ST-003", "", "", 2, 0, 0, 1, null, null, "", "", "", "");
+        Assert.Equal(mouse + 2, d.Stock("ST-002", "Merkez")); Assert.Equal(paper - 1, d.Stock("ST-003", "Merkez"));
         var asset = d.AcquireAsset("Yazarkasa", 1200, DateTime.Today, DateTime.Today, 12, "253 Tesis makine", "257 Birikmiş amortisman", "770 Gider", BusinessData.Payables, "CR-0002", "");
         d.Validate();
         Assert.Equal(2m, d.Stock("ST-001", "Şube")); Assert.Equal("CR-0002", asset.Party);

@@ -171,6 +171,11 @@ public class OperationsTests
         var error = Assert.Throws<InvalidOperationException>(() => d.CompleteProductionWithTraceableComponents(j.Id, lot, 0, 0, 0));
         Assert.Contains("karantina", error.Message);
         Assert.Empty(d.Entries); Assert.Empty(j.TraceChoices);
+        d.Post(new Entry { Type = "Alış", Party = "S1", Item = "MY", Qty = 2, Price = 10, Tracking = new TraceSelection { TrackingType = "Lot", Lot = "L-8" } });
+        Func<TraceSelection, string> transfer = t => d.Add("Depo transferi", "", "Depo transferi", DateTime.Today, "", "MY", "Merkez", "Mamul", "", "", "", 1, 0, 0, 0, t, null, "", "", "", "");
+        Assert.Throws<InvalidOperationException>(() => transfer(null));
+        transfer(new TraceSelection { TrackingType = "Lot", Lot = "L-8" });
+        Assert.Equal(d.Stock("MY", "Merkez"), d.TraceStock().Single(x => x.Item == "MY" && x.Depot == "Merkez").Qty);
     }
 
     [Fact]

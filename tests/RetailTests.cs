@@ -24,6 +24,8 @@ public class RetailTests
         Assert.Equal(400m, d.Entries.Single(e => e.Group == "B1" && e.Type == "Tahsilat").Amount);
         Assert.Equal(225m, d.Entries.Single(e => e.Group == "B1" && e.Type == "Kart tahsilatı").Amount);
         Assert.Equal(0m, d.Unallocated(d.Entries.Single(e => e.Group == "B1" && e.Type == "Tahsilat").Id));
+        string receipt = RetailCheckout.Receipt(d, "B1", 80, RetailReceiptOptions.Defaults());
+        Assert.DoesNotContain(RetailReceiptOptions.Defaults().CreditLabel, receipt);
         Assert.Equal(100m, SaleMath.Change(400, 500));
     }
 

@@ -50,11 +50,13 @@ public class ServerTests
             var admin = site.SignIn("yonetici", "yonetici-parola");
             Assert.Equal("Yönetici", admin.Role); Assert.True(admin.License.CanUse); Assert.Equal(site.Profile.Fingerprint, admin.Current.ProfileFingerprint);
             Assert.Equal(BusinessData.MainDepot, admin.BranchId); Assert.Contains(admin.Warehouses(), w => w.Branch == admin.BranchId); Assert.Contains(admin.Data.FinanceCards, f => f.Kind == "Kasa"); Assert.Empty(admin.Data.Items);
+            var remembered = admin.Require(new ApiRequest { Op = "remember-create" }).Token;
             var start = admin.Require(new ApiRequest { Op = "mfa-start", Password = "yonetici-parola" });
             var secret = Base32(start.MfaSecret);
             admin.Require(new ApiRequest { Op = "mfa-enable", Password = "yonetici-parola", Code = Totp.Code(secret, Totp.Counter(DateTime.UtcNow)), MfaSecret = start.MfaSecret });
 
             var second = new BusinessClient(site.Profile);
+            Assert.Equal("AUTH", second.Call(new ApiRequest { Op = "remember-resume", Token = remembered }).Code);
             Assert.Equal("MFA_REQUIRED", second.Call(new ApiRequest { Op = "login", Name = "yonetici", Pin = "yonetici-parola" }).Code);
             Assert.Equal("MFA", second.Call(new ApiRequest { Op = "login", Name = "yonetici", Pin = "yonetici-parola", MfaCode = "000000" }).Code);
             var recovery = second.Call(new ApiRequest { Op = "login", Name = "yonetici", Pin = "yonetici-parola", MfaCode = start.MfaRecoveryCodes[0] });
@@ -164,6 +166,8 @@ public class ServerTests
         {
             var admin = site.SignIn("yonetici", "yonetici-parola");
             Assert.False(admin.License.CanUse); Assert.Equal("FORBIDDEN", admin.Call(new ApiRequest { Op = "read" }).Code);
+            var status = admin.Call(new ApiRequest { Op = "operation-status", RequestId = "istek-1" });
+            Assert.Equal("FORBIDDEN", status.Code); Assert.Null(status.Snapshot);
             using (var stranger = new RSACryptoServiceProvider(2048))
             {
                 var foreign = LicensePolicy.Sign(new LicenseGrant { Id = "yabanci-lisans-1", Tenant = "deneme", IssuedTo = "X", StartsUtc = DateTime.UtcNow.AddDays(-1), Modules = LicensePolicy.Modules.ToList() }, stranger);
@@ -173,6 +177,7 @@ public class ServerTests
             var info = admin.Require(new ApiRequest { Op = "license-install", License = site.License("deneme") }).License;
             Assert.True(info.CanUse); Assert.Equal(LicensePolicy.Fingerprint(site.Issuer.ToXmlString(false)), info.IssuerFingerprint);
             Assert.True(admin.Call(new ApiRequest { Op = "read" }).Ok);
+            Assert.NotNull(admin.Require(new ApiRequest { Op = "operation-status", RequestId = "istek-1" }).Snapshot.Data);
         }
     }
 

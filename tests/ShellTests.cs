@@ -8,7 +8,6 @@ using Xunit;
 public class ShellTests
 {
     static string TempFile(string name) { string dir = Path.Combine(Path.GetTempPath(), "sysanix-shell-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(dir); return Path.Combine(dir, name); }
-    public class PrinterChoice { public string Printer, Paper, Direction; public decimal Width, Height; }
 
     // Başlangıç: the home cards read the day's sales, how they were paid and the cash boxes.
     [Fact]
@@ -38,18 +37,21 @@ public class ShellTests
         Assert.Equal(2, DailyOverview.Columns(700, 980)); Assert.Equal(4, DailyOverview.Columns(1200, 980));
     }
 
-    // Cihaz ayarları: a printer and paper choice is there again after a restart (a new store on the same file).
+    // Cihaz ayarları: the program's own printer profile (App.PrintProfile) is there again after a restart (a new store on the same file).
     [Fact]
     public void PrinterChoiceSurvivesARestart()
     {
         string file = TempFile("tercih.bin");
-        Assert.True(new PreferenceStore(file).Set("printer:Satış fişi", new PrinterChoice { Printer = "PDF", Paper = "Termal 80 mm", Direction = "Dikey", Width = 80, Height = 150 }));
+        var kind = typeof(PreferenceStore).Assembly.GetType("App+PrintProfile", true);
+        var profile = Activator.CreateInstance(kind); kind.GetField("Printer").SetValue(profile, "PDF"); kind.GetField("Paper").SetValue(profile, "Termal 80 mm"); kind.GetField("Width").SetValue(profile, 58m);
+        var set = typeof(PreferenceStore).GetMethod("Set").MakeGenericMethod(kind); var get = typeof(PreferenceStore).GetMethod("Get").MakeGenericMethod(kind);
+        Assert.True((bool)set.Invoke(new PreferenceStore(file), new[] { "printer:Satış fişi", profile }));
         Assert.True(new PreferenceStore(file).Set("choice:depo", "Merkez"));
         var again = new PreferenceStore(file);
-        var p = again.Get<PrinterChoice>("printer:Satış fişi");
-        Assert.Equal("Termal 80 mm", p.Paper); Assert.Equal(80m, p.Width);
+        var p = get.Invoke(again, new object[] { "printer:Satış fişi" });
+        Assert.Equal("Termal 80 mm", kind.GetField("Paper").GetValue(p)); Assert.Equal(58m, kind.GetField("Width").GetValue(p));
         Assert.Equal("Merkez", again.Get<string>("choice:depo"));
-        Assert.Null(again.Get<PrinterChoice>("printer:A4 belge"));
+        Assert.Null(get.Invoke(again, new object[] { "printer:A4 belge" }));
     }
 
     [Fact]
