@@ -593,7 +593,7 @@ public partial class BusinessData
         var card = ServiceCardOf(id); Open(card); var c = CaseOf(id);
         recipient = Text(recipient, 120, "Teslim alan"); if (recipient.Length == 0) throw new ArgumentException("Teslim alan kişinin adını yazın.");
         if (warrantyMonths < 0 || warrantyMonths > 36) throw new ArgumentException("Garanti 0–36 ay olabilir.");
-        decimal open = Entries.Where(x => x.ServiceId == card.Id && !x.Cancelled && x.Type == "Satış").Select(DocumentKey).Distinct().Sum(k => DocumentBalance(k));
+        decimal open = Entries.Where(x => x.ServiceId == card.Id && !x.Cancelled && (x.Type == "Satış" || x.Type == "Gelir" && x.ServiceQuoteId != null)).Select(DocumentKey).Distinct().Sum(k => DocumentBalance(k));
         if (open > 0 && !acceptOpenBalance) throw new InvalidOperationException("Serviste " + open.ToString("N2") + " TL açık borç var. Tahsil edin veya açık borçla teslimi onaylayın.");
         c.DeliveredTo = recipient; c.DeliveredUtc = UtcNow(); c.WarrantyMonths = warrantyMonths;
         ServiceEventOf(c, "Teslim", "Teslim edildi", "Teslim alan: " + recipient + (warrantyMonths > 0 ? " / " + warrantyMonths + " ay garanti" : "") + (open > 0 ? " / açık borç " + open.ToString("N2") + " TL" : ""), null);

@@ -397,10 +397,11 @@ public partial class BusinessData
     /// </summary>
     public DocumentHistoryResult GetDocumentHistory(string key)
     {
-        var lines = Entries.Where(x => (x.Type == "Satış" || x.Type == "Alış") && DocumentKey(x) == key).ToList();
+        // A service bill's labour is a "Gelir" line of the same document.
+        var lines = Entries.Where(x => (x.Type == "Satış" || x.Type == "Alış" || x.Type == "Gelir" && x.ServiceQuoteId != null) && DocumentKey(x) == key).OrderBy(x => x.Type == "Gelir").ToList();
         if (lines.Count == 0) throw new ArgumentException("Belge bulunamadı: " + key);
-        var first = lines[0]; var ids = new HashSet<string>(lines.Select(x => x.Id));
-        string returnType = first.Type == "Satış" ? "Satış iadesi" : "Alış iadesi", refundType = first.Type == "Satış" ? "İade ödemesi" : "Tedarikçi iade tahsilatı";
+        var first = lines[0]; var ids = new HashSet<string>(lines.Select(x => x.Id)); bool sale = first.Type != "Alış";
+        string returnType = sale ? "Satış iadesi" : "Alış iadesi", refundType = sale ? "İade ödemesi" : "Tedarikçi iade tahsilatı";
         var returns = Entries.Where(x => x.Type == returnType && x.ReturnOf != null && ids.Contains(x.ReturnOf)).ToList();
         var returnIds = new HashSet<string>(returns.Select(x => x.Id));
         var refunds = Entries.Where(x => x.Type == refundType && x.ReturnOf != null && returnIds.Contains(x.ReturnOf)).ToList();

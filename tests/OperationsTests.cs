@@ -212,7 +212,7 @@ public class OperationsTests
         d.RecordServiceQuoteApproval("SRV-1", "Telefon görüşmesi", "Ayşe Yılmaz", "");
         d.Post(new Entry { Id = "IN", Type = "Üretim girişi", Item = "KEK", To = "Mamul", Qty = 1 });
         d.CreateServiceBill("SRV-1", "SRV-B1", "Mamul");
-        Assert.Equal(0m, d.Stock("KEK", "Mamul")); Assert.Equal(175m, d.Balance("C1"));
+        Assert.Equal(0m, d.Stock("KEK", "Mamul")); Assert.Equal(175m, d.Balance("C1")); Assert.Equal(175m, d.DocumentBalance(d.Entries.First(x => x.DocumentNo == "SRV-B1").Group));
         Assert.Throws<InvalidOperationException>(() => d.CreateServiceBill("SRV-1", "SRV-B2", "Mamul"));
         d.AddServicePhoto("SRV-1", Convert.ToBase64String(new byte[] { 1, 2, 3 }));
         d.DeliverService("SRV-1", "Ayşe Yılmaz", 6, true);
@@ -228,8 +228,7 @@ public class OperationsTests
     public void DeliveryWithAnOpenBalanceNeedsConsent()
     {
         var d = Repair();
-        d.Post(new Entry { Id = "IN", Type = "Üretim girişi", Item = "KEK", To = "Mamul", Qty = 1 });
-        d.AddServiceQuote("SRV-1", new List<DocumentLine> { new DocumentLine { Item = "KEK", Qty = 1, Price = 50, VatRate = 10 } }, 0, 0, false);
+        d.AddServiceQuote("SRV-1", new List<DocumentLine>(), 100, 20, false);
         d.RecordServiceQuoteApproval("SRV-1", "Yüz yüze", "Ayşe", "");
         d.CreateServiceBill("SRV-1", "SRV-B1", "Mamul");
         Assert.Throws<InvalidOperationException>(() => d.DeliverService("SRV-1", "Ayşe", 0, false));
