@@ -28,7 +28,7 @@ internal partial class App : Form
             if (value == "Alış" || value == "Depo transferi" || value == "Üretim") to = Select(p, "Hedef depo", DepotOptions());
             if (value == "Depo transferi") to.SelectedIndex = 1;
             if (value == "Üretim") { material = Select(p, "Tüketilecek hammadde", data.Items.Select(x => x.Id + " | " + x.Name).ToArray()); matqty = Number(p, "Toplam hammadde tüketimi", 1, 0.01M, 1000000); }
-            if (new[] { "Tahsilat", "Ödeme", "Banka yatırma", "Banka çekme", "Muhasebe fişi" }.Contains(value)) amount = Number(p, "Tutar (₺)", 0, 0, 1000000000);
+            if (new[] { "Tahsilat", "Ödeme", "Kart tahsilatı", "Banka yatırma", "Banka çekme", "Muhasebe fişi" }.Contains(value)) amount = Number(p, "Tutar (₺)", 0, 0, 1000000000);
             if (value == "Muhasebe fişi") { debit = Select(p, "Borç hesabı", BusinessData.ManualAccounts.Concat(data.FinanceCards.Where(x => x.Kind == "Kasa" || x.Kind == "Banka").Select(x => x.Id)).Distinct().ToArray()); credit = Select(p, "Alacak hesabı", BusinessData.ManualAccounts.Concat(data.FinanceCards.Where(x => x.Kind == "Kasa" || x.Kind == "Banka").Select(x => x.Id)).Distinct().ToArray()); credit.SelectedIndex = 1; }
             ComboBox money=null,cashAccount=null,bankAccount=null;
             EventHandler kart=null;

@@ -357,7 +357,6 @@ partial class App {
         var g = state.Grid;
         g.Height = Math.Max(80, Math.Min(g.Height, g.ColumnHeadersHeight + g.Rows.GetRowsHeight(DataGridViewElementStates.Visible) + 4));
     }
-    void ExportHistoryDetailPage() { DocumentHistoryList(); }
 
     // Purchase returns (the scopes in App.30.cs hold their state)
     static decimal PurchaseReturned(BusinessData d, string purchase) { return d.Entries.Where(x => !x.Cancelled && x.Type == "Alış iadesi" && x.ReturnOf == purchase).Sum(x => x.Qty); }
