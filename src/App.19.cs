@@ -36,8 +36,8 @@ partial class App : Form
         saveReceipt.Enabled = card.Status == "Teslim edildi";
         actions.Controls.Add(saveReceipt);
         actions.Controls.Add(Btn("Tekrar kabul", () => ServiceReopen(id)));
-        // Teknisyen yalnız durum/not girebilir; yetkisiz işlemleri arayüzde de kapatır.
-        if (IsTechnician) foreach (Button b in actions.Controls.OfType<Button>().Where(b => b.Text != "Durum değiştir / not ekle")) b.Enabled = false;
+        // Teknisyen yalnız durum/not ve kendisine atanan servisin cihaz bilgisini girebilir; yetkisiz işlemleri arayüzde de kapatır.
+        if (IsTechnician) foreach (Button b in actions.Controls.OfType<Button>().Where(b => b.Text != "Durum değiştir / not ekle" && b.Text != "Cihaz / teknisyen bilgisi")) b.Enabled = false;
         p.Controls.Add(actions);
 
         var quotes = Table(new[] { "Sürüm", "Teklif", "Toplam", "Onay", "Müşteri", "Kanal" }, 150);
@@ -69,7 +69,7 @@ partial class App : Form
         {
             var f = Flow(d, true);
             TextBox brand = Field(f, "Marka", s.Brand), model = Field(f, "Model", s.Model), access = Field(f, "Teslim alınan aksesuar", s.Accessories), body = Field(f, "Fiziksel durum / hasar", s.BodyCondition), tech = Field(f, "Atanan teknisyen / dış servis", s.Technician);
-            f.Controls.Add(Btn("Kaydet", () => { try { if (remote == null || remote.Role != "Yönetici") { var serviceCase = data.ServiceCases.FirstOrDefault(c => c.Id == id); if (serviceCase == null || serviceCase.TechnicianUserId != remote.UserId) throw new UnauthorizedAccessException("Teknisyen yalnız kendisine atanan servis kasasını düzenleyebilir."); } data.SetService(id, brand.Text, model.Text, access.Text, body.Text, tech.Text); if (Commit()) { d.Close(); ServiceDetails(id); } } catch (Exception ex) { MessageBox.Show(ex.Message); } }, true));
+            f.Controls.Add(Btn("Kaydet", () => { try { if (remote != null && remote.Role != "Yönetici") { if (!data.ServiceCases.Any(c => (c.Id == id || c.CardId == id) && (c.TechnicianUserId == remote.UserId || c.Technician == remote.Name)) && s.Technician != remote.Name) throw new UnauthorizedAccessException("Teknisyen yalnız kendisine atanan servis kasasını düzenleyebilir."); } data.SetService(id, brand.Text, model.Text, access.Text, body.Text, tech.Text); if (Commit()) { d.Close(); ServiceDetails(id); } } catch (Exception ex) { MessageBox.Show(ex.Message); } }, true));
             d.ShowDialog(this);
         }
     }
