@@ -69,7 +69,7 @@ partial class App : Form
         {
             var f = Flow(d, true);
             TextBox brand = Field(f, "Marka", s.Brand), model = Field(f, "Model", s.Model), access = Field(f, "Teslim alınan aksesuar", s.Accessories), body = Field(f, "Fiziksel durum / hasar", s.BodyCondition), tech = Field(f, "Atanan teknisyen / dış servis", s.Technician);
-            f.Controls.Add(Btn("Kaydet", () => { try { if (remote != null && remote.Role != "Yönetici") { if (!data.ServiceCases.Any(c => (c.Id == id || c.CardId == id) && (c.TechnicianUserId == remote.UserId || c.Technician == remote.Name)) && s.Technician != remote.Name) throw new UnauthorizedAccessException("Teknisyen yalnız kendisine atanan servis kasasını düzenleyebilir."); } data.SetService(id, brand.Text, model.Text, access.Text, body.Text, tech.Text); if (Commit()) { d.Close(); ServiceDetails(id); } } catch (Exception ex) { MessageBox.Show(ex.Message); } }, true));
+            f.Controls.Add(Btn("Kaydet", () => { try { if (remote != null && remote.Role != "Yönetici" && !data.ServiceAssignedTo(id, remote.UserId, remote.Name)) throw new UnauthorizedAccessException("Teknisyen yalnız kendisine atanan servis kasasını düzenleyebilir."); data.SetService(id, brand.Text, model.Text, access.Text, body.Text, tech.Text); if (Commit()) { d.Close(); ServiceDetails(id); } } catch (Exception ex) { MessageBox.Show(ex.Message); } }, true));
             d.ShowDialog(this);
         }
     }

@@ -504,6 +504,8 @@ public partial class BusinessData
         if (c == null) { var sc = ServiceCases.FirstOrDefault(x => x.Id == id); if (sc != null && sc.CardId != null) c = Services.FirstOrDefault(x => x.Id == sc.CardId); }
         if (c == null) throw new ArgumentException("Servis kaydı bulunamadı: " + id); return c;
     }
+    /// <summary>Whether a service (by case or card id) is assigned to the user: a case names them by id or by name, or the card's technician is their name.</summary>
+    public bool ServiceAssignedTo(string id, string userId, string userName) { return ServiceCases.Any(x => (x.Id == id || x.CardId == id) && (x.TechnicianUserId == userId || x.Technician == userName)) || Services.Any(x => x.Id == id && x.Technician == userName); }
     /// <summary>The service case of a card (its newest one); a card without one gets its case under the card's id.</summary>
     ServiceCase CaseOf(string id)
     {

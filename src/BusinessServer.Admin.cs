@@ -78,7 +78,7 @@ public partial class BusinessServer
             case "service-update":
                 {
                     RequireLicense(c);
-                    if (c.User.Role == "Teknisyen" && !data.ServiceCases.Any(x => (x.Id == q.ServiceId || x.CardId == q.ServiceId) && (x.TechnicianUserId == c.User.Id || x.Technician == c.User.Name)) && !data.Services.Any(x => x.Id == q.ServiceId && x.Technician == c.User.Name))
+                    if (c.User.Role == "Teknisyen" && !data.ServiceAssignedTo(q.ServiceId, c.User.Id, c.User.Name))
                         throw new UnauthorizedAccessException("Teknisyen yalnız kendisine atanan servisi güncelleyebilir.");
                     if (!string.IsNullOrEmpty(q.RequestId) && state.Applied.Any(a => a.Tenant == c.Tenant.Id && a.RequestId == q.RequestId)) { answer = Ok(r => { r.Code = "APPLIED"; r.Snapshot = Snapshot(c.Tenant); }); return true; }
                     var next = WireJson.Clone(data); bool noteOnly = q.ServiceAction == "Not";
