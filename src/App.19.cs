@@ -81,8 +81,8 @@ partial class App : Form
             var f = Flow(d, true);
             var states = Select(f, "Yeni durum", BusinessData.ServiceStates.Where(x => x != "Teslim edildi").ToArray());
             states.SelectedItem = data.Services.First(x => x.Id == id).Status; TextBox note = Field(f, "İşlem açıklaması", "");
-            f.Controls.Add(Btn("Durumu kaydet", () => { try { data.SetServiceStatus(id, (string)states.SelectedItem, note.Text); if (Commit()) { d.Close(); ServiceDetails(id); } } catch (Exception e) { MessageBox.Show(e.Message); } }, true));
-            f.Controls.Add(Btn("Yalnız not ekle", () => { try { data.SetServiceStatus(id, data.Services.First(x => x.Id == id).Status, note.Text); if (Commit()) { d.Close(); ServiceDetails(id); } } catch (Exception e) { MessageBox.Show(e.Message); } }));
+            f.Controls.Add(Btn("Durumu kaydet", () => { try { if (ServiceOperation(id, (string)states.SelectedItem, note.Text, false)) { d.Close(); ServiceDetails(id); } } catch (Exception e) { MessageBox.Show(e.Message); } }, true));
+            f.Controls.Add(Btn("Yalnız not ekle", () => { try { if (ServiceOperation(id, data.Services.First(x => x.Id == id).Status, note.Text, true)) { d.Close(); ServiceDetails(id); } } catch (Exception e) { MessageBox.Show(e.Message); } }));
             d.ShowDialog(this);
         }
     }

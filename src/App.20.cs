@@ -111,7 +111,7 @@ internal partial class App:Form{
     void TechnicianWorkspace(){if(!IsTechnician)return;tree.Nodes.Clear();Node("Servis çalışma alanı",new[]{"Teknik servis"});tree.ExpandAll();tools.Items.Clear();
         Tool("Servislerim",Service);Tool("Yenile",RefreshCurrent);Tool("Parolam",ChangePassword);Tool("Çıkış",LogoutRemote);}
     bool ServiceOperation(string id,string state,string note,bool noteOnly){
-        if(!IsTechnician)return Commit(()=>data.UpdateService(id,state,noteOnly?null:note,noteOnly?note:null,remote.User.Name));
+        if(!IsTechnician)return Commit(()=>data.UpdateService(id,state,noteOnly?null:note,noteOnly?note:null,CurrentOperator));
         if(File.Exists(pendingFile)){MessageBox.Show("Önce bekleyen işlemi doğrulayın.");return false;}
         try{var q=new ApiRequest{Op="service-update",ServiceId=id,ServiceAction=noteOnly?"Not":"Durum",ServiceState=state,ServiceNote=note,RequestId=Guid.NewGuid().ToString("N"),Revision=remote.Current.Revision};
             StorePending(q);var r=remote.Call(q);if(!r.Ok){File.Delete(pendingFile);throw new InvalidOperationException(r.Error);}File.Delete(pendingFile);remote.Current=r.Snapshot;data=r.Snapshot.Data;return true;}

@@ -521,7 +521,7 @@ public partial class BusinessData
     {
         var card = ServiceCardOf(id); Open(card); var c = CaseOf(id);
         card.Brand = Text(brand, 80, "Marka"); card.Model = Text(model, 80, "Model"); card.Accessories = Text(accessories, 300, "Aksesuar"); card.BodyCondition = Text(body, 300, "Fiziksel durum"); card.Technician = Text(technician, 120, "Teknisyen");
-        c.Technician = card.Technician; ServiceEventOf(c, "Bilgi", card.Status, "Cihaz / teknisyen bilgisi güncellendi", null);
+        if (card.Technician.Length > 0) c.Technician = card.Technician; ServiceEventOf(c, "Bilgi", card.Status, "Cihaz / teknisyen bilgisi güncellendi", null);
     }
     /// <summary>Changes the state of an open service (delivery has its own step) and keeps the note in its history; the same state only adds the note.</summary>
     public void SetServiceStatus(string id, string state, string note) { UpdateService(id, state, note, null, null); }

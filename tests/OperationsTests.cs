@@ -205,6 +205,7 @@ public class OperationsTests
     {
         var d = Repair();
         d.SetService("SRV-1", "Mark", "X1", "Şarj aleti", "Çizik", "Ali");
+        d.SetService("SRV-1", "Mark", "X1", "Şarj aleti", "Çizik", ""); Assert.Equal("Ali", d.ServiceCases.Single().Technician);
         d.SetServiceStatus("SRV-1", "İnceleniyor", "Ekran kırık");
         var q = d.AddServiceQuote("SRV-1", new List<DocumentLine> { new DocumentLine { Item = "KEK", Qty = 1, Price = 50, VatRate = 10 } }, 100, 20, false);
         Assert.Equal(2, q.Lines.Count); Assert.Equal("Onay bekliyor", d.Services[0].Status);

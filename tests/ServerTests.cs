@@ -289,6 +289,25 @@ public class ServerTests
     }
 
     [Fact]
+    public void TechnicianUpdatesOnlyTheServiceAssignedToThemAndIsNamedInItsHistory()
+    {
+        var data = BusinessData.Base("Deneme Ltd");
+        data.Services.Add(new ServiceCard { Id = "SRV-1", Party = BusinessData.RetailParty, Device = "Dizüstü", Status = "Kabul edildi", Technician = "tek1" });
+        data.Services.Add(new ServiceCard { Id = "SRV-2", Party = BusinessData.RetailParty, Device = "Yazıcı", Status = "Kabul edildi" });
+        data.ServiceCases.Add(new ServiceCase { CardId = "SRV-2", Technician = "tek2" });
+        using (var site = new Site(data: data))
+        {
+            site.SignIn("yonetici", "yonetici-parola").Require(new ApiRequest { Op = "user-create", Name = "tek2", Kind = "Teknisyen", Pin = "tek2-parola", Active = true });
+            var tech = site.SignIn("tek2", "tek2-parola");
+            var refused = tech.Call(new ApiRequest { Op = "service-update", ServiceId = "SRV-1", ServiceAction = "Durum", ServiceState = "Onarımda", ServiceNote = "" });
+            Assert.False(refused.Ok); Assert.Contains("kendisine atanan", refused.Error);
+            var saved = tech.Require(new ApiRequest { Op = "service-update", ServiceId = "SRV-2", ServiceAction = "Durum", ServiceState = "Onarımda", ServiceNote = "Kafa temizlendi" }).Snapshot.Data;
+            Assert.Equal("Kabul edildi", saved.Services.Single(x => x.Id == "SRV-1").Status); Assert.Equal("Onarımda", saved.Services.Single(x => x.Id == "SRV-2").Status);
+            Assert.Equal("tek2", saved.ServiceCases.Single(x => x.CardId == "SRV-2").History.Last().Actor);
+        }
+    }
+
+    [Fact]
     public void ProvisionRefusesASecondSetupInTheSameFolder()
     {
         using (var site = new Site(false))
