@@ -76,7 +76,7 @@ internal partial class App : Form
             lastWidth = width; lastColumns = columns;
             table.SuspendLayout();
             table.Controls.Clear(); table.ColumnStyles.Clear(); table.RowStyles.Clear();
-            table.ColumnCount = columns;
+            table.ColumnCount = columns; table.Width = width;
             // The row count is the ceiling of buttons over columns plus one extra row. For
             // example, 9 buttons in 4 columns gives (9+3)/4 + 1 = 4 rows.
             int rows = (buttons.Count + columns - 1) / columns + 1;
@@ -207,7 +207,7 @@ internal partial class App : Form
             Action accept = () => {
                 var product = results.CurrentRow == null ? null : results.CurrentRow.Tag as Product;
                 if (product == null) return;
-                Add(product);
+                AddQuantity(product, qty.Value);
                 input.Clear();
                 form.DialogResult = DialogResult.OK;
                 form.Close();

@@ -77,7 +77,7 @@ partial class App:Form
         cashierShortcuts[Keys.F10]=other.PerformClick;cashierShortcuts[Keys.F11]=PrintLastRetailReceipt;
         string[] names={"Adet +","Adet −","Satırı kaldır","Beklet","Bekleyenler"};Keys[] keys={Keys.F5,Keys.F6,Keys.F7,Keys.F8,Keys.F9};
         for(int i=0;i<names.Length;i++){Button button=FindButtons(bottom).First(b=>b.Text.StartsWith(names[i],StringComparison.Ordinal));Keys key=keys[i];button.Text+=" · "+key.ToString();button.AccessibleName=key.ToString()+" "+names[i];cashierShortcuts[key]=button.PerformClick;}
-        ToolTip tips=new ToolTip();tips.SetToolTip(cash,"F1 — Sepeti doğrudan nakit sat");tips.SetToolTip(card,"F2 — Sepeti doğrudan kart sat; POS çekimi yapmaz");
+        ToolTip tips=new ToolTip();tips.SetToolTip(cash,"F1 — Sepeti doğrudan nakit sat");tips.SetToolTip(card,"F2 — Sepeti doğrudan kart sat; POS çekimi yapmaz");page.Disposed+=(s,e)=>tips.Dispose();
         tips.SetToolTip(barcode,"F3 — Barkod alanı; F4 — Ürün arama; F11 — Son kaydedilen satışın bilgi fişini yazdır");
         page.Disposed+=(s,e)=>cashierShortcuts.Clear();
     }

@@ -26,6 +26,8 @@ internal partial class App : Form
 
                     if (r2.TryGetValue(Convert.ToString(w.Tag), out x))
                         w.Cells[5].Value = x.CampaignPrice.ToString("N2");
+                    else
+                        w.Cells[5].Value = "";
                 }
 
                 status.Text = plan.Rows.Count + " ürün için %" + plan.DiscountPercent.ToString("0.##") + " kampanya hazır. Normal fiyatlar değişmez; eski kampanyalar seçili ürünlerde yerini yenisine bırakır.";

@@ -147,7 +147,7 @@ internal partial class App : Form {
             });
             catalog.ResumeLayout();
         };
-        filter.SelectedIndexChanged += delegate { fill(); }; search.TextChanged += delegate { fill(); }; return p;
+        filter.SelectedIndexChanged += delegate { fill(); }; search.TextChanged += delegate { fill(); }; fill(); return p;
     }
 
     private UserControl ScaleMatches() {

@@ -203,4 +203,34 @@ public class RetailTests
             Assert.Equal("ST,GS,+  2.345kg", reading.Raw);
         }
     }
+    // The program's own form (signed out) with the seed catalogue as its products; the sale screen's parts are called on it.
+    internal static System.Windows.Forms.Form Program(out Type kind)
+    {
+        kind = typeof(PreferenceStore).Assembly.GetType("App", true);
+        var app = (System.Windows.Forms.Form)Activator.CreateInstance(kind, true);
+        kind.GetField("data", Own).SetValue(app, BusinessData.Seed()); kind.GetMethod("SyncItems", Own).Invoke(app, null);
+        return app;
+    }
+    internal const System.Reflection.BindingFlags Own = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+
+    // Barkodlu satış: the quantity chosen in the name search goes into the basket; the touch catalogue shows its cards when opened;
+    // the tool buttons' grid spans its panel.
+    [Fact]
+    public void NameSearchAddsTheChosenQuantity()
+    {
+        Type kind; var app = Program(out kind);
+        var t = new System.Windows.Forms.Timer { Interval = 100 };
+        t.Tick += delegate { var f = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(x => x.Text == "Ürün adıyla ara / seç"); if (f == null) return; t.Stop(); ((System.Windows.Forms.NumericUpDown)f.Controls.Find("saleNameQuantity", true)[0]).Value = 3; ((System.Windows.Forms.Button)f.Controls.Find("saleNameChoose", true)[0]).PerformClick(); };
+        t.Start();
+        kind.GetMethod("ShowSaleNameMatches", Own).Invoke(app, new object[] { "kablo", new System.Windows.Forms.TextBox() });
+        var row = ((System.Collections.IList)kind.GetField("basket", Own).GetValue(app)).Cast<object>().Single();
+        Assert.Equal(3m, row.GetType().GetField("Qty").GetValue(row));
+        var catalogue = (System.Windows.Forms.Control)kind.GetMethod("Cat", Own).Invoke(app, new object[] { new System.Windows.Forms.TextBox() });
+        var cards = catalogue.Controls.OfType<System.Windows.Forms.FlowLayoutPanel>().Last().Controls;
+        Assert.Equal(BusinessData.Seed().Items.Count, cards.Count);
+        kind.GetMethod("ProShell", Own).Invoke(app, null); kind.GetMethod("LiveSale", Own).Invoke(app, null); app.Show(); System.Windows.Forms.Application.DoEvents();
+        var tools = app.Controls.Find("saleFrequentButtons", true).Single();
+        Assert.Equal(tools.Parent.ClientSize.Width, tools.Width);
+        app.Dispose();
+    }
 }

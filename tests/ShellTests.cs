@@ -187,4 +187,23 @@ public class ShellTests
         Assert.Throws<InvalidOperationException>(() => CapacityScenarioFile.Read(file, d, "local|b", "Yönetici"));
         Assert.Throws<UnauthorizedAccessException>(() => CapacityScenarioFile.Authorize("Teknisyen"));
     }
+
+    // Başlangıç on a wide window: the six action cards reflow into its four columns. Cihaz ayarları: the sample receipt starts below its title.
+    [Fact]
+    public void HomeActionsReflowAndReceiptPreviewStartsBelowItsTitle()
+    {
+        Type kind; var app = RetailTests.Program(out kind);
+        kind.GetMethod("ProShell", RetailTests.Own).Invoke(app, null);
+        app.Show(); app.Size = new System.Drawing.Size(2100, 1000); Application.DoEvents();
+        var actions = (TableLayoutPanel)app.Controls.Find("professionalHomeActions", true).Single();
+        Assert.Equal(4, actions.ColumnCount);
+        Assert.Equal(new TableLayoutPanelCellPosition(3, 0), actions.GetCellPosition(app.Controls.Find("homeAction3", true).Single()));
+        Assert.True(actions.Width <= actions.Parent.ClientSize.Width);
+        var t = new Timer { Interval = 100 }; TextBox text = null; Label title = null;
+        t.Tick += delegate { var f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text == "Satış fişi • Örnek önizleme"); if (f == null) return; t.Stop(); text = f.Controls.OfType<TextBox>().Single(); title = f.Controls.OfType<Label>().Single(); f.Close(); };
+        t.Start();
+        kind.GetMethod("ShowReceiptSettingsPreview", RetailTests.Own).Invoke(app, new object[] { "SATIŞ FİŞİ", new RetailReceiptOptions() });
+        Assert.True(text.Top >= title.Bottom);
+        app.Dispose();
+    }
 }
