@@ -50,7 +50,7 @@ partial class App:Form
         zero.ValueChanged+=(s,a)=>choosePrice();used.ValueChanged+=(s,a)=>choosePrice();renewed.ValueChanged+=(s,a)=>choosePrice();
         faulty.ValueChanged+=(s,a)=>choosePrice();
         sell.ValueChanged+=(s,a)=>{if(syncing)return;
-            syncing=true;zero.Value=sell.Value;syncing=false;choosePrice();};
+            syncing=true;(condition.Text=="Arızalı"?faulty:condition.Text=="İkinci el"?used:condition.Text=="Yenilenmiş"?renewed:zero).Value=sell.Value;syncing=false;choosePrice();};
         // Opening stock is a movement, not a product attribute. An existing
         // product's total is changed with a documented count/in/out movement.
         NumericUpDown opening=CardNumber(depo,"Merkez açılış miktarı",p==null?0:p.Opening,1000000);
@@ -62,7 +62,7 @@ partial class App:Form
         TextBox shelf=CardText(depo,"Raf / konum",p==null?"":p.Shelf);TextBox notes=MemoTab(tabs,"Notlar",p==null?"":p.Notes);
         buttons.Controls.Add(Btn("Vazgeç",d.Close,false));
         buttons.Controls.Add(Btn("Kaydet",()=>{try{if(name.Text.Trim().Length==0||barc.Text.Trim().Length==0||sell.Value==0)throw new Exception("Ürün adı, barkod ve satış fiyatı zorunludur.");string newBarcode=barc.Text.Trim();ItemCard conflict=data.Products.FirstOrDefault(o2=>(p==null||o2.Id!=p.Id)&&string.Equals(o2.Barcode,newBarcode,StringComparison.Ordinal));if(conflict!=null&&!Confirm("Bu barkod başka ürüne ait: "+conflict.Name+"."))return;ItemCard saved=Save(()=>{ItemCard r=p??new ItemCard{Id=RecordId.ProductFromBarcode(barc.Text),Opening=opening.Value};r.Name=name.Text.Trim();r.Barcode=barc.Text.Trim();r.Category=category.Text.Trim();r.Brand=brand.Text.Trim();r.Model=model.Text.Trim();r.Unit=unit.Text;r.Price=sell.Value;
-                r.PurchasePrice=CurrentTradeRole=="Yönetici"?buy.Value:0;r.PurchaseCostEntered=CurrentTradeRole=="Yönetici"&&(buyKnown.Checked||buy.Value>0);r.PurchaseTaxIncluded=CurrentTradeRole=="Yönetici"&&buyIncluded.Checked;r.PurchaseVatRate=CurrentTradeRole=="Yönetici"?buyVat.Value:0;
+                r.PurchasePrice=CurrentTradeRole=="Yönetici"?buy.Value:r.PurchasePrice;r.PurchaseCostEntered=CurrentTradeRole=="Yönetici"?buyKnown.Checked||buy.Value>0:r.PurchaseCostEntered;r.PurchaseTaxIncluded=CurrentTradeRole=="Yönetici"?buyIncluded.Checked:r.PurchaseTaxIncluded;r.PurchaseVatRate=CurrentTradeRole=="Yönetici"?buyVat.Value:r.PurchaseVatRate;
                 r.Condition=condition.Text;r.NewPrice=zero.Value;r.UsedPrice=used.Value;r.RenewedPrice=renewed.Value;r.FaultyPrice=faulty.Value;r.VatRate=vat.Value;
                 r.TaxIncluded=included.Checked;r.MinimumStock=min.Value;r.Shelf=shelf.Text.Trim();r.Notes=notes.Text.Trim();r.Opening=opening.Value;if(p==null)data.Items.Add(r);return r;});if(p==null&&saved!=null)RecordStockMovement(saved.Id,data.Warehouses.First().Id,StockMovementTypes.Opening,opening.Value,saved.PurchasePrice,DateTime.Now," ");if(saved!=null){d.DialogResult=DialogResult.OK;d.Close();}}catch(Exception x){Alert(x.Message,MessageBoxIcon.Warning);}},true)); ApplyProfessionalEditor(d);ShowWorkspaceEditor(d,editorTitle);
     }
