@@ -281,7 +281,7 @@ internal partial class App : Form
         page.Controls.Add(Btn("Yönetici raporunu CSV aktar", delegate {
             if (t.Rows.Count == 0) { Say("Rapor listesinde dışa aktarılacak kayıt yok."); return; }
             var file = SaveAccountingCsv("SATIS MALIYETI VE BRUT KARI", "Tarih;Ürün;İşlem;Miktar;Net satış;Alış maliyeti;Brüt kâr",
-                t.Rows.Cast<DataGridViewRow>().Select(r => string.Join(";", r.Cells.Cast<DataGridViewCell>().Select(c => (c.Value is decimal ? ((decimal)c.Value).ToString("N2") : Convert.ToString(c.Value ?? ""))))));
+                t.Rows.Cast<DataGridViewRow>().Select(r => string.Join(";", r.Cells.Cast<DataGridViewCell>().Select(c => CsvFormat.Cell(c.Value is decimal ? ((decimal)c.Value).ToString("N2") : Convert.ToString(c.Value ?? ""))))));
             if (file != null) Say("Kıyaslamalı yönetici raporu kaydedildi:\n" + file);
         }));
         render();
