@@ -82,7 +82,7 @@ internal partial class App:Form{
             g.Rows.Add(BusinessData.BusinessDay(e.Date).ToString("dd.MM.yyyy"),e.DocumentNo??e.Id,e.Type,e.From,e.To,data.TrackingMode(item)=="Seri"?1:matched?e.MaterialQty:e.Qty,e.ServiceId,e.ProductionJob,e.Cancelled?"İptal":"Kayıtlı");
         }
         f.Controls.Add(g);
-        var jobs=data.Entries.Where(x=>HasTrace(x.Tracking,key)).Select(x=>x.ProductionJob).Where(x=>!string.IsNullOrEmpty(x)).Distinct().ToList();
+        var jobs=data.Entries.Where(x=>x.Item==item&&HasTrace(x.Tracking,key)).Select(x=>x.ProductionJob).Where(x=>!string.IsNullOrEmpty(x)).Distinct().ToList();
         if(jobs.Count>0){
             f.Controls.Add(L("",13));
             var jg=Table(new[]{"İş emri","Hareket","Stok","Seri / lot","Miktar","Durum"},200);
@@ -99,7 +99,7 @@ internal partial class App:Form{
             f.Controls.Add(sg);
         }
         f.Controls.Add(Btn("CSV hareket geçmişi",()=>{using(var d=new SaveFileDialog{InitialDirectory=ExportDir.FullName,FileName="Kimlik_Gecmisi_"+Stamp()+".csv",Filter="CSV (*.csv)|*.csv",AddExtension=true})
-            if(d.ShowDialog()==DialogResult.OK){var lines="Tarih;Belge;Tür;Kaynak;Hedef;Miktar;Servis;Durum"+Environment.NewLine;foreach(DataGridViewRow row in g.Rows)lines+=string.Join(";",row.Cells.Cast<DataGridViewCell>().Select(c=>Convert.ToString(c.Value)))+Environment.NewLine;File.WriteAllText(d.FileName,lines,new System.Text.UTF8Encoding(true));Preview("Dışa aktarım",d.FileName);}},false));
+            if(d.ShowDialog()==DialogResult.OK){var lines="Tarih;Belge;Tür;Kaynak;Hedef;Miktar;Servis;İş emri;Durum"+Environment.NewLine;foreach(DataGridViewRow row in g.Rows)lines+=CSV.Line(row.Cells.Cast<DataGridViewCell>().Select(c=>c.Value))+Environment.NewLine;File.WriteAllText(d.FileName,lines,new System.Text.UTF8Encoding(true));Preview("Dışa aktarım",d.FileName);}},false));
     }
     void TaxCalculator(){var f=Page("KDV hesaplama");f.Controls.Add(L("",16));
         var amount=Number(f,"Tutar (₺)",100,0,1000000000);var rate=Number(f,"KDV oranı (%) — ürüne uygun oranı siz girin",0,0,100);

@@ -92,9 +92,9 @@ partial class App:Form{
         p.Controls.Add(jobs);var jp=new FlowLayoutPanel{Width=1000,Height=110};p.Controls.Add(jp);
         jp.Controls.Add(Btn("Kapasite ve takvim",CapacityPage,false));
         jp.Controls.Add(Btn("İş emri planla",ProductionPlanEditor,true));
-        jp.Controls.Add(Btn("Malzeme ihtiyacı / rezervasyon",()=>ProductionNeeds(Convert.ToString(jobs.CurrentRow.Cells[0].Value)),false));
-        jp.Controls.Add(Btn("Çok seviyeli ihtiyaç / satın alma",()=>MultiProductionPlan(Convert.ToString(jobs.CurrentRow.Cells[0].Value)),false));jp.Controls.Add(Btn("Üretimi tamamla",()=>ProductionCompleteEditor(Convert.ToString(jobs.CurrentRow.Cells[0].Value)),false));
-        jp.Controls.Add(Btn("İş emrini iptal et",()=>CancelProduction(Convert.ToString(jobs.CurrentRow.Cells[0].Value)),false));
+        jp.Controls.Add(Btn("Malzeme ihtiyacı / rezervasyon",()=>{if(jobs.CurrentRow!=null)ProductionNeeds(Convert.ToString(jobs.CurrentRow.Cells[0].Value));},false));
+        jp.Controls.Add(Btn("Çok seviyeli ihtiyaç / satın alma",()=>MultiProductionPlan(Convert.ToString(jobs.CurrentRow?.Cells[0].Value)),false));jp.Controls.Add(Btn("Üretimi tamamla",()=>{if(jobs.CurrentRow!=null)ProductionCompleteEditor(Convert.ToString(jobs.CurrentRow.Cells[0].Value));},false));
+        jp.Controls.Add(Btn("İş emrini iptal et",()=>CancelProduction(Convert.ToString(jobs.CurrentRow?.Cells[0].Value)),false));
         jp.Controls.Add(Btn("CSV dışa aktar",()=>Export("uretim-dokumu.csv",data.ProductionCsv()),false));p.Controls.Add(L("",10));
     }
     
@@ -149,7 +149,7 @@ partial class App:Form{
         p.Controls.Add(L(id,13));
         var traceChoices=ProductionTraceFields(p,id);
         var labor=Number(p,"Toplam işçilik maliyeti",0,0,1000000000);var overhead=Number(p,"Toplam genel gider payı",0,0,1000000000);var minutes=Number(p,"Gerçekleşen çalışma süresi (dakika)",0,0,1000000);
-        p.Controls.Add(L("",10));p.Controls.Add(Btn("Üretimi ve maliyeti kaydet",()=>{try{decimal l=decimal.Parse(labor.Text.Replace(".",","),System.Globalization.CultureInfo.CurrentCulture),o=decimal.Parse(overhead.Text.Replace(".",","),System.Globalization.CultureInfo.CurrentCulture),m=decimal.Parse(minutes.Text.Replace(".",","),System.Globalization.CultureInfo.CurrentCulture);
+        p.Controls.Add(L("",10));p.Controls.Add(Btn("Üretimi ve maliyeti kaydet",()=>{try{decimal l=labor.Value,o=overhead.Value,m=minutes.Value;
             if(ID(id).StartsWith("JOB-")){
                 var selected=new Dictionary<string,TraceSelection>();
                 foreach(var control in traceChoices){var key=control.Key;var chosen=control.Value();if(string.IsNullOrWhiteSpace(key)||chosen==null)throw new InvalidOperationException("Tüketilen bütün serilerin kimliği girilmelidir.");selected[key]=chosen;}
