@@ -299,7 +299,7 @@ partial class App : Form
             {
                 try
                 {
-                    SaveFileDialog save = new SaveFileDialog { Filter = "Şifreli SysaNix yedeği|*.ytbackup", FileName = "SysaNix-Yedek-" + DateTime.Now.ToString("yyyyMMdd") };
+                    using SaveFileDialog save = new SaveFileDialog { Filter = "Şifreli SysaNix yedeği|*.ytbackup", FileName = "SysaNix-Yedek-" + DateTime.Now.ToString("yyyyMMdd") };
                     if (save.ShowDialog(dialog) != DialogResult.OK) return;
                     ApiResponse response = await remote.RequestAsync(new ApiRequest { Op = "backup", Export = password.Text });
                     File.WriteAllText(save.FileName, response.Export, System.Text.Encoding.UTF8);
@@ -321,14 +321,14 @@ partial class App : Form
             current.UseSystemPasswordChar = true;
             TextBox password = Field(p, "Yedek parolası (en az 12 karakter)", "");
             password.UseSystemPasswordChar = true;
-            TextBox again = Field(p, "Yedek parolası tekrar", " ");
+            TextBox again = Field(p, "Yedek parolası tekrar", "");
             again.UseSystemPasswordChar = true;
             TextBox mfa = Field(p, "İki aşamalı kod (etkinse)", "");
             Button create = Btn("Tam taşıma yedeği oluştur", async delegate
             {
                 try
                 {
-                    SaveFileDialog save = new SaveFileDialog { Filter = "Şifreli SysaNix taşıma yedeği|*.ytmigration", FileName = "SysaNix-Tasima-" + DateTime.Now.ToString("yyyyMMdd") };
+                    using SaveFileDialog save = new SaveFileDialog { Filter = "Şifreli SysaNix taşıma yedeği|*.ytmigration", FileName = "SysaNix-Tasima-" + DateTime.Now.ToString("yyyyMMdd") };
                     if (save.ShowDialog(dialog) != DialogResult.OK) return;
                     ApiResponse response = await remote.RequestAsync(new ApiRequest { Op = "migration-export", AdminPassword = current.Text, Export = password.Text, Confirm = again.Text, Code = mfa.Text });
                     File.WriteAllText(save.FileName, response.Export, System.Text.Encoding.UTF8);

@@ -90,7 +90,7 @@ internal partial class App
                     var original2 = original ?? PathSecurity.ConfinedFullPath(opened.ExternalRoot ?? opened.Folder, opened.LastFile);
                     var archive = ZipFile.Open(original2, ZipArchiveMode.Read); var embedded = archive.GetEntry("sysanix-recovery.json") != null; archive.Dispose(); var recovered = embedded ? BackupRecovery.ReadEmbeddedKeyPackage(original2, key) : null; var plain = recovered == null ? BackupRecovery.Decrypt(original2, key) : Encoding.UTF8.GetBytes(recovered.Json);
                     var target = Path.GetTempFileName(); File.WriteAllBytes(target, plain);
-                    Process.Start("notepad.exe", target);
+                    try { var viewer = Process.Start("notepad.exe", target); viewer.EnableRaisingEvents = true; viewer.Exited += delegate { File.Delete(target); viewer.Dispose(); }; } catch { File.Delete(target); throw; }
                     if (recovered != null) MessageBox.Show(recovered.NewProtectionCode ? ProtectionCodeReset.RestartMessage : "Kurtarma dosyası doğrulandı.");
                 } catch (Exception ex) {
                     var target = ex.Message.Contains("Yedek anahtarı") ? new TextPrompt("Doğrulanmış .yticari kurtarma dosyasını seçin", "Yedek anahtarı değişmiş", "Değiştirilmiş olabilecek anahtar yerine doğrulanmış .yticari kurtarma dosyasını seçerek verileri deneme kopyasında açın.") : factor.Text.Trim().Length == 0 ? new TextPrompt("Doğrulanmış yedek dosyasını seçin", "Temporary verification kodunu girin", "Yedek anahtarı bu bilgisayarda değil. Doğrulanmış .yticari kurtarma dosyasını seçin; temporary kod yalnız güncel dosyayı doğrular.") : null;
