@@ -222,7 +222,7 @@ internal partial class App : Form {
                     var codes=new TextBox{Text=string.Join(Environment.NewLine,start.MfaRecoveryCodes),ReadOnly=true,Multiline=true,Height=88,Font=new Font("Consolas",10)}; f.Controls.Add(codes);
                     var code=Field(f,"Uygulamanın ürettiği 6 haneli kod","");
                     f.Controls.Add(Btn("Doğrula ve etkinleştir",delegate{try{remote.Require(new ApiRequest{Op="mfa-enable",Password=password.Text,Code=code.Text,MfaSecret=start.MfaSecret});dlg.Close();MultiFactorPage();}catch(Exception ex){Message(ex.Message);}},true));
-                    using(dlg)dlg.ShowDialog(this);setup.Font.Dispose();codes.Font.Dispose();
+                    dlg.ShowDialog(this);setup.Font.Dispose();codes.Font.Dispose();dlg.Dispose();
                 }catch(Exception ex){Message(ex.Message);} },true));
             else { var code=Field(p,"Güncel doğrulama veya kurtarma kodu","");p.Controls.Add(Btn("Doğrulayarak kapat",delegate{try{remote.Require(new ApiRequest{Op="mfa-disable",Password=password.Text,Code=code.Text});MultiFactorPage();}catch(Exception ex){Message(ex.Message);}},false));}
             p.Controls.Add(L("",10));
