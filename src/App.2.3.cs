@@ -29,7 +29,7 @@ partial class App : Form
                 decimal change = target.Value - liveStock;
                 difference.Text = "Kaydedilecek değişiklik: " + change.ToString("+#,0.###;-#,0.###;0") + " " + item.Unit + "  |  Stok maliyeti aynı kalır; gerçek değeri muhasebeden hesaplayın.";
             };
-            depot.SelectedIndexChanged += (sender, e) => render(); target.ValueChanged += (sender, e) => render();
+            depot.SelectedIndexChanged += (sender, e) => { expected = data.Stock(id, Key(depot)); render(); }; target.ValueChanged += (sender, e) => render();
             render();
             f.Controls.Add(Btn("Stok miktarını kaydet", () => {
                 try {

@@ -12,10 +12,10 @@ void StockCount(string id) {
  var lay=Flow(d);
  lay.Controls.Add(L("Stok, hareketleri bozulmadan seçili depoda sayılan miktara getirilir; önceki miktar izden okunur.",16));
  lay.Controls.Add(L(item.Name,13)); lay.Controls.Add(L("Depo",9));
- var depot=Combo();foreach(var w in data.Warehouses)depot.Items.Add(w.Name);if(data.Warehouses.Count>0)depot.SelectedIndex=0;lay.Controls.Add(depot);
+ var depot=Combo();foreach(var w in data.Warehouses)depot.Items.Add(w.Id+" | "+w.Name);if(data.Warehouses.Count>0)depot.SelectedIndex=0;lay.Controls.Add(depot);
  // With no warehouse the recorded stock is taken as 0.
  decimal expected=depot.SelectedIndex<0?0:data.Stock(id,Key(depot));Label current=L("Kayıtlı stok: 0",9);lay.Controls.Add(current);
- NumericUpDown target=D(0,999999,0); Label difference=L("Yeni toplam: 0",10);
+ NumericUpDown target=D(0,999999,expected); Label difference=L("Yeni toplam: 0",10);
  // Only a positive difference gets a sign added; a negative one already has "-". Example: recorded
  // 12, counted 10 gives "-2".
  Action render=delegate{current.Text="Kayıtlı stok: "+expected.ToString("0.###")+" "+(item.Unit??"Adet");decimal fark=target.Value-expected;difference.Text="Yeni toplam: "+target.Value.ToString("0.###")+" · İşlenecek fark: "+(fark>0?"+":"")+fark.ToString("0.###");};
