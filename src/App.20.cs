@@ -139,14 +139,14 @@ internal partial class App:Form{
         },false));
         buttons.Controls.Add(Btn("Teslim / mal kabul",()=>{var p=selected();if(p==null||p.Status!="Onaylandı"||p.Stage=="Talep")return;bool sales=p.Kind=="Satış";
             if(p.Stage=="Teklif"){ShowMessage("Teklif doğrudan teslim veya mal kabul etmez. Önce bağlı siparişe veya yeni sipariş oluşturun.");return;}
-            var lines=p.Lines.Select(l=>new Line(l.Id,l.Item,l.Qty,l.Price,l.Discount,l.VatRate,l.PriceIncludesVat)).ToList();
+            var lines=p.Lines.Select(l=>new Line(l.Id,l.Item,data.RemainingOrder(p.Id,l.Id),l.Price,l.Discount,l.VatRate,l.PriceIncludesVat)).ToList();
             var selections=new Dictionary<string,TraceSelection>();
             using(var d=Editor(sales?"Sipariş teslimatı":"Sipariş mal kabulü")){var panel=Flow(d,true);
                 var fields=lines.Select(l=>TraceFields(panel,l.Item,null)).ToArray();
                 panel.Controls.Add(Btn("Devam",()=>{ for(int i=0;i<lines.Count;i++){var value=fields[i]();if(data.TrackingMode(lines[i].Item)!="Yok"&&value==null){ShowMessage("Seri veya lot takipli kalemler için kimlik seçin.");return;} if(value!=null)selections[lines[i].Id]=value;} d.DialogResult=DialogResult.OK;d.Close();},true));if(d.ShowDialog(this)!=DialogResult.OK)return;}
             if(!Commit(()=>data.FromPlan(p.Id,lines.Where(l=>l.Qty>0).ToList(),selections)))ShowMessage("Sipariş kalanı veya stok yetersiz.");else PlanList();
         },false));
-        buttons.Controls.Add(Btn("Planı iptal et",()=>{var p=selected();if(p!=null&&p.Status=="Onaylandı"&&!remote.Save(p.Id.ToString()))ShowMessage("Devam belgesi olan plan iptal edilemez.");else RefreshLan();},false));
+        buttons.Controls.Add(Btn("Planı iptal et",()=>{var p=selected();if(p!=null&&p.Status=="Onaylandı"&&!Commit(()=>data.CancelPlan(p.Id)))return;RefreshLan();},false));
         f.Controls.Add(buttons);f.Controls.Add(Btn("CSV aktar",()=>{if(g.Rows.Count==0)return;using(var d=new SaveFileDialog{InitialDirectory=ExportDir.FullName,FileName="Talep_Teklif_Siparis_"+Stamp()+".csv",Filter="CSV (*.csv)|*.csv",AddExtension=true})
             if(d.ShowDialog()==DialogResult.OK){var rows="Belge No;Yön;Aşama;Tarih;Cari;Durum;Toplam"+Environment.NewLine;foreach(DataGridViewRow r in g.Rows)rows+=Join(r)+Environment.NewLine;File.WriteAllText(d.FileName,rows,new System.Text.UTF8Encoding(true));Preview("Dışa aktarım",d.FileName);}},false));}
     void LegacyPlanDetails(string id){var p=data.Plans.First(x=>x.Id==id);var f=Page("Plan / "+p.Number);f.Controls.Add(L(p.Kind+" / "+p.Stage+" / "+data.PlanStatus(p),17));

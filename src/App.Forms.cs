@@ -222,7 +222,7 @@ void LegacyPlanEditor(TradePlan existing) {
   // columns start at zero until totals() fills them.
   Action<TradePlanLine> add=delegate(TradePlanLine line){int idx=g.Rows.Add(new object[]{line.Item,data.Items.First(x=>x.Id==line.Item).Name,data.Items.First(x=>x.Id==line.Item).Unit??"Adet",line.Qty,line.Price,line.Discount,line.VatRate,line.TaxIncluded,0m,0m,0m});g.Rows[idx].Tag=line;totals();};
  lay.Controls.Add(L("Belge satırları — seçili ürün gelir/gider belgesiyle aynı TraceSet/TDV kurallarıyla işlenir.",9));lay.Controls.Add(g);
- lay.Controls.Add(Btn("Seçili ürünü ekle",delegate{if(existing!=null&&existing.Parent!=null){MessageBox.Show("Kaynak belge satırları korunur; yeni ürün için ayrı teklif oluşturun.");return;}ItemCard item=data.Items.First(x=>x.Id==Key(choose));add(new TradePlanLine{Id=Guid.NewGuid().ToString("N"),Item=item.Id,Qty=1,Price=kind.SelectedItem.ToString()=="Satış"?item.Price:item.PurchasePrice,VatRate=item.VatRate,TaxIncluded=item.TaxIncluded});},true));
+ lay.Controls.Add(Btn("Seçili ürünü ekle",delegate{if(existing!=null&&existing.Parent!=null){MessageBox.Show("Kaynak belge satırları korunur; yeni ürün için ayrı teklif oluşturun.");return;}ItemCard item=data.Items.First(x=>x.Id==Key(choose));add(new TradePlanLine{Id=Guid.NewGuid().ToString("N"),Item=item.Id,Qty=1,Price=kind.SelectedItem.ToString()!="Alış"?item.Price:item.PurchasePrice,VatRate=item.VatRate,TaxIncluded=item.TaxIncluded});},true));
  lay.Controls.Add(Btn("Satırı sil",delegate{if(g.CurrentRow!=null)g.Rows.Remove(g.CurrentRow);},false));
  TextBox note=T();lay.Controls.Add(L("Açıklama ve müşteriye gidecek koşullar",9));lay.Controls.Add(note);
  if(existing!=null){number.Text=existing.Number;note.Text=existing.Note;foreach(TradePlanLine l in existing.Lines)add(l);}
@@ -252,7 +252,7 @@ void LegacyConvertPlanEditor(string id) {
 void LegacyFulfillOrderEditor(string id) {
  TradePlan p=data.Plans.First(x=>x.Id==id);
  using(Form d=Editor("Sipariş gerçekleştir",700,500)){FlowLayoutPanel lay=Flow(d);
- TextBox number=Field(lay,"İrsaliye numarası",data.NextDocumentNumber("SAT"));ComboBox depot=Combo();foreach(var w in data.Warehouses)depot.Items.Add(w.Name);depot.SelectedIndex=0;lay.Controls.Add(L("Çıkış deposu",9));lay.Controls.Add(depot);
+ TextBox number=Field(lay,"İrsaliye numarası",data.NextDocumentNumber("SAT"));ComboBox depot=Combo();foreach(var w in data.Warehouses)depot.Items.Add(w.Name);if(depot.Items.Count>0)depot.SelectedIndex=0;lay.Controls.Add(L("Çıkış deposu",9));lay.Controls.Add(depot);
  var quantities=new Dictionary<string,NumericUpDown>();var traces=new Dictionary<string,Func<TraceSelection>>();
  // The deliverable amount is OrderRemaining plus Delivered. A line with nothing left gets no
  // control and is left out of both dictionaries. Otherwise the quantity defaults to the full
