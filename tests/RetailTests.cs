@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 public class RetailTests
@@ -232,5 +235,77 @@ public class RetailTests
         var tools = app.Controls.Find("saleFrequentButtons", true).Single();
         Assert.Equal(tools.Parent.ClientSize.Width, tools.Width);
         app.Dispose();
+    }
+
+    // Barkodlu satış, canlı terazi: the sale page's scale dialog on the TCP stand-in.
+    static IEnumerable<Control> All(Control c) { foreach (Control x in c.Controls) { yield return x; foreach (var y in All(x)) yield return y; } }
+    static Form LiveScaleDialog(Action<decimal> apply, int port)
+    {
+        var t = typeof(PreferenceStore).Assembly.GetType("App", true); var app = Activator.CreateInstance(t, true); var f = BindingFlags.Instance | BindingFlags.NonPublic;
+        string dir = Path.Combine(Path.GetTempPath(), "sysanix-scale-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(dir); string data = Path.Combine(dir, "data.json");
+        t.GetField("dataFile", f).SetValue(app, data); t.GetField("preferenceScope", f).SetValue(app, "demo|" + data); t.GetField("preferenceStore", f).SetValue(app, new PreferenceStore(Path.Combine(dir, "tercih.bin")));
+        var d = (Form)t.GetMethod("CreateLiveScaleDialog", f).Invoke(app, new object[] { apply, "Adet" }); d.Show();
+        var combos = All(d).OfType<ComboBox>().ToList(); combos[0].SelectedItem = "TCP"; combos.Last().SelectedItem = "ST";
+        All(d).OfType<TextBox>().First(x => !(x.Parent is NumericUpDown)).Text = "127.0.0.1"; All(d).OfType<NumericUpDown>().First().Value = port;
+        return d;
+    }
+    static void Click(Form d, string text) { All(d).OfType<Button>().First(b => b.Text == text).PerformClick(); Application.DoEvents(); }
+    static bool Pump(Func<bool> until) { for (int i = 0; i < 200 && !until(); i++) { Application.DoEvents(); Thread.Sleep(25); } return until(); }
+
+    [Fact]
+    public void LiveScaleAppliesAStableWeightOnlyWhileConnected()
+    {
+        using (var scale = new ScaleStreamStub(new[] { "ST,GS,+  3.000kg" }, 50))
+        {
+            var applied = new List<decimal>(); var d = LiveScaleDialog(applied.Add, scale.Port); var weight = All(d).First(c => c.Name == "liveWeight");
+            Click(d, "Bağlan / yeniden bağlan");
+            Assert.True(Pump(() => weight.Text.Contains("kararlı")), weight.Text);
+            Click(d, "Bağlantıyı kes"); Click(d, "Kararlı ağırlığı satıra uygula");
+            Assert.Empty(applied);
+            Click(d, "Bağlan / yeniden bağlan");
+            Assert.True(Pump(() => weight.Text.Contains("kararlı")), weight.Text);
+            Click(d, "Kararlı ağırlığı satıra uygula");
+            Assert.Equal(new[] { 3m }, applied);
+        }
+    }
+
+    [Fact]
+    public void LiveScaleSearchReadsTheScaleItTries()
+    {
+        string home = Environment.GetEnvironmentVariable("XDG_DATA_HOME"); Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "sysanix-scale-" + Guid.NewGuid().ToString("N")));
+        try { using (var scale = new ScaleStreamStub(new[] { "ST,GS,+  3.000kg" }, 50))
+        {
+            var applied = new List<decimal>(); var d = LiveScaleDialog(applied.Add, scale.Port);
+            Click(d, "COM teraziyi bul");
+            Assert.True(Pump(() => All(d).Any(c => c is Label && c.Text == "Terazi bulundu, bağlandı.")));
+            Click(d, "Kararlı ağırlığı satıra uygula");
+            Assert.Equal(new[] { 3m }, applied);
+        } }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", home); }
+    }
+
+    // Terazi barkod ayarları: the try dialog leaves the basket alone, and a blank prefix is refused.
+    static object ScaleBarcodeDialog(BusinessData data, string button, Action<Form> onDialog)
+    {
+        var t = typeof(PreferenceStore).Assembly.GetType("App", true); var app = Activator.CreateInstance(t, true); var f = BindingFlags.Instance | BindingFlags.NonPublic;
+        t.GetField("data", f).SetValue(app, data); t.GetMethod("SyncItems", f).Invoke(app, null); t.GetMethod("ScaleBarcodePage", f).Invoke(app, null);
+        Form first = null;
+        using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+        {
+            timer.Tick += (s, e) => { var modal = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal); if (modal == null) return; if (first == null) { first = modal; modal.BeginInvoke(new Action(() => { onDialog(modal); modal.Close(); })); } else if (modal != first) modal.Close(); };
+            timer.Start(); All((Control)t.GetField("content", f).GetValue(app)).OfType<Button>().First(b => b.Text == button).PerformClick();
+        }
+        return app;
+    }
+
+    [Fact]
+    public void ScaleBarcodeTrialAddsNothingAndABlankPrefixIsRefused()
+    {
+        var d = BusinessData.Seed(); d.AddScaleRule("27", "Tartılı", 100); d.MapScaleProduct("27", "00123", "ST-001"); string output = null;
+        var app = ScaleBarcodeDialog(d, "Etiketi işlem yapmadan dene", dialog => { All(dialog).OfType<TextBox>().First().Text = "2700123015001"; Click(dialog, "Çözümle"); output = All(dialog).OfType<Label>().Last().Text; });
+        Assert.StartsWith("USB-C şarj kablosu | Tartılı ", output);
+        Assert.Empty((System.Collections.IList)app.GetType().GetField("basket", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(app));
+        ScaleBarcodeDialog(d, "Barkod biçimi ekle", dialog => { All(dialog).OfType<TextBox>().First().Text = ""; Click(dialog, "Kaydet"); });
+        Assert.Equal(new[] { "27" }, d.ScaleRules.Select(r => r.Prefix));
     }
 }
