@@ -97,6 +97,9 @@ internal partial class App : Form
                 column++;
                 if (column == columns) column = 0;
             }
+            // The tools need 40 per row plus 34 for the filters; the page's fit reserves that for
+            // the bottom row.
+            table.Height = rows * result; filters.Width = width; bottom.Tag = rows * result + 34;
             table.ResumeLayout();
         };
     }
@@ -462,7 +465,7 @@ internal partial class App : Form
             if (fitting || page.ClientSize.Width <= 0) return;
             fitting = true;
             try {
-                if (fitTools != null) fitTools();
+                if (fitTools != null) { fitTools(); layout.RowStyles[3].Height = Convert.ToInt32(bottom.Tag) + 6; }
             } finally {
                 fitting = false;
             }

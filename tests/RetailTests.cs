@@ -217,7 +217,7 @@ public class RetailTests
     internal const System.Reflection.BindingFlags Own = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
 
     // Barkodlu satış: the quantity chosen in the name search goes into the basket; the touch catalogue shows its cards when opened;
-    // the tool buttons' grid spans its panel.
+    // the tool buttons' grid spans its panel, and its rows and the filters fit in it.
     [Fact]
     public void NameSearchAddsTheChosenQuantity()
     {
@@ -234,6 +234,7 @@ public class RetailTests
         kind.GetMethod("ProShell", Own).Invoke(app, null); kind.GetMethod("LiveSale", Own).Invoke(app, null); app.Show(); System.Windows.Forms.Application.DoEvents();
         var tools = app.Controls.Find("saleFrequentButtons", true).Single();
         Assert.Equal(tools.Parent.ClientSize.Width, tools.Width);
+        Assert.True(app.Controls.Find("touchSearch", true).Single().Parent.Bottom <= tools.Parent.ClientSize.Height);
         app.Dispose();
     }
 
