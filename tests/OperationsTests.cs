@@ -178,6 +178,18 @@ public class OperationsTests
         Assert.Equal(d.Stock("MY", "Merkez"), d.TraceStock().Single(x => x.Item == "MY" && x.Depot == "Merkez").Qty);
     }
 
+    // Kimlik geçmişi: two items share lot L1; the lot's history of the one lists its own production job, not the other's.
+    [Fact]
+    public void LotHistoryListsOnlyTheJobsOfItsOwnItem()
+    {
+        Type kind; var app = RetailTests.Program(out kind); var d = (BusinessData)kind.GetField("data", RetailTests.Own).GetValue(app);
+        foreach (var item in new[] { "ST-001", "ST-002" }) d.Entries.Add(new Entry { Id = "E-" + item, Type = "Üretim girişi", Date = DateTime.Now, Item = item, To = "Merkez", Qty = 1, ProductionJob = "IE-" + item, Tracking = new TraceSelection { TrackingType = "Lot", Lot = "L1" } });
+        kind.GetMethod("ProShell", RetailTests.Own).Invoke(app, null); kind.GetMethod("TraceHistory", RetailTests.Own).Invoke(app, new object[] { "ST-001", "L1" });
+        var jobs = RetailTests.All(app).OfType<System.Windows.Forms.DataGridView>().Where(g => g.Columns[0].HeaderText == "İş emri").SelectMany(g => g.Rows.Cast<System.Windows.Forms.DataGridViewRow>()).Select(r => r.Cells[0].Value);
+        Assert.Equal(new object[] { "IE-ST-001" }, jobs);
+        app.Dispose();
+    }
+
     [Fact]
     public void OrderDeliveryRefusesAQuarantinedLot()
     {

@@ -62,6 +62,22 @@ public class OwnerTests
         }
     }
 
+    // Recovery window: opening a request file clears the confirmation ticked before it.
+    [Fact]
+    public void OpeningARecoveryRequestClearsTheConfirmation()
+    {
+        string file = Path.Combine(Folder(), "talep.ytreq"); File.WriteAllText(file, WireJson.Encode(Challenge(new string('b', 64)))); bool? ticked = null; string summary = null;
+        RetailTests.Answer(f => f.Text == "Yayıncı / yetkili hesap kurtarma", f =>
+        {
+            var all = RetailTests.All(f).ToList(); var confirm = all.OfType<System.Windows.Forms.CheckBox>().Single(); confirm.Checked = true;
+            RetailTests.Answer(o => o != f && o.Visible, o => { RetailTests.All(o).OfType<System.Windows.Forms.ComboBox>().First(c => c.DropDownStyle == System.Windows.Forms.ComboBoxStyle.DropDown).Text = file; ((System.Windows.Forms.Button)o.AcceptButton).PerformClick(); });
+            all.OfType<System.Windows.Forms.Button>().Single(x => x.Text == "Müşterinin talebini aç").PerformClick();
+            ticked = confirm.Checked; summary = all.OfType<System.Windows.Forms.TextBox>().Single().Text; f.Close();
+        });
+        OwnerRecoveryUI.Open(null);
+        Assert.Contains("İşletme kodu: ACME", summary); Assert.False(ticked);
+    }
+
     [Fact]
     public void AtomicWriteReplacesTheFileWhole()
     {

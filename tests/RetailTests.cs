@@ -215,6 +215,10 @@ public class RetailTests
         return app;
     }
     internal const System.Reflection.BindingFlags Own = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+    internal static IEnumerable<System.Windows.Forms.Control> All(System.Windows.Forms.Control c) { return c.Controls.Cast<System.Windows.Forms.Control>().SelectMany(x => new[] { x }.Concat(All(x))); }
+    // A Timer (run by the program's modal loop) acts on the first open form that matches; a message box's text is its msgbox_text.
+    internal static void Answer(Func<System.Windows.Forms.Form, bool> match, Action<System.Windows.Forms.Form> act) { var t = new System.Windows.Forms.Timer { Interval = 100 }; t.Tick += delegate { var f = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(match); if (f == null) return; t.Dispose(); act(f); }; t.Start(); }
+    internal static string Said(System.Windows.Forms.Form f) { var x = f.GetType().GetField("msgbox_text", Own); return x == null ? null : (string)x.GetValue(f); }
 
     // Barkodlu satış: the quantity chosen in the name search goes into the basket; the touch catalogue shows its cards when opened;
     // the tool buttons' grid spans its panel, and its rows and the filters fit in it.
@@ -239,7 +243,6 @@ public class RetailTests
     }
 
     // Barkodlu satış, canlı terazi: the sale page's scale dialog on the TCP stand-in.
-    static IEnumerable<Control> All(Control c) { foreach (Control x in c.Controls) { yield return x; foreach (var y in All(x)) yield return y; } }
     static Form LiveScaleDialog(Action<decimal> apply, int port)
     {
         var t = typeof(PreferenceStore).Assembly.GetType("App", true); var app = Activator.CreateInstance(t, true); var f = BindingFlags.Instance | BindingFlags.NonPublic;

@@ -307,6 +307,30 @@ public class ServerTests
         }
     }
 
+    // Stok kartı signed in as a clerk: a sale price typed for a used item becomes its used price, and saving keeps the purchase cost the clerk cannot see.
+    [Fact]
+    public void ClerksProductCardPricesTheChosenConditionAndKeepsThePurchaseCost()
+    {
+        var seed = BusinessData.Seed(); var card = seed.Items.Single(x => x.Id == "ST-001"); card.PurchaseTaxIncluded = true; card.PurchaseVatRate = 20;
+        using (var site = new Site(data: seed))
+        {
+            var admin = site.SignIn("yonetici", "yonetici-parola");
+            admin.Require(new ApiRequest { Op = "user-create", Name = "kasiyer", Kind = "İşlem görevlisi", Pin = "kasiyer-parola", Active = true });
+            Type kind; var app = RetailTests.Program(out kind); var clerk = site.SignIn("kasiyer", "kasiyer-parola");
+            kind.GetField("remote", RetailTests.Own).SetValue(app, clerk); kind.GetField("data", RetailTests.Own).SetValue(app, clerk.Data); kind.GetField("profileFile", RetailTests.Own).SetValue(app, Path.Combine(site.Root, "istemci", "connection.json"));
+            RetailTests.Answer(f => f.Text == "Stok kartı / " + card.Name, f =>
+            {
+                var all = RetailTests.All(f).ToList(); all.OfType<System.Windows.Forms.ComboBox>().Single(c => c.Items.Contains("İkinci el")).SelectedItem = "İkinci el";
+                all.OfType<System.Windows.Forms.Label>().First(l => l.Text.StartsWith("Satış fiyatı")).Parent.Controls.OfType<System.Windows.Forms.NumericUpDown>().Single().Value = 120;
+                all.OfType<System.Windows.Forms.Button>().Single(x => x.Text == "Kaydet").PerformClick();
+            });
+            kind.GetMethod("ItemEditor", RetailTests.Own).Invoke(app, new object[] { clerk.Data.Items.Single(x => x.Id == "ST-001"), false });
+            var item = admin.Read().Data.Items.Single(x => x.Id == "ST-001");
+            Assert.Equal(new object[] { 120m, 150m, 120m, 90m, true, true, 20m }, new object[] { item.Price, item.NewPrice, item.UsedPrice, item.PurchasePrice, item.PurchaseCostEntered, item.PurchaseTaxIncluded, item.PurchaseVatRate });
+            app.Dispose();
+        }
+    }
+
     [Fact]
     public void ProvisionRefusesASecondSetupInTheSameFolder()
     {

@@ -206,4 +206,15 @@ public class ShellTests
         Assert.True(text.Top >= title.Bottom);
         app.Dispose();
     }
+
+    // Tam taşıma yedeği: every field of the migration dialog, the repeated password too, starts empty.
+    [Fact]
+    public void MigrationDialogStartsWithAnEmptyRepeatedPassword()
+    {
+        Type kind; var app = RetailTests.Program(out kind); string[] texts = null;
+        RetailTests.Answer(f => f.Text == "Tam bilgisayar taşıma yedeği", f => { texts = RetailTests.All(f).OfType<TextBox>().Select(x => x.Text).ToArray(); f.Close(); });
+        kind.GetMethod("LockedMigration", RetailTests.Own).Invoke(app, null);
+        Assert.Equal(new[] { "", "", "", "" }, texts);
+        app.Dispose();
+    }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 
 public class TradeTests
@@ -98,6 +99,17 @@ public class TradeTests
         Assert.Empty(d.FindDocumentHistory("", DateTime.Today.AddDays(1), DateTime.Today.AddDays(2), true));
     }
 
+    // Belge geçmişi: a document whose party card was removed is still listed, under the party's id.
+    [Fact]
+    public void HistoryListKeepsADocumentWhosePartyWasRemoved()
+    {
+        Type kind; var app = RetailTests.Program(out kind); var d = (BusinessData)kind.GetField("data", RetailTests.Own).GetValue(app);
+        Sale(d, "SAT-1", Line("ST-001", 1, 100)); d.Parties.RemoveAll(x => x.Id == "CR-0001");
+        var g = RetailTests.All((Control)kind.GetMethod("DocumentHistoryPage").Invoke(app, null)).OfType<DataGridView>().Single();
+        Assert.Equal("SAT-1", g.Rows[0].Cells["No"].Value); Assert.Equal("CR-0001", g.Rows[0].Cells["Cari"].Value);
+        app.Dispose();
+    }
+
     [Fact]
     public void ReturnIsShownInHistoryAndNeverExceedsWhatRemains()
     {
@@ -121,6 +133,24 @@ public class TradeTests
         d.RefundAdvance(adv.Id, "KS-001", 380);
         Assert.Equal(0m, d.Unallocated(adv.Id));
         Assert.Single(d.ReversalHistory());
+    }
+
+    // Avanslar: allocating an advance with no sale or purchase document says so; a used-up advance still opens the allocation, at its least amount.
+    [Fact]
+    public void AdvanceAllocationSaysThereIsNoDocumentAndOpensForAUsedUpAdvance()
+    {
+        Type kind; var app = RetailTests.Program(out kind); var d = (BusinessData)kind.GetField("data", RetailTests.Own).GetValue(app);
+        var adv = d.RecordAdvance(true, "CR-0001", "KS-001", 100, ""); string said = null; decimal amount = 0;
+        kind.GetMethod("ProShell", RetailTests.Own).Invoke(app, null); app.Show();
+        Action allocate = () => { kind.GetMethod("AdvancePage", RetailTests.Own).Invoke(app, null); Application.DoEvents(); var all = RetailTests.All(app).ToList(); var g = all.OfType<DataGridView>().First(x => x.Columns.Contains("Kullanılmayan")); g.ClearSelection(); g.Rows[0].Selected = true; all.OfType<Button>().First(x => x.Text == "Belgeye mahsup et").PerformClick(); };
+        RetailTests.Answer(f => RetailTests.Said(f) != null, f => { said = RetailTests.Said(f); f.Close(); });
+        allocate();
+        Assert.Equal("Mahsup edilecek satış / alış belgesi yok.", said);
+        d.AllocateAdvance(adv.Id, Sale(d, "SAT-1", Line("ST-001", 1, 100)).Id, 100);
+        RetailTests.Answer(f => f.Text == "Avansı belgeye bağla", f => { amount = RetailTests.All(f).OfType<NumericUpDown>().Single().Value; f.Close(); });
+        allocate();
+        Assert.Equal(.01m, amount);
+        app.Dispose();
     }
 
     [Fact]
