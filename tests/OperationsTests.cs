@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -180,13 +181,17 @@ public class OperationsTests
 
     // Kimlik geçmişi: two items share lot L1; the lot's history of the one lists its own production job, not the other's.
     [Fact]
-    public void LotHistoryListsOnlyTheJobsOfItsOwnItem()
+    public void LotHistoryListsOnlyTheJobsOfItsOwnItemAndItsCsvHeadsEachColumn()
     {
         Type kind; var app = RetailTests.Program(out kind); var d = (BusinessData)kind.GetField("data", RetailTests.Own).GetValue(app);
         foreach (var item in new[] { "ST-001", "ST-002" }) d.Entries.Add(new Entry { Id = "E-" + item, Type = "Üretim girişi", Date = DateTime.Now, Item = item, To = "Merkez", Qty = 1, ProductionJob = "IE-" + item, Tracking = new TraceSelection { TrackingType = "Lot", Lot = "L1" } });
         kind.GetMethod("ProShell", RetailTests.Own).Invoke(app, null); kind.GetMethod("TraceHistory", RetailTests.Own).Invoke(app, new object[] { "ST-001", "L1" });
         var jobs = RetailTests.All(app).OfType<System.Windows.Forms.DataGridView>().Where(g => g.Columns[0].HeaderText == "İş emri").SelectMany(g => g.Rows.Cast<System.Windows.Forms.DataGridViewRow>()).Select(r => r.Cells[0].Value);
         Assert.Equal(new object[] { "IE-ST-001" }, jobs);
+        string csv = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".csv");
+        RetailTests.Answer(o => o != app && o.Visible && o.AcceptButton != null, o => { RetailTests.Answer(m => RetailTests.Said(m) != null, m => m.Close()); RetailTests.All(o).OfType<System.Windows.Forms.ComboBox>().First(c => c.DropDownStyle == System.Windows.Forms.ComboBoxStyle.DropDown).Text = csv; ((System.Windows.Forms.Button)o.AcceptButton).PerformClick(); });
+        app.Show(); RetailTests.All(app).OfType<System.Windows.Forms.Button>().Single(b => b.Text == "CSV hareket geçmişi").PerformClick();
+        var lines = File.ReadAllLines(csv); Assert.Equal(lines[0].Split(';').Length, lines[1].Split(';').Length); Assert.Contains(";İş emri;", lines[0]); File.Delete(csv);
         app.Dispose();
     }
 
