@@ -370,6 +370,30 @@ public class ServerTests
         }
     }
 
+    // Gönderim kuyruğu: "Gönderimi planla" sends the record selected in the grid (the newest), not the oldest queued one.
+    [Fact]
+    public void EDocumentQueueSendsTheSelectedRecord()
+    {
+        var d = BusinessData.Base("Deneme Ltd");
+        d.Parties.Add(new PartyCard { Id = "C1", Name = "Ayşe Market", Type = "Müşteri", TaxNumber = "1234567890", TaxOffice = "Kadıköy", Address = "Moda Cd. 1", City = "İstanbul", District = "Kadıköy" });
+        d.Items.Add(new ItemCard { Id = "I1", Name = "Kablo", Unit = "Adet", Price = 100, Opening = 50, VatRate = 20 });
+        d.SaveEDocumentSettings("Deneme Ltd", "9876543210", "Beşiktaş", "Barbaros Blv. 2", "İstanbul", "Beşiktaş", "", "", "");
+        foreach (var g in new[] { "S1", "S2" }) { d.Post(new Entry { Group = g, Type = "Satış", Party = "C1", Item = "I1", Qty = 1, Price = 100, VatRate = 20 }); d.CreateEDocumentDraft("Satış / " + g, "e-Fatura"); d.SetEDocumentState(d.EDocuments.Last().Id, "Hazır"); }
+        using (var site = new Site(data: d))
+        {
+            site.Server.DeliveryProviders.Add(new EDeliveryIntegratorStandIn(Path.Combine(site.Root, "test-entegrator")));
+            var admin = site.SignIn("yonetici", "yonetici-parola");
+            foreach (var draft in d.EDocuments) { string path = d.ExportEDocumentXml(draft.Id); admin.Require(new ApiRequest { Op = "edoc-prepare", Payload = WireJson.Encode(new Payload { DeliveryDraftId = draft.Id, DeliveryProvider = "TEST-ENTEGRATOR", DeliveryXml = File.ReadAllText(path) }) }); File.Delete(path); System.Threading.Thread.Sleep(20); }
+            Type kind; var app = RetailTests.Program(out kind); kind.GetField("remote", RetailTests.Own).SetValue(app, admin); kind.GetField("data", RetailTests.Own).SetValue(app, admin.Data);
+            kind.GetMethod("ProShell", RetailTests.Own).Invoke(app, null); kind.GetMethod("EDeliveryServerPage", RetailTests.Own).Invoke(app, null); app.Show();
+            RetailTests.Answer(m => RetailTests.Said(m) != null, m => m.Close());
+            RetailTests.All(app).OfType<System.Windows.Forms.Button>().Single(b => b.Text == "Gönderimi planla").PerformClick();
+            var records = admin.Read().EDeliveries.OrderBy(x => x.CreatedUtc).Select(x => x.State);
+            Assert.Equal(new[] { "Queued", "Pending" }, records);
+            app.Dispose();
+        }
+    }
+
     [Fact]
     public void ServiceCaseLinkIsPublishedToTheConfiguredPortal()
     {
