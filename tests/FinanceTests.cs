@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 
 public class FinanceTests
@@ -211,6 +212,29 @@ public class FinanceTests
     {
         Assert.Throws<UnauthorizedAccessException>(() => AnnualReview.Build(Books(), DateTime.Today.Year, DateTime.Today, "Kasiyer", DateTime.Today));
         Assert.Throws<ArgumentException>(() => AnnualReview.Build(Books(), DateTime.Today.Year - 1, DateTime.Today, "Yönetici", DateTime.Today));
+    }
+
+    // Yıl sonu ve zekât: choosing last year lists last year's stocks; back to this year from last year's last day, the valuation day is today.
+    // Signed in, the page lists the stocks.
+    [Fact]
+    public void AnnualReviewListsTheYearsStocksAndKeepsTheDayWithinToday()
+    {
+        Type kind; var app = RetailTests.Program(out kind); var d = (BusinessData)kind.GetField("data", RetailTests.Own).GetValue(app);
+        d.PostDocument("Alış", "ALI-1", "CR-0002", DateTime.Today, "Merkez", "", new List<DocumentLine> { new DocumentLine { Item = "ST-003", Qty = 5, Price = 150, VatRate = 20 } });
+        kind.GetMethod("ProShell", RetailTests.Own).Invoke(app, null); app.Show(); kind.GetMethod("AnnualReviewPage", RetailTests.Own).Invoke(app, null);
+        var year = (NumericUpDown)app.Controls.Find("annualYear", true)[0]; var date = (DateTimePicker)app.Controls.Find("zakatDate", true)[0]; var stock = (DataGridView)app.Controls.Find("annualStocks", true)[0];
+        Func<IEnumerable<decimal>> listed = () => stock.Rows.Cast<DataGridViewRow>().Select(r => (decimal)r.Cells[3].Value).ToList();
+        var now = listed(); year.Value--;
+        Assert.Equal(AnnualReview.Build(d, DateTime.Today.Year - 1, date.Value, "Yönetici", DateTime.Today).Stocks.Select(s => s.Quantity), listed()); Assert.NotEqual(now, listed());
+        date.Value = new DateTime(DateTime.Today.Year - 1, 12, 31); year.Value++;
+        Assert.Equal(DateTime.Today, date.Value);
+        app.Dispose();
+        using (var site = new ServerTests.Site(data: BusinessData.Seed()))
+        {
+            app = TradeTests.SignedIn(site, out kind); TradeTests.Answer(app, f => { }, () => kind.GetMethod("AnnualReviewPage", RetailTests.Own).Invoke(app, null));
+            Assert.Equal(3, ((DataGridView)app.Controls.Find("annualStocks", true)[0]).Rows.Count);
+            app.Dispose();
+        }
     }
 
     [Fact]

@@ -15,7 +15,7 @@ using Xunit;
 /// </summary>
 public class ServerTests
 {
-    sealed class Site : IDisposable
+    internal sealed class Site : IDisposable
     {
         public string Root; public ConnectionProfile Profile; public BusinessServer Server; public RSA Issuer;
         public Site(bool licensed = true, string tenant = "deneme", BusinessData data = null)

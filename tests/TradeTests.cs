@@ -22,6 +22,26 @@ public class TradeTests
         return p;
     }
 
+    // The program's own form signed in to site's server, its pending-write file kept in the site's folder.
+    internal static Form SignedIn(ServerTests.Site site, out Type kind)
+    {
+        var app = RetailTests.Program(out kind); var c = site.SignIn("yonetici", "yonetici-parola");
+        kind.GetField("remote", RetailTests.Own).SetValue(app, c); kind.GetField("data", RetailTests.Own).SetValue(app, c.Data);
+        kind.GetField("profileFile", RetailTests.Own).SetValue(app, System.IO.Path.Combine(site.Root, "istemci", "connection.json"));
+        kind.GetMethod("ProShell", RetailTests.Own).Invoke(app, null); app.Show();
+        return app;
+    }
+    // Each dialog that opens over app while body runs is given to answer once, then closed; from the dialog's own queue, so that
+    // the timer ticks again for a dialog that answer opens.
+    internal static void Answer(Form app, Action<Form> answer, Action body)
+    {
+        var seen = new HashSet<Form>(); var t = new Timer { Interval = 100 };
+        t.Tick += delegate { var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x != app && x.Visible && !seen.Contains(x)); if (f == null) return; seen.Add(f); f.BeginInvoke(new Action(() => { answer(f); if (!f.IsDisposed && f.Visible) f.Close(); })); };
+        t.Start(); try { body(); } finally { t.Dispose(); }
+    }
+    internal static void Click(Control c, string text) { RetailTests.All(c).OfType<Button>().First(b => b.Visible && b.Text == text).PerformClick(); }
+    static BusinessData DataOf(Form app, Type kind) { return (BusinessData)kind.GetField("data", RetailTests.Own).GetValue(app); }
+
     [Fact]
     public void QuoteBecomesOrderAndIsFulfilledInParts()
     {
@@ -43,6 +63,23 @@ public class TradeTests
         d.FulfillOrder(order.Id, "SAT-1", DateTime.Today, "Merkez", new Dictionary<string, decimal> { { line, 2 } }, null);
         Assert.Throws<InvalidOperationException>(() => d.FulfillOrder(order.Id, "SAT-2", DateTime.Today, "Merkez", new Dictionary<string, decimal> { { line, 1 } }, null));
         Assert.Equal(0m, d.RemainingOrder(order.Id, line));
+    }
+
+    // Talep, teklif ve sipariş (signed in): "Teslim / mal kabul" on a partly delivered order delivers what is left of each line.
+    [Fact]
+    public void PlanListDeliversWhatIsLeftOfAPartlyDeliveredOrder()
+    {
+        var d = Data(); var order = d.ConvertPlan(Quote(d).Id, "SIP-1"); d.ApprovePlan(order.Id);
+        d.FulfillOrder(order.Id, "SAT-1", DateTime.Today, "Merkez", new Dictionary<string, decimal> { { order.Lines[0].Id, 3 } }, null);
+        using (var site = new ServerTests.Site(data: d))
+        {
+            Type kind; var app = SignedIn(site, out kind);
+            kind.GetMethod("LegacyPlanList", RetailTests.Own).Invoke(app, null); var g = RetailTests.All(app).OfType<DataGridView>().Single(x => x.Visible && x.Columns.Contains("Aşama"));
+            g.CurrentCell = g.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[0].Value == order.Id).Cells[1];
+            Answer(app, f => { if (f.Text == "Sipariş teslimatı") Click(f, "Devam"); }, () => Click(app, "Teslim / mal kabul"));
+            Assert.Equal(new[] { 0m, 0m }, order.Lines.Select(l => DataOf(app, kind).RemainingOrder(order.Id, l.Id)));
+            app.Dispose();
+        }
     }
 
     [Fact]
@@ -201,6 +238,38 @@ public class TradeTests
         d.SetStockCount("ST-001", "Merkez", 42, 40, "Fiziki sayım", "Yönetici", null);
         Assert.Equal(40, d.Stock("ST-001", "Merkez"));
         Assert.Throws<InvalidOperationException>(() => d.SetStockCount("ST-001", "Merkez", 42, 41, "Fiziki sayım", "Yönetici", null));
+    }
+
+    // Stok miktarını güncelle (signed in): a count of the depot chosen after opening is saved. Sayım ve düzeltme starts at the recorded stock.
+    [Fact]
+    public void StockCountOfTheChosenDepotIsSavedAndTheCountStartsAtTheStock()
+    {
+        using (var site = new ServerTests.Site(data: Data()))
+        {
+            Type kind; var app = SignedIn(site, out kind); decimal shown = -1;
+            Answer(app, f => { if (f.Text != "Stok miktarını güncelle") return; RetailTests.All(f).OfType<ComboBox>().First().SelectedItem = "Şube | Şube depo"; ((NumericUpDown)f.Controls.Find("stockCountTarget", true)[0]).Value = 5; Click(f, "Stok miktarını kaydet"); },
+                () => kind.GetMethod("StockCountEditor", RetailTests.Own).Invoke(app, new object[] { "ST-001" }));
+            Assert.Equal(5m, DataOf(app, kind).Stock("ST-001", "Şube"));
+            Answer(app, f => shown = RetailTests.All(f).OfType<NumericUpDown>().Single().Value, () => kind.GetMethod("StockCount", RetailTests.Own).Invoke(app, new object[] { "ST-001" }));
+            Assert.Equal(42m, shown);
+            app.Dispose();
+        }
+    }
+
+    // Alış belgesi: a lot product added without its lot and then again with one gets a second row that keeps the lot.
+    [Fact]
+    public void TrackedProductAddedAgainWithItsLotGetsItsOwnRow()
+    {
+        Type kind; var app = RetailTests.Program(out kind); var d = DataOf(app, kind); List<string> lots = null; bool second = false;
+        d.Items.Add(new ItemCard { Id = "LT-1", Name = "Lotlu ürün", Unit = "Adet", Price = 10, VatRate = 20 }); d.SetTracking("LT-1", "Lot");
+        Answer(app, f => {
+            if (f.Text == "Lotlu ürün / Lot") { if (second) { RetailTests.All(f).OfType<TextBox>().Single().Text = "L-1"; Click(f, "Tamam"); } return; }
+            RetailTests.All(f).OfType<ComboBox>().Single(c => c.Items.Contains("LT-1 | Lotlu ürün")).SelectedItem = "LT-1 | Lotlu ürün";
+            Click(f, "＋ Ürün satırı"); second = true; Click(f, "＋ Ürün satırı");
+            lots = RetailTests.All(f).OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>().Select(r => r.Tag is TraceSelection t ? t.Lot : null).ToList();
+        }, () => kind.GetMethod("DocumentEditor", RetailTests.Own).Invoke(app, new object[] { "Alış belgeleri" }));
+        Assert.Equal(new[] { null, "L-1" }, lots);
+        app.Dispose();
     }
 
     [Fact]
