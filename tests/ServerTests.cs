@@ -384,8 +384,7 @@ public class ServerTests
             site.Server.DeliveryProviders.Add(new EDeliveryIntegratorStandIn(Path.Combine(site.Root, "test-entegrator")));
             var admin = site.SignIn("yonetici", "yonetici-parola");
             foreach (var draft in d.EDocuments) { string path = d.ExportEDocumentXml(draft.Id); admin.Require(new ApiRequest { Op = "edoc-prepare", Payload = WireJson.Encode(new Payload { DeliveryDraftId = draft.Id, DeliveryProvider = "TEST-ENTEGRATOR", DeliveryXml = File.ReadAllText(path) }) }); File.Delete(path); System.Threading.Thread.Sleep(20); }
-            Type kind; var app = RetailTests.Program(out kind); kind.GetField("remote", RetailTests.Own).SetValue(app, admin); kind.GetField("data", RetailTests.Own).SetValue(app, admin.Data);
-            kind.GetMethod("ProShell", RetailTests.Own).Invoke(app, null); kind.GetMethod("EDeliveryServerPage", RetailTests.Own).Invoke(app, null); app.Show();
+            Type kind; var app = TradeTests.SignedIn(site, out kind); kind.GetMethod("EDeliveryServerPage", RetailTests.Own).Invoke(app, null);
             RetailTests.Answer(m => RetailTests.Said(m) != null, m => m.Close());
             RetailTests.All(app).OfType<System.Windows.Forms.Button>().Single(b => b.Text == "Gönderimi planla").PerformClick();
             var records = admin.Read().EDeliveries.OrderBy(x => x.CreatedUtc).Select(x => x.State);
