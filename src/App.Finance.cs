@@ -11,7 +11,7 @@ internal partial class App : Form {
  string ConfiguredId(string id){return id!=null&&data.Assets.Any(x=>x.Id==id)?id:null;}
  void ExportAssets(string id){var list=data.Assets.Where(a=>id==null||a.Id==id).ToList();MessageBox.Show(Export("demirbaslar.csv",new[]{"Kimlik","Demirbaş","Edinim","Başlangıç ayı","Ömür / ay","Maliyet TL","Birikmiş TL","Net TL","Durum"},list.Select(a=>{var acc=data.AccumulatedDepreciation(a.Id);return new object[]{a.Id,a.Name,BusinessData.BusinessDay(a.Acquired).ToString("dd.MM.yyyy"),BusinessData.BusinessDay(a.StartMonth).ToString("MM.yyyy"),a.Months,a.Cost,acc,a.Cancelled?0m:a.Cost-acc,a.Cancelled?"İptal":"Aktif"};}))+" satır aktarıldı.");}
 
- // ---- App.12.cs ----
+ // ---- App.Printers.cs ----
  bool leaving,processing;
  /// <summary>Keeps a change that a page or dialog made on data directly: saved like any other operation; the dialog closes and the page is shown again.</summary>
  void Apply(string message){if(Commit(()=>{})){var dialog=Form.ActiveForm;if(dialog!=null&&dialog!=this&&dialog.Modal)dialog.Close();MessageBox.Show(message,business);RefreshCurrent();}else if(remote!=null)LoadRemote();}
