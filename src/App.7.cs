@@ -27,7 +27,7 @@ partial class App : Form
                     Warn("Sepeti seçin.");
                     return;
                 }
-                string id = Duck.text(grid.SelectedRows[0].Cells[0]);
+                string id = ValueText.Of(grid.SelectedRows[0].Cells[0]);
                 CartDraft d = data.Drafts.First(x => x.Id == id);
                 for (int i = data.Drafts.Count - 1; i >= 0; i--)
                     if (object.ReferenceEquals(data.Drafts[i], d))

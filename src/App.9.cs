@@ -89,7 +89,7 @@ internal partial class App : Form
         var actions = new FlowLayoutPanel { Width = 1000, Height = 60 }; actions.Controls.Add(Btn("Cihaz kabul", delegate { ServiceEditor(null); }, true));
         actions.Controls.Add(Btn("Düzenle / durum", delegate
         {
-            var id = Duck.text(g, 0); var card = data.Services.FirstOrDefault(x => x.Id == id);
+            var id = ValueText.Of(g, 0); var card = data.Services.FirstOrDefault(x => x.Id == id);
             if (card == null) MessageBox.Show("Önce servis kaydı seçin."); else ServiceEditor(card);
         }, false)); p.Controls.Add(actions); p.Controls.Add(L("", 10));
     }

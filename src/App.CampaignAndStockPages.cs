@@ -47,10 +47,10 @@ internal partial class App : Form {
         MultiCampaignDraft plan = null;
         Button apply = null; bool changing = false;
         Action invalidate = delegate { if (apply != null) apply.Enabled = false; };
-        Action filter = delegate { if (!grid.Columns.Contains("Selected")) return; string q = Duck.text(search.Text).Trim().ToLowerInvariant(); foreach (DataGridViewRow row in grid.Rows) { string text = (Duck.text(row.Cells["Ürün"].Value) + " " + Duck.text(row.Cells["Barkod"].Value)).ToLowerInvariant(); row.Visible = q.Length == 0 || text.Contains(q); } };
+        Action filter = delegate { if (!grid.Columns.Contains("Selected")) return; string q = ValueText.Of(search.Text).Trim().ToLowerInvariant(); foreach (DataGridViewRow row in grid.Rows) { string text = (ValueText.Of(row.Cells["Ürün"].Value) + " " + ValueText.Of(row.Cells["Barkod"].Value)).ToLowerInvariant(); row.Visible = q.Length == 0 || text.Contains(q); } };
         search.TextChanged += delegate { filter(); };
         grid.CurrentCellDirtyStateChanged += delegate { if (grid.IsCurrentCellDirty) grid.CommitEdit(DataGridViewDataErrorContexts.Commit); };
-        grid.CellValueChanged += delegate(object sender, DataGridViewCellEventArgs e) { if (e.RowIndex < 0 || !grid.Columns.Contains("Selected")) return; if (!changing && e.ColumnIndex == 0) invalidate(); var row = grid.Rows[e.RowIndex]; if (!changing && e.ColumnIndex == grid.Columns["Ürün"].Index && (bool)(Duck.text(row.Cells["Selected"].Value) == "True")) { changing = true; try { foreach (DataGridViewRow r in grid.Rows) if (r != row) r.Cells["Selected"].Value = false; } finally { changing = false; } } };
+        grid.CellValueChanged += delegate(object sender, DataGridViewCellEventArgs e) { if (e.RowIndex < 0 || !grid.Columns.Contains("Selected")) return; if (!changing && e.ColumnIndex == 0) invalidate(); var row = grid.Rows[e.RowIndex]; if (!changing && e.ColumnIndex == grid.Columns["Ürün"].Index && (bool)(ValueText.Of(row.Cells["Selected"].Value) == "True")) { changing = true; try { foreach (DataGridViewRow r in grid.Rows) if (r != row) r.Cells["Selected"].Value = false; } finally { changing = false; } } };
         from.ValueChanged += delegate { invalidate(); }; through.ValueChanged += delegate { invalidate(); }; discount.ValueChanged += delegate { invalidate(); };
         var actions = new FlowLayoutPanel { Name = "bulkCampaignActions", Width = 1120, Height = 48, WrapContents = true };
         actions.Controls.Add(Btn("Görünenleri seç", delegate { changing = true; try { foreach (DataGridViewRow row in grid.Rows) row.Cells["Selected"].Value = row.Visible; } finally { changing = false; } invalidate(); }));
@@ -60,7 +60,7 @@ internal partial class App : Form {
             try {
                 if (data.Exports.Count > 0) throw new InvalidOperationException("Kapanmış aylara kampanya planlanamaz.");
                 var ids = new List<string>();
-                foreach (DataGridViewRow row in grid.Rows) if (bool.TryParse(Duck.text(row.Cells["Selected"].Value), out bool c) && c) ids.Add(Duck.text(row.Tag));
+                foreach (DataGridViewRow row in grid.Rows) if (bool.TryParse(ValueText.Of(row.Cells["Selected"].Value), out bool c) && c) ids.Add(ValueText.Of(row.Tag));
                 MultiCampaignDraft draft;
                 if (ids.Count == 0) {
                     if (!showEmpty) return;
@@ -70,7 +70,7 @@ internal partial class App : Form {
                     draft = data.BulkCampaignDraft(ids, ratio, from.Value, through.Value);
                 }
                 foreach (DataGridViewRow row in grid.Rows) {
-                    string id = Duck.text(row.Tag); var existing = data.Items.First(i => i.Id == id); decimal target;
+                    string id = ValueText.Of(row.Tag); var existing = data.Items.First(i => i.Id == id); decimal target;
                     var c = draft.Campaign(id); target = c == null ? 0 : c.Price;
                     row.Cells["Yeni kampanya fiyatı"].Value = target == 0 ? "" : target.ToString("N2");
                     row.DefaultCellStyle.ForeColor = target == 0 ? Color.Black : (target > existing.Price ? Color.Firebrick : Color.Black);
@@ -80,7 +80,7 @@ internal partial class App : Form {
                     plan = draft;
                     apply.Enabled = true;
                 } else invalidate();
-                if (tabs != null) tabs.SelectedTab.Tag = new BulkCampaignPageState { Search = Duck.text(search.Text), Grid = grid, Settings = settings, Status = status };
+                if (tabs != null) tabs.SelectedTab.Tag = new BulkCampaignPageState { Search = ValueText.Of(search.Text), Grid = grid, Settings = settings, Status = status };
             } catch (Exception ex) { status.Visible = true; status.Text = ex.Message; invalidate(); }
         };
         var preview_button = Btn("Kampanyaları önizle", delegate { preview(true); }); preview_button.Name = "bulkCampaignPreview";
@@ -94,7 +94,7 @@ internal partial class App : Form {
       Action fill=delegate{ g.Rows.Clear(); string q=search.Text.Trim(); foreach(var r in data.Audits.Where(a=>a.Op=="sales" && a.ItemId.Length>0).Where(a=>q.Length==0 || a.ItemName.IndexOf(q,StringComparison.OrdinalIgnoreCase)>=0 || a.User.IndexOf(q,StringComparison.OrdinalIgnoreCase)>=0)) g.Rows.Add(r.Date.ToString("dd.MM.yyyy HH:mm:ss"),r.ItemName,r.User,r.Old,r.New);}; search.TextChanged+=delegate{fill();}; fill(); p.Controls.Add(Btn("CSV dışa aktar", delegate{ export("fiyat-gecmisi-"+DateTime.Now.ToString("yyyyMMdd-HHmm")+".csv", data.Audits.Where(a=>a.Op=="sales" && a.ItemId.Length>0).OrderByDescending(a=>a.Date).Select(a=>new[]{a.Date.ToString("yyyy-MM-dd HH:mm:ss"),a.ItemName,a.User,a.Old,a.New}), "Zaman","Ürün","Kullanıcı","Önce","Sonra"); },false)); }
 
     void ReorderPage() { RequireMarketAdmin(); var p=Page("Kritik stok alış listesi"); p.Controls.Add(L("",11)); var warehouse=Select(p,"Depo",data.Warehouses.Select(x=>x.Id).ToArray()); var g=Table(new[]{"Kod","Ürün","Birim","Mevcut","Minimum","Önerilen alış"},390); g.Name="reorderSuggestions"; p.Controls.Add(g);
-      Action fill=delegate{ g.Rows.Clear(); foreach(var r in data.ReorderSuggestions(Duck.text(warehouse))) g.Rows.Add(r.Item,r.Name,r.Unit,r.Stock.ToString("0.###"),r.Minimum.ToString("0.###"),r.Suggested.ToString("0.###")); }; warehouse.SelectedIndexChanged+=delegate{fill();}; fill(); p.Controls.Add(Btn("Alış listesini CSV kaydet", delegate{ export("alis-listesi-"+(data.Warehouses.Single(x=>x.Id==Duck.text(warehouse)).Name)+"-"+DateTime.Now.ToString("yyyyMMdd-HHmm")+".csv", g.Rows.Cast<DataGridViewRow>().Select(r=>new[]{Duck.text(r.Cells[0]),Duck.text(r.Cells[1]),Duck.text(r.Cells[2]),Duck.text(r.Cells[3]),Duck.text(r.Cells[4]),Duck.text(r.Cells[5])}), "Kod","Ürün","Birim","Mevcut","Minimum","Önerilen alış"); })); p.Controls.Add(Btn("Seçili ürün kartı", delegate{ if(g.CurrentRow!=null){ foreach(var i in data.Items.Where(x=>x.Id==Duck.text(g.CurrentRow.Cells[0]))) ItemEditor(i,false); fill(); } })); }
+      Action fill=delegate{ g.Rows.Clear(); foreach(var r in data.ReorderSuggestions(ValueText.Of(warehouse))) g.Rows.Add(r.Item,r.Name,r.Unit,r.Stock.ToString("0.###"),r.Minimum.ToString("0.###"),r.Suggested.ToString("0.###")); }; warehouse.SelectedIndexChanged+=delegate{fill();}; fill(); p.Controls.Add(Btn("Alış listesini CSV kaydet", delegate{ export("alis-listesi-"+(data.Warehouses.Single(x=>x.Id==ValueText.Of(warehouse)).Name)+"-"+DateTime.Now.ToString("yyyyMMdd-HHmm")+".csv", g.Rows.Cast<DataGridViewRow>().Select(r=>new[]{ValueText.Of(r.Cells[0]),ValueText.Of(r.Cells[1]),ValueText.Of(r.Cells[2]),ValueText.Of(r.Cells[3]),ValueText.Of(r.Cells[4]),ValueText.Of(r.Cells[5])}), "Kod","Ürün","Birim","Mevcut","Minimum","Önerilen alış"); })); p.Controls.Add(Btn("Seçili ürün kartı", delegate{ if(g.CurrentRow!=null){ foreach(var i in data.Items.Where(x=>x.Id==ValueText.Of(g.CurrentRow.Cells[0]))) ItemEditor(i,false); fill(); } })); }
 
     void CampaignEditor(string id) {
         RequireMarketAdmin(); var i=data.Items.Single(x=>x.Id==id);
@@ -122,12 +122,12 @@ internal partial class App : Form {
         }
         p.Controls.Add(L(day.ToString("dd.MM.yyyy") + " · Satırdan bağlı belge, ödeme ve iade geçmişine ulaşın. İade tutarları pozitif gösterilir; satışlarla doğrudan toplanmaz.", 11));
         p.Controls.Add(g);
-        Action open = delegate { if (g.CurrentRow != null && data.ExportDetail(Duck.text(g.CurrentRow.Cells["Kayıt"]))) OpenDocumentHistory(Duck.text(g.CurrentRow.Cells["Kayıt"])); };
+        Action open = delegate { if (g.CurrentRow != null && data.ExportDetail(ValueText.Of(g.CurrentRow.Cells["Kayıt"]))) OpenDocumentHistory(ValueText.Of(g.CurrentRow.Cells["Kayıt"])); };
         g.CellDoubleClick += delegate(object dSender, DataGridViewCellEventArgs dEvent) { if (dEvent.RowIndex >= 0) open(); };
         p.Controls.Add(Btn("Seçili işlemin belge geçmişi", open, true));
         p.Controls.Add(Btn("CSV dışa aktar", delegate {
             export("gunun-satislari-" + day.ToString("yyyy-MM-dd") + ".csv",
-                g.Rows.Cast<DataGridViewRow>().Select(r => new[] { Duck.text(r.Cells["Kayıt"]), Duck.text(r.Cells["Zaman"]), Duck.text(r.Cells["Tür"]), Duck.text(r.Cells["Ürün"]), Duck.text(r.Cells["Miktar"]), Duck.text(r.Cells["Matrah"]), Duck.text(r.Cells["KDV"]), Duck.text(r.Cells["Tutar"]), Duck.text(r.Cells["Durum"]) }),
+                g.Rows.Cast<DataGridViewRow>().Select(r => new[] { ValueText.Of(r.Cells["Kayıt"]), ValueText.Of(r.Cells["Zaman"]), ValueText.Of(r.Cells["Tür"]), ValueText.Of(r.Cells["Ürün"]), ValueText.Of(r.Cells["Miktar"]), ValueText.Of(r.Cells["Matrah"]), ValueText.Of(r.Cells["KDV"]), ValueText.Of(r.Cells["Tutar"]), ValueText.Of(r.Cells["Durum"]) }),
                 "Kayıt", "Zaman", "Tür", "Ürün", "Miktar", "Matrah", "KDV", "Tutar", "Durum");
         }, false));
     }
@@ -203,7 +203,7 @@ internal partial class App : Form {
         var g=Table(new[]{"Kod","Ürün","Birim","Miktar","Ortalama net maliyet","Stok maliyet değeri","Açıklama"},400); g.Name="movingAverageGrid"; p.Controls.Add(g);
         Action fill=delegate{ g.Rows.Clear(); decimal value=0; var analysis=data.AverageCostAnalysis(date.Value.Date,assume.Checked); foreach(var r in analysis.Rows){ g.Rows.Add(r.ItemId,r.ItemName,r.Unit,r.OnHand.ToString("0.###"),r.Cost.ToString("N4"),r.Value.ToString("N2"),r.Note); value+=r.Value; } if(analysis.IncompleteItems>0) g.Rows.Add("","Stoku olmayan / satışla negatife düşen ürünler vardır.","","","","",""); g.Rows.Add("","Toplam stok maliyet değeri","","","",value.ToString("N2")+" ₺",""); };
         date.ValueChanged+=delegate{fill();}; assume.CheckedChanged+=delegate{fill();}; fill(); p.Controls.Add(Btn("Analizi CSV aktar", delegate{
-            export("stok-maliyet-analizi-"+date.Value.ToString("yyyy-MM-dd")+".csv", g.Rows.Cast<DataGridViewRow>().Select(r=>new[]{Duck.text(r.Cells[0]),Duck.text(r.Cells[1]),Duck.text(r.Cells[2]),Duck.text(r.Cells[3]),Duck.text(r.Cells[4]),Duck.text(r.Cells[5]),Duck.text(r.Cells[6])}), "Kod","Ürün","Birim","Miktar","Ortalama net maliyet","Stok maliyet değeri","Açıklama");
+            export("stok-maliyet-analizi-"+date.Value.ToString("yyyy-MM-dd")+".csv", g.Rows.Cast<DataGridViewRow>().Select(r=>new[]{ValueText.Of(r.Cells[0]),ValueText.Of(r.Cells[1]),ValueText.Of(r.Cells[2]),ValueText.Of(r.Cells[3]),ValueText.Of(r.Cells[4]),ValueText.Of(r.Cells[5]),ValueText.Of(r.Cells[6])}), "Kod","Ürün","Birim","Miktar","Ortalama net maliyet","Stok maliyet değeri","Açıklama");
         },false));
     }
 
@@ -268,8 +268,8 @@ internal partial class App : Form {
         p.Controls.Add(L("",10));
         var panel=new FlowLayoutPanel{Width=1000,Height=110};
         panel.Controls.Add(Btn("Güncel planı hesapla",delegate{ShowMultiLevelPlan(report.Job);},true));
-        panel.Controls.Add(Btn("CSV ihtiyaç önerileri",delegate{export("coklu-malzeme-plani-"+report.Job+".csv",g.Rows.Cast<DataGridViewRow>().Select(r=>r.Cells.Cast<DataGridViewCell>().Select(c=>Duck.text(c)).ToArray()),g.Columns.Cast<DataGridViewColumn>().Select(c=>c.HeaderText).ToArray());},false));
-        panel.Controls.Add(Btn("CSV stok ve rezervler",delegate{export("coklu-malzeme-stoklari-"+report.Job+".csv",stock.Rows.Cast<DataGridViewRow>().Select(r=>r.Cells.Cast<DataGridViewCell>().Select(c=>Duck.text(c)).ToArray()),stock.Columns.Cast<DataGridViewColumn>().Select(c=>c.HeaderText).ToArray());},false));
+        panel.Controls.Add(Btn("CSV ihtiyaç önerileri",delegate{export("coklu-malzeme-plani-"+report.Job+".csv",g.Rows.Cast<DataGridViewRow>().Select(r=>r.Cells.Cast<DataGridViewCell>().Select(c=>ValueText.Of(c)).ToArray()),g.Columns.Cast<DataGridViewColumn>().Select(c=>c.HeaderText).ToArray());},false));
+        panel.Controls.Add(Btn("CSV stok ve rezervler",delegate{export("coklu-malzeme-stoklari-"+report.Job+".csv",stock.Rows.Cast<DataGridViewRow>().Select(r=>r.Cells.Cast<DataGridViewCell>().Select(c=>ValueText.Of(c)).ToArray()),stock.Columns.Cast<DataGridViewColumn>().Select(c=>c.HeaderText).ToArray());},false));
         if((remote==null || remote.Role=="Yönetici") && report.Rows.Any(x=>x.Purchase>0)) panel.Controls.Add(Btn("Eksiklerden alış talebi hazırla",delegate{MaterialPurchaseEditor(report);},false));
         panel.Controls.Add(Btn("İş emirlerine dön",delegate{ProductionPage();},false));
         p.Controls.Add(panel);
