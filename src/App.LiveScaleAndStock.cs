@@ -102,7 +102,7 @@ partial class App : Form {
   }
   void SyncItems(){ workspaceViewRevision++; products.Clear(); foreach(var x in data.Items)products.Add(new Product(x.Barcode,x.Name,MarketManagement.EffectivePrice(x,DateTime.Today),Math.Min(1000000,data.Stock(x.Id,"Merkez"))){Id=x.Id,VatRate=x.VatRate,TaxIncluded=x.TaxIncluded,Unit=x.Unit}); NotifyDailySummaryChanged(); }
 
-  void LegacyHome07() {
+  void LegacyHome() {
     var p=Page("Çalışma masası");
     p.Controls.Add(L(data.Business+" / Tanımlar sürümü 0.9",17)); p.Controls.Add(L("",10));
     var t=Table(new[]{"Gösterge","Değer"},215);
