@@ -16,84 +16,84 @@ using System.Windows.Forms;
 using System.Xml.Linq;
 
 partial class App : Form {
-    sealed partial class ag {
+    sealed partial class BatchLabelScope {
         /// <summary>
         /// With nothing checked, the text shows the limits instead of building a plan. Any error
         /// from building the plan becomes the summary text.
         /// </summary>
-        public void cvk() { try { if (!grid.Rows.Cast<DataGridViewRow>().Any(r=>Convert.ToBoolean(r.Cells["Selected"].Value))) {summary.Text="Seçili ürün yok. En çok 500 ürün / toplam 10.000 etiket; her üründe 1–1000 adet.";return;} var x=App.BatchLabelPlanFromGrid(grid,false);summary.Text=x.ProductCount+" ürün seçildi  •  Toplam "+x.TotalCopies+" etiket  •  Filtre dışında kalan seçili ürünler de listede tutulur.";} catch(Exception ex) {summary.Text=ex.Message;} }
+        public void UpdateSummary() { try { if (!grid.Rows.Cast<DataGridViewRow>().Any(r=>Convert.ToBoolean(r.Cells["Selected"].Value))) {summary.Text="Seçili ürün yok. En çok 500 ürün / toplam 10.000 etiket; her üründe 1–1000 adet.";return;} var x=App.BatchLabelPlanFromGrid(grid,false);summary.Text=x.ProductCount+" ürün seçildi  •  Toplam "+x.TotalCopies+" etiket  •  Filtre dışında kalan seçili ürünler de listede tutulur.";} catch(Exception ex) {summary.Text=ex.Message;} }
         /// <summary>
         /// Checkbox edits stay pending until the cell loses focus. Committing them here makes
         /// CellValueChanged fire at once, so the summary follows each click.
         /// </summary>
-        public void cvl(object s,EventArgs e) { if (grid.IsCurrentCellDirty && grid.CurrentCell is DataGridViewCheckBoxCell) grid.CommitEdit(DataGridViewDataErrorContexts.Commit); }
+        public void CommitCheckBox(object s,EventArgs e) { if (grid.IsCurrentCellDirty && grid.CurrentCell is DataGridViewCheckBoxCell) grid.CommitEdit(DataGridViewDataErrorContexts.Commit); }
         /// <summary>
         /// RowIndex is -1 for header clicks.
         /// </summary>
-        public void cvm(object s,DataGridViewCellEventArgs e) { if(e.RowIndex>=0) update(); }
+        public void CellValueChanged(object s,DataGridViewCellEventArgs e) { if(e.RowIndex>=0) update(); }
         /// <summary>
         /// Swallows the grid's parse error and keeps the cell in edit so the user can correct the
         /// count.
         /// </summary>
-        public void cvn(object s,DataGridViewDataErrorEventArgs e) { e.ThrowException=false;e.Cancel=true;summary.Text="Etiket adedine 1–1000 arasında tam sayı girin."; }
+        public void DataError(object s,DataGridViewDataErrorEventArgs e) { e.ThrowException=false;e.Cancel=true;summary.Text="Etiket adedine 1–1000 arasında tam sayı girin."; }
         /// <summary>
         /// Clearing the current cell first is required, because DataGridView throws if the row
         /// holding the current cell is hidden. An empty search matches every row, since IndexOf of
         /// an empty string returns 0. Hidden rows keep their Selected value.
         /// </summary>
-        public void cvo() { if(!grid.EndEdit()){summary.Text="Aramadan önce hatalı adet değerini düzeltin.";return;} grid.CurrentCell=null;foreach(DataGridViewRow r in grid.Rows) r.Visible=(!changedOnly.Checked || Convert.ToString(r.Cells["LabelStatus"].Value)!="Güncel") && ((Convert.ToString(r.Cells["Product"].Value)+" "+Convert.ToString(r.Cells["Barcode"].Value)).IndexOf(search.Text,StringComparison.CurrentCultureIgnoreCase)>=0);update(); }
-        public void cvp(object s,EventArgs e)=>applyLabelFilter(); public void cvq(object s,EventArgs e)=>applyLabelFilter();
+        public void ApplyFilter() { if(!grid.EndEdit()){summary.Text="Aramadan önce hatalı adet değerini düzeltin.";return;} grid.CurrentCell=null;foreach(DataGridViewRow r in grid.Rows) r.Visible=(!changedOnly.Checked || Convert.ToString(r.Cells["LabelStatus"].Value)!="Güncel") && ((Convert.ToString(r.Cells["Product"].Value)+" "+Convert.ToString(r.Cells["Barcode"].Value)).IndexOf(search.Text,StringComparison.CurrentCultureIgnoreCase)>=0);update(); }
+        public void SearchChanged(object s,EventArgs e)=>applyLabelFilter(); public void ChangedOnlyChanged(object s,EventArgs e)=>applyLabelFilter();
         /// <summary>
         /// Only visible rows are checked, and nothing happens while a cell holds an invalid value.
         /// </summary>
-        public void cvr() { if(!grid.EndEdit())return;foreach(DataGridViewRow r in grid.Rows) if(r.Visible) r.Cells["Selected"].Value=true;update(); }
+        public void SelectVisible() { if(!grid.EndEdit())return;foreach(DataGridViewRow r in grid.Rows) if(r.Visible) r.Cells["Selected"].Value=true;update(); }
         /// <summary>
         /// Cancelling the pending edit first stops it from being committed over the cleared value.
         /// Unlike select-all, this also clears hidden rows.
         /// </summary>
-        public void cvs() { grid.CancelEdit();foreach(DataGridViewRow r in grid.Rows) r.Cells["Selected"].Value=false;update(); }
+        public void SelectNone() { grid.CancelEdit();foreach(DataGridViewRow r in grid.Rows) r.Cells["Selected"].Value=false;update(); }
         /// <summary>
         /// Checks every label at 300 × 300 dpi; the real printer resolution is not checked here.
         /// </summary>
-        public void cvt() { try { var x=App.BatchLabelPlanFromGrid(grid,true);x.ValidateRenderable(t,300f,300f);summary.Text=x.ProductCount+" ürün / "+x.TotalCopies+" etiket: bütün barkod ve şablonlar doğrulandı. Yazıcı çözünürlüğü baskı öncesinde ayrıca kontrol edilir.";} catch(Exception ex) {summary.Text=ex.Message;} }
+        public void ValidateLabels() { try { var x=App.BatchLabelPlanFromGrid(grid,true);x.ValidateRenderable(t,300f,300f);summary.Text=x.ProductCount+" ürün / "+x.TotalCopies+" etiket: bütün barkod ve şablonlar doğrulandı. Yazıcı çözünürlüğü baskı öncesinde ayrıca kontrol edilir.";} catch(Exception ex) {summary.Text=ex.Message;} }
         /// <summary>
         /// The row Tag holds the label content. The preview image and form are disposed when the
         /// dialog closes.
         /// </summary>
-        public void cvu() { try { if(grid.CurrentRow==null) throw new ArgumentException("Önizleme için ürün satırını seçin."); var c=(ProductLabelContent)grid.CurrentRow.Tag; using(var image=ProductLabelRenderer.Preview(t,c)) using(var f=new Form{Text="Etiket önizleme · "+c.Name,Size=new Size(750,480),StartPosition=FormStartPosition.CenterParent}) {f.Controls.Add(new PictureBox{Dock=DockStyle.Fill,Image=image,SizeMode=PictureBoxSizeMode.Zoom,BackColor=Color.White});f.ShowDialog(dialog);} } catch(Exception x) {summary.Text=x.Message;} }
+        public void Preview() { try { if(grid.CurrentRow==null) throw new ArgumentException("Önizleme için ürün satırını seçin."); var c=(ProductLabelContent)grid.CurrentRow.Tag; using(var image=ProductLabelRenderer.Preview(t,c)) using(var f=new Form{Text="Etiket önizleme · "+c.Name,Size=new Size(750,480),StartPosition=FormStartPosition.CenterParent}) {f.Controls.Add(new PictureBox{Dock=DockStyle.Fill,Image=image,SizeMode=PictureBoxSizeMode.Zoom,BackColor=Color.White});f.ShowDialog(dialog);} } catch(Exception x) {summary.Text=x.Message;} }
         /// <summary>
         /// Validation runs before the printer is set or the confirmation is shown, so a bad barcode
         /// or template stops the job early. Declining the confirmation returns without a message.
         /// Every confirmed run sends a fresh job.
         /// </summary>
-        public void cvv() { try { var p=App.BatchLabelPlanFromGrid(grid,true);p.ValidateRenderable(t,300f,300f); t.Printer=Convert.ToString(printer.SelectedItem);if(!cvh.ConfirmBatchLabels(dialog,p,t)) return;using(var doc=ProductLabelRenderer.BatchDocument(t,p)) doc.Print(); summary.Text=p.ProductCount+" ürün / "+p.TotalCopies+" etiket Windows kuyruğuna gönderildi. Tekrar basmak ikinci bir baskı oluşturur; fiziksel çıktıyı kontrol edin.";} catch(Exception x) {summary.Text="Baskı tamamlanamadı: "+x.Message;} }
-        public void cvw()=>dialog.Close();
+        public void Print() { try { var p=App.BatchLabelPlanFromGrid(grid,true);p.ValidateRenderable(t,300f,300f); t.Printer=Convert.ToString(printer.SelectedItem);if(!owner.ConfirmBatchLabels(dialog,p,t)) return;using(var doc=ProductLabelRenderer.BatchDocument(t,p)) doc.Print(); summary.Text=p.ProductCount+" ürün / "+p.TotalCopies+" etiket Windows kuyruğuna gönderildi. Tekrar basmak ikinci bir baskı oluşturur; fiziksel çıktıyı kontrol edin.";} catch(Exception x) {summary.Text="Baskı tamamlanamadı: "+x.Message;} }
+        public void Close()=>dialog.Close();
         /// <summary>
         /// The default button is No, so a stray Enter never confirms. The in-memory stamps and row
         /// statuses change only after SaveLabelStamps returns; if it throws, the grid stays as it
         /// was.
         /// </summary>
-        public void cvx() { try { var checkedRows=grid.Rows.Cast<DataGridViewRow>().Where(r=>Convert.ToBoolean(r.Cells["Selected"].Value)).ToList(); if(checkedRows.Count==0) throw new ArgumentException("Önce kontrol ettiğiniz etiketleri seçin."); if(MessageBox.Show(dialog,"Seçili ürünlerin fiziksel raf etiketlerini bu listedeki fiyatlarla kontrol ettiniz mi?\nYazdırma kuyruğuna gönderilmesi tek başına onay sayılmaz.","Etiket kontrol onayı",MessageBoxButtons.YesNo,MessageBoxIcon.Question,MessageBoxDefaultButton.Button2)!=DialogResult.Yes) return; var confirmed=LabelChangeTracking.Confirm(stamps,checkedRows.Select(r=>new KeyValuePair<string,ProductLabelContent>(labelIds[r],(ProductLabelContent)r.Tag))); cvh.SaveLabelStamps(confirmed); stamps=confirmed; foreach(var r in checkedRows) r.Cells["LabelStatus"].Value="Güncel"; applyLabelFilter(); summary.Text="Seçili etiketlerin kontrol onayı bu kullanıcı / bilgisayar için kaydedildi.";} catch(Exception x){summary.Text=x.Message;} }
-        private static bool cvz(DataGridViewRow r)=>Convert.ToBoolean(r.Cells["Selected"].Value);
-        public KeyValuePair<string,ProductLabelContent> cwa(DataGridViewRow r)=>new KeyValuePair<string,ProductLabelContent>(labelIds[r],(ProductLabelContent)r.Tag);
+        public void ConfirmChecked() { try { var checkedRows=grid.Rows.Cast<DataGridViewRow>().Where(r=>Convert.ToBoolean(r.Cells["Selected"].Value)).ToList(); if(checkedRows.Count==0) throw new ArgumentException("Önce kontrol ettiğiniz etiketleri seçin."); if(MessageBox.Show(dialog,"Seçili ürünlerin fiziksel raf etiketlerini bu listedeki fiyatlarla kontrol ettiniz mi?\nYazdırma kuyruğuna gönderilmesi tek başına onay sayılmaz.","Etiket kontrol onayı",MessageBoxButtons.YesNo,MessageBoxIcon.Question,MessageBoxDefaultButton.Button2)!=DialogResult.Yes) return; var confirmed=LabelChangeTracking.Confirm(stamps,checkedRows.Select(r=>new KeyValuePair<string,ProductLabelContent>(labelIds[r],(ProductLabelContent)r.Tag))); owner.SaveLabelStamps(confirmed); stamps=confirmed; foreach(var r in checkedRows) r.Cells["LabelStatus"].Value="Güncel"; applyLabelFilter(); summary.Text="Seçili etiketlerin kontrol onayı bu kullanıcı / bilgisayar için kaydedildi.";} catch(Exception x){summary.Text=x.Message;} }
+        private static bool IsSelected(DataGridViewRow r)=>Convert.ToBoolean(r.Cells["Selected"].Value);
+        public KeyValuePair<string,ProductLabelContent> LabelOf(DataGridViewRow r)=>new KeyValuePair<string,ProductLabelContent>(labelIds[r],(ProductLabelContent)r.Tag);
     }
-    sealed class ak {
+    sealed class DialogResultScope {
         /// <summary>
         /// DialogResult is set before Close so that ShowDialog returns it.
         /// </summary>
-        public Form d; public void cwq(){ d.DialogResult = DialogResult.OK; d.Close(); } public void cwr(){ d.DialogResult = DialogResult.Cancel; d.Close(); }
+        public Form d; public void Accept(){ d.DialogResult = DialogResult.OK; d.Close(); } public void Cancel(){ d.DialogResult = DialogResult.Cancel; d.Close(); }
     }
-    sealed class al {
-        public TextBox search; public DataGridView g; public Action fill; public App cws;
-        public void cwt() { g.Rows.Clear();
+    sealed class PriceListScope {
+        public TextBox search; public DataGridView g; public Action fill; public App owner;
+        public void Fill() { g.Rows.Clear();
                 // A card with no condition shows as Sıfır. The new-price column falls back to
                 // Price when NewPrice is 0 on a Sıfır or unset card; e.g. Price 250 with NewPrice
                 // 0 shows 250.
-                foreach(var x in cws.data.Items.Where(x=>(x.Name+" "+x.Barcode).IndexOf(search.Text, StringComparison.CurrentCultureIgnoreCase)>=0)) {var sale=TaxMath.Calculate(x.Price,0,x.VatRate,x.TaxIncluded); g.Rows.Add(x.Id,x.Name,x.Condition??"Sıfır",x.Price.ToString("N2"),x.VatRate,x.TaxIncluded?"Dahil":"Hariç",sale.Gross.ToString("N2"),(x.NewPrice==0 && (x.Condition==null || x.Condition=="Sıfır")?x.Price:x.NewPrice).ToString("N2"),x.UsedPrice.ToString("N2"),x.RenewedPrice.ToString("N2"),x.FaultyPrice.ToString("N2")); }}
-        public void cwu(object s,EventArgs e) { fill(); }
-        public void cwv() { if(g.CurrentRow!=null) cws.ItemEditor(cws.data.Items.First(x=>x.Id==(string)g.CurrentRow.Cells[0].Value),false); }
-        public void cww()=>cws.ExportGrid(g,"Fiyat-listesi");
-        public bool cwy(ItemCard x)=>x.Id==(string)g.CurrentRow.Cells[0].Value;
+                foreach(var x in owner.data.Items.Where(x=>(x.Name+" "+x.Barcode).IndexOf(search.Text, StringComparison.CurrentCultureIgnoreCase)>=0)) {var sale=TaxMath.Calculate(x.Price,0,x.VatRate,x.TaxIncluded); g.Rows.Add(x.Id,x.Name,x.Condition??"Sıfır",x.Price.ToString("N2"),x.VatRate,x.TaxIncluded?"Dahil":"Hariç",sale.Gross.ToString("N2"),(x.NewPrice==0 && (x.Condition==null || x.Condition=="Sıfır")?x.Price:x.NewPrice).ToString("N2"),x.UsedPrice.ToString("N2"),x.RenewedPrice.ToString("N2"),x.FaultyPrice.ToString("N2")); }}
+        public void SearchChanged(object s,EventArgs e) { fill(); }
+        public void EditSelected() { if(g.CurrentRow!=null) owner.ItemEditor(owner.data.Items.First(x=>x.Id==(string)g.CurrentRow.Cells[0].Value),false); }
+        public void Export()=>owner.ExportGrid(g,"Fiyat-listesi");
+        public bool IsSelected(ItemCard x)=>x.Id==(string)g.CurrentRow.Cells[0].Value;
     }
     sealed class am {
         public TurkishDateTimePicker start; public TurkishDateTimePicker end; public DataGridView g; public Label sum; public Action fill; public App cwz;
@@ -131,32 +131,32 @@ partial class App : Form {
         /// </summary>
         public void cxs(BusinessData next)=>next.Post(new Entry{Id=Guid.NewGuid().ToString("N"),Date=date.Value.Date,Type=cxq.kind,Amount=amount.Value,Debit=cxq.kind=="Gelir"?cxq.cxo.Key(account):"770 Gider",Credit=cxq.kind=="Gider"?cxq.cxo.Key(account):"679 Diğer Gelir",Note=note.Text});
     }
-    sealed class aq {
+    sealed class CapacityOverrideTarget {
         public List<CapacityOverride> target; public DateTime start; public DateTime end;
     }
-    sealed class ar {
+    sealed class CapacityDialog {
         public Form dialog;
     }
-    sealed class at {
-        public ar cxt; public aq cxu; public ComboBox center; public TurkishDateTimePicker date; public NumericUpDown minutes; public List<CapacityOverride> rows; public DataGridView grid; public Action refresh; public Label status;
+    sealed class CapacityOverrideScope {
+        public CapacityDialog dialogScope; public CapacityOverrideTarget targetScope; public ComboBox center; public TurkishDateTimePicker date; public NumericUpDown minutes; public List<CapacityOverride> rows; public DataGridView grid; public Action refresh; public Label status;
         /// <summary>
         /// Tag keeps the override object so that removal works by reference.
         /// </summary>
-        public void cxv() { grid.Rows.Clear(); foreach(var x in rows) { int i = grid.Rows.Add(x.Center,CapacityCalendar.Display(x.Day),x.Minutes); grid.Rows[i].Tag=x;} }
-        public void cxw(object s, EventArgs e) {
+        public void Fill() { grid.Rows.Clear(); foreach(var x in rows) { int i = grid.Rows.Add(x.Center,CapacityCalendar.Display(x.Day),x.Minutes); grid.Rows[i].Tag=x;} }
+        public void Add(object s, EventArgs e) {
                 // Centres are matched case-insensitively under Turkish rules, so an existing
                 // centre/day pair gets its minutes overwritten instead of a second row. The 1000
                 // cap applies only when a new pair is added. The day must fall between the plan's
                 // start and end, both inclusive.
-                if(center.SelectedItem==null){status.Text="Önce açık iş emri olan bir iş merkezi seçin.";return;} if(date.Value.Date<cxu.start.Date || date.Value.Date>cxu.end.Date){status.Text="Planın başlangıç ve bitiş tarihleri arasında bir gün seçin.";return;} var day=CapacityCalendar.Day(date.Value); var name=(string)center.SelectedItem;var existing=rows.FirstOrDefault(x=>StringComparer.Create(CultureInfo.GetCultureInfo("tr-TR"),true).Equals(x.Center,name)&&x.Day==day); if(existing==null){if(rows.Count>=1000){status.Text="En çok 1000 istisna eklenebilir.";return;} existing=new CapacityOverride{Center=name,Day=day};rows.Add(existing);} existing.Minutes=minutes.Value; refresh();status.Text="Gün eklendi. Hafta sonuysa ana ekranda ilgili çalışma seçeneğini de açın.";
+                if(center.SelectedItem==null){status.Text="Önce açık iş emri olan bir iş merkezi seçin.";return;} if(date.Value.Date<targetScope.start.Date || date.Value.Date>targetScope.end.Date){status.Text="Planın başlangıç ve bitiş tarihleri arasında bir gün seçin.";return;} var day=CapacityCalendar.Day(date.Value); var name=(string)center.SelectedItem;var existing=rows.FirstOrDefault(x=>StringComparer.Create(CultureInfo.GetCultureInfo("tr-TR"),true).Equals(x.Center,name)&&x.Day==day); if(existing==null){if(rows.Count>=1000){status.Text="En çok 1000 istisna eklenebilir.";return;} existing=new CapacityOverride{Center=name,Day=day};rows.Add(existing);} existing.Minutes=minutes.Value; refresh();status.Text="Gün eklendi. Hafta sonuysa ana ekranda ilgili çalışma seçeneğini de açın.";
             }
-        public void cxx(object s, EventArgs e) {
+        public void Remove(object s, EventArgs e) {
                 if(grid.CurrentRow != null){rows.Remove((CapacityOverride)grid.CurrentRow.Tag); refresh();}
             }
-        public void cxy(object s, EventArgs e) {
+        public void Accept(object s, EventArgs e) {
                 // Clear and AddRange refill the caller's own list, so the caller sees the edits
                 // only on OK; closing any other way leaves target untouched.
-                cxu.target.Clear();cxu.target.AddRange(rows);cxt.dialog.DialogResult=DialogResult.OK;cxt.dialog.Close();
+                targetScope.target.Clear();targetScope.target.AddRange(rows);dialogScope.dialog.DialogResult=DialogResult.OK;dialogScope.dialog.Close();
             }
     }
     sealed class av {
@@ -174,33 +174,33 @@ partial class App : Form {
                     x.Name=name.Text.Trim(); x.Type=type.Text; x.Phone=phone.Text.Trim(); x.Email=email.Text.Trim(); x.City=city.Text.Trim(); x.District=district.Text.Trim(); x.Address=address.Text.Trim(); x.Contact=contact.Text.Trim(); x.GroupName=group.Text.Trim(); x.TaxOffice=office.Text.Trim(); x.TaxNumber=tax.Text.Trim(); x.CreditLimit=limit.Value; x.Notes=notes.Text; if(p==null)cyd.data.Parties.Add(x);
                 }
     }
-    sealed class aw {
+    sealed class ItemEditorScope {
         public Form d; public TabControl tabs; public TextBox name, barcode, category, brand, model; public ComboBox unit, condition; public NumericUpDown sale, buy, zero, used, renewed, faulty, vatRate, opening, min; public CheckBox buyKnown, buyIncluded; public NumericUpDown buyVat; public Label saleUnitLabel; public Action updateSaleUnitLabel; public bool syncing; public Action choosePrice; public CheckBox included; public TextBox shelf, notes;
-        public App cyi; public ItemCard p; public bool stay;
-        public void cyj() {
+        public App owner; public ItemCard p; public bool stay;
+        public void UpdateSaleUnitLabel() {
                     // Falls back to "birim" while no unit is chosen.
                     saleUnitLabel.Text="Birim satış fiyatı (₺ / "+(unit.SelectedItem==null?"birim":Convert.ToString(unit.SelectedItem))+")";
                 }
-        public void cyk(object s,EventArgs e) { updateSaleUnitLabel(); }
-        public void cyl(object s,EventArgs e) { buyKnown.Checked=true; }
-        public void cym() {
-                // The flag stops cys from copying sale back into the condition price while it is
+        public void UnitChanged(object s,EventArgs e) { updateSaleUnitLabel(); }
+        public void BuyChanged(object s,EventArgs e) { buyKnown.Checked=true; }
+        public void ChoosePrice() {
+                // The flag stops SalePriceChanged from copying sale back into the condition price while it is
                 // being set here. Index 0–3 picks the new, used, renewed or faulty price; any
                 // other index, including -1, falls through to faulty.
                 syncing = true;
                 sale.Value = condition.SelectedIndex == 0 ? zero.Value : condition.SelectedIndex == 1 ? used.Value : condition.SelectedIndex == 2 ? renewed.Value : faulty.Value;
                 syncing = false;
             }
-        public void cyn(object sender, EventArgs eventArgs) { choosePrice(); }
+        public void ConditionChanged(object sender, EventArgs eventArgs) { choosePrice(); }
         /// <summary>
         /// A price change re-picks the sale price only when it belongs to the condition currently
         /// selected.
         /// </summary>
-        public void cyo(object sender, EventArgs eventArgs) { if (condition.SelectedIndex == 0) choosePrice(); }
-        public void cyp(object sender, EventArgs eventArgs) { if (condition.SelectedIndex == 1) choosePrice(); }
-        public void cyq(object sender, EventArgs eventArgs) { if (condition.SelectedIndex == 2) choosePrice(); }
-        public void cyr(object sender, EventArgs eventArgs) { if (condition.SelectedIndex == 3) choosePrice(); }
-        public void cys(object sender, EventArgs eventArgs) {
+        public void ZeroPriceChanged(object sender, EventArgs eventArgs) { if (condition.SelectedIndex == 0) choosePrice(); }
+        public void UsedPriceChanged(object sender, EventArgs eventArgs) { if (condition.SelectedIndex == 1) choosePrice(); }
+        public void RenewedPriceChanged(object sender, EventArgs eventArgs) { if (condition.SelectedIndex == 2) choosePrice(); }
+        public void FaultyPriceChanged(object sender, EventArgs eventArgs) { if (condition.SelectedIndex == 3) choosePrice(); }
+        public void SalePriceChanged(object sender, EventArgs eventArgs) {
                     if (syncing) return;
                     syncing = true; var target = condition.SelectedIndex == 0 ? zero : condition.SelectedIndex == 1 ? used : condition.SelectedIndex == 2 ? renewed : faulty;
                     target.Value = sale.Value; syncing = false;
@@ -208,44 +208,44 @@ partial class App : Form {
         /// <summary>
         /// Opening and minimum stock follow the quantity rules of the current unit.
         /// </summary>
-        public void cyt(object s,EventArgs e) { QuantityRules.Configure(opening, unit.Text); QuantityRules.Configure(min,unit.Text); }
-        public void cyu()=>d.Close();
+        public void ConfigureQuantities(object s,EventArgs e) { QuantityRules.Configure(opening, unit.Text); QuantityRules.Configure(min,unit.Text); }
+        public void Close()=>d.Close();
         /// <summary>
         /// The barcode must be unique among other cards. The comparison is exact and case-sensitive
         /// on the trimmed text, and the card being edited is excluded.
         /// </summary>
-        public void cyv() { if(string.IsNullOrWhiteSpace(name.Text)||string.IsNullOrWhiteSpace(barcode.Text)||cyi.data.Items.Any(x=>x.Barcode==barcode.Text.Trim()&&(p==null||p.Id!=x.Id))) {tabs.SelectedIndex=0;MessageBox.Show("Ürün adı ve benzersiz barkod gerekli.");return;}
+        public void Save() { if(string.IsNullOrWhiteSpace(name.Text)||string.IsNullOrWhiteSpace(barcode.Text)||owner.data.Items.Any(x=>x.Barcode==barcode.Text.Trim()&&(p==null||p.Id!=x.Id))) {tabs.SelectedIndex=0;MessageBox.Show("Ürün adı ve benzersiz barkod gerekli.");return;}
             // Opening stock is set only when the card is created; editing an existing card leaves
             // it unchanged.
-            if(cyi.Commit(()=>{var x=p==null?new ItemCard{Id="ST-"+Guid.NewGuid().ToString("N").Substring(0,8),Opening=opening.Value}:cyi.data.Items.First(y=>y.Id==p.Id); x.Name=name.Text.Trim(); x.Barcode=barcode.Text.Trim(); x.Price=sale.Value; x.Condition=condition.Text; x.NewPrice=zero.Value; x.UsedPrice=used.Value; x.RenewedPrice=renewed.Value; x.FaultyPrice=faulty.Value; x.VatRate=vatRate.Value; x.TaxIncluded=included.Checked; x.PurchasePrice=buy.Value; x.PurchaseCostEntered=buyKnown.Checked; x.PurchaseTaxIncluded=buyIncluded.Checked; x.PurchaseVatRate=buyVat.Value; x.Unit=unit.Text; x.Category=category.Text.Trim(); x.Brand=brand.Text.Trim(); x.Model=model.Text.Trim(); x.MinimumStock=min.Value; x.Shelf=shelf.Text.Trim(); x.Notes=notes.Text; if(p==null)cyi.data.Items.Add(x);})) {cyi.AcceptWorkspaceChanges();d.Tag="SAVED";d.Close();if(stay) cyi.LiveSale(); else cyi.ProStock();} }
-        public bool cyw(ItemCard x) { return x.Barcode==barcode.Text.Trim()&&(p==null||p.Id!=x.Id); }
-        public void cyx() {
-                    var x = p==null?new ItemCard{Id="ST-"+Guid.NewGuid().ToString("N").Substring(0,8),Opening=opening.Value}:cyi.data.Items.First(y=>y.Id==p.Id); x.Name=name.Text.Trim(); x.Barcode=barcode.Text.Trim(); x.Price=sale.Value; x.Condition=condition.Text; x.NewPrice=zero.Value; x.UsedPrice=used.Value; x.RenewedPrice=renewed.Value; x.FaultyPrice=faulty.Value; x.VatRate=vatRate.Value; x.TaxIncluded=included.Checked; x.PurchasePrice=buy.Value; x.PurchaseCostEntered=buyKnown.Checked; x.PurchaseTaxIncluded=buyIncluded.Checked; x.PurchaseVatRate=buyVat.Value; x.Unit=unit.Text; x.Category=category.Text.Trim(); x.Brand=brand.Text.Trim(); x.Model=model.Text.Trim(); x.MinimumStock=min.Value; x.Shelf=shelf.Text.Trim(); x.Notes=notes.Text; if(p==null)cyi.data.Items.Add(x);
+            if(owner.Commit(()=>{var x=p==null?new ItemCard{Id="ST-"+Guid.NewGuid().ToString("N").Substring(0,8),Opening=opening.Value}:owner.data.Items.First(y=>y.Id==p.Id); x.Name=name.Text.Trim(); x.Barcode=barcode.Text.Trim(); x.Price=sale.Value; x.Condition=condition.Text; x.NewPrice=zero.Value; x.UsedPrice=used.Value; x.RenewedPrice=renewed.Value; x.FaultyPrice=faulty.Value; x.VatRate=vatRate.Value; x.TaxIncluded=included.Checked; x.PurchasePrice=buy.Value; x.PurchaseCostEntered=buyKnown.Checked; x.PurchaseTaxIncluded=buyIncluded.Checked; x.PurchaseVatRate=buyVat.Value; x.Unit=unit.Text; x.Category=category.Text.Trim(); x.Brand=brand.Text.Trim(); x.Model=model.Text.Trim(); x.MinimumStock=min.Value; x.Shelf=shelf.Text.Trim(); x.Notes=notes.Text; if(p==null)owner.data.Items.Add(x);})) {owner.AcceptWorkspaceChanges();d.Tag="SAVED";d.Close();if(stay) owner.LiveSale(); else owner.ProStock();} }
+        public bool IsDuplicateBarcode(ItemCard x) { return x.Barcode==barcode.Text.Trim()&&(p==null||p.Id!=x.Id); }
+        public void Apply() {
+                    var x = p==null?new ItemCard{Id="ST-"+Guid.NewGuid().ToString("N").Substring(0,8),Opening=opening.Value}:owner.data.Items.First(y=>y.Id==p.Id); x.Name=name.Text.Trim(); x.Barcode=barcode.Text.Trim(); x.Price=sale.Value; x.Condition=condition.Text; x.NewPrice=zero.Value; x.UsedPrice=used.Value; x.RenewedPrice=renewed.Value; x.FaultyPrice=faulty.Value; x.VatRate=vatRate.Value; x.TaxIncluded=included.Checked; x.PurchasePrice=buy.Value; x.PurchaseCostEntered=buyKnown.Checked; x.PurchaseTaxIncluded=buyIncluded.Checked; x.PurchaseVatRate=buyVat.Value; x.Unit=unit.Text; x.Category=category.Text.Trim(); x.Brand=brand.Text.Trim(); x.Model=model.Text.Trim(); x.MinimumStock=min.Value; x.Shelf=shelf.Text.Trim(); x.Notes=notes.Text; if(p==null)owner.data.Items.Add(x);
                 }
     }
-    sealed class ax {
-        public string[] names; public ToolTip tips; public App cyz; public TabPage page; public TextBox barcode; public Button cash, card, other; public FlowLayoutPanel bottom;
-        public void cza()=>cash.PerformClick(); public void czb()=>card.PerformClick(); public void czc() { barcode.Focus(); barcode.SelectAll(); }
+    sealed class CashierShortcutScope {
+        public string[] names; public ToolTip tips; public App owner; public TabPage page; public TextBox barcode; public Button cash, card, other; public FlowLayoutPanel bottom;
+        public void Cash()=>cash.PerformClick(); public void Card()=>card.PerformClick(); public void FocusBarcode() { barcode.Focus(); barcode.SelectAll(); }
         /// <summary>
         /// Searches nested controls and does nothing if no touch search box exists.
         /// </summary>
-        public void czd() { var ts=bottom.Controls.Find("touchSearch",true).OfType<TextBox>().FirstOrDefault(); if(ts!=null) { bottom.ScrollControlIntoView(ts); ts.Focus(); ts.SelectAll(); } }
-        public void cze()=>other.PerformClick();
+        public void FocusTouchSearch() { var ts=bottom.Controls.Find("touchSearch",true).OfType<TextBox>().FirstOrDefault(); if(ts!=null) { bottom.ScrollControlIntoView(ts); ts.Focus(); ts.SelectAll(); } }
+        public void Other()=>other.PerformClick();
         /// <summary>
         /// Clears the shared shortcut state only while this page is still the registered one, so
         /// closing an older page cannot wipe a newer page's shortcuts.
         /// </summary>
-        public void czf(object s, EventArgs e) { tips.Dispose(); if(ReferenceEquals(cyz.cashierShortcutPage, page)){ cyz.cashierShortcutPage=null; cyz.cashierShortcuts.Clear(); } }
+        public void PageDisposed(object s, EventArgs e) { tips.Dispose(); if(ReferenceEquals(owner.cashierShortcutPage, page)){ owner.cashierShortcutPage=null; owner.cashierShortcuts.Clear(); } }
     }
-    sealed class ay {
-        public ax czg; public int i;
-        public bool czh(Button x)=>x.Text==czg.names[i];
+    sealed class ShortcutButtonMatch {
+        public CashierShortcutScope shortcuts; public int i;
+        public bool Matches(Button x)=>x.Text==shortcuts.names[i];
     }
-    sealed class az {
-        public ay czi; public ax czj; public Button button;
-        public void czk() { button.PerformClick(); }
+    sealed class ShortcutButtonScope {
+        public ShortcutButtonMatch match; public CashierShortcutScope shortcuts; public Button button;
+        public void Click() { button.PerformClick(); }
     }
-    sealed partial class ba {
-        public DataGridView g; public App czl;
+    sealed partial class GridScope {
+        public DataGridView g; public App owner;
     }
 }

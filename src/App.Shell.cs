@@ -188,8 +188,8 @@ partial class App {
     FlowLayoutPanel f;
 
     /// <summary>Batch label dialog (CreateBatchLabelsDialog).</summary>
-    sealed partial class ag {
-        public DataGridView grid; public App cvh; public Form dialog; public ProductLabelTemplate t; public ComboBox printer; public TextBox search; public CheckBox changedOnly;
+    sealed partial class BatchLabelScope {
+        public DataGridView grid; public App owner; public Form dialog; public ProductLabelTemplate t; public ComboBox printer; public TextBox search; public CheckBox changedOnly;
         public List<LabelPriceStamp> stamps; public Dictionary<DataGridViewRow, string> labelIds; public Label summary; public Action update, applyLabelFilter;
     }
     /// <summary>Quick party card: the fields, its dialog and where it was opened from.</summary>
