@@ -95,41 +95,41 @@ partial class App : Form {
         public void Export()=>owner.ExportGrid(g,"Fiyat-listesi");
         public bool IsSelected(ItemCard x)=>x.Id==(string)g.CurrentRow.Cells[0].Value;
     }
-    sealed class am {
-        public TurkishDateTimePicker start; public TurkishDateTimePicker end; public DataGridView g; public Label sum; public Action fill; public App cwz;
+    sealed class IncomeExpenseListScope {
+        public TurkishDateTimePicker start; public TurkishDateTimePicker end; public DataGridView g; public Label sum; public Action fill; public App owner;
         /// <summary>
         /// The end day is inclusive: entries are kept up to, but not including, midnight after it.
         /// Cancelled entries and types other than Gelir and Gider are left out. Fark is income
         /// minus expense, e.g. 1500 − 400 = 1100.
         /// </summary>
-        public void cxe() { g.Rows.Clear();var xs=cwz.data.Entries.Where(x=>!x.Cancelled && (x.Type=="Gelir"||x.Type=="Gider")&&x.Date>=start.Value.Date&&x.Date<end.Value.Date.AddDays(1)).ToList(); foreach(var x in xs) g.Rows.Add(x.Id,x.Date.ToString("dd.MM.yyyy"),x.Type,x.Amount.ToString("N2"),x.Note); decimal inc=xs.Where(x=>x.Type=="Gelir").Sum(x=>x.Amount),exp=xs.Where(x=>x.Type=="Gider").Sum(x=>x.Amount); sum.Text="Diğer gelir: "+inc.ToString("N2")+" ₺     Gider: "+exp.ToString("N2")+" ₺     Fark: "+(inc-exp).ToString("N2")+" ₺"; }
-        public void cxf(object s,EventArgs e) { fill(); }
-        public void cxg(object s,EventArgs e) { fill(); }
+        public void Fill() { g.Rows.Clear();var xs=owner.data.Entries.Where(x=>!x.Cancelled && (x.Type=="Gelir"||x.Type=="Gider")&&x.Date>=start.Value.Date&&x.Date<end.Value.Date.AddDays(1)).ToList(); foreach(var x in xs) g.Rows.Add(x.Id,x.Date.ToString("dd.MM.yyyy"),x.Type,x.Amount.ToString("N2"),x.Note); decimal inc=xs.Where(x=>x.Type=="Gelir").Sum(x=>x.Amount),exp=xs.Where(x=>x.Type=="Gider").Sum(x=>x.Amount); sum.Text="Diğer gelir: "+inc.ToString("N2")+" ₺     Gider: "+exp.ToString("N2")+" ₺     Fark: "+(inc-exp).ToString("N2")+" ₺"; }
+        public void StartChanged(object s,EventArgs e) { fill(); }
+        public void EndChanged(object s,EventArgs e) { fill(); }
         /// <summary>
         /// The list reloads only when CommitTrade reports success.
         /// </summary>
-        public void cxh() { if(g.CurrentRow==null)return; if(cwz.CommitTrade("Gelir / gider işlemi", next=>next.Cancel((string)g.CurrentRow.Cells[0].Value))) cwz.IncomeExpense(); }
-        public void cxn(BusinessData next)=>next.Cancel((string)g.CurrentRow.Cells[0].Value);
+        public void CancelSelected() { if(g.CurrentRow==null)return; if(owner.CommitTrade("Gelir / gider işlemi", next=>next.Cancel((string)g.CurrentRow.Cells[0].Value))) owner.IncomeExpense(); }
+        public void CancelSelectedEntry(BusinessData next)=>next.Cancel((string)g.CurrentRow.Cells[0].Value);
     }
-    sealed class an {
-        public App cxo;
+    sealed class IncomeExpenseContext {
+        public App owner;
         public string kind;
     }
-    sealed class ao {
+    sealed class IncomeExpenseDialog {
         public Form d;
     }
-    sealed class ap {
-        public ao cxp; public an cxq; public TurkishDateTimePicker date; public ComboBox account; public NumericUpDown amount; public TextBox note;
+    sealed class IncomeExpenseEditorScope {
+        public IncomeExpenseDialog dialog; public IncomeExpenseContext context; public TurkishDateTimePicker date; public ComboBox account; public NumericUpDown amount; public TextBox note;
         /// <summary>
         /// A note is required, and the dialog closes only after the entry commits.
         /// </summary>
-        public void cxr() { if(string.IsNullOrWhiteSpace(note.Text)) {MessageBox.Show("Açıklama gerekli.");return;} if(cxq.cxo.CommitTrade("Gelir / gider işlemi", cxs)) { cxp.d.Close(); cxq.cxo.IncomeExpense(); } }
+        public void Save() { if(string.IsNullOrWhiteSpace(note.Text)) {MessageBox.Show("Açıklama gerekli.");return;} if(context.owner.CommitTrade("Gelir / gider işlemi", Post)) { dialog.d.Close(); context.owner.IncomeExpense(); } }
         /// <summary>
         /// Double entry: income debits the chosen account and credits 679 Diğer Gelir; expense
         /// debits 770 Gider and credits the chosen account. The date is stored without its time
         /// part.
         /// </summary>
-        public void cxs(BusinessData next)=>next.Post(new Entry{Id=Guid.NewGuid().ToString("N"),Date=date.Value.Date,Type=cxq.kind,Amount=amount.Value,Debit=cxq.kind=="Gelir"?cxq.cxo.Key(account):"770 Gider",Credit=cxq.kind=="Gider"?cxq.cxo.Key(account):"679 Diğer Gelir",Note=note.Text});
+        public void Post(BusinessData next)=>next.Post(new Entry{Id=Guid.NewGuid().ToString("N"),Date=date.Value.Date,Type=context.kind,Amount=amount.Value,Debit=context.kind=="Gelir"?context.owner.Key(account):"770 Gider",Credit=context.kind=="Gider"?context.owner.Key(account):"679 Diğer Gelir",Note=note.Text});
     }
     sealed class CapacityOverrideTarget {
         public List<CapacityOverride> target; public DateTime start; public DateTime end;
@@ -159,19 +159,19 @@ partial class App : Form {
                 targetScope.target.Clear();targetScope.target.AddRange(rows);dialogScope.dialog.DialogResult=DialogResult.OK;dialogScope.dialog.Close();
             }
     }
-    sealed class av {
+    sealed class PartyEditorScope {
         public Form d; public TabControl tabs; public TextBox name, contact, phone, email, city, district, address, office, tax, notes; public ComboBox type; public TextBox group; public NumericUpDown limit;
-        public App cyd; public PartyCard p; public bool stay;
-        public void cye()=>d.Close();
+        public App owner; public PartyCard p; public bool stay;
+        public void Close()=>d.Close();
         /// <summary>
         /// The stored card is looked up by Id and edited inside Commit, not the p passed in. New
         /// ids are CR- plus 8 hex characters. The form closes and the list reopens only when Commit
         /// succeeds.
         /// </summary>
-        public void cyf() { if(string.IsNullOrWhiteSpace(name.Text)) {tabs.SelectedIndex=0;name.Focus();MessageBox.Show("Unvan / ad soyad gerekli.");return;} if(cyd.Commit(()=>{var x=p==null?new PartyCard{Id="CR-"+Guid.NewGuid().ToString("N").Substring(0,8)}:cyd.data.Parties.First(y=>y.Id==p.Id);x.Name=name.Text.Trim();x.Type=type.Text;x.Phone=phone.Text.Trim();x.Email=email.Text.Trim();x.City=city.Text.Trim();x.District=district.Text.Trim();x.Address=address.Text.Trim();x.Contact=contact.Text.Trim();x.GroupName=group.Text.Trim();x.TaxOffice=office.Text.Trim();x.TaxNumber=tax.Text.Trim();x.CreditLimit=limit.Value;x.Notes=notes.Text;if(p==null)cyd.data.Parties.Add(x);})) {cyd.AcceptWorkspaceChanges();d.Tag="SAVED";d.Close();if(stay) cyd.LiveSale(); else cyd.Customers();} }
-        public void cyg() {
-                    var x = p==null ? new PartyCard{Id="CR-"+Guid.NewGuid().ToString("N").Substring(0,8)} : cyd.data.Parties.First(y=>y.Id==p.Id);
-                    x.Name=name.Text.Trim(); x.Type=type.Text; x.Phone=phone.Text.Trim(); x.Email=email.Text.Trim(); x.City=city.Text.Trim(); x.District=district.Text.Trim(); x.Address=address.Text.Trim(); x.Contact=contact.Text.Trim(); x.GroupName=group.Text.Trim(); x.TaxOffice=office.Text.Trim(); x.TaxNumber=tax.Text.Trim(); x.CreditLimit=limit.Value; x.Notes=notes.Text; if(p==null)cyd.data.Parties.Add(x);
+        public void Save() { if(string.IsNullOrWhiteSpace(name.Text)) {tabs.SelectedIndex=0;name.Focus();MessageBox.Show("Unvan / ad soyad gerekli.");return;} if(owner.Commit(()=>{var x=p==null?new PartyCard{Id="CR-"+Guid.NewGuid().ToString("N").Substring(0,8)}:owner.data.Parties.First(y=>y.Id==p.Id);x.Name=name.Text.Trim();x.Type=type.Text;x.Phone=phone.Text.Trim();x.Email=email.Text.Trim();x.City=city.Text.Trim();x.District=district.Text.Trim();x.Address=address.Text.Trim();x.Contact=contact.Text.Trim();x.GroupName=group.Text.Trim();x.TaxOffice=office.Text.Trim();x.TaxNumber=tax.Text.Trim();x.CreditLimit=limit.Value;x.Notes=notes.Text;if(p==null)owner.data.Parties.Add(x);})) {owner.AcceptWorkspaceChanges();d.Tag="SAVED";d.Close();if(stay) owner.LiveSale(); else owner.Customers();} }
+        public void Apply() {
+                    var x = p==null ? new PartyCard{Id="CR-"+Guid.NewGuid().ToString("N").Substring(0,8)} : owner.data.Parties.First(y=>y.Id==p.Id);
+                    x.Name=name.Text.Trim(); x.Type=type.Text; x.Phone=phone.Text.Trim(); x.Email=email.Text.Trim(); x.City=city.Text.Trim(); x.District=district.Text.Trim(); x.Address=address.Text.Trim(); x.Contact=contact.Text.Trim(); x.GroupName=group.Text.Trim(); x.TaxOffice=office.Text.Trim(); x.TaxNumber=tax.Text.Trim(); x.CreditLimit=limit.Value; x.Notes=notes.Text; if(p==null)owner.data.Parties.Add(x);
                 }
     }
     sealed class ItemEditorScope {

@@ -81,13 +81,13 @@ internal partial class App : Form
     TurkishDateTimePicker s=new TurkishDateTimePicker{Width=200,Value=DateTime.Today.AddMonths(-1)},e=new TurkishDateTimePicker{Width=200,Value=DateTime.Today};
     FlowLayoutPanel h=new FlowLayoutPanel{Width=1000,Height=45};h.Controls.Add(s);h.Controls.Add(e);p.Controls.Add(h);
     DataGridView g=Table(new string[]{"Kayıt","Tarih","Tür","Tutar","Açıklama"},300);
-    Label sum=L("",18);am local=remote==null?new am{start=s,end=e,g=g,sum=sum,cwz=this}:null;
-    Action fill=local!=null?(Action)local.cxe:delegate(){g.Rows.Clear();decimal net=0;foreach(OtherFinanceTransaction t in data.OtherFinanceTransactions){if(t.Date<s.Value.Date||t.Date>e.Value.Date)continue;bool income=t.Kind=="Gelir";net+=income?t.Amount:-t.Amount;g.Rows.Add(t.Id,t.Date.ToString("yyyy-MM-dd"),t.Kind,t.Amount.ToString("N2")+" ₺",t.Description);}sum.Text="Net: "+net.ToString("N2")+" ₺  (gelir pozitif, gider negatif)";};
+    Label sum=L("",18);IncomeExpenseListScope local=remote==null?new IncomeExpenseListScope{start=s,end=e,g=g,sum=sum,owner=this}:null;
+    Action fill=local!=null?(Action)local.Fill:delegate(){g.Rows.Clear();decimal net=0;foreach(OtherFinanceTransaction t in data.OtherFinanceTransactions){if(t.Date<s.Value.Date||t.Date>e.Value.Date)continue;bool income=t.Kind=="Gelir";net+=income?t.Amount:-t.Amount;g.Rows.Add(t.Id,t.Date.ToString("yyyy-MM-dd"),t.Kind,t.Amount.ToString("N2")+" ₺",t.Description);}sum.Text="Net: "+net.ToString("N2")+" ₺  (gelir pozitif, gider negatif)";};
     s.ValueChanged+=delegate(object a,EventArgs b){fill();};e.ValueChanged+=delegate(object a,EventArgs b){fill();};p.Controls.Add(g);p.Controls.Add(sum);fill();
     FlowLayoutPanel actions=new FlowLayoutPanel{Width=1000,Height=65};
     actions.Controls.Add(Btn("Gelir ekle",new Action(delegate(){IncomeEditor("Gelir");}),true));
     actions.Controls.Add(Btn("Gider ekle",new Action(delegate(){IncomeEditor("Gider");}),false));
-    actions.Controls.Add(Btn("Seçili kaydı iptal et",new Action(delegate(){if(local!=null)local.cxh();else RemoveOther(g);}),false));p.Controls.Add(actions);p.Controls.Add(L("",10));
+    actions.Controls.Add(Btn("Seçili kaydı iptal et",new Action(delegate(){if(local!=null)local.CancelSelected();else RemoveOther(g);}),false));p.Controls.Add(actions);p.Controls.Add(L("",10));
   }
   private void IncomeEditor(string kind)
   {
@@ -100,7 +100,7 @@ internal partial class App : Form
       ComboBox account=Select(p,"Ödemenin yapıldığı hesap",FinanceOptions("Nakit/banka"));
       NumericUpDown amount=Number(p,"Tutar (₺)",0,0,1000000000);
       TextBox note=Field(p,"Açıklama *","");
-      p.Controls.Add(Btn("Kaydet",delegate(){try{DateTime documentDate=when.Date("Tarih");List<OtherFinanceTransaction> rows=data.OtherFinanceTransactions;FinanceAccountOption selected=account.SelectedItem as FinanceAccountOption;foreach(OtherFinanceTransaction existing in rows)if(existing.Kind==kind&&selected!=null&&existing.Account==selected.Value&&existing.Amount==amount.Value&&existing.Description==note.Text.Trim()&&existing.Date.Date==documentDate.Date&&Math.Abs((DateTime.Now-existing.RecordedAt).TotalMinutes)<2)throw new ArgumentException("Aynı tarih, hesap, tutar ve açıklamaya sahip aynı "+kind.ToLowerInvariant()+" hareketi zaten bulunuyor. Çift giriş önlendi.");if(remote==null){new ap{cxp=new ao{d=d},cxq=new an{cxo=this,kind=kind},date=when,account=account,amount=amount,note=note}.cxr();return;}remote?.ReplaceOtherFinance(new OtherFinanceInput{Kind=kind,Account=selected==null?"Nakit/banka":selected.Value,AccountId="",Description=note.Text.Trim(),DocumentDate=documentDate,Amount=amount.Value});d.DialogResult=DialogResult.OK;}catch(Exception ex){System.Windows.Forms.MessageBox.Show(ex.Message,"Gelir / gider");}},true));
+      p.Controls.Add(Btn("Kaydet",delegate(){try{DateTime documentDate=when.Date("Tarih");List<OtherFinanceTransaction> rows=data.OtherFinanceTransactions;FinanceAccountOption selected=account.SelectedItem as FinanceAccountOption;foreach(OtherFinanceTransaction existing in rows)if(existing.Kind==kind&&selected!=null&&existing.Account==selected.Value&&existing.Amount==amount.Value&&existing.Description==note.Text.Trim()&&existing.Date.Date==documentDate.Date&&Math.Abs((DateTime.Now-existing.RecordedAt).TotalMinutes)<2)throw new ArgumentException("Aynı tarih, hesap, tutar ve açıklamaya sahip aynı "+kind.ToLowerInvariant()+" hareketi zaten bulunuyor. Çift giriş önlendi.");if(remote==null){new IncomeExpenseEditorScope{dialog=new IncomeExpenseDialog{d=d},context=new IncomeExpenseContext{owner=this,kind=kind},date=when,account=account,amount=amount,note=note}.Save();return;}remote?.ReplaceOtherFinance(new OtherFinanceInput{Kind=kind,Account=selected==null?"Nakit/banka":selected.Value,AccountId="",Description=note.Text.Trim(),DocumentDate=documentDate,Amount=amount.Value});d.DialogResult=DialogResult.OK;}catch(Exception ex){System.Windows.Forms.MessageBox.Show(ex.Message,"Gelir / gider");}},true));
       d.ShowDialog(this);
     }
   }
@@ -219,7 +219,7 @@ internal partial class App : Form
     TextBox notes=MemoTab(tabs,"Notlar",p==null?"":p.Notes);
     actions.Controls.Add(Btn("Vazgeç",delegate(){d.Close();},false));
     actions.Controls.Add(Btn("Kaydet",delegate(){try{
-      if(remote==null){new av{d=d,tabs=tabs,name=name,contact=contact,phone=phone,email=email,city=city,district=district,address=address,office=office,tax=tax,notes=notes,type=type,group=group,limit=limit,cyd=this,p=p,stay=stay}.cyf();return;}
+      if(remote==null){new PartyEditorScope{d=d,tabs=tabs,name=name,contact=contact,phone=phone,email=email,city=city,district=district,address=address,office=office,tax=tax,notes=notes,type=type,group=group,limit=limit,owner=this,p=p,stay=stay}.Save();return;}
       if(p==null)remote.AddParty(name.Text,type.Text,group.Text,contact.Text,phone.Text,email.Text,address.Text,office.Text,tax.Text,city.Text,district.Text,notes.Text,limit.Value);
       else remote.UpdateParty(id.Text,name.Text,type.Text,group.Text,contact.Text,phone.Text,email.Text,address.Text,office.Text,tax.Text,city.Text,district.Text,notes.Text,limit.Value);
       LoadRemote();
