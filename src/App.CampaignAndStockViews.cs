@@ -8,7 +8,7 @@ using System.Windows.Forms;
 internal partial class App : Form
 {
     // Bulk campaign preview and reviewed apply.
-    private sealed partial class go
+    private sealed partial class BulkCampaignScope
     {
         public
         void PreviewPlan()
@@ -18,7 +18,7 @@ internal partial class App : Form
                 if (!grid.EndEdit())
                     throw new ArgumentException("Ürün seçimini kontrol edin.");
                 var s = grid.Rows.Cast<DataGridViewRow>().Where(r => Convert.ToBoolean(r.Cells[0].Value)).Select(r => Convert.ToString(r.Tag)).ToList();
-                plan = BulkCampaignPlan.Create(dsz.data, s, from.Value.Date, through.Value.Date, discount.Value);
+                plan = BulkCampaignPlan.Create(app.data, s, from.Value.Date, through.Value.Date, discount.Value);
                 var r2 = plan.Rows.ToDictionary(x => x.Item);
                 foreach (DataGridViewRow w in grid.Rows)
                 {
@@ -58,9 +58,9 @@ internal partial class App : Form
                 if (d.Rows.Count > 8)
                     n += " ve " + (d.Rows.Count - 8) + " ürün daha";
                 var q = d.Rows.Count + " ürünün kampanyası " + d.From.ToString("dd.MM.yyyy") + "–" + d.Through.ToString("dd.MM.yyyy") + " arasında uygulanacak.\n\n" + n + "\n\nSeçili ürünlerdeki mevcut kampanya değiştirilecek. Normal satış fiyatları ve geçmiş satışlar korunur. Devam edilsin mi?";
-                if (MessageBox.Show(dsz, q, "Toplu kampanya onayı", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
+                if (MessageBox.Show(app, q, "Toplu kampanya onayı", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
                     return;
-                if (dsz.Commit(review.Apply))
+                if (app.Commit(review.Apply))
                 {
                     plan = null;
                     apply.Enabled = false;
@@ -84,12 +84,12 @@ internal partial class App : Form
 
         internal sealed class PlanCommit
         {
-            public go owner;
+            public BulkCampaignScope owner;
 
             public BulkCampaignPlan reviewed;
             public void Apply()
             {
-                reviewed.Apply(owner.dsz.data, owner.dsz.CurrentTradeRole);
+                reviewed.Apply(owner.app.data, owner.app.CurrentTradeRole);
             }
         }
 
@@ -97,7 +97,7 @@ internal partial class App : Form
         {
             public PlanCommit commit;
 
-            public go owner;
+            public BulkCampaignScope owner;
 
             public BulkCampaignRow r;
             public bool Matches(DataGridViewRow x)
@@ -685,7 +685,7 @@ internal partial class App : Form
     }
 
     // Offline sale queue page actions.
-    private sealed partial class hp
+    private sealed partial class OfflineQueueScope
     {
         public OfflineQueueStore queue;
 
@@ -717,10 +717,10 @@ internal partial class App : Form
 
             foreach (var l in r.Sale.Lines)
             {
-                var match = new hr();
-                match.dxn = this;
+                var match = new QueuedLineMatch();
+                match.queueScope = this;
                 match.line = l;
-                var m = owner.data.Items.FirstOrDefault(match.dxo);
+                var m = owner.data.Items.FirstOrDefault(match.Matches);
 
                 t.Rows.Add(l.Item, m == null ? l.Item : m.Name, l.Qty, l.Price, l.VatRate, l.TaxIncluded);
             }

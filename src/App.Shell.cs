@@ -193,11 +193,11 @@ partial class App {
         public List<LabelPriceStamp> stamps; public Dictionary<DataGridViewRow, string> labelIds; public Label summary; public Action update, applyLabelFilter;
     }
     /// <summary>Quick party card: the fields, its dialog and where it was opened from.</summary>
-    private sealed partial class fn { public TextBox name, phone; public ComboBox type; public DialogHost dpb; public PartyEditContext dpc; }
+    private sealed partial class QuickPartyScope { public TextBox name, phone; public ComboBox type; public DialogHost host; public PartyEditContext context; }
     private sealed class DialogHost { public Form d; }
-    private sealed class PartyEditContext { public App dpa; public PartyCard p; public bool stay; }
+    private sealed class PartyEditContext { public App owner; public PartyCard p; public bool stay; }
     /// <summary>Offline queue detail: finds the item card of one queued line.</summary>
-    private sealed class hr { public hp dxn; public CartLine line; public bool dxo(ItemCard x) { return x.Id == line.Item; } }
+    private sealed class QueuedLineMatch { public OfflineQueueScope queueScope; public CartLine line; public bool Matches(ItemCard x) { return x.Id == line.Item; } }
     /// <summary>Local document print: the selected entry with its party and item.</summary>
     private sealed class ly {
         public lx ekv; public Entry e;

@@ -4,15 +4,15 @@ using System.Linq;
 using System.Windows.Forms;
 
 internal partial class App:Form{
-private sealed partial class fn{
+private sealed partial class QuickPartyScope{
 public void Save(){
 if(string.IsNullOrWhiteSpace(name.Text)){MessageBox.Show("Unvan gerekli.");return;}
-if(dpc.dpa.Commit(Apply)){dpb.d.Close();if(dpc.stay)dpc.dpa.LiveSale();else dpc.dpa.Customers();}
+if(context.owner.Commit(Apply)){host.d.Close();if(context.stay)context.owner.LiveSale();else context.owner.Customers();}
 }
 public void Apply(){
 // The id is a prefix plus the first 8 hex digits of a new GUID.
-if(dpc.p==null)dpc.dpa.data.Parties.Add(new PartyCard{Id="CR-"+Guid.NewGuid().ToString("N").Substring(0,8),Name=name.Text.Trim(),Phone=phone.Text.Trim(),Type=type.Text});
-else{var party=dpc.dpa.data.Parties.First(x=>x.Id==dpc.p.Id);party.Name=name.Text.Trim();party.Phone=phone.Text.Trim();party.Type=type.Text;}
+if(context.p==null)context.owner.data.Parties.Add(new PartyCard{Id="CR-"+Guid.NewGuid().ToString("N").Substring(0,8),Name=name.Text.Trim(),Phone=phone.Text.Trim(),Type=type.Text});
+else{var party=context.owner.data.Parties.First(x=>x.Id==context.p.Id);party.Name=name.Text.Trim();party.Phone=phone.Text.Trim();party.Type=type.Text;}
 }
 }
 private sealed class ItemListView{
@@ -226,8 +226,8 @@ status.Text=plan.Rows.Count+" ürün değişecek. Tutarlar ürünün mevcut KDV 
 /// </summary>
 public void OnSelectionChanged(object s,EventArgs e){plan=null;grid.Rows.Clear();status.Text="Seçim değişti. Yeniden önizleyin.";}
 }
-private sealed partial class go{
-public NumericUpDown discount;public TurkishDateTimePicker from;public TurkishDateTimePicker through;public TextBox search;public DataGridView grid;public Label status;public BulkCampaignPlan plan;public bool changing;public Button apply;public Action invalidate;public Action filter;public App dsz;
+private sealed partial class BulkCampaignScope{
+public NumericUpDown discount;public TurkishDateTimePicker from;public TurkishDateTimePicker through;public TextBox search;public DataGridView grid;public Label status;public BulkCampaignPlan plan;public bool changing;public Button apply;public Action invalidate;public Action filter;public App app;
 public void Invalidate(){
 // While SelectVisible or SelectNone set checkboxes, each cell change fires invalidate. This guard
 // makes those calls return at once, and the caller then invalidates a single time after the loop.
