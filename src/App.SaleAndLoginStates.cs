@@ -13,31 +13,31 @@ partial class App
     {
         public void Adjust()
         {
-            if(esg.frame==null||esg.frame.IsDisposed||esg.tabs==null||page.IsDisposed)return;
+            if(owner.frame==null||owner.frame.IsDisposed||owner.tabs==null||page.IsDisposed)return;
             // Compact mode applies only while the sale page is selected and the window is narrower
             // than 1100 px.
-            bool compact=esg.tabs.SelectedTab==page&&esg.ClientSize.Width<1100;
+            bool compact=owner.tabs.SelectedTab==page&&owner.ClientSize.Width<1100;
             // Returns early when the mode is unchanged, so repeated resize events cannot overwrite
             // the saved state.
-            if(compact==esg.compactNavigationMode)return;
+            if(compact==owner.compactNavigationMode)return;
             // Saves the user's navigation state before forcing it closed, so that leaving compact
             // mode restores it and does not leave it closed.
-            if(compact){esg.navigationBeforeCompact=esg.navOpen;esg.compactNavigationMode=true;esg.navOpen=false;}
-            else{esg.compactNavigationMode=false;esg.navOpen=esg.navigationBeforeCompact;}
-            esg.ApplyNavigationState();
+            if(compact){owner.navigationBeforeCompact=owner.navOpen;owner.compactNavigationMode=true;owner.navOpen=false;}
+            else{owner.compactNavigationMode=false;owner.navOpen=owner.navigationBeforeCompact;}
+            owner.ApplyNavigationState();
         }
         public void OnChanged(object s,EventArgs e){adjust();}
         public void OnPageDisposed(object s,EventArgs e)
         {
-            esg.SizeChanged-=listener;
+            owner.SizeChanged-=listener;
             // The tab control may already be disposed during teardown.
             if(!ownerTabs.IsDisposed)ownerTabs.SelectedIndexChanged-=listener;
             // Only the page that still owns the shared navigation fields clears them. If it is
             // disposed while compact, it restores the saved state.
-            if(esg.saleNavigationOwner==page)
+            if(owner.saleNavigationOwner==page)
             {
-                esg.saleNavigationOwner=null;esg.saleNavigationListener=null;esg.saleNavigationTabs=null;
-                if(esg.compactNavigationMode){esg.compactNavigationMode=false;esg.navOpen=esg.navigationBeforeCompact;esg.ApplyNavigationState();}
+                owner.saleNavigationOwner=null;owner.saleNavigationListener=null;owner.saleNavigationTabs=null;
+                if(owner.compactNavigationMode){owner.compactNavigationMode=false;owner.navOpen=owner.navigationBeforeCompact;owner.ApplyNavigationState();}
             }
         }
     }

@@ -176,7 +176,7 @@ internal partial class App
     /// <summary>Finds the driver paper that a "Sürücü: NAME" print profile names.</summary>
     sealed class DriverPaperState { public string paper; public bool Matches(System.Drawing.Printing.PaperSize size) { return size.PaperName == paper; } }
 
-    private sealed partial class SaleNavigationWatch { public App esg; public TabControl ownerTabs; public EventHandler listener; public Action adjust; }
+    private sealed partial class SaleNavigationWatch { public App owner; public TabControl ownerTabs; public EventHandler listener; public Action adjust; }
 
     sealed class MigrationPageState
     {
