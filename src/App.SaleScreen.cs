@@ -6,8 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 
-// Human sale and receivables fact logs
-
 internal partial class App : Form
 {
     // ---- Touch catalog, basket and export/print ------------------------
