@@ -11,7 +11,7 @@ using System.Windows.Forms;
 
 /// <summary>
 /// The helpers that the trade pages call: the page body of the App.Forms.cs pages, the short dialog
-/// helpers of App.29.cs, cancel reasons, order delivery and the document history report.
+/// helpers of App.LegacyDialogs.cs, cancel reasons, order delivery and the document history report.
 /// </summary>
 partial class App : Form
 {
@@ -39,7 +39,7 @@ partial class App : Form
     string Tracking(ItemCard item) { return data.TrackingMode(item.Id); }
     NumericUpDown D(decimal min, decimal max, decimal value) { return new NumericUpDown { Width = 250, DecimalPlaces = 3, Minimum = min, Maximum = max, Value = Math.Max(min, Math.Min(max, value)) }; }
 
-    // ---- App.29.cs dialogs: fields go under each other in the body of the form ----
+    // ---- App.LegacyDialogs.cs dialogs: fields go under each other in the body of the form ----
     static FlowLayoutPanel Body(Control c)
     {
         var flow = c as FlowLayoutPanel; if (flow != null) return flow;
