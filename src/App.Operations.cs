@@ -116,14 +116,13 @@ partial class App : Form
     void ServiceTrackingLink() { try { CustomerPortalDialog(CurrentServiceId()); } catch (Exception x) { ShowMessage(x.Message); } }
 
     // ---- scope classes of the label page and the advance refund ----
-    private sealed class jg { public App ebv; public string id; }
-    private sealed class jh { public Form d; }
-    private sealed class ko
+    private sealed class AdvanceScope { public App owner; public string id; }
+    private sealed class RefundDialogScope { public Form d; }
+    private sealed class LabelItemFilter
     {
-        public kn egx; public string keep;
+        public kn owner; public string keep;
         /// <summary>Cards whose code, name or barcode holds the search text (all when it is empty).</summary>
-        public bool egy(ItemCard x) { var q = egx.search == null ? "" : egx.search.Text.Trim(); return q.Length == 0 || (x.Id + " " + x.Name + " " + x.Barcode).IndexOf(q, StringComparison.CurrentCultureIgnoreCase) >= 0; }
-        public bool egz(ItemCard x) { return x.Id == keep; }
+        public bool Matches(ItemCard x) { var q = owner.search == null ? "" : owner.search.Text.Trim(); return q.Length == 0 || (x.Id + " " + x.Name + " " + x.Barcode).IndexOf(q, StringComparison.CurrentCultureIgnoreCase) >= 0; }
+        public bool IsKept(ItemCard x) { return x.Id == keep; }
     }
-    private sealed partial class kn { bool egv(ItemCard x) { return x.Id == egc.Key(product); } }
 }

@@ -8,16 +8,16 @@ using System.Windows.Forms;
 
 partial class App:Form{
 private sealed class AdvanceRefundScope{
- public jh dialogScope;public jg advanceScope;public Entry source;public ComboBox finance;public NumericUpDown amount;
+ public RefundDialogScope dialogScope;public AdvanceScope advanceScope;public Entry source;public ComboBox finance;public NumericUpDown amount;
  /// <summary>
  /// The dialog closes and the page refreshes only when the commit reports success.
  /// </summary>
- public void Refund(){if(advanceScope.ebv.CommitTrade("Avans / belge ödeme işlemi",PostRefund)){dialogScope.d.Close();advanceScope.ebv.AdvancePage();}}
+ public void Refund(){if(advanceScope.owner.CommitTrade("Avans / belge ödeme işlemi",PostRefund)){dialogScope.d.Close();advanceScope.owner.AdvancePage();}}
  /// <summary>
  /// Any source type other than "Müşteri avansı" is refunded as a supplier advance. Id and Group are
  /// fresh 32-digit hex GUIDs, and AdvanceOf ties the refund to the advance.
  /// </summary>
- public void PostRefund(BusinessData next){next.Post(new Entry{Id=Guid.NewGuid().ToString("N"),Group=Guid.NewGuid().ToString("N"),Type=source.Type=="Müşteri avansı"?"Müşteri avans iadesi":"Tedarikçi avans iadesi",AdvanceOf=advanceScope.id,FinanceAccount=advanceScope.ebv.Key(finance),Amount=amount.Value,Date=DateTime.Now,Note="Kullanılmayan avans iadesi"});}
+ public void PostRefund(BusinessData next){next.Post(new Entry{Id=Guid.NewGuid().ToString("N"),Group=Guid.NewGuid().ToString("N"),Type=source.Type=="Müşteri avansı"?"Müşteri avans iadesi":"Tedarikçi avans iadesi",AdvanceOf=advanceScope.id,FinanceAccount=advanceScope.owner.Key(finance),Amount=amount.Value,Date=DateTime.Now,Note="Kullanılmayan avans iadesi"});}
 }
 private sealed class PeriodLockScope{
  public TurkishDateTimePicker through;public TextBox reason;public App owner;
@@ -280,14 +280,14 @@ private sealed partial class kn{
  public NumericUpDown width,height,margin,font,copies;public ComboBox kind;public CheckBox businessName,showName,showPrice,showBarcode,showCode;public PictureBox picture;
  public Func<ProductLabelTemplate> read;public Func<ProductLabelContent> item;public Action clear,preview,load;public App egc;public string selectedItem;
  public void FillItems(){
-  ko scope=new ko();scope.egx=this;
+  LabelItemFilter scope=new LabelItemFilter();scope.owner=this;
   // When nothing is selected, the earlier selectedItem is kept, so a search that empties the list
   // does not lose the choice.
   scope.keep=product.SelectedItem==null?selectedItem:egc.Key(product);
   product.Items.Clear();
-  List<ItemCard> items=egc.data.Items.Where(scope.egy).ToList();
+  List<ItemCard> items=egc.data.Items.Where(scope.Matches).ToList();
   product.Items.AddRange(items.Select(x=>x.Id+" | "+x.Name+" | "+x.Barcode).ToArray());
-  int index=items.FindIndex(scope.egz);
+  int index=items.FindIndex(scope.IsKept);
   // Reselects the kept item if the filter still shows it, otherwise the first item. An empty list
   // leaves no selection.
   if(product.Items.Count>0)product.SelectedIndex=index>=0?index:0;
@@ -309,7 +309,7 @@ private sealed partial class kn{
  }
  public ProductLabelContent ReadItem(){
   if(product.SelectedItem==null)throw new ArgumentException("Önce kayıtlı bir ürün seçin.");
-  ItemCard card=egc.data.Items.First(egv);
+  ItemCard card=egc.data.Items.First(IsSelectedProduct);
   // Unit falls back to "Adet" when the card has none.
   return new ProductLabelContent{Business=egc.data.Business,Name=card.Name,Barcode=card.Barcode,Price=TaxMath.Calculate(MarketManagement.EffectivePrice(card,DateTime.Today),0m,card.VatRate,card.TaxIncluded).Gross,Unit=card.Unit??"Adet"};
  }
