@@ -58,7 +58,7 @@ partial class App : Form
     NumericUpDown N(Control d, string label, decimal min, decimal max, decimal value) { var n = new NumericUpDown { Width = 200, DecimalPlaces = 2, Minimum = min, Maximum = max, Value = Math.Max(min, Math.Min(max, value)), ThousandsSeparator = true }; F(d, label, n); return n; }
     TurkishDateTimePicker D(string label, DateTime value) { return new TurkishDateTimePicker { Width = 200, Format = DateTimePickerFormat.Short, Value = value, AccessibleName = label }; }
     TurkishDateTimePicker D(Control d, string label, DateTime value) { var p = D(label, value); F(d, label, p); return p; }
-    static string Usd(decimal value) { return value.ToString("N2"); }
+    static string AmountText(decimal value) { return value.ToString("N2"); }
     static void LockComboText(ComboBox c) { c.DropDownStyle = ComboBoxStyle.DropDownList; }
     void BottomActions(Form d, Button[] buttons) { var bar = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 54, FlowDirection = FlowDirection.RightToLeft }; foreach (var b in buttons.Reverse()) bar.Controls.Add(b); d.Controls.Add(bar); }
     /// <summary>A party choice of a dialog, named for the dialog's keys, with a hint under it.</summary>
@@ -79,7 +79,7 @@ partial class App : Form
         return Cmb(d, label, docs.Select(h => h.Key + " | " + h.Number + " / " + h.Open.ToString("N2") + " ₺"));
     }
     static readonly string[] ReversalHistoryColumns = { "Kayıt", "Avans", "Tür", "Tutar", "Tarih", "Durum" };
-    object[] ReversalHistoryRow(Entry e) { return new object[] { e.Id, e.AdvanceOf, e.Type, Usd(e.Amount), BusinessData.BusinessDay(e.Date).ToString("dd.MM.yyyy"), e.Cancelled ? "İptal" : "Etkin" }; }
+    object[] ReversalHistoryRow(Entry e) { return new object[] { e.Id, e.AdvanceOf, e.Type, AmountText(e.Amount), BusinessData.BusinessDay(e.Date).ToString("dd.MM.yyyy"), e.Cancelled ? "İptal" : "Etkin" }; }
 
     // ---- cancel reasons, refresh, order delivery ----
     /// <summary>Asks the cancel reason (a kind and a text of at least five characters), cancels in one commit, then says done and goes on.</summary>
