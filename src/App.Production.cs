@@ -113,7 +113,7 @@ partial class App:Form{
         p.Controls.Add(lines);var ff=new FlowLayoutPanel{Width=1000,Height=60};p.Controls.Add(ff);
         ff.Controls.Add(Btn("Satırı kaldır",()=>{if(lines.CurrentRow!=null && !lines.CurrentRow.IsNewRow)lines.Rows.Remove(lines.CurrentRow);},false));
         ff.Controls.Add(Btn("Taslak reçeteyi kaydet",()=>{var list=new List<RecipeLine>();foreach(DataGridViewRow r in lines.Rows)if(!r.IsNewRow){decimal q=Convert.ToDecimal(r.Cells[2].Value),w=Convert.ToDecimal(r.Cells[3].Value),c=Convert.ToDecimal(r.Cells[4].Value);if(q<=0 || w<0 || c<0)throw new Exception("Miktar sıfırdan, fire ve maliyet negatif olamaz.");list.Add(new RecipeLine{Item=Convert.ToString(r.Cells[0].Value),Qty=q,WastePercent=w,UnitCost=c});}
-            if(!Commit(()=>data.SaveRecipe(previous==null?"":previous.Id,name.Text,ID(product),(decimal)basis.Value,list)))return;
+            if(!Commit(()=>data.SaveRecipe(previous==null?"":previous.Id,name.Text,ID(product),basis.Value,list)))return;
             data.Admin("Reçete taslağı kaydedildi","Yeni draft: "+name.Text);
             d.Close();ProductionPage();Note("Reçete taslak olarak kaydedildi. Üretim için yayınlayın.");},true));
         d.ShowDialog(this);
@@ -133,7 +133,7 @@ partial class App:Form{
         var orders=Select(p,"Satış siparişi (isteğe bağlı)",new[]{" | Bağımsız üretim"}.Concat(data.Plans.Where(x=>x.Stage=="Sipariş" && x.Kind=="Satış" && x.Approved && !x.Cancelled).Select(x=>x.Id+" | "+x.Number)).ToArray());
         p.Controls.Add(Btn("İş emrini kaydet",()=>{
             var r=data.Recipes.First(x=>x.Id==ID(recipe));var order=(string)orders.SelectedItem;string o=order.Contains("|")?ID(order):"";
-            if(!Commit(()=>data.PlanProduction(r.Product,r.Id,(decimal)qty.Value,ID(from),ID(to),BusinessData.BusinessDay(due.Value),center.Text,o)))return;
+            if(!Commit(()=>data.PlanProduction(r.Product,r.Id,qty.Value,ID(from),ID(to),BusinessData.BusinessDay(due.Value),center.Text,o)))return;
             data.Admin("Üretim iş emri planlandı","Malzeme henüz düşülmedi: "+center.Text);d.Close();ProductionPage();Note("İş emri planlandı. Malzeme tamamlanınca düşülür; maliyet bileşenleri sonradan düzeltilebilir.");},true));
         d.ShowDialog(this);
         }
