@@ -516,10 +516,10 @@ public partial class BusinessData
     }
     static string Text(string s, int max, string what) { s = Clean(s); if (s.Length > max) throw new ArgumentException(what + " en çok " + max + " karakter olabilir."); return s; }
     void ServiceEventOf(ServiceCase c, string kind, string state, string note, string actor) { c.History.Add(new ServiceEvent { Utc = UtcNow(), Kind = kind, State = state, Note = Clean(note), Actor = string.IsNullOrWhiteSpace(actor) ? Environment.UserName : actor.Trim() }); }
-    static void Open(ServiceCard card) { if (card.Status == "Teslim edildi") throw new InvalidOperationException("Teslim edilmiş servis değiştirilemez; gerekiyorsa tekrar kabul açın."); }
+    static void RequireOpen(ServiceCard card) { if (card.Status == "Teslim edildi") throw new InvalidOperationException("Teslim edilmiş servis değiştirilemez; gerekiyorsa tekrar kabul açın."); }
     public void SetService(string id, string brand, string model, string accessories, string body, string technician)
     {
-        var card = ServiceCardOf(id); Open(card); var c = CaseOf(id);
+        var card = ServiceCardOf(id); RequireOpen(card); var c = CaseOf(id);
         card.Brand = Text(brand, 80, "Marka"); card.Model = Text(model, 80, "Model"); card.Accessories = Text(accessories, 300, "Aksesuar"); card.BodyCondition = Text(body, 300, "Fiziksel durum"); card.Technician = Text(technician, 120, "Teknisyen");
         if (card.Technician.Length > 0) c.Technician = card.Technician; ServiceEventOf(c, "Bilgi", card.Status, "Cihaz / teknisyen bilgisi güncellendi", null);
     }
@@ -527,7 +527,7 @@ public partial class BusinessData
     public void SetServiceStatus(string id, string state, string note) { UpdateService(id, state, note, null, null); }
     public void UpdateService(string id, string state, string statusNote, string plainNote, string actor)
     {
-        var card = ServiceCardOf(id); Open(card); var c = CaseOf(id);
+        var card = ServiceCardOf(id); RequireOpen(card); var c = CaseOf(id);
         if (plainNote != null)
         {
             if (Clean(plainNote).Length == 0) throw new ArgumentException("Not boş olamaz.");
@@ -542,7 +542,7 @@ public partial class BusinessData
     /// <summary>Records a new quote version: the part/service lines and, when given, a separate labour line.</summary>
     public ServiceQuote AddServiceQuote(string id, List<DocumentLine> lines, decimal labor, decimal laborVat, bool laborIncluded)
     {
-        var card = ServiceCardOf(id); Open(card); var c = CaseOf(id);
+        var card = ServiceCardOf(id); RequireOpen(card); var c = CaseOf(id);
         lines = (lines ?? new List<DocumentLine>()).ToList();
         foreach (var l in lines) { Quantity(Item(l.Item), l.Qty); if (l.Price < 0 || l.Discount < 0 || l.Discount > 100 || l.VatRate < 0 || l.VatRate > 100) throw new ArgumentException("Fiyat, indirim ve KDV oranı geçerli olmalıdır."); RequireTrace(l.Item, Items.First(x => x.Id == l.Item).ServiceOnly ? null : l.Tracking, false); }
         if (labor < 0 || laborVat < 0 || laborVat > 100) throw new ArgumentException("İşçilik ücreti ve KDV oranı geçerli olmalıdır.");
@@ -555,7 +555,7 @@ public partial class BusinessData
     /// <summary>Records the customer's approval of the latest quote, with who approved it and through which channel.</summary>
     public void RecordServiceQuoteApproval(string id, string channel, string customer, string note)
     {
-        var card = ServiceCardOf(id); Open(card); var c = CaseOf(id); var q = c.Quotes.LastOrDefault();
+        var card = ServiceCardOf(id); RequireOpen(card); var c = CaseOf(id); var q = c.Quotes.LastOrDefault();
         if (q == null) throw new InvalidOperationException("Önce teklif oluşturun.");
         if (q.Approved) throw new InvalidOperationException("Son teklif zaten onaylanmış.");
         if (string.IsNullOrWhiteSpace(channel)) throw new ArgumentException("Onay kanalını seçin.");
@@ -592,7 +592,7 @@ public partial class BusinessData
     /// <summary>Delivers the device: who took it and the warranty recorded. With a balance still open on its documents it needs the user's consent.</summary>
     public void DeliverService(string id, string recipient, int warrantyMonths, bool acceptOpenBalance)
     {
-        var card = ServiceCardOf(id); Open(card); var c = CaseOf(id);
+        var card = ServiceCardOf(id); RequireOpen(card); var c = CaseOf(id);
         recipient = Text(recipient, 120, "Teslim alan"); if (recipient.Length == 0) throw new ArgumentException("Teslim alan kişinin adını yazın.");
         if (warrantyMonths < 0 || warrantyMonths > 36) throw new ArgumentException("Garanti 0–36 ay olabilir.");
         decimal open = Entries.Where(x => x.ServiceId == card.Id && !x.Cancelled && (x.Type == "Satış" || x.Type == "Gelir" && x.ServiceQuoteId != null)).Select(DocumentKey).Distinct().Sum(k => DocumentBalance(k));
