@@ -515,13 +515,13 @@ public partial class BusinessData
         return c;
     }
     static string Text(string s, int max, string what) { s = Clean(s); if (s.Length > max) throw new ArgumentException(what + " en çok " + max + " karakter olabilir."); return s; }
-    void ServiceEventOf(ServiceCase c, string kind, string state, string note, string actor) { c.History.Add(new ServiceEvent { Utc = UtcNow(), Kind = kind, State = state, Note = Clean(note), Actor = string.IsNullOrWhiteSpace(actor) ? Environment.UserName : actor.Trim() }); }
+    void AddCaseEvent(ServiceCase c, string kind, string state, string note, string actor) { c.History.Add(new ServiceEvent { Utc = UtcNow(), Kind = kind, State = state, Note = Clean(note), Actor = string.IsNullOrWhiteSpace(actor) ? Environment.UserName : actor.Trim() }); }
     static void RequireOpen(ServiceCard card) { if (card.Status == "Teslim edildi") throw new InvalidOperationException("Teslim edilmiş servis değiştirilemez; gerekiyorsa tekrar kabul açın."); }
     public void SetService(string id, string brand, string model, string accessories, string body, string technician)
     {
         var card = ServiceCardOf(id); RequireOpen(card); var c = CaseOf(id);
         card.Brand = Text(brand, 80, "Marka"); card.Model = Text(model, 80, "Model"); card.Accessories = Text(accessories, 300, "Aksesuar"); card.BodyCondition = Text(body, 300, "Fiziksel durum"); card.Technician = Text(technician, 120, "Teknisyen");
-        if (card.Technician.Length > 0) c.Technician = card.Technician; ServiceEventOf(c, "Bilgi", card.Status, "Cihaz / teknisyen bilgisi güncellendi", null);
+        if (card.Technician.Length > 0) c.Technician = card.Technician; AddCaseEvent(c, "Bilgi", card.Status, "Cihaz / teknisyen bilgisi güncellendi", null);
     }
     /// <summary>Changes the state of an open service (delivery has its own step) and keeps the note in its history; the same state only adds the note.</summary>
     public void SetServiceStatus(string id, string state, string note) { UpdateService(id, state, note, null, null); }
@@ -531,12 +531,12 @@ public partial class BusinessData
         if (plainNote != null)
         {
             if (Clean(plainNote).Length == 0) throw new ArgumentException("Not boş olamaz.");
-            ServiceEventOf(c, "Not", card.Status, Text(plainNote, 1000, "Not"), actor); return;
+            AddCaseEvent(c, "Not", card.Status, Text(plainNote, 1000, "Not"), actor); return;
         }
         if (!ServiceStates.Contains(state) || state == "Teslim edildi") throw new ArgumentException("Geçerli bir servis durumu seçin; teslim ayrı kaydedilir.");
         var note = Text(statusNote, 1000, "Açıklama");
         if (state == card.Status && note.Length == 0) throw new ArgumentException("Durum aynı; eklemek için not yazın.");
-        ServiceEventOf(c, state == card.Status ? "Not" : "Durum", state, note, actor);
+        AddCaseEvent(c, state == card.Status ? "Not" : "Durum", state, note, actor);
         card.Status = state; c.Status = state;
     }
     /// <summary>Records a new quote version: the part/service lines and, when given, a separate labour line.</summary>
@@ -549,7 +549,7 @@ public partial class BusinessData
         if (labor > 0) lines.Add(new DocumentLine { Item = null, Qty = 1, Price = labor, VatRate = laborVat, TaxIncluded = laborIncluded });
         if (lines.Count == 0) throw new ArgumentException("Teklife en az bir satır veya işçilik ekleyin.");
         var q = new ServiceQuote { Id = "TKL-" + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpperInvariant(), Version = c.Quotes.Count + 1, Lines = lines, CreatedUtc = UtcNow() };
-        c.Quotes.Add(q); ServiceEventOf(c, "Teklif", "Onay bekliyor", "Teklif sürüm " + q.Version + ": " + lines.Sum(x => x.Total).ToString("N2") + " TL", null);
+        c.Quotes.Add(q); AddCaseEvent(c, "Teklif", "Onay bekliyor", "Teklif sürüm " + q.Version + ": " + lines.Sum(x => x.Total).ToString("N2") + " TL", null);
         card.Status = c.Status = "Onay bekliyor"; return q;
     }
     /// <summary>Records the customer's approval of the latest quote, with who approved it and through which channel.</summary>
@@ -561,7 +561,7 @@ public partial class BusinessData
         if (string.IsNullOrWhiteSpace(channel)) throw new ArgumentException("Onay kanalını seçin.");
         customer = Text(customer, 120, "Müşteri adı"); if (customer.Length == 0) throw new ArgumentException("Onay veren müşteri adını yazın.");
         q.Approved = true; q.ApprovedUtc = UtcNow(); q.CustomerName = customer; q.Channel = channel; q.Note = Text(note, 500, "Açıklama");
-        ServiceEventOf(c, "Onay", "Onarımda", "Teklif sürüm " + q.Version + " onaylandı: " + customer + " / " + channel, null);
+        AddCaseEvent(c, "Onay", "Onarımda", "Teklif sürüm " + q.Version + " onaylandı: " + customer + " / " + channel, null);
         card.Status = c.Status = "Onarımda";
     }
     /// <summary>
@@ -587,7 +587,7 @@ public partial class BusinessData
             }
         }
         catch { foreach (var e in posted) Entries.Remove(e); throw; }
-        ServiceEventOf(c, "Belge", card.Status, "Satış belgesi " + number, null);
+        AddCaseEvent(c, "Belge", card.Status, "Satış belgesi " + number, null);
     }
     /// <summary>Delivers the device: who took it and the warranty recorded. With a balance still open on its documents it needs the user's consent.</summary>
     public void DeliverService(string id, string recipient, int warrantyMonths, bool acceptOpenBalance)
@@ -598,7 +598,7 @@ public partial class BusinessData
         decimal open = Entries.Where(x => x.ServiceId == card.Id && !x.Cancelled && (x.Type == "Satış" || x.Type == "Gelir" && x.ServiceQuoteId != null)).Select(DocumentKey).Distinct().Sum(k => DocumentBalance(k));
         if (open > 0 && !acceptOpenBalance) throw new InvalidOperationException("Serviste " + open.ToString("N2") + " TL açık borç var. Tahsil edin veya açık borçla teslimi onaylayın.");
         c.DeliveredTo = recipient; c.DeliveredUtc = UtcNow(); c.WarrantyMonths = warrantyMonths;
-        ServiceEventOf(c, "Teslim", "Teslim edildi", "Teslim alan: " + recipient + (warrantyMonths > 0 ? " / " + warrantyMonths + " ay garanti" : "") + (open > 0 ? " / açık borç " + open.ToString("N2") + " TL" : ""), null);
+        AddCaseEvent(c, "Teslim", "Teslim edildi", "Teslim alan: " + recipient + (warrantyMonths > 0 ? " / " + warrantyMonths + " ay garanti" : "") + (open > 0 ? " / açık borç " + open.ToString("N2") + " TL" : ""), null);
         card.Status = c.Status = "Teslim edildi";
     }
     /// <summary>Adds a device photo (JPEG as Base64); at most 20 photos of up to 2 MB each.</summary>
@@ -609,7 +609,7 @@ public partial class BusinessData
         byte[] bytes; try { bytes = Convert.FromBase64String(base64); } catch (FormatException) { throw new ArgumentException("Fotoğraf verisi okunamadı."); }
         if (bytes.Length > 2000000) throw new ArgumentException("Fotoğraf en fazla 2 MB olmalı.");
         if (c.Photos.Count >= 20) throw new InvalidOperationException("Bir servise en çok 20 fotoğraf eklenebilir.");
-        c.Photos.Add(new ServicePhoto { Utc = UtcNow(), Base64 = base64 }); ServiceEventOf(c, "Fotoğraf", c.Status, "Fotoğraf eklendi", null);
+        c.Photos.Add(new ServicePhoto { Utc = UtcNow(), Base64 = base64 }); AddCaseEvent(c, "Fotoğraf", c.Status, "Fotoğraf eklendi", null);
     }
     /// <summary>Accepts a delivered device again as a new service card that points back to the earlier one.</summary>
     public ServiceCard ReopenService(string id, string fault)
@@ -618,7 +618,7 @@ public partial class BusinessData
         fault = Text(fault, 1000, "Arıza"); if (fault.Length == 0) throw new ArgumentException("Tekrar kabul için arızayı yazın.");
         var card = new ServiceCard { Id = "SRV-" + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpperInvariant(), Party = old.Party, Device = old.Device, Serial = old.Serial, Brand = old.Brand, Model = old.Model, Accessories = old.Accessories, BodyCondition = old.BodyCondition, Technician = old.Technician, Fault = fault, Status = "Kabul edildi", ParentService = old.Id, Date = DateTime.Now };
         Services.Add(card); var c = new ServiceCase { Id = card.Id, CardId = card.Id, Technician = card.Technician };
-        ServiceCases.Add(c); ServiceEventOf(c, "Tekrar kabul", "Kabul edildi", "Önceki servis: " + old.Id + " / " + fault, null);
+        ServiceCases.Add(c); AddCaseEvent(c, "Tekrar kabul", "Kabul edildi", "Önceki servis: " + old.Id + " / " + fault, null);
         return card;
     }
 }
