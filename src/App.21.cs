@@ -184,10 +184,10 @@ partial class App:Form {
         }
         return Commit(delegate{
             review.Apply(data);
-            MarketManagement.Apply(data,Files.CurrentUser(),"Ticari satır özeti onayı.");
-            ContractLifecycle.RecordIfContract(data,Files.CurrentUser(),"Ticari satır özeti onayı.");
-            TransferAutomation.RecordIfInventoryDelta(data,Files.CurrentUser(),"Ticari satır özeti onayı.");
-            MarketManagement.RecordScoreIfRelevant(data,Files.CurrentUser(),"Ticari satır özeti onayı.");
+            MarketManagement.Apply(data,Workstation.CurrentUser(),"Ticari satır özeti onayı.");
+            ContractLifecycle.RecordIfContract(data,Workstation.CurrentUser(),"Ticari satır özeti onayı.");
+            TransferAutomation.RecordIfInventoryDelta(data,Workstation.CurrentUser(),"Ticari satır özeti onayı.");
+            MarketManagement.RecordScoreIfRelevant(data,Workstation.CurrentUser(),"Ticari satır özeti onayı.");
         });
     }
     bool CommitTrade(string title,Action<BusinessData> action) {

@@ -25,7 +25,7 @@ internal partial class App : Form {
  private sealed partial class de {public App dgw;public EDeliveryServiceInfo info;public FlowLayoutPanel f,bar;public DataGridView grid;public ComboBox provider;public TextBox series;public NumericUpDown year;public Func<EDeliveryRecord> selected;public Action fill,fit,updateActions;public Action<string> operation;}
  private sealed class du<TKey,TType>{public TKey Key;public TType Type;}
  // ---- year end and automatic backup pages (App.Admin.cs) ----
- string CurrentUser{get{return remote==null?Files.CurrentUser():remote.Name;}}
+ string CurrentUser{get{return remote==null?Workstation.CurrentUser():remote.Name;}}
  /// <summary>The book rows the annual review reads.</summary>
  IEnumerable<BookRow> rows{get{return data.BookRows();}}
  static string MaintenanceTaxYear(string year){int y;if(!int.TryParse(year,out y)||y<2000||y>DateTime.Today.Year)throw new ArgumentException("Geçersiz yıl: "+year);return y.ToString();}

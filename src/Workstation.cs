@@ -1,7 +1,7 @@
 using System;
 
 /// <summary>Who works on this computer, for the records that the client stamps.</summary>
-static class Files
+static class Workstation
 {
     public static string CurrentUser() { return Environment.UserName; }
 }
