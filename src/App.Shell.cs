@@ -567,7 +567,7 @@ partial class App {
     void BranchInventoryDecision(string action) {
         var q = action.Split('&').Select(x => x.Split(new[] { '=' }, 2)).Where(x => x.Length == 2).ToDictionary(x => x[0], x => Uri.UnescapeDataString(x[1]));
         string pw, id, countedText, reason;
-        if (!q.TryGetValue("pw", out pw) || pw == RemoteSession.HashPassword("", StockDecisionDevice)) throw new UnauthorizedAccessException("Yönetici parolası girilmeden stok değiştirilmez.");
+        if (!q.TryGetValue("pw", out pw) || pw == DevicePassword.HashPassword("", StockDecisionDevice)) throw new UnauthorizedAccessException("Yönetici parolası girilmeden stok değiştirilmez.");
         if (!q.TryGetValue("stockItem", out id) || !q.TryGetValue("stockCounted", out countedText) || !q.TryGetValue("stockReason", out reason)) throw new ArgumentException("Stok kararı eksik.");
         var item = data.Items.FirstOrDefault(x => x.Id == id);
         if (item == null) throw new ArgumentException("Ürün kartı bulunamadı: " + id);

@@ -2,7 +2,7 @@ using System;
 using System.Text;
 
 /// <summary>Password proof for a device: PBKDF2-SHA256 of the password with the device id as salt, in Base64.</summary>
-public static class RemoteSession
+public static class DevicePassword
 {
     public static string HashPassword(string password, string device)
     {
