@@ -10,13 +10,13 @@ using System.IO;
 public static class AppConfigService
 {
     static readonly object gate = new object();
-    static string Path_ { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SysaNix", "Client012", "cihaz-ayarlari.json"); } }
+    static string SettingsFile { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SysaNix", "Client012", "cihaz-ayarlari.json"); } }
     public static void Set(string key, string value)
     {
         if (string.IsNullOrWhiteSpace(key)) throw new ArgumentException("Ayar adı boş olamaz.");
         lock (gate)
         {
-            string path = Path_;
+            string path = SettingsFile;
             var all = File.Exists(path) ? WireJson.Decode<Dictionary<string, string>>(File.ReadAllText(path)) ?? new Dictionary<string, string>() : new Dictionary<string, string>();
             all[key] = value ?? "";
             Directory.CreateDirectory(Path.GetDirectoryName(path));
