@@ -92,7 +92,7 @@ public class BusinessClient
         Current = r.Snapshot; return true;
     }
     /// <summary>Cancels the trade plan with this id on the server's data; false when the plan may not be cancelled.</summary>
-    public bool Save(string planId)
+    public bool CancelPlan(string planId)
     {
         var copy = WireJson.Clone(Read().Data);
         try { copy.CancelPlan(planId); } catch (Exception ex) { Error = ex.Message; return false; }
