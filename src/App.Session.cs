@@ -18,7 +18,7 @@ void SecureLogin(){
     Controls.Clear();tabs=null;AcceptButton=null;var f=Flow(this,true);f.Padding=new Padding(60,30,25,20);f.Controls.Add(L("",29));f.Controls.Add(L("",18));
     var profile=ReadLoginProfile();
     var advanced=new FlowLayoutPanel{Name="loginConnectionSettings",AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,FlowDirection=FlowDirection.TopDown,WrapContents=false,Padding=new Padding(0),Visible=profile==null};
-    var host=Field(advanced,"Ana bilgisayar adı / IP",profile==null?"127.0.0.1":profile.Host);var port=Number(advanced,"Bağlantı noktası",(decimal)(profile==null?47120:profile.Port),1,65535);port.DecimalPlaces=0;var tenant=Field(advanced,"İşletme kodu",profile==null?"":profile.Tenant);var pin=Field(advanced,"Sunucu kimliği (bağlantı profilinden)",profile==null?"":profile.Fingerprint);
+    var host=Field(advanced,"Ana bilgisayar adı / IP",profile==null?"127.0.0.1":profile.Host);var port=Number(advanced,"Bağlantı noktası",profile==null?47120:profile.Port,1,65535);port.DecimalPlaces=0;var tenant=Field(advanced,"İşletme kodu",profile==null?"":profile.Tenant);var pin=Field(advanced,"Sunucu kimliği (bağlantı profilinden)",profile==null?"":profile.Fingerprint);
     pin.MaxLength=64;
     var user=Field(f,"Kullanıcı adı","");user.Name="loginUsername";var password=Field(f,"Parola","");password.Name="loginPassword";password.UseSystemPasswordChar=true;var status=L(profile==null?"İlk kullanım için bağlantı ayarlarını tamamlayın.":"Hesabınızla giriş yapın. Bağlantı ayarlarınız hazır.",10);f.Controls.Add(status);
     var remember=new CheckBox{Name="rememberLogin",Text="Oturumumu açık tut (30 gün)",AutoSize=true,Checked=false,Margin=new Padding(6,4,6,4)};f.Controls.Add(remember);
