@@ -88,7 +88,7 @@ internal partial class App
                     var base64Key = (string)opened.Settings["Key"];
                     var key = BackupRecovery.KeyFromBackupBase64(base64Key);
                     var archivePath = original ?? PathSecurity.ConfinedFullPath(opened.ExternalRoot ?? opened.Folder, opened.LastFile);
-                    var archive = ZipFile.Open(archivePath, ZipArchiveMode.Read); var embedded = archive.GetEntry("sysanix-recovery.json") != null; archive.Dispose(); var recovered = embedded ? BackupRecovery.ReadEmbeddedKeyPackage(archivePath, key) : null; var plain = recovered == null ? BackupRecovery.Decrypt(archivePath, key) : Encoding.UTF8.GetBytes(recovered.Json);
+                    var archive = ZipFile.Open(archivePath, ZipArchiveMode.Read); var embedded = archive.GetEntry(BackupRecovery.RecoveryEntry) != null; archive.Dispose(); var recovered = embedded ? BackupRecovery.ReadEmbeddedKeyPackage(archivePath, key) : null; var plain = recovered == null ? BackupRecovery.Decrypt(archivePath, key) : Encoding.UTF8.GetBytes(recovered.Json);
                     var target = Path.GetTempFileName(); File.WriteAllBytes(target, plain);
                     try { var viewer = Process.Start("notepad.exe", target); viewer.EnableRaisingEvents = true; viewer.Exited += delegate { File.Delete(target); viewer.Dispose(); }; } catch { File.Delete(target); throw; }
                     if (recovered != null) MessageBox.Show(recovered.NewProtectionCode ? ProtectionCodeReset.RestartMessage : "Kurtarma dosyası doğrulandı.");
