@@ -44,9 +44,9 @@ rec.Click+=delegate{OwnerRecoveryUI.Open(this);};
   try{
    string tenantCode=tenant.Text.Trim(),client=issued.Text.Trim();
    if(string.IsNullOrWhiteSpace(tenantCode)||string.IsNullOrWhiteSpace(client)||modules.CheckedItems.Count==0)throw new InvalidOperationException("İşletme kodu, müşteri adı ve en az bir modül girin.");
-   string desktop=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal),"SysaNix");
-   string base0=Path.Combine(desktop,"SysaNix-0.23-Program.zip");
-   if(!File.Exists(base0))throw new FileNotFoundException("Müşteri program paketi bulunamadı. Önce SysaNix 0.23 Program paketini hazırlayın.",base0);
+   string folder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal),"SysaNix");
+   string programPackage=Path.Combine(folder,"SysaNix-0.23-Program.zip");
+   if(!File.Exists(programPackage))throw new FileNotFoundException("Müşteri program paketi bulunamadı. Önce SysaNix 0.23 Program paketini hazırlayın.",programPackage);
    // The trial has no backdating and runs three calendar months from this moment, the same instant
    // printed in 3-AY-DENEME.txt.
    var now=DateTime.UtcNow;var grant=new LicenseGrant{Id=WireJson.Random(),Tenant=tenantCode,IssuedTo=client,StartsUtc=now,EndsUtc=now.AddMonths(3),MaxActiveUsers=(int)users.Value,Modules=modules.CheckedItems.Cast<string>().ToList()};
@@ -54,7 +54,7 @@ rec.Click+=delegate{OwnerRecoveryUI.Open(this);};
    // The key is disposed before the save dialog opens, and only the public half
    // (ToXmlString(false)) leaves this block.
    using(var key=OwnerSigningKey.OpenOrCreate(KeyFolder())){signed=LicensePolicy.Sign(grant,key);issuerXml=key.ToXmlString(false);}
-   using(var dialog=new SaveFileDialog{Filter="Müşteri 3 aylık deneme paketi|*.zip",InitialDirectory=desktop,FileName=SafeFile(tenantCode)+"-3-Aylik-Deneme.zip"}){
+   using(var dialog=new SaveFileDialog{Filter="Müşteri 3 aylık deneme paketi|*.zip",InitialDirectory=folder,FileName=SafeFile(tenantCode)+"-3-Aylik-Deneme.zip"}){
     if(dialog.ShowDialog(this)!=DialogResult.OK)return;
     // The package is built under a .tmp name and moved into place at the end, so a failed build
     // never leaves a half-written zip at the chosen path.
@@ -62,7 +62,7 @@ rec.Click+=delegate{OwnerRecoveryUI.Open(this);};
     try{
      // A leftover .tmp is removed because FileMode.CreateNew throws if the file exists.
      if(File.Exists(tempPackage))File.Delete(tempPackage);
-     using(var source=ZipFile.OpenRead(base0))using(var output=new FileStream(tempPackage,FileMode.CreateNew,FileAccess.ReadWrite,FileShare.None))using(var archive=new ZipArchive(output,ZipArchiveMode.Create)){
+     using(var source=ZipFile.OpenRead(programPackage))using(var output=new FileStream(tempPackage,FileMode.CreateNew,FileAccess.ReadWrite,FileShare.None))using(var archive=new ZipArchive(output,ZipArchiveMode.Create)){
       foreach(var entry in source.Entries){
        // These two names are skipped from the base package because they are added fresh below, and
        // a zip would otherwise hold two entries with the same name.
