@@ -12,9 +12,6 @@ internal partial class App : Form {
             public App.lx outer;
             public Entry entry;
 
-            public RowLookup() {
-            }
-
             public bool MatchesSelectedRow(Entry x) {
                 return x.Id == (string)this.outer.g.CurrentRow.Cells[0].Value;
             }
@@ -32,16 +29,10 @@ internal partial class App : Form {
         public App owner;
         public string text;
         public string kind;
-
-        public PrintRequest() {
-        }
     }
     private sealed class PrintAction {
         public App.PrintRequest request;
         public Form dialog;
-
-        public PrintAction() {
-        }
 
         public void Run() {
             using (PrintDocument document = new PrintDocument())
@@ -73,9 +64,6 @@ internal partial class App : Form {
         public RestoreReview review;
         public App owner;
 
-        public RestoreAction() {
-        }
-
         public void Apply() {
             // This stores the result of WireJson.Clone rather than the review's candidate object
             // itself.
@@ -85,18 +73,12 @@ internal partial class App : Form {
     private sealed class ServiceMatch {
         public string id;
 
-        public ServiceMatch() {
-        }
-
         public bool Matches(ServiceCard x) {
             return x.Id == this.id;
         }
     }
     private sealed class JobMatch {
         public string id;
-
-        public JobMatch() {
-        }
 
         public bool Matches(ProductionJob x) {
             return x.Id == this.id;
@@ -105,25 +87,16 @@ internal partial class App : Form {
     private sealed class PartyMatch {
         public string id;
 
-        public PartyMatch() {
-        }
-
         public bool Matches(PartyCard x) {
             return x.Id == this.id;
         }
     }
     private sealed class MigrationDialog {
         public Form dialog;
-
-        public MigrationDialog() {
-        }
     }
     private sealed class MigrationCheck {
         public App.MigrationDialog host;
         public TextBox password;
-
-        public MigrationCheck() {
-        }
 
         public void Verify() {
             using (OpenFileDialog dialog = new OpenFileDialog{Filter = "Tam işletme taşıma yedeği|*.ytmove"}) {
@@ -147,9 +120,6 @@ internal partial class App : Form {
         public Button save;
         public Button load;
         public App owner;
-
-        public MigrationActions() {
-        }
 
         public async void SaveBackup(object s, EventArgs e) {
             // These refusals are checked in this order and none of them touches the server:
@@ -265,15 +235,9 @@ internal partial class App : Form {
     }
     private sealed class RecoveryProfile {
         public ConnectionProfile profile;
-
-        public RecoveryProfile() {
-        }
     }
     private sealed class RecoveryDialog {
         public Form dialog;
-
-        public RecoveryDialog() {
-        }
     }
     private sealed class RecoveryActions {
         public App.RecoveryDialog host;
@@ -282,9 +246,6 @@ internal partial class App : Form {
         public TextBox next;
         public TextBox again;
         public Label info;
-
-        public RecoveryActions() {
-        }
 
         public void RequestRecovery() {
             // Mismatched passwords stop before any server call.
@@ -318,9 +279,6 @@ internal partial class App : Form {
         public RememberedLoginFile saved;
         public EventHandler start;
         public App owner;
-
-        public RememberedLogin() {
-        }
 
         public async void Resume(object s, EventArgs e) {
             // Unsubscribing first means one Shown event starts at most one resume. Removing a
