@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 public sealed class RestoreReviewCount{public string Name;public int Before,After;}
 /// <summary>
@@ -24,8 +25,8 @@ public sealed class RestoreReview {
   Action<string,int,int>add=(n,b,a)=>r.Counts.Add(new RestoreReviewCount{Name=n,Before=b,After=a});
   add("Ürün / hizmet kartları",current.Items.Count,next.Items.Count);add("Cari hesap kartları",current.Parties.Count,next.Parties.Count);add("Tüm hareketler (iptaller dahil)",current.Entries.Count,next.Entries.Count);
   // Active plus cancelled always equals the "all entries" count above.
-  add("Etkin hareketler",System.Linq.Enumerable.Count(current.Entries,x=>!x.Cancelled),System.Linq.Enumerable.Count(next.Entries,x=>!x.Cancelled));
-  add("İptal edilmiş hareketler",System.Linq.Enumerable.Count(current.Entries,x=>x.Cancelled),System.Linq.Enumerable.Count(next.Entries,x=>x.Cancelled));
+  add("Etkin hareketler",current.Entries.Count(x=>!x.Cancelled),next.Entries.Count(x=>!x.Cancelled));
+  add("İptal edilmiş hareketler",current.Entries.Count(x=>x.Cancelled),next.Entries.Count(x=>x.Cancelled));
   add("Servis kayıtları",current.Services.Count,next.Services.Count);add("Üretim iş emirleri",current.ProductionJobs.Count,next.ProductionJobs.Count);
   add("Belge ödeme eşleştirmeleri",current.Settlements.Count,next.Settlements.Count);add("Kasa vardiyaları",current.CashShifts.Count,next.CashShifts.Count);
   return r;
