@@ -104,7 +104,7 @@ internal partial class App : Form {
                 try {
                     // This only reads and decrypts the file to show its summary; nothing is sent
                     // or changed.
-                    var migration = MigrationCrypto.Read(ArchiveCrypto.ReadFile(dialog.FileName), this.password.Text);
+                    var migration = MigrationCrypto.Read(ArchiveFile.ReadFile(dialog.FileName), this.password.Text);
                     MessageBox.Show("İşletme: " + migration.Tenant.Data.Business + "\nİşletme kodu: " + migration.Tenant.Id + "\nKullanıcılar: " + string.Join(", ", migration.Users.Select(x => x.Name)) + "\nÜrün: " + migration.Tenant.Data.Items.Count + " / cari: " + migration.Tenant.Data.Parties.Count + " / hareket: " + migration.Tenant.Data.Entries.Count + "\nİçerik özeti: " + migration.BusinessHash, "Yedek doğrulandı");
                 } catch (Exception ex) { MessageBox.Show(ex.Message, "Yedek açılamadı"); }
             }
@@ -163,7 +163,7 @@ internal partial class App : Form {
                         if (migration.BusinessHash != response.MigrationSummary.BusinessHash) throw new InvalidDataException("İçerik karşılaştırması başarısız.");
                         // The file is written only after that check passes. On any failure nothing
                         // is saved and the message goes to the status label.
-                        ArchiveCrypto.AtomicWrite(dialog.FileName, blob);
+                        ArchiveFile.AtomicWrite(dialog.FileName, blob);
                         this.status.Text = "Tam yedek yazıldı, yeniden okundu ve doğrulandı. Dosyayı ve parolayı formatlanacak diskin dışında koruyun.";
                     }
                     catch (Exception ex) {
@@ -189,7 +189,7 @@ internal partial class App : Form {
                 this.load.Enabled = false;
                 try {
                     try {
-                        byte[] blob = ArchiveCrypto.ReadFile(dialog.FileName);
+                        byte[] blob = ArchiveFile.ReadFile(dialog.FileName);
                         // The file is decrypted locally first, so a wrong password or a damaged
                         // file fails before the confirmation or any server call.
                         BusinessMigration migration = MigrationCrypto.Read(blob, this.password.Text);
@@ -255,7 +255,7 @@ internal partial class App : Form {
                 // Only the server's challenge is written; the new password went to the server in
                 // the request but never into the file. Cancelling the save still leaves the begin
                 // request already sent.
-                using (var dialog = new SaveFileDialog { Filter = "Yetkili kurtarma talebi|*.ytreq", FileName = "hesap-kurtarma.ytreq" }) if (dialog.ShowDialog(this.host.dialog) == DialogResult.OK) { ArchiveCrypto.AtomicWrite(dialog.FileName, System.Text.Encoding.UTF8.GetBytes(WireJson.Encode(response.RecoveryChallenge))); this.info.Text = "Talep kaydedildi. Yetkili destek sahibi imzaladıktan sonra izin dosyasını burada yükleyin. Yeni parolanız dosyaya yazılmadı."; }
+                using (var dialog = new SaveFileDialog { Filter = "Yetkili kurtarma talebi|*.ytreq", FileName = "hesap-kurtarma.ytreq" }) if (dialog.ShowDialog(this.host.dialog) == DialogResult.OK) { ArchiveFile.AtomicWrite(dialog.FileName, System.Text.Encoding.UTF8.GetBytes(WireJson.Encode(response.RecoveryChallenge))); this.info.Text = "Talep kaydedildi. Yetkili destek sahibi imzaladıktan sonra izin dosyasını burada yükleyin. Yeni parolanız dosyaya yazılmadı."; }
             } catch (Exception ex) { this.info.Text = ex.Message; }
         }
 

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 
 /// <summary>File access for archives, keys and signed files: whole reads, and writes that never leave a half-written file.</summary>
-public static class ArchiveCrypto
+public static class ArchiveFile
 {
     public static byte[] ReadFile(string path) { return File.ReadAllBytes(path); }
 

@@ -172,7 +172,7 @@ public partial class BusinessData
         string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "SysaNix", "E-Belge");
         Directory.CreateDirectory(folder);
         string path = Path.Combine(folder, "RESMI-DEGIL-" + r.Id + ".xml");
-        ArchiveCrypto.AtomicWrite(path, Encoding.UTF8.GetBytes(EDocumentXml(r)));
+        ArchiveFile.AtomicWrite(path, Encoding.UTF8.GetBytes(EDocumentXml(r)));
         return path;
     }
 }

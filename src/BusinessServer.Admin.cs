@@ -49,7 +49,7 @@ public partial class BusinessServer
         var grant = LicensePolicy.Verify(c.Request.License, issuer);
         if (grant.Tenant != c.Tenant.Id) throw new InvalidDataException("Lisans bu işletme koduna ait değil.");
         if (grant.EndsUtc.HasValue && grant.EndsUtc.Value.ToUniversalTime() <= DateTime.UtcNow) throw new InvalidDataException("Lisansın süresi dolmuş.");
-        ArchiveCrypto.AtomicWrite(Path.Combine(Root, LicenseFile), Encoding.UTF8.GetBytes(WireJson.Encode(c.Request.License)));
+        ArchiveFile.AtomicWrite(Path.Combine(Root, LicenseFile), Encoding.UTF8.GetBytes(WireJson.Encode(c.Request.License)));
         AddAudit(c, "license-install", grant.IssuedTo); Save();
         return Ok(r => r.License = License(c.Tenant));
     }

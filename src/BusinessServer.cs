@@ -449,7 +449,7 @@ public partial class BusinessServer : IDisposable
         state.Audit.Add(new AuditRecord { Utc = DateTime.UtcNow, Tenant = c.Tenant.Id, User = c.User.Id, Action = action, Detail = detail, Revision = c.Tenant.Revision });
         if (state.Audit.Count > AuditKept) state.Audit.RemoveRange(0, state.Audit.Count - AuditKept);
     }
-    void Save() { ArchiveCrypto.AtomicWrite(Path.Combine(Root, StateFile), Encoding.UTF8.GetBytes(WireJson.Encode(state))); }
+    void Save() { ArchiveFile.AtomicWrite(Path.Combine(Root, StateFile), Encoding.UTF8.GetBytes(WireJson.Encode(state))); }
     static DateTime? Utc(DateTime? value) { return value.HasValue ? value.Value.ToUniversalTime() : (DateTime?)null; }
     static string Token() { return WireJson.Random().Replace('+', '-').Replace('/', '_').TrimEnd('='); }
     static ApiResponse Ok(Action<ApiResponse> fill = null) { var r = new ApiResponse { Ok = true }; if (fill != null) fill(r); return r; }
@@ -466,8 +466,8 @@ public partial class BusinessServer : IDisposable
         s.Audit.Add(new AuditRecord { Utc = DateTime.UtcNow, Tenant = tenant, User = admin.Id, Action = "setup", Detail = "Sunucu kuruldu", Revision = 1 });
         Directory.CreateDirectory(root);
         ServerCertificate.Save(certificate, root);
-        ArchiveCrypto.AtomicWrite(Path.Combine(root, StateFile), Encoding.UTF8.GetBytes(WireJson.Encode(s)));
-        ArchiveCrypto.AtomicWrite(Path.Combine(root, ConfigFile), Encoding.UTF8.GetBytes(WireJson.Encode(config)));
+        ArchiveFile.AtomicWrite(Path.Combine(root, StateFile), Encoding.UTF8.GetBytes(WireJson.Encode(s)));
+        ArchiveFile.AtomicWrite(Path.Combine(root, ConfigFile), Encoding.UTF8.GetBytes(WireJson.Encode(config)));
         return config;
     }
 }

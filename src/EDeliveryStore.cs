@@ -35,17 +35,17 @@ public sealed class EDeliveryStore
     public void SetCredential(string secret)
     {
         if (string.IsNullOrWhiteSpace(secret) || secret.Length > 4000) throw EDeliveryServiceException.Of("Sağlayıcı erişim bilgisi boş veya çok uzun.");
-        ArchiveCrypto.AtomicWrite(FilePath("credential.bin"), protect(Encoding.UTF8.GetBytes(secret)));
+        ArchiveFile.AtomicWrite(FilePath("credential.bin"), protect(Encoding.UTF8.GetBytes(secret)));
     }
     public string Credential()
     {
         if (!HasCredential) throw EDeliveryServiceException.Of("Bu sağlayıcı için erişim bilgisi kaydedilmedi.");
-        return Encoding.UTF8.GetString(unprotect(ArchiveCrypto.ReadFile(FilePath("credential.bin"))));
+        return Encoding.UTF8.GetString(unprotect(ArchiveFile.ReadFile(FilePath("credential.bin"))));
     }
 
     public IReadOnlyList<EDeliveryRecord> Records
     {
-        get { if (records == null) records = File.Exists(FilePath("records.json")) ? WireJson.Decode<List<EDeliveryRecord>>(Encoding.UTF8.GetString(ArchiveCrypto.ReadFile(FilePath("records.json")))) ?? new List<EDeliveryRecord>() : new List<EDeliveryRecord>(); return records; }
+        get { if (records == null) records = File.Exists(FilePath("records.json")) ? WireJson.Decode<List<EDeliveryRecord>>(Encoding.UTF8.GetString(ArchiveFile.ReadFile(FilePath("records.json")))) ?? new List<EDeliveryRecord>() : new List<EDeliveryRecord>(); return records; }
     }
     public EDeliveryRecord Find(string id) { var r = Records.FirstOrDefault(x => x.Id == id); if (r == null) throw EDeliveryServiceException.Of("Kuyruk kaydı bulunamadı."); return r; }
     public void Save(EDeliveryRecord record)
@@ -53,22 +53,22 @@ public sealed class EDeliveryStore
         var list = Records as List<EDeliveryRecord>;
         record.UpdatedUtc = DateTime.UtcNow;
         int i = list.FindIndex(x => x.Id == record.Id); if (i < 0) list.Add(record); else list[i] = record;
-        ArchiveCrypto.AtomicWrite(FilePath("records.json"), Encoding.UTF8.GetBytes(WireJson.Encode(list)));
+        ArchiveFile.AtomicWrite(FilePath("records.json"), Encoding.UTF8.GetBytes(WireJson.Encode(list)));
     }
 
-    public void SavePayload(string id, string xml) { ArchiveCrypto.AtomicWrite(FilePath("payload-" + Safe(id) + ".bin"), protect(Encoding.UTF8.GetBytes(xml))); }
-    public string Payload(string id) { return Encoding.UTF8.GetString(unprotect(ArchiveCrypto.ReadFile(FilePath("payload-" + Safe(id) + ".bin")))); }
+    public void SavePayload(string id, string xml) { ArchiveFile.AtomicWrite(FilePath("payload-" + Safe(id) + ".bin"), protect(Encoding.UTF8.GetBytes(xml))); }
+    public string Payload(string id) { return Encoding.UTF8.GetString(unprotect(ArchiveFile.ReadFile(FilePath("payload-" + Safe(id) + ".bin")))); }
 
     /// <summary>Keeps a provider's original encrypted and answers its SHA-256, which Original checks on every read.</summary>
     public string SaveArchive(string id, byte[] original)
     {
         if (original == null || original.Length == 0) throw EDeliveryServiceException.Of("Sağlayıcı özgün dosya vermedi.");
-        ArchiveCrypto.AtomicWrite(FilePath("archive-" + Safe(id) + ".bin"), protect(original));
+        ArchiveFile.AtomicWrite(FilePath("archive-" + Safe(id) + ".bin"), protect(original));
         return Sha256(original);
     }
     public byte[] Original(EDeliveryRecord record)
     {
-        var bytes = unprotect(ArchiveCrypto.ReadFile(FilePath("archive-" + Safe(record.Id) + ".bin")));
+        var bytes = unprotect(ArchiveFile.ReadFile(FilePath("archive-" + Safe(record.Id) + ".bin")));
         if (Sha256(bytes) != record.ArchiveHash) throw EDeliveryServiceException.Of("Arşiv dosyası bütünlük kontrolünden geçmedi.");
         return bytes;
     }

@@ -96,6 +96,6 @@ public sealed class OfflineQueueStore
     void Write(List<OfflineQueueRecord> rows)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
-        ArchiveCrypto.AtomicWrite(path, ProtectedData.Protect(Encoding.UTF8.GetBytes(WireJson.Encode(rows)), Entropy(), DataProtectionScope.CurrentUser));
+        ArchiveFile.AtomicWrite(path, ProtectedData.Protect(Encoding.UTF8.GetBytes(WireJson.Encode(rows)), Entropy(), DataProtectionScope.CurrentUser));
     }
 }

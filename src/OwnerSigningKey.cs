@@ -21,13 +21,13 @@ public static class OwnerSigningKey
             if (File.Exists(file))
             {
                 byte[] plain;
-                try { plain = ProtectedData.Unprotect(ArchiveCrypto.ReadFile(file), Entropy, DataProtectionScope.CurrentUser); }
+                try { plain = ProtectedData.Unprotect(ArchiveFile.ReadFile(file), Entropy, DataProtectionScope.CurrentUser); }
                 catch (CryptographicException) { throw new InvalidDataException("İmza anahtarı bu Windows kullanıcısında açılamadı: " + file); }
                 key.FromXmlString(Encoding.UTF8.GetString(plain));
                 if (key.PublicOnly) throw new InvalidDataException("İmza anahtarı dosyası özel anahtar içermiyor: " + file);
             }
-            else ArchiveCrypto.AtomicWrite(file, ProtectedData.Protect(Encoding.UTF8.GetBytes(key.ToXmlString(true)), Entropy, DataProtectionScope.CurrentUser));
-            if (!File.Exists(issuer)) ArchiveCrypto.AtomicWrite(issuer, Encoding.UTF8.GetBytes(key.ToXmlString(false)));
+            else ArchiveFile.AtomicWrite(file, ProtectedData.Protect(Encoding.UTF8.GetBytes(key.ToXmlString(true)), Entropy, DataProtectionScope.CurrentUser));
+            if (!File.Exists(issuer)) ArchiveFile.AtomicWrite(issuer, Encoding.UTF8.GetBytes(key.ToXmlString(false)));
             return key;
         }
         catch { key.Dispose(); throw; }

@@ -40,7 +40,7 @@ public static class ServerCertificate
     public static void Save(X509Certificate2 certificate, string root)
     {
         var bytes = ProtectedData.Protect(certificate.Export(X509ContentType.Pkcs12, ""), null, DataProtectionScope.LocalMachine);
-        Directory.CreateDirectory(root); ArchiveCrypto.AtomicWrite(Path.Combine(root, FileName), bytes);
+        Directory.CreateDirectory(root); ArchiveFile.AtomicWrite(Path.Combine(root, FileName), bytes);
     }
     public static X509Certificate2 Load(string root)
     {

@@ -27,9 +27,9 @@ public static class ServiceProvision
         CopyIfPresent(Path.Combine(install, BusinessServer.IssuerFile), Path.Combine(folder, BusinessServer.IssuerFile));
         CopyIfPresent(Path.Combine(install, "trial-license.ytlicense"), Path.Combine(folder, BusinessServer.LicenseFile));
         var profile = new ConnectionProfile { Host = network ? Environment.MachineName : "127.0.0.1", Port = port, Tenant = tenant, Fingerprint = config.Fingerprint };
-        ArchiveCrypto.AtomicWrite(Path.Combine(folder, BusinessServer.ProfileFile), Encoding.UTF8.GetBytes(WireJson.Encode(profile)));
+        ArchiveFile.AtomicWrite(Path.Combine(folder, BusinessServer.ProfileFile), Encoding.UTF8.GetBytes(WireJson.Encode(profile)));
         if (!SysaNixService.Start(folder)) throw new InvalidOperationException("Sunucu kurulumu " + folder + " klasörüne yazıldı, ancak sunucu programı (SysaNix-Sunucu.exe) bulunamadığı için sunucu başlatılamadı. Sunucuyu SysaNix klasöründe şu komutla başlatın: mono server/bin/Debug/SysaNix-Sunucu.exe --server-root \"" + folder + "\"");
         return profile;
     }
-    static void CopyIfPresent(string from, string to) { if (File.Exists(from)) ArchiveCrypto.AtomicWrite(to, File.ReadAllBytes(from)); }
+    static void CopyIfPresent(string from, string to) { if (File.Exists(from)) ArchiveFile.AtomicWrite(to, File.ReadAllBytes(from)); }
 }

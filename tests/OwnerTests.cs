@@ -82,8 +82,8 @@ public class OwnerTests
     public void AtomicWriteReplacesTheFileWhole()
     {
         string path = Path.Combine(Folder(), "a.ytreset");
-        ArchiveCrypto.AtomicWrite(path, new byte[] { 1, 2, 3 }); ArchiveCrypto.AtomicWrite(path, new byte[] { 4 });
-        Assert.Equal(new byte[] { 4 }, ArchiveCrypto.ReadFile(path));
+        ArchiveFile.AtomicWrite(path, new byte[] { 1, 2, 3 }); ArchiveFile.AtomicWrite(path, new byte[] { 4 });
+        Assert.Equal(new byte[] { 4 }, ArchiveFile.ReadFile(path));
         Assert.Single(Directory.GetFiles(Path.GetDirectoryName(path)));
     }
 }
