@@ -84,7 +84,6 @@ internal partial class App
                     var verification = RetryWithProtectionCode(page, VerificationRemote(), () => remote.Require(new ApiRequest { Op = "auto-backup-info", VerificationCode = TypedFactor(factor) }).ProtectionCodeNew ? ProtectionCodeReset.RestartMessage : "İşlem kurtarma / temporary kodla başarıyla tamamlandı.");
                     if (!verification.Completed) return;
                     AutomaticBackupInfo opened = verification.Response.BackupInfo;
-                    var user = remote?.Business ?? original?.Split('\\')[0] ?? "";
                     var base64Key = (string)opened.Settings["Key"];
                     var key = BackupRecovery.KeyFromBackupBase64(base64Key);
                     var archivePath = original ?? PathSecurity.ConfinedFullPath(opened.ExternalRoot ?? opened.Folder, opened.LastFile);
