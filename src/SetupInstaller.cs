@@ -26,9 +26,9 @@ internal static class SetupInstaller
         Application.Run(new SetupForm());
     }
     /// <summary>
-    /// Q wraps a value in double quotes and doubles any inner quotes, so a"b becomes "a""b".
+    /// Quote wraps a value in double quotes and doubles any inner quotes, so a"b becomes "a""b".
     /// </summary>
-    static string Q(string value) { return "\"" + value.Replace("\"", "\"\"") + "\""; }
+    static string Quote(string value) { return "\"" + value.Replace("\"", "\"\"") + "\""; }
 
     private sealed class SetupForm : Form
     {
@@ -137,7 +137,7 @@ internal static class SetupInstaller
                 // non-zero exit code throws, so the failure handler takes over with finished still
                 // false.
                 update.Apply(stage, null); if (serverUpdate && serviceStopped) { InstalledUpdateHost.Start(); serviceQuiescent=false; } else if (main.Checked && !serviceExists) {
-                    string installer=Path.Combine(target,"install-service.ps1"); var service=new ProcessStartInfo("powershell.exe","-NoProfile -ExecutionPolicy Bypass -File "+Q(installer)+" -InstallRoot "+Q(target)+" -AllowPrivateLAN"){UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden};
+                    string installer=Path.Combine(target,"install-service.ps1"); var service=new ProcessStartInfo("powershell.exe","-NoProfile -ExecutionPolicy Bypass -File "+Quote(installer)+" -InstallRoot "+Quote(target)+" -AllowPrivateLAN"){UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden};
                     using(var proc=Process.Start(service)){proc.WaitForExit(); if(proc.ExitCode!=0) throw new InvalidOperationException("Ana bilgisayar hizmeti kurulamadı. Program dosyaları korunuyor; hizmet kurulumunu kontrol edin.");}
                 }
                 // Once finished is set, later shortcut or launch failures are only reported and
@@ -150,7 +150,7 @@ internal static class SetupInstaller
                 MessageBox.Show(this,updateExisting?"Güncelleme tamamlandı. Mevcut işletme, lisans ve bağlantı bilgileri korundu. Deneme süresi yeniden başlamaz.\r\nGeri dönüş yedeği: "+update.Backup:"Kurulum tamamlandı. Ana bilgisayarda ilk işletme kurulumu sırasında 3 aylık deneme başlar.","SysaNix",MessageBoxButtons.OK,MessageBoxIcon.Information);
                 // A main computer starts the program with --server-root pointing at the data
                 // folder, and a client starts it with no arguments.
-                try{Process.Start(new ProcessStartInfo(app,main.Checked?"--server-root "+Q(serverSave):""){UseShellExecute=true});}catch(Exception opening){MessageBox.Show(this,"Kurulum tamamlandı. Programı kısayolundan açabilirsiniz: "+opening.Message);}
+                try{Process.Start(new ProcessStartInfo(app,main.Checked?"--server-root "+Quote(serverSave):""){UseShellExecute=true});}catch(Exception opening){MessageBox.Show(this,"Kurulum tamamlandı. Programı kısayolundan açabilirsiniz: "+opening.Message);}
                 Close();
             }
             catch (Exception ex)
