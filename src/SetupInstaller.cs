@@ -122,7 +122,7 @@ internal static class SetupInstaller
                 update = new InstallUpdate(target, false);
                 // An in-place server update keeps the service's current data folder. Otherwise a
                 // fixed folder under ProgramData is used.
-                string serverSave = serviceAlreadyInThisFolder ? InstalledUpdateHost.ServiceData() : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SysaNix", "Server012");
+                string serverRoot = serviceAlreadyInThisFolder ? InstalledUpdateHost.ServiceData() : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SysaNix", "Server012");
                 if (serverUpdate)
                 {
                     // serviceStopped records whether Stop reported stopping the service, and only
@@ -131,7 +131,7 @@ internal static class SetupInstaller
                     serviceStopped = InstalledUpdateHost.Stop();
                     serviceQuiescent = true;
                     // Data is saved only after the service has been stopped.
-                    update.SaveData(serverSave);
+                    update.SaveData(serverRoot);
                 }
                 // The service script runs only for a new main computer with no service yet. A
                 // non-zero exit code throws, so the failure handler takes over with finished still
@@ -150,7 +150,7 @@ internal static class SetupInstaller
                 MessageBox.Show(this,updateExisting?"Güncelleme tamamlandı. Mevcut işletme, lisans ve bağlantı bilgileri korundu. Deneme süresi yeniden başlamaz.\r\nGeri dönüş yedeği: "+update.Backup:"Kurulum tamamlandı. Ana bilgisayarda ilk işletme kurulumu sırasında 3 aylık deneme başlar.","SysaNix",MessageBoxButtons.OK,MessageBoxIcon.Information);
                 // A main computer starts the program with --server-root pointing at the data
                 // folder, and a client starts it with no arguments.
-                try{Process.Start(new ProcessStartInfo(app,main.Checked?"--server-root "+Quote(serverSave):""){UseShellExecute=true});}catch(Exception opening){MessageBox.Show(this,"Kurulum tamamlandı. Programı kısayolundan açabilirsiniz: "+opening.Message);}
+                try{Process.Start(new ProcessStartInfo(app,main.Checked?"--server-root "+Quote(serverRoot):""){UseShellExecute=true});}catch(Exception opening){MessageBox.Show(this,"Kurulum tamamlandı. Programı kısayolundan açabilirsiniz: "+opening.Message);}
                 Close();
             }
             catch (Exception ex)
