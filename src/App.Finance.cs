@@ -6,7 +6,7 @@ using System.Linq;
 using System.Windows.Forms;
 
 internal partial class App : Form {
- // ---- fixed assets (App.6.cs) ----
+ // ---- fixed assets (App.Accounting.cs) ----
  /// <summary>The asset id to export: one that exists, or null for every asset.</summary>
  string ConfiguredId(string id){return id!=null&&data.Assets.Any(x=>x.Id==id)?id:null;}
  void ExportAssets(string id){var list=data.Assets.Where(a=>id==null||a.Id==id).ToList();MessageBox.Show(Export("demirbaslar.csv",new[]{"Kimlik","Demirbaş","Edinim","Başlangıç ayı","Ömür / ay","Maliyet TL","Birikmiş TL","Net TL","Durum"},list.Select(a=>{var acc=data.AccumulatedDepreciation(a.Id);return new object[]{a.Id,a.Name,BusinessData.BusinessDay(a.Acquired).ToString("dd.MM.yyyy"),BusinessData.BusinessDay(a.StartMonth).ToString("MM.yyyy"),a.Months,a.Cost,acc,a.Cancelled?0m:a.Cost-acc,a.Cancelled?"İptal":"Aktif"};}))+" satır aktarıldı.");}
@@ -21,7 +21,7 @@ internal partial class App : Form {
  void OpenRecordedDocument(string text){processing=true;try{var q=(text??"").Trim();if(q.Length==0)return;var e=data.Entries.FirstOrDefault(x=>x.Id==q||x.DocumentNo==q);if(e==null){MessageBox.Show("Kayıt bulunamadı: "+q);return;}RecordedDocuments();foreach(var g in ActivePageGrids())foreach(DataGridViewRow r in g.Rows)if((string)r.Cells[0].Value==e.Id){g.CurrentCell=r.Cells[0];new lx{g=g,app=this}.ShowDocument();return;}}finally{processing=false;}}
  IEnumerable<DataGridView> ActivePageGrids(){var all=new List<DataGridView>();Action<Control> walk=null;walk=c=>{foreach(Control x in c.Controls){if(x is DataGridView&&x.Visible)all.Add((DataGridView)x);walk(x);}};walk(this);return all;}
 
- // ---- e-document queue scope (App.27.cs) ----
+ // ---- e-document queue scope (App.EDocumentAndAccountingScopes.cs) ----
  private sealed partial class de {public App dgw;public EDeliveryServiceInfo info;public FlowLayoutPanel f,bar;public DataGridView grid;public ComboBox provider;public TextBox series;public NumericUpDown year;public Func<EDeliveryRecord> selected;public Action fill,fit,updateActions;public Action<string> operation;}
  private sealed class du<TKey,TType>{public TKey Key;public TType Type;}
  // ---- year end and automatic backup pages (App.Admin.cs) ----

@@ -8,7 +8,7 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Security.Cryptography;
 
-/// <summary>The shell's own helpers that pages call: messages, the page toolkit of App.26, saving, grid layouts and navigation.</summary>
+/// <summary>The shell's own helpers that pages call: messages, the page toolkit of App.ToolkitPages.cs, saving, grid layouts and navigation.</summary>
 partial class App : Form {
     const int START_SCREEN_BUTTON_WIDTH = 230, START_SCREEN_BUTTON_HEIGHT = 64;
     const string OperationAccessDenied = "Bu sayfa için yetkiniz yok. Yöneticinizden yetki isteyin.";
@@ -34,7 +34,7 @@ partial class App : Form {
     static string Money(decimal value) { return money(value); }
     static NumericUpDown Money() { return new NumericUpDown { Width = 200, Minimum = 0, Maximum = 1000000000m, DecimalPlaces = 2, ThousandsSeparator = true }; }
 
-    // The page toolkit of App.26: a brush gives the accent, B(brush) makes the controls.
+    // The page toolkit of App.ToolkitPages.cs: a brush gives the accent, B(brush) makes the controls.
     Brush Brush() { return new SolidBrush(teal); }
     PageBuilder B(Brush brush) { return new PageBuilder(this, brush); }
     Button B(string text, Action action) { return Btn(text, action, false); }
@@ -358,7 +358,7 @@ partial class App {
         g.Height = Math.Max(80, Math.Min(g.Height, g.ColumnHeadersHeight + g.Rows.GetRowsHeight(DataGridViewElementStates.Visible) + 4));
     }
 
-    // Purchase returns (the scopes in App.30.cs hold their state)
+    // Purchase returns (the scopes in App.PageScopes.cs hold their state)
     static decimal PurchaseReturned(BusinessData d, string purchase) { return d.Entries.Where(x => !x.Cancelled && x.Type == "Alış iadesi" && x.ReturnOf == purchase).Sum(x => x.Qty); }
     void PurchaseReturnList() {
         var p = Page("Alış iadeleri"); p.Controls.Add(L("", 12));

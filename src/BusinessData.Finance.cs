@@ -239,7 +239,7 @@ public partial class BusinessData
         if (card.AlternateBarcodes == null || card.AlternateBarcodes.RemoveAll(x => x.Code == selected) == 0) throw new ArgumentException("Barkod bulunamadı.");
     }
 
-    // ---- e-document drafts (the dialog forms of App.27.cs, on the e-document centre's own rules) ----
+    // ---- e-document drafts (the dialog forms of App.EDocumentAndAccountingScopes.cs, on the e-document centre's own rules) ----
     public string CreateEDocument(string key, string kind, string sourceType) { return CreateEDocumentDraft(sourceType + " / " + key, kind); }
     public void SetEDocumentState(string id, string state)
     {
