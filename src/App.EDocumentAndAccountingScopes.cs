@@ -11,7 +11,7 @@ using System.ServiceProcess;
 using System.Xml.Serialization;
 
 internal partial class App : Form {
- private sealed partial class de {
+ private sealed partial class EDeliveryQueue {
   public void FillGrid(){grid.Rows.Clear();foreach(EDeliveryRecord r in info.Records.Where(delegate(EDeliveryRecord x){return provider.SelectedIndex<0||x.ProviderId==null||x.ProviderId==provider.Text;}))grid.Rows.Add(r.Id,r.Document,DeliveryLabel(r.State),DeliveryLabel(r.CancelState),r.OriginalBase64==null?"Alınmadı":"Alındı");}
   public void ProviderChanged(object sender,EventArgs e){fill();}
   public EDeliveryRecord SelectedRecord(){return grid.CurrentRow==null?null:info.Records.Single(delegate(EDeliveryRecord x){return x.Id==Convert.ToString(grid.CurrentRow.Cells[0].Value);});}
@@ -30,7 +30,7 @@ internal partial class App : Form {
   public void FitLayout(){int width=Math.Max(250,f.ClientSize.Width-f.Padding.Horizontal-30);grid.Width=width;bar.MaximumSize=new Size(width,0);foreach(Label l2 in f.Controls.OfType<Label>())l2.MaximumSize=new Size(width,0);bar.PerformLayout();f.PerformLayout();}
   public void PanelResized(object sender,EventArgs e){fit();}
  }
- private sealed class OperationButton{public de page;public string op;public void Run(){page.operation(op);}}
+ private sealed class OperationButton{public EDeliveryQueue page;public string op;public void Run(){page.operation(op);}}
  private sealed class EDocumentCenter{public FlowLayoutPanel f;public DataGridView grid;public Func<EDocumentRecord> selected;public FlowLayoutPanel bar;public DataGridView history;public Action fit;public App app;
   public EDocumentRecord SelectedRecord(){return grid.CurrentRow==null?null:app.data.EDocuments.FirstOrDefault(delegate(EDocumentRecord x){return x.Id==Convert.ToString(grid.CurrentRow.Cells[0].Value);});}
   public void Preview(){EDocumentRecord x=selected();if(x!=null)MessageBox.Show(BusinessData.EDocumentPreview(x),"E-belge ön kontrol");}
