@@ -45,7 +45,7 @@ internal partial class App : Form {
  private sealed class EDocumentSettingsDialog{public Form dialog;public TextBox name,tax,office,address,city,district,given,family,provider;public App app;
   public void Save(){if(app.Commit(new Action(delegate{app.data.EDocumentSettings=new EDocumentSettings{GivenName=given.Text.Trim(),FamilyName=family.Text.Trim(),LegalName=name.Text.Trim(),TaxNumber=tax.Text.Trim(),TaxOffice=office.Text.Trim(),Address=address.Text.Trim(),City=city.Text.Trim(),District=district.Text.Trim(),ProviderName=provider.Text.Trim()};}))){dialog.Close();app.EDocumentPage();}}
  }
- private sealed class EDocumentCreateDialog{public du<string,string>[] sources;public App app;public Form dialog;public ComboBox source,kind;
+ private sealed class EDocumentCreateDialog{public KeyAndType<string,string>[] sources;public App app;public Form dialog;public ComboBox source,kind;
   public void Create(){if(app.Commit(new Action(delegate{app.data.CreateEDocument(sources[source.SelectedIndex].Key,kind.Text,sources[source.SelectedIndex].Type);}))){dialog.Close();app.EDocumentPage();}}
  }
  private sealed class EDocumentShipmentDialog{public App app;public string id;public Form dialog;public TextBox address,vehicle,driver,given,family;public ComboBox profile,invoiceType;public DateTimePicker issued;public TextBox reference,referenceDate,driverFirst,driverLast,driverId,note,zeroCode,zeroReason;public DateTimePicker time;

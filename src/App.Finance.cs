@@ -23,7 +23,7 @@ internal partial class App : Form {
 
  // ---- e-document queue scope (App.EDocumentAndAccountingScopes.cs) ----
  private sealed partial class EDeliveryQueue {public App dgw;public EDeliveryServiceInfo info;public FlowLayoutPanel f,bar;public DataGridView grid;public ComboBox provider;public TextBox series;public NumericUpDown year;public Func<EDeliveryRecord> selected;public Action fill,fit,updateActions;public Action<string> operation;}
- private sealed class du<TKey,TType>{public TKey Key;public TType Type;}
+ private sealed class KeyAndType<TKey,TType>{public TKey Key;public TType Type;}
  // ---- year end and automatic backup pages (App.Admin.cs) ----
  string CurrentUser{get{return remote==null?Workstation.CurrentUser():remote.Name;}}
  /// <summary>The book rows the annual review reads.</summary>
