@@ -22,7 +22,7 @@ internal partial class App : Form {
  IEnumerable<DataGridView> ActivePageGrids(){var all=new List<DataGridView>();Action<Control> walk=null;walk=c=>{foreach(Control x in c.Controls){if(x is DataGridView&&x.Visible)all.Add((DataGridView)x);walk(x);}};walk(this);return all;}
 
  // ---- e-document queue scope (App.EDocumentAndAccountingScopes.cs) ----
- private sealed partial class EDeliveryQueue {public App dgw;public EDeliveryServiceInfo info;public FlowLayoutPanel f,bar;public DataGridView grid;public ComboBox provider;public TextBox series;public NumericUpDown year;public Func<EDeliveryRecord> selected;public Action fill,fit,updateActions;public Action<string> operation;}
+ private sealed partial class EDeliveryQueue {public App app;public EDeliveryServiceInfo info;public FlowLayoutPanel f,bar;public DataGridView grid;public ComboBox provider;public TextBox series;public NumericUpDown year;public Func<EDeliveryRecord> selected;public Action fill,fit,updateActions;public Action<string> operation;}
  private sealed class KeyAndType<TKey,TType>{public TKey Key;public TType Type;}
  // ---- year end and automatic backup pages (App.Admin.cs) ----
  string CurrentUser{get{return remote==null?Workstation.CurrentUser():remote.Name;}}
