@@ -29,7 +29,7 @@ void EDeliveryInfrastructurePage() {
  page.Controls.Add(local);
  page.Controls.Add(Btn("E-belge hazırlık merkezine dön",EDocumentPage));
  page.Controls.Add(L("",10));
- var fit=(Action)(()=>{int w=Math.Max(760,page.ClientSize.Width-42);grid.Width=w;int width=Math.Max(250,w-4);grid.Columns[0].Width=Math.Max(140,(int)Math.Round(width*0.30));grid.PerformLayout();grid.Height=Math.Min(360,Math.Max(150,grid.ColumnHeadersHeight/2+parallaxSafeRow(grid)));});
+ var fit=(Action)(()=>{int w=Math.Max(760,page.ClientSize.Width-42);grid.Width=w;int width=Math.Max(250,w-4);grid.Columns[0].Width=Math.Max(140,(int)Math.Round(width*0.30));grid.PerformLayout();grid.Height=Math.Min(360,Math.Max(150,grid.ColumnHeadersHeight/2+VisibleRowsHeight(grid)));});
  page.SizeChanged+=(s,e)=>fit();page.Layout+=(s,e)=>fit();fit();page.PerformLayout();
 }
 static string DeliveryLabel(string value){
@@ -55,7 +55,7 @@ void RenderEDeliveryServerPage(EDeliveryServiceInfo info){
  grid.SelectionChanged+=(s,e)=>updateActions();
  var refresh=Btn("Yenile",EDeliveryServerPage);refresh.Tag="edoc-info";bar.Controls.Add(refresh);updateActions();
  f.Controls.Add(bar);f.Controls.SetChildIndex(bar,4);
- f.Controls.Add(L("",10));var fit=(Action)(()=>{int page=Math.Max(900,f.ClientSize.Width-48);grid.Width=page;bar.MaximumSize=new Size(page,0);bar.PerformLayout();int w=Math.Max(260,grid.Width-4);grid.Columns[0].Width=Math.Max(220,(int)Math.Round(w*0.34));grid.PerformLayout();grid.Height=Math.Min(420,Math.Max(170,grid.ColumnHeadersHeight/2+parallaxSafeRow(grid)));});
+ f.Controls.Add(L("",10));var fit=(Action)(()=>{int page=Math.Max(900,f.ClientSize.Width-48);grid.Width=page;bar.MaximumSize=new Size(page,0);bar.PerformLayout();int w=Math.Max(260,grid.Width-4);grid.Columns[0].Width=Math.Max(220,(int)Math.Round(w*0.34));grid.PerformLayout();grid.Height=Math.Min(420,Math.Max(170,grid.ColumnHeadersHeight/2+VisibleRowsHeight(grid)));});
  f.SizeChanged+=(s,e)=>fit();fit();
 }
 bool EDocumentAdmin(){if(remote!=null&&(remote.Current==null||remote.Current.PreparationSchema<1)){MessageBox.Show("Bu özellik için ana sunucu da hazırlık sürümüne güncellenmeli. Eski sunucuya e-belge verisi gönderilmedi.");return false;}if(remote!=null&&remote.Role!="Yönetici"){MessageBox.Show("E-belge hazırlığı için yönetici oturumu gerekli.");return false;}return sandbox||remote!=null;}

@@ -9,5 +9,5 @@ partial class App : Form {
  /// <summary>The width left for the source column once the id, kind, state and amount columns have theirs.</summary>
  static int SourceColumnWidth(int described){return Math.Max(160,described-82-160-120);}
  /// <summary>The height of the grid's visible rows plus half its header, so that with the other half of the header the last row shows whole.</summary>
- static int parallaxSafeRow(DataGridView grid){return grid.Rows.GetRowsHeight(DataGridViewElementStates.Visible)+grid.ColumnHeadersHeight/2+2;}
+ static int VisibleRowsHeight(DataGridView grid){return grid.Rows.GetRowsHeight(DataGridViewElementStates.Visible)+grid.ColumnHeadersHeight/2+2;}
 }
