@@ -131,8 +131,8 @@ public static class ImportEngine
                 if (!decimal.TryParse(s, NumberStyles.Number, culture, out decimal v)) throw new FormatException(line + ". satır, " + name + ": sayı okunamadı (" + cell(name) + ").");
                 return v;
             };
-            string name0 = cell("Ad");
-            if (name0.Length == 0 || name0.Length > 200) throw new ArgumentException(line + ". satır: ad boş olamaz (en çok 200 karakter).");
+            string cardName = cell("Ad");
+            if (cardName.Length == 0 || cardName.Length > 200) throw new ArgumentException(line + ". satır: ad boş olamaz (en çok 200 karakter).");
             if (products)
             {
                 string barcode = cell("Barkod");
@@ -142,12 +142,12 @@ public static class ImportEngine
                 if (price < 0 || opening < 0 || vat < 0 || vat > 100) throw new ArgumentException(line + ". satır: fiyat ve açılış stok eksi olamaz; KDV 0 ile 100 arasında olmalı.");
                 string included = cell("KDV dahil").ToLower(CultureInfo.GetCultureInfo("tr-TR"));
                 string unit = cell("Birim");
-                next.Items.Add(new ItemCard { Id = RecordId.ProductFromBarcode(barcode), Name = name0, Barcode = barcode, Price = price, Opening = opening, VatRate = vat, TaxIncluded = included.Length == 0 || included == "evet" || included == "e" || included == "1" || included == "true", Unit = unit.Length == 0 ? "Adet" : unit, Category = cell("Kategori") });
+                next.Items.Add(new ItemCard { Id = RecordId.ProductFromBarcode(barcode), Name = cardName, Barcode = barcode, Price = price, Opening = opening, VatRate = vat, TaxIncluded = included.Length == 0 || included == "evet" || included == "e" || included == "1" || included == "true", Unit = unit.Length == 0 ? "Adet" : unit, Category = cell("Kategori") });
             }
             else
             {
                 string type = cell("Tür");
-                next.Parties.Add(new PartyCard { Id = "CR-" + Guid.NewGuid().ToString("N").Substring(0, 8), Name = name0, Type = type.Length == 0 ? "Müşteri" : type, Phone = cell("Telefon"), Email = cell("E-posta"), TaxNumber = cell("Vergi no"), Address = cell("Adres") });
+                next.Parties.Add(new PartyCard { Id = "CR-" + Guid.NewGuid().ToString("N").Substring(0, 8), Name = cardName, Type = type.Length == 0 ? "Müşteri" : type, Phone = cell("Telefon"), Email = cell("E-posta"), TaxNumber = cell("Vergi no"), Address = cell("Adres") });
             }
         }
         return next;
