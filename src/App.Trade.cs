@@ -95,7 +95,7 @@ partial class App : Form
         }
     }
     /// <summary>After a page changed the data itself: saves the change (or sends it to the server) and shows the page again.</summary>
-    void Refresh2() { if (Commit(() => { })) RefreshCurrent(); }
+    void SaveAndRefresh() { if (Commit(() => { })) RefreshCurrent(); }
     /// <summary>Delivers the quantities of an order through FulfillOrder; depot is a "id | name" choice.</summary>
     void ApplyIfVerified(string number, string depot, TradePlan order, Func<TradePlanLine, decimal> quantity, Func<TradePlanLine, TraceSelection> trace)
     {
