@@ -146,7 +146,7 @@ internal partial class App : Form
 
     void LiveSale() { SyncItems(); ProSale(); }
 
-    void LegacyLivePay08()
+    void LegacyLivePay()
     {
         if (basket.Count == 0) { MessageBox.Show("Sepet boş."); return; }
         var due = Due(); if (due <= 0 || due > 1000000000) { MessageBox.Show("Toplam 0 ile 1 milyar TL arasında olmalı."); return; }
@@ -191,7 +191,7 @@ internal partial class App : Form
         }
     }
 
-    void LegacyLiveSetup09()
+    void LegacyLiveSetup()
     {
         var p = Page("İşletme ayarları"); var name = Field(p, "İşletme adı", data.Business);
         p.Controls.Add(Btn("Kaydet", delegate { data.Business = name.Text.Trim(); if (data.Business.Length == 0) MessageBox.Show("İşletme adı boş olamaz."); else { data.Save(dataFile); Text = data.Business; Notice("Ayarlar kaydedildi."); } }, true));
