@@ -199,7 +199,7 @@ partial class App : Form
         };
         header.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         header.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        header.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 174));
+        header.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, DailyOverview.PrivacyButtonWidth));
         header.Controls.Add(new Label { Text = "Bugünkü durum", Dock = DockStyle.Fill, Font = new Font("Segoe UI Semibold", 11), ForeColor = ink, TextAlign = ContentAlignment.MiddleLeft, Margin = new Padding(5, 0, 0, 0) }, 0, 0);
         // Use the exact same button primitive as the action tiles. The fixed column
         // ensures the toggle is not clipped or auto-positioned by the layout canvas.
