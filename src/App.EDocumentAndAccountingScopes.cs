@@ -66,7 +66,7 @@ internal partial class App : Form {
   public void Export(){app.ExportGrid(g,"demirbaslar");}
  }
  private sealed class AssetAcquireDialog{public Form dialog;public TextBox name;public NumericUpDown cost;public TurkishDateTimePicker acquired,start;public NumericUpDown months;public ComboBox asset,accumulated,expense,offset,party,center;public App app;
-  public void Save(){if(app.Commit(new Action(delegate{app.data.AcquireAsset(name.Text.Trim(),cost.Value,acquired.Value.Date,start.Value.Date,(int)months.Value,asset.Text,accumulated.Text,expense.Text,offset.Text,offset.Text=="320 Tedarikçi"?app.Key(party):null,string.IsNullOrEmpty(app.Key(center))?null:app.Key(center));}))){dialog.Close();app.FixedAssetsPage();}}
+  public void Save(){if(app.Commit(new Action(delegate{app.data.AcquireAsset(name.Text.Trim(),cost.Value,acquired.Value.Date,start.Value.Date,(int)months.Value,asset.Text,accumulated.Text,expense.Text,offset.Text,offset.Text==BusinessData.Payables?app.Key(party):null,string.IsNullOrEmpty(app.Key(center))?null:app.Key(center));}))){dialog.Close();app.FixedAssetsPage();}}
  }
  private sealed class LedgerCardMatch{public LedgerAccount x;public bool Matches(FinanceCard c){return c.Id==x.Id;}}
  private sealed class JournalActions{public DataGridView vouchers;public App app;

@@ -131,8 +131,8 @@ public partial class BusinessData
         if (month < new DateTime(acquired.Year, acquired.Month, 1)) throw new ArgumentException("Amortisman başlangıç ayı edinim ayından önce olamaz.");
         foreach (var a in new[] { asset, accumulated, expense, offset }) if (!LedgerAccountIds().Contains(a)) throw new ArgumentException("Hesap planında olmayan hesap: " + a);
         if (new[] { asset, accumulated, expense, offset }.Distinct().Count() < 4) throw new ArgumentException("Demirbaş, birikmiş amortisman, gider ve ödeme hesapları farklı olmalı.");
-        if (offset == "320 Tedarikçi" && (party == null || !Parties.Any(x => x.Id == party))) throw new ArgumentException("320 Tedarikçi için tedarikçi seçin.");
-        if (offset != "320 Tedarikçi") party = null;
+        if (offset == Payables && (party == null || !Parties.Any(x => x.Id == party))) throw new ArgumentException("320 Tedarikçi için tedarikçi seçin.");
+        if (offset != Payables) party = null;
         if (center != null && !CostCenters.Contains(center)) throw new ArgumentException("Masraf merkezi bulunamadı: " + center);
         RequireOpenPeriod(acquired);
         var card = new FixedAssetCard { Id = Guid.NewGuid().ToString("N"), Name = name, Cost = cost, Acquired = acquired, StartMonth = month, Months = months, AssetAccount = asset, AccumulatedAccount = accumulated, ExpenseAccount = expense, OffsetAccount = offset, Party = party, Center = center };
