@@ -14,7 +14,7 @@ partial class App : Form
         {
             var f = Flow(d, true);
             f.Controls.Add(L(item.Name, 18)); f.Controls.Add(L("", 10));
-            ComboBox depot = Select(f, "Depo", DepotOptions()); ChooseKey(depot, "Merkez");
+            ComboBox depot = Select(f, "Depo", DepotOptions()); ChooseKey(depot, BusinessData.MainDepot);
             decimal expected = data.Stock(id, Key(depot));
             Label current = L("", 12); f.Controls.Add(current);
             NumericUpDown target = Number(f, "Yeni toplam stok miktarı", expected, 0, 1000000);
