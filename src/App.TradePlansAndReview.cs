@@ -1,4 +1,3 @@
-using SysaNix.Branding;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
