@@ -7,9 +7,9 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 
 internal partial class App : Form {
-    private sealed partial class lx {
+    private sealed partial class RecordedDocumentPrint {
         internal sealed class RowLookup {
-            public App.lx outer;
+            public App.RecordedDocumentPrint outer;
             public Entry entry;
 
             public bool MatchesSelectedRow(Entry x) {

@@ -120,7 +120,7 @@ partial class App : Form
     private sealed class RefundDialogScope { public Form d; }
     private sealed class LabelItemFilter
     {
-        public kn owner; public string keep;
+        public LabelPageScope owner; public string keep;
         /// <summary>Cards whose code, name or barcode holds the search text (all when it is empty).</summary>
         public bool Matches(ItemCard x) { var q = owner.search == null ? "" : owner.search.Text.Trim(); return q.Length == 0 || (x.Id + " " + x.Name + " " + x.Barcode).IndexOf(q, StringComparison.CurrentCultureIgnoreCase) >= 0; }
         public bool IsKept(ItemCard x) { return x.Id == keep; }

@@ -11,7 +11,7 @@ using System.Windows.Forms;
 
 internal partial class App : Form
 {
-    private sealed partial class kn
+    private sealed partial class LabelPageScope
     {
         public void SaveTemplate()
         {
@@ -31,7 +31,7 @@ internal partial class App : Form
                 }
                 // The whole list is stored under one key. A false result is turned into an
                 // exception so the status shows LastError.
-                if (!egc.Preferences.Set<List<ProductLabelTemplate>>("product-label-templates:v1", templates)) throw new IOException("Şablon saklanamadı: " + egc.Preferences.LastError);
+                if (!app.Preferences.Set<List<ProductLabelTemplate>>("product-label-templates:v1", templates)) throw new IOException("Şablon saklanamadı: " + app.Preferences.LastError);
                 // The box is refilled from templates in the same order, so OpenTemplate can use
                 // SelectedIndex as an index into templates.
                 templateBox.Items.Clear();
@@ -78,7 +78,7 @@ internal partial class App : Form
                 using (Bitmap picture = ProductLabelRenderer.Preview(read(), item()))
                 using (SaveFileDialog dialog = new SaveFileDialog { Filter = "Etiket görseli|*.png", FileName = "urun-etiketi.png" })
                 {
-                    if (dialog.ShowDialog(egc) == DialogResult.OK)
+                    if (dialog.ShowDialog(app) == DialogResult.OK)
                     {
                         picture.Save(dialog.FileName, ImageFormat.Png);
                         status.Text = "Etiket 300 DPI PNG olarak kaydedildi.";
@@ -98,7 +98,7 @@ internal partial class App : Form
                 ProductLabelContent content = item();
                 using (SaveFileDialog dialog = new SaveFileDialog { Filter = "CSV tablo|*.csv", FileName = "etiket-verisi.csv" })
                 {
-                    if (dialog.ShowDialog(egc) == DialogResult.OK)
+                    if (dialog.ShowDialog(app) == DialogResult.OK)
                     {
                         string[] header = { "Barkod", "Ürün adı", "Fiyat", "Birim", "İşletme" };
                         // Price is always written with tr-TR, so the decimal separator is a comma
@@ -173,7 +173,7 @@ internal partial class App : Form
         public bool IsSelectedProduct(ItemCard x)
         {
             // Matches the card whose Id equals the key of the selected product.
-            return x.Id == egc.Key(product);
+            return x.Id == app.Key(product);
         }
 
         private static string TemplateTitle(ProductLabelTemplate x)
@@ -183,7 +183,7 @@ internal partial class App : Form
 
         internal sealed class ProductSearch
         {
-            public kn owner;
+            public LabelPageScope owner;
             public string keep;
 
             public bool Matches(ItemCard x)
@@ -885,19 +885,19 @@ internal partial class App : Form
         }
     }
 
-    private sealed partial class lx
+    private sealed partial class RecordedDocumentPrint
     {
         public DataGridView g;
         public App app;
 
         public void ShowDocument()
         {
-            ly d = new ly();
-            d.ekv = this;
+            RecordedDocumentLookup d = new RecordedDocumentLookup();
+            d.print = this;
             if (g.CurrentRow == null) return;
-            d.e = app.data.Entries.First(d.ekw);
-            PartyCard party = app.data.Parties.FirstOrDefault(d.ekx);
-            ItemCard card = app.data.Items.FirstOrDefault(d.eky);
+            d.e = app.data.Entries.First(d.IsSelectedRow);
+            PartyCard party = app.data.Parties.FirstOrDefault(d.IsParty);
+            ItemCard card = app.data.Items.FirstOrDefault(d.IsItem);
             // A missing party or item prints "—". Tracking prints the lot if one is set, otherwise
             // the serials joined with commas.
             string text = app.data.Business + "\r\nYEREL İŞLEM BELGESİ\r\nMALİ DEĞERİ YOKTUR\r\n\r\nKayıt: " + d.e.Id + "\r\nTarih: " + d.e.Date.ToString("dd.MM.yyyy HH:mm") + "\r\nTür: " + d.e.Type + "\r\nCari: " + (party == null ? "—" : party.Name) + "\r\nÜrün: " + (card == null ? "—" : card.Name) + "\r\nSeri / lot: " + (d.e.Tracking == null ? "—" : !string.IsNullOrEmpty(d.e.Tracking.Lot) ? d.e.Tracking.Lot : string.Join(", ", (IEnumerable<string>)d.e.Tracking.Serials)) + "\r\nMiktar: " + d.e.Qty + "\r\nMatrah: " + d.e.NetAmount.ToString("N2") + "\r\nKDV: " + d.e.VatAmount.ToString("N2") + "\r\nGenel toplam: " + d.e.Amount.ToString("N2") + " TL\r\n\r\n" + d.e.Note + "\r\n\r\nGirilen KDV oranı hesaplanır. Resmî belge değildir.";

@@ -275,17 +275,17 @@ private sealed class ReviewScope{
  /// </summary>
  public void Apply(){owner.data=WireJson.Clone<BusinessData>(review.Candidate);}
 }
-private sealed partial class kn{
+private sealed partial class LabelPageScope{
  public List<ProductLabelTemplate> templates;public ComboBox templateBox;public TextBox templateName,search;public ComboBox product;public Action fillItems;public ComboBox printers;public Label status;
  public NumericUpDown width,height,margin,font,copies;public ComboBox kind;public CheckBox businessName,showName,showPrice,showBarcode,showCode;public PictureBox picture;
- public Func<ProductLabelTemplate> read;public Func<ProductLabelContent> item;public Action clear,preview,load;public App egc;public string selectedItem;
+ public Func<ProductLabelTemplate> read;public Func<ProductLabelContent> item;public Action clear,preview,load;public App app;public string selectedItem;
  public void FillItems(){
   LabelItemFilter scope=new LabelItemFilter();scope.owner=this;
   // When nothing is selected, the earlier selectedItem is kept, so a search that empties the list
   // does not lose the choice.
-  scope.keep=product.SelectedItem==null?selectedItem:egc.Key(product);
+  scope.keep=product.SelectedItem==null?selectedItem:app.Key(product);
   product.Items.Clear();
-  List<ItemCard> items=egc.data.Items.Where(scope.Matches).ToList();
+  List<ItemCard> items=app.data.Items.Where(scope.Matches).ToList();
   product.Items.AddRange(items.Select(x=>x.Id+" | "+x.Name+" | "+x.Barcode).ToArray());
   int index=items.FindIndex(scope.IsKept);
   // Reselects the kept item if the filter still shows it, otherwise the first item. An empty list
@@ -309,9 +309,9 @@ private sealed partial class kn{
  }
  public ProductLabelContent ReadItem(){
   if(product.SelectedItem==null)throw new ArgumentException("Önce kayıtlı bir ürün seçin.");
-  ItemCard card=egc.data.Items.First(IsSelectedProduct);
+  ItemCard card=app.data.Items.First(IsSelectedProduct);
   // Unit falls back to "Adet" when the card has none.
-  return new ProductLabelContent{Business=egc.data.Business,Name=card.Name,Barcode=card.Barcode,Price=TaxMath.Calculate(MarketManagement.EffectivePrice(card,DateTime.Today),0m,card.VatRate,card.TaxIncluded).Gross,Unit=card.Unit??"Adet"};
+  return new ProductLabelContent{Business=app.data.Business,Name=card.Name,Barcode=card.Barcode,Price=TaxMath.Calculate(MarketManagement.EffectivePrice(card,DateTime.Today),0m,card.VatRate,card.TaxIncluded).Gross,Unit=card.Unit??"Adet"};
  }
  /// <summary>
  /// The image is detached before disposal so the PictureBox never paints a disposed bitmap.
@@ -326,6 +326,6 @@ private sealed partial class kn{
    status.Text="Önizleme hazır; ekrandaki görüntü ölçeklidir. Baskı ölçüsü: "+width.Value+" x "+height.Value+" mm. Önce tek etiketle deneyin.";
   }catch(Exception e){clear();status.Text="Etiket hazırlanamadı: "+e.Message;}
  }
- public void Print(){try{egc.ShowBatchLabels(read());}catch(Exception e){status.Text=e.Message;}}
+ public void Print(){try{app.ShowBatchLabels(read());}catch(Exception e){status.Text=e.Message;}}
 }
 }

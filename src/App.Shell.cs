@@ -199,11 +199,11 @@ partial class App {
     /// <summary>Offline queue detail: finds the item card of one queued line.</summary>
     private sealed class QueuedLineMatch { public OfflineQueueScope queueScope; public CartLine line; public bool Matches(ItemCard x) { return x.Id == line.Item; } }
     /// <summary>Local document print: the selected entry with its party and item.</summary>
-    private sealed class ly {
-        public lx ekv; public Entry e;
-        public bool ekw(Entry x) { return x.Id == Convert.ToString(ekv.g.CurrentRow.Cells[0].Value); }
-        public bool ekx(PartyCard x) { return x.Id == e.Party; }
-        public bool eky(ItemCard x) { return x.Id == e.Item; }
+    private sealed class RecordedDocumentLookup {
+        public RecordedDocumentPrint print; public Entry e;
+        public bool IsSelectedRow(Entry x) { return x.Id == Convert.ToString(print.g.CurrentRow.Cells[0].Value); }
+        public bool IsParty(PartyCard x) { return x.Id == e.Party; }
+        public bool IsItem(ItemCard x) { return x.Id == e.Item; }
     }
     private sealed partial class SaleNavigationWatch { public TabPage page; }
 
