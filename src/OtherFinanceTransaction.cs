@@ -4,5 +4,3 @@ using System;
 public class OtherFinanceTransaction { public string Id, Kind, Account, Description; public DateTime Date, RecordedAt; public decimal Amount; }
 /// <summary>What the income / expense form sends to the server to record.</summary>
 public class OtherFinanceInput { public string Kind, Account, AccountId, Description; public DateTime DocumentDate; public decimal Amount; }
-/// <summary>A finance account offered in a list; Value is its account id.</summary>
-public class FinanceAccountOption { public string Value; }

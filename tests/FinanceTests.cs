@@ -237,6 +237,22 @@ public class FinanceTests
         }
     }
 
+    // Gelir / gider signed in: the saved income is listed on the open page at once and keeps the account chosen in the dialog.
+    [Fact]
+    public void SignedInIncomeIsListedAtOnceOnTheChosenAccount()
+    {
+        using (var site = new ServerTests.Site(data: BusinessData.Seed()))
+        {
+            Type kind; var app = TradeTests.SignedIn(site, out kind); kind.GetMethod("IncomeExpense", RetailTests.Own).Invoke(app, null);
+            TradeTests.Answer(app, f => { var all = RetailTests.All(f).ToList(); all.OfType<ComboBox>().First().SelectedItem = "BN-001 | Banka hesabı"; all.OfType<NumericUpDown>().First().Value = 1250; all.OfType<TextBox>().Last().Text = "Proje geliri"; TradeTests.Click(f, "Kaydet"); },
+                () => kind.GetMethod("IncomeEditor", RetailTests.Own).Invoke(app, new object[] { "Gelir" }));
+            var listed = RetailTests.All(app).OfType<DataGridView>().Single(g => !g.IsDisposed && g.Columns[0].HeaderText == "Kayıt");
+            Assert.Equal("Proje geliri", listed.Rows.Cast<DataGridViewRow>().Single().Cells[4].Value);
+            Assert.Equal("BN-001", site.SignIn("yonetici", "yonetici-parola").Data.OtherFinanceTransactions.Single().Account);
+            app.Dispose();
+        }
+    }
+
     [Fact]
     public void IncomeAndExpenseMoveTheChosenAccount()
     {
